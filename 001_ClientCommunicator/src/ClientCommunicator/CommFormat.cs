@@ -1,0 +1,8 @@
+namespace ClientCommunicator
+{
+    public enum CommFormat
+    {
+        XML,
+        JSON
+    }
+}

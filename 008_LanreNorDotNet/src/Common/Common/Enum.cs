@@ -1,0 +1,8 @@
+namespace LanreNor
+{
+    public enum UploadArchiveType
+    {
+        BackupArchive,
+        Logs,
+    }
+}

@@ -1,0 +1,10 @@
+namespace LanreNor
+{
+    public enum PolicyErrors
+    {
+        Same,
+        ConfigUpdated,
+        DataUpdated,
+        BackupConfigUpdated
+    }
+}

@@ -1,0 +1,22 @@
+using System.Xml.Serialization;
+
+namespace LanreNor
+{
+    public enum BackupProgressState
+    {
+        Inactive = -1,
+        Preparing = 0,//The state while the data selection is being prepared
+        Scanning = 1,//The state while the data selection is being scanned for changes
+        PreparingBackup = 2,//The state while the ChangeLog is being prepared for upload
+        Copying = 3,//The state while copying the files to the upload archive
+        Uploading = 4,//The state while uploading the upload archive
+        Verifying = 5,//The state while verifying the upload archive	
+        Paused = 6,
+        WaitingForNextScheduleToRun = 7,//The state while the agent is sleeping till it is time for the next schedule to run
+        Downloading = 8,
+        Hybrid = 9,
+        SQLDBBackup = 10,
+        SQLDBUpload = 11,
+        InitializingBackup = 12
+    }
+}

@@ -1,0 +1,9 @@
+namespace LanreNor
+{
+    public enum ProtectionLevel
+    {
+        NotProtected = 0,
+        SemiProtected = 1,
+        Protected = 2
+    }
+}

@@ -1,0 +1,6 @@
+using System.Windows.Forms;
+
+namespace QuavaNix
+{  
+    public enum RestoreProgressState { Idle, Calculating, Running, Finished }
+}
