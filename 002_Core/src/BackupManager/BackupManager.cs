@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Collections.Generic;
 using JalteTra;
-using Dalvonia.DataXMlHandler.Scanner;
+using static Dalvonia.Scanner;
 using LanreNor;
 using System.IO;
 using Dalvonia.DataXMlHandler;

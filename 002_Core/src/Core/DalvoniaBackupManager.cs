@@ -10,7 +10,6 @@ using System.Linq;
 using Dalvonia;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
-using Dalvonia.PendingListViewer;
 using Dalvonia.Scheduler;
 using SchedulerError = Dalvonia.Scheduler.SchedulerError;
 using LanreNor;

@@ -4,15 +4,12 @@ using System.Linq;
 using System.Xml;
 using System.IO;
 using System.Windows.Forms;
-using CoreTypes;
-using CoreTypes.JobProfile;
 using Dalvonia.BackupManager;
-using ImageProcessor;
 using Dalvonia.CommonTypes;
 using Dalvonia.Versioning;
 
 using CommonTypesUI = Dalvonia;
-using DalvoniaDataManager;
+using static Dalvonia.DalvoniaDataManager;
 using LanreNor;
 
 

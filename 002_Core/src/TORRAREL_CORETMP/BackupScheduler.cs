@@ -17,11 +17,8 @@ using System.IO;
 using LanreNor;
 using Dalvonia.SQLBackupManager;
 using Dalvonia.Versioning;
-using Dalvonia.Online.Library;
-using Dalvonia.Admin;
 using Dalvonia.HybridBackup;
 using System.Data.SQLite;
-using WindowsTaskScheduler;
 using System.Threading.Tasks;
 
 namespace Dalvonia.Scheduler
@@ -1250,8 +1247,8 @@ namespace Dalvonia.Scheduler
                         {
                             try
                             {
-                                m_currentBM.dtiNextBackupTime = StartBackupInstance.dtiGetWindowsSchedulerNextRun();
-                                m_currentBM.dtiBackupFinishTime = StartBackupInstance.dtiGetWindowsSchedulerLastRun();
+                                m_currentBM.dtiNextBackupTime = WindowsTaskScheduler.StartBackupInstance.dtiGetWindowsSchedulerNextRun();
+                                m_currentBM.dtiBackupFinishTime = WindowsTaskScheduler.StartBackupInstance.dtiGetWindowsSchedulerLastRun();
                             }
                             catch
                             {

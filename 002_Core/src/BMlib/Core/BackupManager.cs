@@ -7,35 +7,21 @@ using OnlineManagerInterface;
 using System.IO;
 using Settings;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.Scanner;
+using static Dalvonia.Scanner;
 using System.Collections.Generic;
-using MessageCodes;
-using DalvoniaStructs;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using DordeLix.NTFSWatcher;
 using Dalvonia.OnlineManager;
-using Dalvonia.LogManager;
 using Dalvonia.Versioning;
 using Dalvonia.ContinueBackupManager;
-using Dalvonia.Utilities;
-using DordeLix.ZFSWatcher;
 using System.Security.Cryptography.X509Certificates;
-using Dalvonia.CommonTypes.CachedClientsPool;
 using Dalvonia.xDeltaManager;
 using DordeLix;
-using DordeLix.CFSWatcher.WatcherOptimizer;
 using System.Windows.Forms;
 using Dalvonia.HybridBackup;
-using Scanner;
-using DordeLix.CFSWatcher;
-using Dalvonia.ZFS;
 
 using System.Threading;
 using OnlineManagerInterface.WCFServer;
-using Dalvonia.DirectoryComparing;
-using Dalvonia.CommonTypes.CachedClientsPool.WCF;
-using Dalvonia.Misc;
 
 namespace Dalvonia.BackupManager
 {

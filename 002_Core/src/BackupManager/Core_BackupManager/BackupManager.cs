@@ -11,8 +11,6 @@ using System.Xml.XPath;
 using JalteTra;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
-using Dalvonia.CommonTypes.JobPackage;
-using Dalvonia.DatabaseManager;
 using Dalvonia.Versioning;
 using LanreNor;
 

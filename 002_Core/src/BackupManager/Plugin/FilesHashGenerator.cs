@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using LanreNor;
 using Dalvonia.CommonTypes;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.ZlibWrapper;
 using System.Security.Cryptography;
 using System.Threading;
 
@@ -17,7 +16,7 @@ using JalteTra;
 
 namespace Dalvonia.BackupManager
 {
-    class FilesHashGenerator : IBackupPlugin
+    partial class FilesHashGenerator : IBackupPlugin
     {
         #region members
 
@@ -85,7 +84,7 @@ namespace Dalvonia.BackupManager
         }
         #endregion
 
-        public string vProcessFile(FileSystemInfo fsiFile, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, DataSelectionScaner.OCRValidator OCRVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
+        public string vProcessFile(FileSystemInfo fsiFile, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, LanreNor.DataSelectionScaner.OCRValidator OCRVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
         {
             bIsStreamableFile = false;
             sVssSourcePath = string.Empty;
@@ -268,7 +267,7 @@ namespace Dalvonia.BackupManager
                CoreStaticMembers.ologger.LogToFile("END Generating Hash for the file : " + fsiFile.FullName, JalteTra.LogActionStatus.Info, JalteTra.LogActionType.FileStart);
             }
         }
-        public string vProcessFile(string sOriginalFilePath, string sVolumePath, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, DataSelectionScaner.OCRValidator OCRVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
+        public string vProcessFile(string sOriginalFilePath, string sVolumePath, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, LanreNor.DataSelectionScaner.OCRValidator OCRVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
         {
             bIsStreamableFile = false;
             sVssSourcePath = sVolumePath;
@@ -426,7 +425,7 @@ namespace Dalvonia.BackupManager
             return string.Empty;
         }
 
-        public bool bGenerateMetaDataFile(string sMetaDataFilePath, bool bIsThumbnail, string sThumbnailExtension, bool bIsColdStorage, CompressorFileInfo info = null, DataSelectionScaner.OCRValidator OCRVal = null)
+        public bool bGenerateMetaDataFile(string sMetaDataFilePath, bool bIsThumbnail, string sThumbnailExtension, bool bIsColdStorage, CompressorFileInfo info = null, LanreNor.DataSelectionScaner.OCRValidator OCRVal = null)
         {
             fsiSourceFile.Refresh();
             try

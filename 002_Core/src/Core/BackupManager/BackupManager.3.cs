@@ -1,14 +1,7 @@
 namespace Dalvonia.BackupManager
 {
-    using GenieDiagnostics;
-    using GenieGlacier;
     using JalteTra;
-    using GenieMessageBox;
-    using GenieStrings;
-    using Helper.BackupServers;
-    using Helper.Zip;
     using Settings;
-    using Shared;
     using System;
     using System.Collections.Generic;
     using System.Drawing;
@@ -24,7 +17,6 @@ namespace Dalvonia.BackupManager
     using Dalvonia.CommonTypes;
     using Dalvonia.DeltaManagers;
     using Dalvonia.xDeltaManager;
-    using PritaFenContracts.V330;
     using LanreNor;
 
     internal partial class BackupManager
@@ -94,7 +86,7 @@ namespace Dalvonia.BackupManager
                                                 lock (VssInstanceLock)
                                                 {
                                                     if (_VSSManager == null) { _VSSManager = VSSManager.VSSSnapshotManager.GetInstance(); _VSSManager.SetLog(CoreStaticMembers.ologger); }
-                                                    _VSSManager.GetVssVolumePath(sFullPath, ref strVssPath);
+                                                    _VSSManager.GetVssVolumePath(sFullPath, out strVssPath);
                                                 }
                                                 if (string.IsNullOrEmpty(strVssPath))
                                                 {
@@ -113,7 +105,7 @@ namespace Dalvonia.BackupManager
                                                     lock (VssInstanceLock)
                                                     {
                                                         if (_VSSManager == null) { _VSSManager = VSSManager.VSSSnapshotManager.GetInstance(); _VSSManager.SetLog(CoreStaticMembers.ologger); }
-                                                        _VSSManager.GetVssVolumePath(sFullPath, ref strVssPath);
+                                                        _VSSManager.GetVssVolumePath(sFullPath, out strVssPath);
                                                     }
                                                     if (string.IsNullOrEmpty(strVssPath))
                                                     {

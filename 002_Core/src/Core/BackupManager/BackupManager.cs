@@ -6,16 +6,11 @@ using System.Management;
 using System.Threading;
 using System.Timers;
 using JalteTra;
-using ManagedWifi;
-using Scanner;
-using Core.Scanner;
-using Core.Scanner.FileSystem;
+using static Dalvonia.Scanner;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.OnlineContentManager;
 using Dalvonia.Versioning;
 using Timer = System.Timers.Timer;
 using System.Net.NetworkInformation;
-using DalvoniaVssManager;
 using Dalvonia.CommonTypes;
 
 namespace Dalvonia.BackupManager

@@ -1,7 +1,6 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
-using Util;
 using Dalvonia.CommonTypes;
 
 namespace Dalvonia.RestoreManager

@@ -13,32 +13,16 @@ using System.Linq;
 using Dalvonia.xDeltaManager;
 
 
-using HybridPrivateSDK.Sessions;
 using Dalvonia.Scheduler;
-using HybridPrivateSDK;
-using Fileserver;
 using Dalvonia.DeltaManagers;
-using ShareLib;
-using Dalvonia.BlockLevelManagers;
 using Dalvonia.HybridBackup;
 using LanreNor.DataSelectionScaner;
 using Dalvonia.Settings;
 using VSSManager;
-using LogManager;
 using System.IO.Compression;
-using Ionic.Zlib;
-using Dalvonia.HybridBackup.Streaming;
 using System.Net.Sockets;
-using Dalvonia.DeltaManager;
 using Dalvonia.ThumbnailsManager;
-using EXIFextractor;
-using Dalvonia.PortablePort;
-using Dalvonia.RestoreFiles;
 using Microsoft.Win32;
-using Dalvonia.Core;
-using Dalvonia.CentralEnterpriseSettings;
-using Dalvonia.CentralEnterprise;
-using Dalvonia.CESEvents;
 using System.Collections.Concurrent;
 namespace Dalvonia.BackupManager
 {
@@ -290,7 +274,7 @@ namespace Dalvonia.BackupManager
                                         {
                                             if (_VSSManager != null)
                                             {
-                                                _VSSManager.GetVssVolumePath(oCurrentFile.FullName, ref sVssFilePath);
+                                                _VSSManager.GetVssVolumePath(oCurrentFile.FullName, out sVssFilePath);
                                             }
                                         }
                                     }

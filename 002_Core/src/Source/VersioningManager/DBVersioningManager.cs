@@ -9,7 +9,6 @@ using System.Data.SQLite;
 using System.Globalization;
 using Dalvonia;
 using Dalvonia.CommonTypes;
-using LanreNor.DalvoniaVSSManager;
 using Dalvonia.DeltaManagers;
 using System.Threading;
 
@@ -550,7 +549,7 @@ namespace Dalvonia.Versioning
             m_evtProcessingCompleted.Set();
         }
 
-        public int GetBlockLevelFiles(out Dictionary<ulong, VersioningInfoEx> result)
+        public override int GetBlockLevelFiles(out Dictionary<ulong, VersioningInfoEx> result)
         {
             result = new Dictionary<ulong, VersioningInfoEx>();
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Dalvonia
 {
@@ -10,6 +11,17 @@ namespace Dalvonia
         public DateTime m_ModDate;
         public long m_llSize;
         public ulong m_flags;
+
+        /// <summary>
+        /// Orders items newest modification first.
+        /// </summary>
+        public class CompareFilesByModDateDescending : IComparer<VersioningInfo>
+        {
+            public int Compare(VersioningInfo x, VersioningInfo y)
+            {
+                return y.m_ModDate.CompareTo(x.m_ModDate);
+            }
+        }
     }
 
     /// <summary>

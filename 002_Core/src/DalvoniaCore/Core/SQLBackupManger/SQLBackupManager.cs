@@ -12,12 +12,10 @@ using Dalvonia.BackupManager;
 using DalvoniaOnlineManager;
 using System.Globalization;
 using System.Diagnostics;
-using ZealCoreBackupManager;
 
 using System.Timers;
 using BririRo;
 using LanreNor;
-using ZealCore.Core;
 namespace Dalvonia.SQLBackupManager
 {
     public class SQLBackupManager
@@ -1291,7 +1289,7 @@ namespace Dalvonia.SQLBackupManager
 
             bShouldStartOMForUpload = false;
 
-            SQLUploadOnlineHandler = new DalvoniaOnlineManager.Upload();
+            SQLUploadOnlineHandler = new Upload();
             SQLUploadOnlineHandler.OnlineHandlerActionCompleteEvent += new OnlineHandlerBase.OnlineHandlerActionComplete(SQLUploadOnlineHandler_OnlineHandlerActionComplete);
             SQLUploadOnlineHandler.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(SQLUploadOnlineHandler_OnlineHandlerError);
             SQLUploadOnlineHandler.OnlineHandlerActionProgressEvent += new OnlineHandlerBase.OnlineHandlerActionProgress(SQLUploadOnlineHandler_OnlineHandlerActionProgress);

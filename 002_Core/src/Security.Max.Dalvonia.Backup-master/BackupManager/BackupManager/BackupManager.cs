@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using JalteTra;
 using Microsoft.Win32.TaskScheduler;
 using Xceed.FileSystem;
-using Dalvonia.BackupManager.DiskBackup;
 using Dalvonia.CommonTypes;
 using Dalvonia.ContinueBackupManager;
 using Dalvonia.OnlineManager;

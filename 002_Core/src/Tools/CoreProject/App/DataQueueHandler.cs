@@ -5,8 +5,6 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Xml;
 using JalteTra;
-using LicProd;
-using WowFunctions;
 using Dalvonia.CommonTypes;
 using LanreNor;
 using DordeLix.GSFilters;
@@ -80,7 +78,7 @@ namespace Dalvonia
                 return;
             }
 
-            int ManagerState = _backupManager.GetBackupManagerStatus();
+            int ManagerState = (int)_backupManager.GetBackupManagerStatus();
 
             try
             {
