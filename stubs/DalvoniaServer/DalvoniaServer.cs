@@ -16,8 +16,8 @@
 //   <Root><Settings><Action>Name</Action>...</Settings></Root> (or an OnlineApi document holding it); the function is
 //   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email and AccountPassWord|Password, plain.
 //   Answer: headers errorCode/errorMessage; the body is the XML the handlers read under OnlineApi/Response/Message.
-// Storage (XSPManager): headers Email|userName, Password|passWord (the password plain, or SHA-1 of the UTF-8 of
-//   Email + Password + TimeStamp in hex or base64), TimeStamp|timeStamp, MachineGUID|GUID (a machine made by Activate).
+// Storage (XSPManager): headers Email|userName, Password|passWord (plain, or as the plugin's SH1: hex SHA-1 of
+//   lower-case Email + hex SHA-1 of the password + TimeStamp), TimeStamp|timeStamp, MachineGUID|GUID (made by Activate).
 //   PutFullFiles/UploadThumbs: body = files XML (FilesXMLLength bytes) + the contents one after the other; answer
 //   <Files><File>code</File>...</Files>. PutChunkedFile/PutCSEFile/PutData/SendLogs/UploadSQLBackupFiles: body = chunk,
 //   headers fileName (base64 UTF-8 path), chunkOffset, isLast. CheckDeDuplication/AddPendingFiles: files XML, answer
@@ -26,8 +26,10 @@
 //   DownloadMultipleFile: <Files><File><Source/><Destination/></File></Files>; answer = descriptor XML
 //   <Files><File><fileDestination/><fileSize/><offset/><errorCode/></File></Files>, "\n\n", then the contents.
 //   GetChunkOfFile: headers fileName (base64), chunkOffset, chunkSize; answer header fileSize, body = the chunk.
-//   In the files XML each File element gives its fields as attributes or child elements (names as GSFile's or the
-//   headers': fileDestination|Destination|Path|FileName, fileSize|Size, FileHash, ModificationDate, FileFlags, ...).
+//   ListFiles: headers Directory (base64), Recursive; answer <Files><File><FileName/><FileSize/></File></Files>.
+//   In the files XML (<Files><File>, <Folders><Folder>) each entry gives its fields as attributes or child elements
+//   (Path (plain or base64), Size, FileHash, MDate, Flags, Attributes, CompressedSize, UnCompressedSize; or GSFile's
+//   and the headers' names: fileDestination, fileSize, ModificationDate, FileFlags, ...).
 // Errors (LanreNor.DalvoniaErrorCodes): unknown account 2006, wrong password 2007, no machine GUID 2013, machine not
 // activated 2015, internal 2017, not found 2027, unknown action 2029, e-mail in use 2035.
 // Paths sent as hashes (Files IsHash="1", FILE_HASH) are matched by FNV-1a 64 of the lower-case UTF-8 path with '\'
@@ -180,6 +182,8 @@ namespace Dalvonia.Server
                 case "Rename":
                     Apply(action, machine, Xml(data).DocumentElement);
                     return new byte[0];
+                case "ListFiles":
+                    return StoredFiles(machine, Encoding.UTF8.GetString(Convert.FromBase64String(request.Headers["Directory"] ?? "")), request.Headers["Recursive"] == "True");
                 case "DownloadMultipleFile":
                     return DownloadMultipleFile(machine, Xml(data));
                 case "GetChunkOfFile":
@@ -230,6 +234,13 @@ namespace Dalvonia.Server
                     Machine(account, guid).SetAttribute("Status", "2");
                     Save();
                     return "";
+                case "MigrateMachine":
+                    Machine(account, guid).SetAttribute("GUID", Field(s, "NewGUID"));
+                    Save();
+                    return "";
+                case "ChangeEmail":
+                    ChangeEmail(email, Field(s, "NewEmail"));
+                    return "";
                 case "ListFiles":
                     return ListFiles(Machine(account, guid), Field(s, "Path") ?? "", Number(s, "Index"), Number(s, "Limit"));
                 case "ListFileVersions":
@@ -264,6 +275,19 @@ namespace Dalvonia.Server
             account.SetAttribute("Password", password);
             accounts.DocumentElement.AppendChild(account);
             accounts.Save(Path.Combine(_dataFolder, "accounts.xml"));
+        }
+
+        private void ChangeEmail(string email, string newEmail)
+        {
+            XmlDocument accounts = Accounts();
+            if (string.IsNullOrEmpty(newEmail) || FindAccount(accounts, newEmail) != null)
+                throw new ServerError(UsedEmail, "E-mail already signed up");
+            FindAccount(accounts, email).SetAttribute("Email", newEmail);
+            accounts.Save(Path.Combine(_dataFolder, "accounts.xml"));
+            foreach (XmlElement machine in _index.DocumentElement.SelectNodes("Machine"))
+                if (string.Equals(machine.GetAttribute("Email"), email, StringComparison.OrdinalIgnoreCase))
+                    machine.SetAttribute("Email", newEmail);
+            Save();
         }
 
         private string ListMachines(XmlElement account)
@@ -443,7 +467,7 @@ namespace Dalvonia.Server
             int offset = xmlLength;
             foreach (XmlElement node in FileNodes(doc))
             {
-                int size = int.Parse(Field(node, "fileSize", "FileSize", "Size") ?? "0");
+                int size = int.Parse(Field(node, "fileSize", "Size") ?? "0");
                 string id = Guid.NewGuid().ToString("N");
                 using (FileStream stream = new FileStream(BlobPath(id), FileMode.Create))
                     stream.Write(data, offset, size);
@@ -467,7 +491,7 @@ namespace Dalvonia.Server
         {
             string path = Encoding.UTF8.GetString(Convert.FromBase64String(headers["fileName"]));
             long offset = long.Parse(headers["chunkOffset"] ?? "0");
-            string part = BlobPath(Hex(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(machine.GetAttribute("GUID") + "|" + path))) + ".part");
+            string part = BlobPath(Sha1(machine.GetAttribute("GUID") + "|" + path) + ".part");
             using (FileStream stream = new FileStream(part, FileMode.OpenOrCreate))
             {
                 if (offset == 0)
@@ -547,6 +571,20 @@ namespace Dalvonia.Server
             Save();
         }
 
+        private static byte[] StoredFiles(XmlElement machine, string directory, bool recursive)
+        {
+            StringBuilder sb = new StringBuilder("<Files>");
+            string key = Key(directory);
+            foreach (XmlElement file in machine.SelectNodes("File"))
+            {
+                string path = Key(file.GetAttribute("Path"));
+                XmlElement last = Latest(file);
+                if (last != null && Under(key, path) && (recursive || path.LastIndexOf('/') <= key.Length))
+                    sb.Append("<File><FileName>" + Escape(file.GetAttribute("Path")) + "</FileName><FileSize>" + last.GetAttribute("Size") + "</FileSize></File>");
+            }
+            return Encoding.UTF8.GetBytes(sb.Append("</Files>").ToString());
+        }
+
         private byte[] DownloadMultipleFile(XmlElement machine, XmlDocument doc)
         {
             StringBuilder descriptor = new StringBuilder("<Files>");
@@ -614,12 +652,8 @@ namespace Dalvonia.Server
             string right = account.GetAttribute("Password");
             if (password == right)
                 return account;
-            if (timeStamp != null && password != null)
-            {
-                byte[] hash = SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(email + right + timeStamp));
-                if (string.Equals(password, Hex(hash), StringComparison.OrdinalIgnoreCase) || password == Convert.ToBase64String(hash))
-                    return account;
-            }
+            if (timeStamp != null && string.Equals(password, Sha1(email.ToLowerInvariant() + Sha1(right) + timeStamp), StringComparison.OrdinalIgnoreCase))
+                return account;
             throw new ServerError(InvalidPassword, "Wrong password");
         }
 
@@ -674,14 +708,14 @@ namespace Dalvonia.Server
         {
             XmlElement file = FileEntry(machine, path, true);
             string size = new FileInfo(BlobPath(blobId)).Length.ToString();
-            file.SetAttribute("Flag", field(new string[] { "FileFlags", "nFileFlags", "Flag" }) ?? file.GetAttribute("Flag"));
-            file.SetAttribute("Att", field(new string[] { "FileAttributes", "nFilesAttributes", "Att" }) ?? file.GetAttribute("Att"));
+            file.SetAttribute("Flag", field(new string[] { "FileFlags", "nFileFlags", "Flags" }) ?? file.GetAttribute("Flag"));
+            file.SetAttribute("Att", field(new string[] { "FileAttributes", "nFilesAttributes", "Attributes" }) ?? file.GetAttribute("Att"));
             XmlElement version = _index.CreateElement("Version");
             version.SetAttribute("V_Number", (file.SelectNodes("Version").Count + 1).ToString());
             version.SetAttribute("Size", size);
-            version.SetAttribute("C_Size", field(new string[] { "fileCompressedSize" }) ?? size);
-            version.SetAttribute("O_Size", field(new string[] { "fileUnCompressedSize" }) ?? size);
-            version.SetAttribute("M_Date", field(new string[] { "ModificationDate", "lModificationDate", "M_Date" }) ?? "0");
+            version.SetAttribute("C_Size", field(new string[] { "fileCompressedSize", "CompressedSize" }) ?? size);
+            version.SetAttribute("O_Size", field(new string[] { "fileUnCompressedSize", "UnCompressedSize" }) ?? size);
+            version.SetAttribute("M_Date", field(new string[] { "ModificationDate", "lModificationDate", "MDate" }) ?? "0");
             version.SetAttribute("B_Date", DateTime.UtcNow.ToFileTimeUtc().ToString());
             version.SetAttribute("Hash", field(new string[] { "FileHash", "fileHash" }) ?? "");
             version.SetAttribute("Blob", blobId);
@@ -742,9 +776,18 @@ namespace Dalvonia.Server
             return doc.SelectNodes("//*[local-name()='File' or local-name()='GSFile' or local-name()='Folder']");
         }
 
+        // The path of a files-XML entry, plain or (as the fileName header) base64 of UTF-8.
         private static string FilePath(XmlElement node)
         {
-            return Field(node, "fileDestination", "Destination", "Path", "FileName") ?? node.InnerText.Trim();
+            string path = Field(node, "fileDestination", "Destination", "Path", "FileName") ?? node.InnerText.Trim();
+            try
+            {
+                return path.IndexOfAny(new char[] { ':', '\\' }) < 0 ? new UTF8Encoding(false, true).GetString(Convert.FromBase64String(path)) : path;
+            }
+            catch (Exception)
+            {
+                return path;
+            }
         }
 
         // A field given as attribute or child element, names compared without case.
@@ -804,9 +847,9 @@ namespace Dalvonia.Server
             return SecurityElement.Escape(value ?? "");
         }
 
-        private static string Hex(byte[] bytes)
+        private static string Sha1(string text)
         {
-            return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+            return BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
         }
 
         #endregion
