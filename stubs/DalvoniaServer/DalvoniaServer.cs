@@ -225,7 +225,7 @@ namespace Dalvonia.Server
                     return Activate(account, guid, Field(s, "ComputerName"));
                 case "GetUserInfo":
                 case "GetUserMachinesInfo":
-                    return "<root>" + User(account) + Children(account, false) + "</root>";
+                    return "<root>" + User(account) + Children(account) + "</root>";
                 case "GetMachinePolicy":
                     return Policy(account);
                 case "GetUserFlags":
@@ -292,7 +292,10 @@ namespace Dalvonia.Server
 
         private string ListMachines(XmlElement account)
         {
-            StringBuilder sb = new StringBuilder("<Machines><Account");
+            int used = 0;
+            foreach (XmlElement machine in Machines(account))
+                used += machine.GetAttribute("Status") == "0" ? 1 : 0;
+            StringBuilder sb = new StringBuilder("<Machines><Account" + Attr("UsedComputers", used.ToString()));
             foreach (XmlAttribute attribute in account.Attributes)
                 if (attribute.Name != "Email" && attribute.Name != "Password")
                     sb.Append(Attr(attribute.Name, attribute.Value));
@@ -323,7 +326,7 @@ namespace Dalvonia.Server
             XmlNode policy = account.SelectSingleNode("Policy");
             return "<root>" + User(account) + "<Machines><Machine><GUID>" + Escape(guid) + "</GUID><UsedSpace>" + UsedSpace(machine)
                 + "</UsedSpace><ColdUsedSpace>0</ColdUsedSpace>" + (policy == null ? "" : policy.OuterXml) + "</Machine></Machines>"
-                + Children(account, false) + "</root>";
+                + Children(account) + "</root>";
         }
 
         private string User(XmlElement account)
@@ -340,11 +343,11 @@ namespace Dalvonia.Server
             return policy == null ? "<Policy />" : policy.OuterXml;
         }
 
-        private static string Children(XmlElement account, bool withPolicy)
+        private static string Children(XmlElement account)
         {
             StringBuilder sb = new StringBuilder();
             foreach (XmlNode child in account.ChildNodes)
-                if (child is XmlElement && (withPolicy || child.Name != "Policy"))
+                if (child is XmlElement && child.Name != "Policy")
                     sb.Append(child.OuterXml);
             return sb.ToString();
         }
