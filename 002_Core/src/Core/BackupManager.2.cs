@@ -8,10 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Timers;
-using Microsoft.Win32.TaskScheduler;
-using OnlineManager;
-using OnlineOperationInterface;
-using Settings;
 using Xceed.Zip;
 using Xceed.Zip.ReaderWriter;
 using Dalvonia.BackupManager;
@@ -19,7 +15,6 @@ using Dalvonia.HybridBackup;
 using ProcessStarter = OnlineOperationInterface.ProcessStarter;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using Dalvonia.CommonTypes.Online;
 
 namespace Dalvonia.BackupManager
 {
@@ -363,7 +358,7 @@ namespace Dalvonia.BackupManager
         {
             lock(DBLock)
             { 
-                Settings.Settings settings = Settings.Settings.GetInstance ();
+                Settings settings = Settings.GetInstance ();
 
                 if(_hybridDB == null)
                 {
@@ -414,9 +409,9 @@ namespace Dalvonia.BackupManager
             {
                 TimeSpan span = DateTime.Now - lastCheckTime;
 
-                Settings.Settings settings = Settings.Settings.GetInstance ();
+                Settings settings = Settings.GetInstance ();
 
-                string minFileSizeStr = (string) settings.GetValue ("Hybrid:MinFileSizeCheck", Settings.Settings.SettingsType.Setting);
+                string minFileSizeStr = (string) settings.GetValue ("Hybrid:MinFileSizeCheck", Settings.SettingsType.Setting);
                 ulong minFileSize = 0;
                 if (!string.IsNullOrEmpty (minFileSizeStr))
                 {
@@ -434,7 +429,7 @@ namespace Dalvonia.BackupManager
 
                 int secondsToCheckAgain = 0;
 
-                string minCheckSeconds = (string) settings.GetValue ("Hybrid:MinSizeCheckSecs", Settings.Settings.SettingsType.Setting);
+                string minCheckSeconds = (string) settings.GetValue ("Hybrid:MinSizeCheckSecs", Settings.SettingsType.Setting);
 
                 if (!string.IsNullOrEmpty (minCheckSeconds))
                 {
@@ -548,7 +543,7 @@ namespace Dalvonia.BackupManager
         /// <returns></returns>
         private ulong GetHybridFolderSize ()
         {
-            Settings.Settings settings = Settings.Settings.GetInstance ();
+            Settings settings = Settings.GetInstance ();
 
             if (!settings._Configurations.EnbaleHybridBackup || string.IsNullOrEmpty (settings._Configurations.HybridBackupFolder))
             {
@@ -580,7 +575,7 @@ namespace Dalvonia.BackupManager
         /// <returns></returns>
         private ulong GetHybridDriveFreeSpace ()
         {
-            Settings.Settings settings = Settings.Settings.GetInstance ();
+            Settings settings = Settings.GetInstance ();
 
             string root = Directory.GetDirectoryRoot (settings._Configurations.HybridBackupFolder);
 
@@ -632,7 +627,7 @@ namespace Dalvonia.BackupManager
         private void CheckCommitHybridTransactions()
         {
 
-            Settings.Settings settings = Settings.Settings.GetInstance ();
+            Settings settings = Settings.GetInstance ();
 
             if (!settings._Configurations.EnbaleHybridBackup)
                 return;
@@ -654,7 +649,7 @@ namespace Dalvonia.BackupManager
             lock (PurgeLock)
             {
                 CoreStaticMembers.ologger.LogToFile ("Starting Purge Check (--Enter--)");
-                Settings.Settings settings = Settings.Settings.GetInstance ();
+                Settings settings = Settings.GetInstance ();
                 settings.LoadHybridConfig ();
 
                 if (settings.hybridConfig.lastPurgeDate != DateTime.MinValue)
@@ -666,7 +661,7 @@ namespace Dalvonia.BackupManager
 
                     try
                     {
-                        hoursBetweenPurges = Convert.ToInt32 (settings.GetValue ("Hybrid:MinimumHoursBetweenPurges", Settings.Settings.SettingsType.Setting));
+                        hoursBetweenPurges = Convert.ToInt32 (settings.GetValue ("Hybrid:MinimumHoursBetweenPurges", Settings.SettingsType.Setting));
                     }
                     catch (Exception) { }
 
@@ -778,7 +773,7 @@ namespace Dalvonia.BackupManager
                         sizeLimit = (ulong) (settings._Configurations.HybridSizeinGB) * 1024 * 1024 * 1024;
                     }
 
-                    string minPurgeSizeGb = (string) settings.GetValue ("Hybrid:MinimumSizeToPurgeGB", Settings.Settings.SettingsType.Setting);
+                    string minPurgeSizeGb = (string) settings.GetValue ("Hybrid:MinimumSizeToPurgeGB", Settings.SettingsType.Setting);
 
                     ulong minPurgeSize = 0;
 
@@ -930,7 +925,7 @@ namespace Dalvonia.BackupManager
             temp = temp.Replace(@"\\", "\\");
             temp = temp.TrimStart(new char[] {'\\'});
 
-            string hybridPath = Path.Combine (Settings.Settings.GetInstance()._Configurations.HybridBackupFolder, temp);
+            string hybridPath = Path.Combine (Settings.GetInstance()._Configurations.HybridBackupFolder, temp);
 
             if ((Flags & ((ulong) CommonConstants.NodeType.File)) == ((ulong) CommonConstants.NodeType.File)
                 && (Flags & (ulong) CommonConstants.NodeFlags.Read) != ((ulong) CommonConstants.NodeFlags.Read))

@@ -11,7 +11,6 @@ using Dalvonia;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
 using Dalvonia.Scheduler;
-using SchedulerError = Dalvonia.Scheduler.SchedulerError;
 using LanreNor;
 using Dalvonia.SQLBackupManager;
 using System.Runtime.Remoting.Contexts;

@@ -3,15 +3,12 @@ using System.Linq;
 using System.Xml;
 using DordeLix;
 using System.ComponentModel;
-using OnlineManagerInterface;
 using System.IO;
-using Settings;
 using Dalvonia.DataXMlHandler;
 using static Dalvonia.Scanner;
 using System.Collections.Generic;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using Dalvonia.OnlineManager;
 using Dalvonia.Versioning;
 using Dalvonia.ContinueBackupManager;
 using System.Security.Cryptography.X509Certificates;
@@ -21,7 +18,6 @@ using System.Windows.Forms;
 using Dalvonia.HybridBackup;
 
 using System.Threading;
-using OnlineManagerInterface.WCFServer;
 
 namespace Dalvonia.BackupManager
 {
@@ -117,7 +113,7 @@ namespace Dalvonia.BackupManager
 
         private XmlDocument xdoc_HashGeneratorPluginSettings;
         private XmlDocument xdoc_CompressorPluginSettings;
-        private Settings.Settings oSettings = Settings.Settings.GetInstance();
+        private Settings oSettings = Settings.GetInstance();
         private IBackupPlugin _IHashGeneratorPlugin;
         
         private DataXMLHandler oCurrentIncludeHandler;
@@ -155,7 +151,7 @@ namespace Dalvonia.BackupManager
         public double dSettingsInterval;
         private long MaximumAllowedCacheCount = 10000;
         public ManualResetEvent mrePauseEvent = new ManualResetEvent(true);
-        public List<global::Scanner.GlobalRuleObj> _autoExcludeAndFiltersPaths = new List<global::Scanner.GlobalRuleObj>();
+        public List<Scanner.GlobalRuleObj> _autoExcludeAndFiltersPaths = new List<Scanner.GlobalRuleObj>();
 
         private PreviousJobRecovery oRecoveryObject;
         private VSSManager.VSSSnapshotManager _VSSManager;
@@ -262,7 +258,7 @@ namespace Dalvonia.BackupManager
 
         private void LoadRenameAutoExclude()
         {
-            Settings.Settings s = Settings.Settings.GetInstance();
+            Settings s = Settings.GetInstance();
 
             if (!string.IsNullOrEmpty(s._DalvoniaPaths.RenameAutoExclude))
             {
@@ -382,7 +378,7 @@ namespace Dalvonia.BackupManager
 
                 try
                 {
-                    MaximumAllowedCacheCount = long.Parse((string)Settings.Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.EncryptedEntry));
+                    MaximumAllowedCacheCount = long.Parse((string)Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.EncryptedEntry));
                     if (MaximumAllowedCacheCount <= 0)
                     {
                         MaximumAllowedCacheCount = 10000;
@@ -669,7 +665,7 @@ namespace Dalvonia.BackupManager
                 m_backupList = BackupList;
                 oFilesPopulator = new FilesPopulator(currentIncludeHandler, BackupList);
                 oFilesPopulator.PopulatorCompletedEvent += new FilesPopulator.PopulatorCompleted(oFilesPopulator_PopulatorCompletedEvent);
-                bool bIncludeExcludeFound = oFilesPopulator.Start(true);
+                oFilesPopulator.Start(true);
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Starting file scanner");
             }
             catch (Exception ex)

@@ -9,7 +9,6 @@ using JalteTra;
 using System.IO;
 using DordeLix;
 using Dalvonia.DeltaManagers;
-using Xceed.Utils.Collections;
 using Dalvonia.xDeltaManager;
 using System.Security.Cryptography;
 using Xceed.Zip;

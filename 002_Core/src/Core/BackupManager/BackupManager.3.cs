@@ -1,7 +1,6 @@
 namespace Dalvonia.BackupManager
 {
     using JalteTra;
-    using Settings;
     using System;
     using System.Collections.Generic;
     using System.Drawing;
@@ -13,7 +12,6 @@ namespace Dalvonia.BackupManager
     using System.Threading;
     using System.Xml.Serialization;
     using Xceed.Zip;
-    using Xceed.Zip.Common.Filters;
     using Dalvonia.CommonTypes;
     using Dalvonia.DeltaManagers;
     using Dalvonia.xDeltaManager;
@@ -506,7 +504,7 @@ namespace Dalvonia.BackupManager
                 }
 
                 CoreStaticMembers.ologger.LogToFile("Starting Cross-referencing backed up files with hybrid repo");
-                Stop(killS3Download: true); // Releveant to cloud hybrid backup only... Will kill S3/GZ downloads
+                Stop(); // Releveant to cloud hybrid backup only... Will kill S3/GZ downloads
                 // start indexing....
                 // This process starts by checking which files need to be copied,
                 // then it starts copying, whether the copy completes or it gets interrupted,

@@ -17,7 +17,6 @@ using Dalvonia.Scheduler;
 using Dalvonia.DeltaManagers;
 using Dalvonia.HybridBackup;
 using LanreNor.DataSelectionScaner;
-using Dalvonia.Settings;
 using VSSManager;
 using System.IO.Compression;
 using System.Net.Sockets;

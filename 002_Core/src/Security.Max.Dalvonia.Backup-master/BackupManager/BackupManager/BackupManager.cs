@@ -7,11 +7,9 @@ using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
 using JalteTra;
-using Microsoft.Win32.TaskScheduler;
 using Xceed.FileSystem;
 using Dalvonia.CommonTypes;
 using Dalvonia.ContinueBackupManager;
-using Dalvonia.OnlineManager;
 using Dalvonia.Versioning;
 using LanreNor;
 

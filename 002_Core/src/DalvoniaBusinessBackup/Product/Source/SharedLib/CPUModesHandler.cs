@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Timers;
 using Microsoft.Win32;
+using JalteTra;
 
 namespace Dalvonia.CommonTypes
 {
