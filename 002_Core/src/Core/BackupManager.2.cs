@@ -12,7 +12,6 @@ using Xceed.Zip;
 using Xceed.Zip.ReaderWriter;
 using Dalvonia.BackupManager;
 using Dalvonia.HybridBackup;
-using ProcessStarter = OnlineOperationInterface.ProcessStarter;
 using Dalvonia.CommonTypes;
 using LanreNor;
 
