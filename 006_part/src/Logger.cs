@@ -157,6 +157,22 @@ namespace JalteTra
             LogToFile(logMessage, LogActionStatus.None, LogActionType.Info);
         }
 
+        public void LogToFile(string logMessage, LogActionStatus actionStatus)
+        {
+            LogToFile(logMessage, actionStatus, LogActionType.Info);
+        }
+
+        /// <summary>
+        /// bForce writes the entry even when its type is below MinLogLevel (at MinLogLevel, so the file's
+        /// threshold lets it through); logging must still be enabled.
+        /// </summary>
+        public void LogToFile(string logMessage, LogActionStatus actionStatus, LogActionType actionType, bool bForce)
+        {
+            if (bForce && _settings != null && actionType < _settings.MinLogLevel)
+                actionType = _settings.MinLogLevel;
+            LogToFile(logMessage, actionStatus, actionType);
+        }
+
         /// <summary>
         /// no log for smooth debugging
         /// </summary>
