@@ -33,6 +33,11 @@ namespace ClientCommunicator
         ListVersions,
         ListPendingFiles,
         SetNetworkCredentials,
-        RestartFileScanner
+        RestartFileScanner,
+
+        // UI settings and plan version (fetched with GET), and a liveness check
+        GetUISettings,
+        GetBackupPlanVersion,
+        PING
     }
 }

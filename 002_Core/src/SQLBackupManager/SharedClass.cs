@@ -10,23 +10,29 @@ namespace Dalvonia.SQLBackupManager
             Complete = 0,
             Diff = 1,
             Trans = 2,
+            BackupTaillog = Trans,
         }
         public enum AuthenticationType
         {
             SQLServerAuthentication = 0,
-            WindowsAuthentication = 1
+            WindowsAuthentication = 1,
+            SQLAuthentication = SQLServerAuthentication
         }
         public enum RecoveryState
         {
             WithRecovery = 0,
             WithNoRecovery = 1,
-            WithStandBy = 2
+            WithStandBy = 2,
+            RestorePartial = WithNoRecovery,
+            BackupTailLogLeaveNonRecovery = WithNoRecovery,
+            BackupTailLogRollbackUndo = WithStandBy
         }
         public enum RestorationType
         {
             Complete = 0,
             Diff = 1,
-            Trans = 2
+            Trans = 2,
+            Full = Complete
         }
         public enum SQLDatabaseMigration
         {

@@ -7,12 +7,13 @@ namespace BririRo
 {
     public enum OnlineAction
     {
-        settings, Upload, Download, Delete, ListFiles, Abort, Resume, Pause, CreateUser, MetaFunction, CheckDeDuplication, RemoteSync, DownloadFromLink
+        settings, Upload, Download, Delete, ListFiles, Abort, Resume, Pause, CreateUser, MetaFunction, CheckDeDuplication, RemoteSync, DownloadFromLink,
+        Backup = Upload, metafunction = MetaFunction
     }
 
     public enum OnlineFileStatus
     {
-        Processing, inQueue, Pending
+        Processing, inQueue, Pending, ToBackup = Pending
     }
 
     #region Network Infomation

@@ -209,7 +209,8 @@ namespace Timeline.Online
         {
             DoNotUseVSS = 0x00,
             ForceVSS = 0x01,
-            SkipFile = 0x02
+            SkipFile = 0x02,
+            NoVSS = DoNotUseVSS
         }
 
         public enum AccessMode

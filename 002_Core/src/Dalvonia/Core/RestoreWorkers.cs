@@ -155,10 +155,13 @@ namespace Dalvonia
         public delegate void WorkerDBRestoreErrorDelegate(UInt64 SourcefileId, bool bSuccess, RestoreErrors code);
         public delegate void WorkerDBRestoreCompleteDelegate(UInt64 fileID, bool bSuccess, string RestoreLocation);
         public delegate void WorkerDBRestoreProgressDelegate(UInt64 TotalDBProgress, UInt64 FileSize, UInt64 FileId);
-        public enum DownloadVerificationError { Success, AccessDenied, ItemCorrupted, NoNeedToDownload }
+        public enum DownloadVerificationError { Success, AccessDenied, ItemCorrupted, NoNeedToDownload,
+            DestinationAccessWarningOnly, DVE_NoBlock, DVE_RemovedFromS3, NoUploadId, NoDownloadUrl, Unknown,
+            None = Success, NoError = Success, DVE_None = Success, DestinationAccessFailure = AccessDenied,
+            FileHashMismatch = ItemCorrupted, DVE_FailedContents = ItemCorrupted }
         //either restores deletes files, or deleted by date, modification date
         public delegate void DBFileInfoProgressDelegate(Int64 Count);
-        public enum DateRangeOptions { BackupDate, ModificationDate };
+        public enum DateRangeOptions { BackupDate, ModificationDate, EntryDate = BackupDate, ModifiedDate = ModificationDate };
 
         #region variables
 

@@ -4,5 +4,10 @@ namespace LanreNor
     {
         BackupArchive,
         Logs,
+        PARCEL,
+        Data = BackupArchive,
+        SettingsSnapshot = BackupArchive,
+        Log = Logs,
+        SysLog = Logs,
     }
 }

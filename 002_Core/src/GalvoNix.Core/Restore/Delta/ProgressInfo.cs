@@ -11,6 +11,17 @@ namespace Dalvonia
 			ProgrssCopy,
 			ProgressDelta,
 			ProgrssDBRestore,
+			blcopy,
+			UpdateTextProgess,
+			none = ProgressNone,
+			Unknown = ProgressNone,
+			download = ProgressDownload,
+			DownloadProgress = ProgressDownload,
+			copy = ProgrssCopy,
+			FlatProgress = ProgrssCopy,
+			DeltaProgress = ProgressDelta,
+			dbrestore = ProgrssDBRestore,
+			TYPE_RESTORE = ProgrssDBRestore,
 		}
 		
 		public ProgressType type = ProgressType.ProgressNone;

@@ -10,6 +10,7 @@ namespace LanreNor
     {
         Local,
         Removable,
-        Network
+        Network,
+        Unknown = -1
     }
 }

@@ -129,6 +129,8 @@ namespace Dalvonia.CommonTypes
             IsMSSQLServer = 0x00004000,
             HasSQLBackup = 0x00008000,
             SendLogsForceBackup = 0x00010000,
+            None = 0,
+            MAC = IsMac,
         }
 
 
@@ -161,7 +163,13 @@ namespace Dalvonia.CommonTypes
             DropBox,
             Box,
             Facebook,
-            GCloud
+            GCloud,
+            SHARE,
+            SQLSERVICE,
+            Freeze,
+            Offline,
+            ACTIVE = Active,
+            COLD_STORAGE = ColdVault
         }
 
         public bool bIsOnlineSetupLoaded = false;
