@@ -101,7 +101,7 @@ namespace Dalvonia.SQLBackupManager
         public static UInt64 CalculateHash(String JobID, int BkpType, String DatabaseName)
         {
             string HashString = JobID + "_" + BkpType.ToString() + "_" + DatabaseName;
-            string returnVal = HashGenerator.sComputeHashForString(HashString, false);
+            string returnVal = HashGenerator.sComputeHashForString(HashString, false).ToString();
 
             return Convert.ToUInt64(returnVal);
         }
