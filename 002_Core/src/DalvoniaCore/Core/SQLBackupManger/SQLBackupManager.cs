@@ -9,7 +9,6 @@ using System.Collections;
 using System.IO;
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
-using DalvoniaOnlineManager;
 using System.Globalization;
 using System.Diagnostics;
 
