@@ -5,11 +5,7 @@ using Dalvonia.Versioning;
 using Dalvonia.BackupManager;
 using LanreNor;
 using System.Security.Cryptography;
-using LanreNor.Thumbnails;
-using Dalvonia.WPFUtiltiies;
-using Dalvonia.Common;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.HybridBackup.ServerLib.ReturnMessages.Statistics;
 
 
 namespace Dalvonia.BackupManager

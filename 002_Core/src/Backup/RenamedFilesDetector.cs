@@ -4,11 +4,8 @@ using System.Linq;
 using Dalvonia.Versioning;
 using System.IO;
 using Dalvonia.CommonTypes;
-using Dalvonia.Common;
 using Dalvonia.DataXMlHandler;
-using Query_Lib;
 using JalteTra;
-using Dalvonia.Win32_Interop;
 
 namespace Dalvonia.BackupManager
 {

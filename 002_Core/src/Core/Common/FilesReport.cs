@@ -4,13 +4,10 @@ using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
 using System.Data;
 using System.Windows.Forms;
-using SharedLib;
 using System.Data.SQLite;
 using LanreNor;
 using System.Threading;
-using Microsoft.Win32.TaskScheduler;
 using System.Timers;
-using LogManager;
 using System.Data.SqlClient;
 using System.Collections;
 

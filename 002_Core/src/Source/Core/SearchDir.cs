@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using LanreNor;
-using LanreNor.DBO;
 using Dalvonia.BackupManager;
 
 namespace Dalvonia.DataXMlHandler

@@ -357,7 +357,7 @@ namespace Dalvonia.CommonTypes
                     XmlNode node = savexdoc.SelectSingleNode("MachineInfo/EncryptionPassWord");
                     node.InnerText = password;
 
-                    Dalvonia.CommonTypes.Settings.SaveSecureFile(pathMachineinfo, oSettings._MK, savexdoc.InnerXml);
+                    Dalvonia.Settings.SaveSecureFile(pathMachineinfo, oSettings._MK, savexdoc.InnerXml);
 
                 }
                 catch (Exception)
@@ -446,7 +446,7 @@ namespace Dalvonia.CommonTypes
                     {
                     }
 
-                    Dalvonia.CommonTypes.Settings.SaveSecureFile(sMachineInfoDiskFileName, oSettings._MK, savexdoc.InnerXml);
+                    Dalvonia.Settings.SaveSecureFile(sMachineInfoDiskFileName, oSettings._MK, savexdoc.InnerXml);
                 }
                 catch (Exception)
                 {
