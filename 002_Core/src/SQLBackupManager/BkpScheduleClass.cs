@@ -2,7 +2,7 @@ using System;
 using Microsoft.Win32.TaskScheduler;
 using System.Xml;
 using System.Collections.Generic;
-using SharedClass;
+using static Dalvonia.SQLBackupManager.SharedClass;
 
 namespace Dalvonia.SQLBackupManager
 {
