@@ -11,7 +11,7 @@ using System.Security;
 using System.Security.Cryptography;
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
-using Databases;
+using static Dalvonia.Databases;
 using Dalvonia.RestoreManager;
 
 namespace Dalvonia

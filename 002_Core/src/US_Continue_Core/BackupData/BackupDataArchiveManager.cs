@@ -14,7 +14,7 @@ using Xceed.Zip;
 using Xceed.Zip.ReaderWriter;
 
 using LanreNor;
-using RestoreWorkers;
+using static Dalvonia.RestoreWorkers;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
 
