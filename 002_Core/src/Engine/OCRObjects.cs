@@ -7,5 +7,6 @@ namespace Dalvonia.Core.OCR
     {
         public string Path;
         public Languages.LanguagesEnum Language;
+        public bool IsFolder;
     }
 }

@@ -6,7 +6,6 @@ using LanreNor;
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
 using Xceed.Zip;
-using Dalvonia.VSSManager;
 using Dalvonia.Versioning;
 
 namespace Dalvonia

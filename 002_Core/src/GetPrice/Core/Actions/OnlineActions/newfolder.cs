@@ -11,7 +11,6 @@ using System.Text;
 
 using Dalvonia.CommonTypes;
 using LanreNor;
-using Dalvonia.Platform;
 namespace Dalvonia
 {
     /// <summary>

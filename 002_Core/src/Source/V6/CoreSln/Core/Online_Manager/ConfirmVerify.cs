@@ -44,7 +44,7 @@ namespace Dalvonia.DeleteFix
 			oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
 			oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
 
-			oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(null, bProxyRequest: false, bExNamedPipeRequest: false), xDocCreateGetUserInfoActionXML(oMachineInfo) }, CleanMetaFunction: true);
+			oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(null), xDocCreateGetUserInfoActionXML(oMachineInfo) }, CleanMetaFunction: true);
 		}
 
 		void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
