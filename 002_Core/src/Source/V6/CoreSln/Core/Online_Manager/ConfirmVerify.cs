@@ -6,7 +6,6 @@ using Dalvonia.CommonTypes;
 using System;
 
 using JalteTra;
-using OnlineManager.OnlineHandlers;
 
 namespace Dalvonia.DeleteFix
 {
@@ -44,7 +43,7 @@ namespace Dalvonia.DeleteFix
 			oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
 			oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
 
-			oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(null), xDocCreateGetUserInfoActionXML(oMachineInfo) }, CleanMetaFunction: true);
+			oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(null), xDocCreateGetUserInfoActionXML(oMachineInfo) }, true);
 		}
 
 		void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
