@@ -11,7 +11,6 @@ using System.Reflection;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.CSharp.RuntimeBinder;
-using LogManager;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.NetworkInformation;
