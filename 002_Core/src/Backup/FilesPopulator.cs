@@ -11,7 +11,6 @@ using Dalvonia.Versioning;
 using Dalvonia.BackupManager;
 using LanreNor;
 using System.Globalization;
-using Settings;
 using Dalvonia.CommonTypes;
 
 

@@ -14,7 +14,6 @@ using LogManager;
 using Microsoft.Win32.TaskScheduler;
 using OnlineManager;
 using OnlineOperationInterface;
-using Settings;
 using Watcher;
 using Xceed.Zip;
 using Xceed.Zip.ReaderWriter;
@@ -369,7 +368,7 @@ namespace Dalvonia.BackupManager
         {
             lock(DBLock)
             { 
-                Settings.Settings settings = Settings.Settings.GetInstance ();
+                Settings settings = Settings.GetInstance ();
 
                 if(_hybridDB == null)
                 {
@@ -420,9 +419,9 @@ namespace Dalvonia.BackupManager
             {
                 TimeSpan span = DateTime.Now - lastCheckTime;
 
-                Settings.Settings settings = Settings.Settings.GetInstance ();
+                Settings settings = Settings.GetInstance ();
 
-                string minFileSizeStr = (string) settings.GetValue ("Hybrid:MinFileSizeCheck", Settings.Settings.SettingsType.Setting);
+                string minFileSizeStr = (string) settings.GetValue ("Hybrid:MinFileSizeCheck", Settings.SettingsType.Setting);
                 ulong minFileSize = 0;
                 if (!string.IsNullOrEmpty (minFileSizeStr))
                 {
@@ -440,7 +439,7 @@ namespace Dalvonia.BackupManager
 
                 int secondsToCheckAgain = 0;
 
-                string minCheckSeconds = (string) settings.GetValue ("Hybrid:MinSizeCheckSecs", Settings.Settings.SettingsType.Setting);
+                string minCheckSeconds = (string) settings.GetValue ("Hybrid:MinSizeCheckSecs", Settings.SettingsType.Setting);
 
                 if (!string.IsNullOrEmpty (minCheckSeconds))
                 {
@@ -554,7 +553,7 @@ namespace Dalvonia.BackupManager
         /// <returns></returns>
         private ulong GetHybridFolderSize ()
         {
-            Settings.Settings settings = Settings.Settings.GetInstance ();
+            Settings settings = Settings.GetInstance ();
 
             if (!settings._Configurations.EnbaleHybridBackup || string.IsNullOrEmpty (settings._Configurations.HybridBackupFolder))
             {
@@ -586,7 +585,7 @@ namespace Dalvonia.BackupManager
         /// <returns></returns>
         private ulong GetHybridDriveFreeSpace ()
         {
-            Settings.Settings settings = Settings.Settings.GetInstance ();
+            Settings settings = Settings.GetInstance ();
 
             string root = Directory.GetDirectoryRoot (settings._Configurations.HybridBackupFolder);
 
@@ -638,7 +637,7 @@ namespace Dalvonia.BackupManager
         private void CheckCommitHybridTransactions()
         {
 
-            Settings.Settings settings = Settings.Settings.GetInstance ();
+            Settings settings = Settings.GetInstance ();
 
             if (!settings._Configurations.EnbaleHybridBackup)
                 return;
@@ -660,7 +659,7 @@ namespace Dalvonia.BackupManager
             lock (PurgeLock)
             {
                 CoreStaticMembers.ologger.LogToFile ("Starting Purge Check (--Enter--)");
-                Settings.Settings settings = Settings.Settings.GetInstance ();
+                Settings settings = Settings.GetInstance ();
                 settings.LoadHybridConfig ();
 
                 if (settings.hybridConfig.lastPurgeDate != DateTime.MinValue)
@@ -672,7 +671,7 @@ namespace Dalvonia.BackupManager
 
                     try
                     {
-                        hoursBetweenPurges = Convert.ToInt32 (settings.GetValue ("Hybrid:MinimumHoursBetweenPurges", Settings.Settings.SettingsType.Setting));
+                        hoursBetweenPurges = Convert.ToInt32 (settings.GetValue ("Hybrid:MinimumHoursBetweenPurges", Settings.SettingsType.Setting));
                     }
                     catch (Exception) { }
 
@@ -784,7 +783,7 @@ namespace Dalvonia.BackupManager
                         sizeLimit = (ulong) (settings._Configurations.HybridSizeinGB) * 1024 * 1024 * 1024;
                     }
 
-                    string minPurgeSizeGb = (string) settings.GetValue ("Hybrid:MinimumSizeToPurgeGB", Settings.Settings.SettingsType.Setting);
+                    string minPurgeSizeGb = (string) settings.GetValue ("Hybrid:MinimumSizeToPurgeGB", Settings.SettingsType.Setting);
 
                     ulong minPurgeSize = 0;
 
@@ -936,7 +935,7 @@ namespace Dalvonia.BackupManager
             temp = temp.Replace(@"\\", "\\");
             temp = temp.TrimStart(new char[] {'\\'});
 
-            string hybridPath = Path.Combine (Settings.Settings.GetInstance()._Configurations.HybridBackupFolder, temp);
+            string hybridPath = Path.Combine (Settings.GetInstance()._Configurations.HybridBackupFolder, temp);
 
             if ((Flags & ((ulong) CommonConstants.NodeType.File)) == ((ulong) CommonConstants.NodeType.File)
                 && (Flags & (ulong) CommonConstants.NodeFlags.Read) != ((ulong) CommonConstants.NodeFlags.Read))

@@ -1,6 +1,5 @@
 using System.Data.SqlClient;
 //Dalvonia related
-using Dalvonia.Settings;
 using Dalvonia.Logs;
 using Dalvonia.DalvoniaFileSystem;
 using Dalvonia.BackupEngine;

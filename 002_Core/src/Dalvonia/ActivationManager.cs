@@ -5,7 +5,6 @@ using System.Threading;
 using System.IO;
 using System.Management;
 
-using Settings;
 
 using Dalvonia.CommonTypes;
 using Dalvonia.OnlineManagement;
@@ -22,7 +21,7 @@ namespace Dalvonia
 {
     public class ActivationManager
     {
-        private Settings.Settings _settingsObj = Settings.Settings.GetInstance();
+        private Settings _settingsObj = Settings.GetInstance();
         
         private OnlineHandlerBase ActivationgObj;
         private ActivateWithToken ActTok;
@@ -50,9 +49,9 @@ namespace Dalvonia
 		{
 			CoreStaticMembers.ologger.LogToFile("ENTER GetActivationState", JalteTra.LogActionStatus.Normal, JalteTra.LogActionType.Logic);
 			
-			string email = _settingsObj.GetValue("Email", Settings.Settings.SettingsType.Registry).ToString();
-			string password = _settingsObj.GetValue("Password", Settings.Settings.SettingsType.Registry).ToString();
-			string name = _settingsObj.GetValue("Name", Settings.Settings.SettingsType.Registry).ToString();
+			string email = _settingsObj.GetValue("Email", Settings.SettingsType.Registry).ToString();
+			string password = _settingsObj.GetValue("Password", Settings.SettingsType.Registry).ToString();
+			string name = _settingsObj.GetValue("Name", Settings.SettingsType.Registry).ToString();
 
 			ActivationgObj = new Activate();
 			
@@ -183,7 +182,7 @@ namespace Dalvonia
                 {
                     if (sourceIDNode.InnerText == "0")
                     {
-                        _settingsObj._Configurations.LinkSourceID = (string)_settingsObj.GetValue("AppConfig:LinkSourceID", Settings.Settings.SettingsType.Config);
+                        _settingsObj._Configurations.LinkSourceID = (string)_settingsObj.GetValue("AppConfig:LinkSourceID", Settings.SettingsType.Config);
                     }
                     else
                     {
@@ -240,7 +239,7 @@ namespace Dalvonia
                 {
                     if (sourceIDNode.InnerText == "0")
                     {
-                        _settingsObj._Configurations.LinkSourceID = (string)_settingsObj.GetValue("AppConfig:LinkSourceID", Settings.Settings.SettingsType.Config);
+                        _settingsObj._Configurations.LinkSourceID = (string)_settingsObj.GetValue("AppConfig:LinkSourceID", Settings.SettingsType.Config);
                     }
                     else
                     {
@@ -1012,7 +1011,7 @@ namespace Dalvonia
                             string lockedDPK_Str = string.Empty;
                             try
                             {
-                                Settings.Settings.LoadSecureFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dpk.enc"), Settings.Settings.GetInstance()._DK, ref lockedDPK_Str);
+                                Settings.LoadSecureFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dpk.enc"), Settings.GetInstance()._DK, ref lockedDPK_Str);
                             }
                             catch (Exception e)
                             {
@@ -1124,7 +1123,7 @@ namespace Dalvonia
                             }
                             catch (Exception)
                             {
-                                string value = (string)_settingsObj.GetValue("AppConfig:AllowNonLocalDrivesBackup", Settings.Settings.SettingsType.Config);
+                                string value = (string)_settingsObj.GetValue("AppConfig:AllowNonLocalDrivesBackup", Settings.SettingsType.Config);
                                 _settingsObj._OnlineSettings.AllowNonLocalDrivesBackup = (!string.IsNullOrEmpty(value) && value == "1");
                             }
                             if (_settingsObj._OnlineSettings.AllowNonLocalDrivesBackup)
@@ -1140,7 +1139,7 @@ namespace Dalvonia
                             }
                             catch (Exception)
                             {
-                                string value = (string)_settingsObj.GetValue("AppConfig:AllowCustomEncryption", Settings.Settings.SettingsType.Config);
+                                string value = (string)_settingsObj.GetValue("AppConfig:AllowCustomEncryption", Settings.SettingsType.Config);
                                 _settingsObj._OnlineSettings.AllowCustomEncryption = (string.IsNullOrEmpty(value) || value == "1");
                             }
 
@@ -1383,7 +1382,7 @@ namespace Dalvonia
                                     _settingsObj._Configurations.IsThrottleEnabledNow = true;
 
                                     long bw = 1024 * 128L;
-                                    try { bw = Convert.ToInt32(_settingsObj.GetValue("AppConfig:DefaultThrottleSpeedFree", Settings.Settings.SettingsType.Config)); }
+                                    try { bw = Convert.ToInt32(_settingsObj.GetValue("AppConfig:DefaultThrottleSpeedFree", Settings.SettingsType.Config)); }
                                     catch(Exception) {}
                                     if(bw <= 0) bw = 1024*128;
                                     _settingsObj._Configurations.ThrottleSpeedBytes = (int)bw;
@@ -1517,10 +1516,10 @@ namespace Dalvonia
 
                         #region Apply throttle
                         #region Get Strings for names Windows Tasks Scheduler for both Dalvonia and Genie
-                        string startBackupTaskName = _settingsObj.GetValue("AppConfig:WindowsStartBackupSchedulerTaskName", Settings.Settings.SettingsType.Config).ToString();
-                        string endBackupTaskName = _settingsObj.GetValue("AppConfig:WindowsEndBackupSchedulerTaskName", Settings.Settings.SettingsType.Config).ToString();
-                        string startThrottleTaskName = _settingsObj.GetValue("AppConfig:WindowsStartThrottleSchedulerTaskName", Settings.Settings.SettingsType.Config).ToString();
-                        string endThrottleTaskName = _settingsObj.GetValue("AppConfig:WindowsEndThrottleSchedulerTaskName", Settings.Settings.SettingsType.Config).ToString();
+                        string startBackupTaskName = _settingsObj.GetValue("AppConfig:WindowsStartBackupSchedulerTaskName", Settings.SettingsType.Config).ToString();
+                        string endBackupTaskName = _settingsObj.GetValue("AppConfig:WindowsEndBackupSchedulerTaskName", Settings.SettingsType.Config).ToString();
+                        string startThrottleTaskName = _settingsObj.GetValue("AppConfig:WindowsStartThrottleSchedulerTaskName", Settings.SettingsType.Config).ToString();
+                        string endThrottleTaskName = _settingsObj.GetValue("AppConfig:WindowsEndThrottleSchedulerTaskName", Settings.SettingsType.Config).ToString();
 
                         if (_settingsObj._brandingVars.IsBranded)
                         {
@@ -1645,7 +1644,7 @@ namespace Dalvonia
                     }
                     else
                     {
-                        lock (Settings.Settings._machineInfoLock)
+                        lock (Settings._machineInfoLock)
                         {
                             CoreStaticMembers.ologger.LogToFile("User Has NO Policy from server", JalteTra.LogActionStatus.Normal, JalteTra.LogActionType.Logic);
 
@@ -1655,9 +1654,9 @@ namespace Dalvonia
 
                             string activationString = string.Empty;
                             CoreStaticMembers.ologger.LogToFile("Loading temp credential files", JalteTra.LogActionStatus.Normal, JalteTra.LogActionType.Logic);
-                            lock (Settings.Settings._machineInfoLock)
+                            lock (Settings._machineInfoLock)
                             {
-                                Settings.Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, ref activationString);
+                                Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, ref activationString);
                             }
                             
                             if (string.IsNullOrEmpty(activationString))
@@ -1669,7 +1668,7 @@ namespace Dalvonia
                             activationInfo.LoadXml(activationString);
                             activationInfo.SelectSingleNode("MachineInfo/IsHasPolicy").InnerText = "0";
                             CoreStaticMembers.ologger.LogToFile("Saving temp credential files", JalteTra.LogActionStatus.Normal, JalteTra.LogActionType.Logic);
-                            Settings.Settings.SaveSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, activationInfo.InnerXml);
+                            Settings.SaveSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, activationInfo.InnerXml);
                         }
 
                         //2- Create empty Policy.xml, empty AutoExclude.xml
@@ -1743,7 +1742,7 @@ namespace Dalvonia
             if (string.IsNullOrEmpty(mi.AccountEmail))
                 return;
 
-            Settings.Settings cfg = Settings.Settings.GetInstance();
+            Settings cfg = Settings.GetInstance();
             string uninstallChildName = "Dalvonia2";
 
             try

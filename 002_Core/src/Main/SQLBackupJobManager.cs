@@ -36,7 +36,7 @@ namespace Dalvonia.SQLBackupManager
             {
                 if (instance != null)
                     return instance;
-                instance = new SQLPendingBackups(Dalvonia.Settings.Settings.GetInstance()._DalvoniaPaths.PendingSQLBackupDBPath);
+                instance = new SQLPendingBackups(Dalvonia.Settings.GetInstance()._DalvoniaPaths.PendingSQLBackupDBPath);
                 return instance;
             }
         }

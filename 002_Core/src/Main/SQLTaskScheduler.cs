@@ -163,7 +163,7 @@ namespace Dalvonia.Scheduler
                     TaskDefinition td = ts.NewTask();
                     CommonTypes.CoreStaticMembers.ologger.LogToFile("SetSQLScheduler TaskCompatibility:" + td.Settings.Compatibility.ToString(), JalteTra.LogActionStatus.Successful, JalteTra.LogActionType.FileLog);
 
-                    Dalvonia.Settings.Settings settings = Dalvonia.Settings.Settings.GetInstance();
+                    Dalvonia.Settings settings = Dalvonia.Settings.GetInstance();
                     string productName = settings._brandingVars.IsBranded ? settings._brandingVars.ProductName : "Dalvonia";
                     productName += " SQLBackup";
                     td.RegistrationInfo.Description = productName;
@@ -250,7 +250,7 @@ namespace Dalvonia.Scheduler
         {
            
 
-            string sBranded = Dalvonia.Settings.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
+            string sBranded = Dalvonia.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
 
             // for sql backup we do not specify whether it is auto or manual, as there is no name the sacheduler list
       

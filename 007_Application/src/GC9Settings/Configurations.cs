@@ -94,7 +94,8 @@ namespace Dalvonia
         {
             Regular,
             Urgent,
-            Mandatory
+            Mandatory,
+            Default = Regular
         }
 
         //Permissions

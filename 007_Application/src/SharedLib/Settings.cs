@@ -435,12 +435,12 @@ namespace Dalvonia
         
         public enum AccountFlagsEnum
         {
-            EnableExternalDrive = 1,Imported = 2,VideoStreaming = 4,HideUpgrade = 8,IsDemoAccount = 16,EnableBetaLange = 32,SignupNotConfirmed = 64,IsInvited = 128,HasClaimedBonus = 256,IsADFSAccount = 512,DisableClientStorageAlert = 1024
+            NONE = 0,EnableExternalDrive = 1,Imported = 2,VideoStreaming = 4,HideUpgrade = 8,IsDemoAccount = 16,EnableBetaLange = 32,SignupNotConfirmed = 64,IsInvited = 128,HasClaimedBonus = 256,IsADFSAccount = 512,DisableClientStorageAlert = 1024
         }
         
         public enum PlanType
         {
-            Home=0,Business=1,MSP=2,Reseller=3
+            Home=0,Business=1,MSP=2,Reseller=3,UNLIMITED=4,Unknown=-1
         }
         
         public enum SubFreq

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Globalization;
 using UserInfo;
 using Dalvonia.CommonTypes;
-using Settings;
 using SharedLib;
 
 namespace Dalvonia
@@ -105,7 +104,7 @@ namespace Dalvonia
                 AbortCSJobHandler   csAbortJob  = new AbortCSJobHandler();
                 csAbortJob.SetWorker(this._worker);
 
-                Settings.Settings   appSettings = Settings.Settings.GetInstance();
+                Settings   appSettings = Settings.GetInstance();
                 appSettings._Configurations.TempServiceURL =  _worker.TempServer;
 
                 csAbortJob.SetSettings(appSettings);

@@ -5,7 +5,6 @@ using DordeLix;
 using System.ComponentModel;
 using OnlineManagerInterface;
 using System.IO;
-using Settings;
 using Dalvonia.DataXMlHandler;
 using Dalvonia.Scanner;
 using System.Collections.Generic;
@@ -131,7 +130,7 @@ namespace Dalvonia.BackupManager
 
         private XmlDocument xdoc_HashGeneratorPluginSettings;
         private XmlDocument xdoc_CompressorPluginSettings;
-        private Settings.Settings oSettings = Settings.Settings.GetInstance();
+        private Settings oSettings = Settings.GetInstance();
         private IBackupPlugin _IHashGeneratorPlugin;
         
         private DataXMLHandler oCurrentIncludeHandler;
@@ -276,7 +275,7 @@ namespace Dalvonia.BackupManager
 
         private void LoadRenameAutoExclude()
         {
-            Settings.Settings s = Settings.Settings.GetInstance();
+            Settings s = Settings.GetInstance();
 
             if (!string.IsNullOrEmpty(s._DalvoniaPaths.RenameAutoExclude))
             {
@@ -396,7 +395,7 @@ namespace Dalvonia.BackupManager
 
                 try
                 {
-                    MaximumAllowedCacheCount = long.Parse((string)Settings.Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.EncryptedEntry));
+                    MaximumAllowedCacheCount = long.Parse((string)Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.EncryptedEntry));
                     if (MaximumAllowedCacheCount <= 0)
                     {
                         MaximumAllowedCacheCount = 10000;

@@ -7,7 +7,6 @@ namespace Dalvonia.BackupManager
     using GenieStrings;
     using Helper.BackupServers;
     using Helper.Zip;
-    using Settings;
     using Shared;
     using System;
     using System.Collections.Generic;

@@ -22,7 +22,6 @@ using ShareLib;
 using Dalvonia.BlockLevelManagers;
 using Dalvonia.HybridBackup;
 using LanreNor.DataSelectionScaner;
-using Dalvonia.Settings;
 using VSSManager;
 using LogManager;
 using System.IO.Compression;

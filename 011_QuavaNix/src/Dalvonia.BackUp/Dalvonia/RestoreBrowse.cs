@@ -18,7 +18,6 @@ using System.IO.Compression;
 using System.Runtime.InteropServices;
 using log4net.Core;
 using RestoreWorkers;
-using Settings;
 using System.Linq;
 using UILanguages;
 using QuavaNixProgressBar;

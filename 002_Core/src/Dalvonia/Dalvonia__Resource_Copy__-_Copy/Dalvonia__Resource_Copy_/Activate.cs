@@ -6,7 +6,6 @@ using System.Xml;
 using LanreNor;
 using Dalvonia.CommonTypes;
 using System.IO;
-using Settings;
 using Dalvonia.DataXMlHandler;
 using System.Net;
 using System.Net.Sockets;
@@ -64,9 +63,9 @@ namespace Dalvonia
             {
                 String strGUID = Guid.NewGuid().ToString();
                 xDocActionXML = this.xmlDocBuildActionHeader("MetaFunction", 1, ""); ;
-                Settings.Settings _Settings = Settings.Settings.GetInstance();
+                Settings _Settings = Settings.GetInstance();
                 System.Diagnostics.FileVersionInfo myFileVersionInfo =
-                                System.Diagnostics.FileVersionInfo.GetVersionInfo( _Settings._DalvoniaPaths.RootDirectory + Settings.Settings.GetInstance().MainExecName);
+                                System.Diagnostics.FileVersionInfo.GetVersionInfo( _Settings._DalvoniaPaths.RootDirectory + Settings.GetInstance().MainExecName);
 
                 //Setting Action Steps here
                 XmlElement action = (XmlElement)xDocActionXML.SelectSingleNode("OnlineApi/Action");
@@ -77,7 +76,7 @@ namespace Dalvonia
                 stringEditor.Append("<Action>Activate</Action>");
                 stringEditor.Append("<GUID><![CDATA[" + sEscapeCData(oMachineInfo.MachineGUID) + "]]></GUID>");
                 stringEditor.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
-                if (Settings.Settings.GetInstance().IsServerMode() || Settings.Settings.GetInstance().IsSystemBackup())
+                if (Settings.GetInstance().IsServerMode() || Settings.GetInstance().IsSystemBackup())
                     stringEditor.Append("<ActivationCode><![CDATA[" + sEscapeCData(oMachineInfo.ActivationCode) + "]]></ActivationCode>");
                 stringEditor.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 stringEditor.Append("<SystemAccount><![CDATA[" + sEscapeCData(oMachineInfo.SystemAccount) + "]]></SystemAccount>");
@@ -90,7 +89,7 @@ namespace Dalvonia
                 stringEditor.Append("<LoginMethod><![CDATA[" + (int)oMachineInfo.ActType + "]]></LoginMethod>");
                 stringEditor.Append("<Email3><![CDATA[" + sEscapeCData(oMachineInfo.Email3) + "]]></Email3>");
 
-                if (!Settings.Settings.GetInstance().IsSystemBackup())
+                if (!Settings.GetInstance().IsSystemBackup())
                 {
                     stringEditor.Append("<IsServer><![CDATA[" + ((_Settings.IsServerMode()) ? "1" : "0") + "]]></IsServer>");
                 }
@@ -99,7 +98,7 @@ namespace Dalvonia
                     stringEditor.Append("<IsServer><![CDATA[1]]></IsServer>");
                 }
 
-                if (Settings.Settings.GetInstance().IsSystemBackup())
+                if (Settings.GetInstance().IsSystemBackup())
                 {
                     stringEditor.Append("<DesktopPath><![CDATA[" + "" + "]]></DesktopPath>");
                     stringEditor.Append("<DocumentsPath><![CDATA[" + "" + "]]></DocumentsPath>");
@@ -147,7 +146,7 @@ namespace Dalvonia
                     {
                         StringBuilder path = new StringBuilder(259);
                         int CSIDL_MYVIDEOS = 0x000e;
-                        Settings.Settings.SHGetFolderPath(System.IntPtr.Zero, CSIDL_MYVIDEOS, System.IntPtr.Zero, 0, path);
+                        Settings.SHGetFolderPath(System.IntPtr.Zero, CSIDL_MYVIDEOS, System.IntPtr.Zero, 0, path);
                         sVideosPath = path.ToString();
                     }
                     catch (Exception ex)

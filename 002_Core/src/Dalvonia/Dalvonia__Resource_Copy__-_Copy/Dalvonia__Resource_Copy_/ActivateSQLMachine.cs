@@ -67,7 +67,7 @@ namespace Dalvonia
                 StringBuilder stringEditor = new StringBuilder();
 
                 System.Diagnostics.FileVersionInfo myFileVersionInfo =
-                                System.Diagnostics.FileVersionInfo.GetVersionInfo(Settings.Settings.GetInstance()._DalvoniaPaths.RootDirectory + Settings.Settings.GetInstance().MainExecName);
+                                System.Diagnostics.FileVersionInfo.GetVersionInfo(Settings.GetInstance()._DalvoniaPaths.RootDirectory + Settings.GetInstance().MainExecName);
 
                 stringEditor.Append("<Root><Settings>");
                 stringEditor.Append("<Action>ActivateSQLMachine</Action>");

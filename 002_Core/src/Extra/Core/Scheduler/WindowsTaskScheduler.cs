@@ -75,26 +75,26 @@ namespace Dalvonia.Scheduler
         private string sTaskName = string.Empty;
         public WindowsTaskScheduler(WindowsTaskScheduler.ScheduleType scheduleType)
         {
-            oSettings = Dalvonia.CommonTypes.Settings.GetInstance();
+            oSettings = Settings.GetInstance();
 
             if (scheduleType == ScheduleType.StartBackupSchedule)
             {
-                sTaskName = oSettings.GetValue("AppConfig:WindowsStartBackupSchedulerTaskName", Dalvonia.CommonTypes.Settings.SettingsType.String).ToString();
+                sTaskName = oSettings.GetValue("AppConfig:WindowsStartBackupSchedulerTaskName", Settings.SettingsType.String).ToString();
             }
 
             else if (scheduleType == ScheduleType.EndBackupSchedule)
             {
-                sTaskName = oSettings.GetValue("AppConfig:WindowsEndBackupSchedulerTaskName", Dalvonia.CommonTypes.Settings.SettingsType.String).ToString();
+                sTaskName = oSettings.GetValue("AppConfig:WindowsEndBackupSchedulerTaskName", Settings.SettingsType.String).ToString();
             }
            
             else if (scheduleType == ScheduleType.StartThrottleSchedule)
             {
-                sTaskName = oSettings.GetValue("AppConfig:WindowsStartThrottleSchedulerTaskName", Dalvonia.CommonTypes.Settings.SettingsType.String).ToString();
+                sTaskName = oSettings.GetValue("AppConfig:WindowsStartThrottleSchedulerTaskName", Settings.SettingsType.String).ToString();
             }
 
             else
             {
-                sTaskName = oSettings.GetValue("AppConfig:WindowsEndThrottleSchedulerTaskName", Dalvonia.CommonTypes.Settings.SettingsType.String).ToString();
+                sTaskName = oSettings.GetValue("AppConfig:WindowsEndThrottleSchedulerTaskName", Settings.SettingsType.String).ToString();
             }
 
             if(oSettings._brandingVars.IsBranded)
@@ -105,7 +105,7 @@ namespace Dalvonia.Scheduler
 
         public static void LaunchWin8BrowserThroughTaskScheduler(string sURL)
         {
-            Dalvonia.CommonTypes.Settings st = Dalvonia.CommonTypes.Settings.GetInstance();
+            Settings st = Settings.GetInstance();
             string sDalvoniaPath = st._DalvoniaPaths.RootDirectory + "DeskLaunch.exe";
 
             using (TaskService ts = new TaskService())

@@ -1,6 +1,5 @@
 namespace BririRo
 {
-    using Settings;
     using System;
     using System.Collections.Generic;
     using System.Drawing;

@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using System.Text;
 using System.Threading;
 using System.Collections.Generic;
-using Dalvonia.Settings.Serialize;
 using OnlineHandlerBase;
 using SeaSocket;
 using SeaSocket.DataBase;

@@ -10,7 +10,6 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
-using Settings;
 using Core;
 using JalteTra;
 using SharedLib;

@@ -349,7 +349,7 @@ namespace Dalvonia.CommonTypes
                     XmlNode node = savexdoc.SelectSingleNode("MachineInfo/EncryptionPassWord");
                     node.InnerText = password;
 
-                    Dalvonia.CommonTypes.Settings.SaveSecureFile(pathMachineinfo, oSettings._MK, savexdoc.InnerXml);
+                    Settings.SaveSecureFile(pathMachineinfo, oSettings._MK, savexdoc.InnerXml);
 
                 }
                 catch (Exception)
@@ -438,7 +438,7 @@ namespace Dalvonia.CommonTypes
                     {
                     }
 
-                    Dalvonia.CommonTypes.Settings.SaveSecureFile(sMachineInfoDiskFileName, oSettings._MK, savexdoc.InnerXml);
+                    Settings.SaveSecureFile(sMachineInfoDiskFileName, oSettings._MK, savexdoc.InnerXml);
                 }
                 catch (Exception)
                 {

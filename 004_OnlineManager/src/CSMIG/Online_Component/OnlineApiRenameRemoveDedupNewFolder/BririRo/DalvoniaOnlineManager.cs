@@ -12,7 +12,6 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using JalteTra;
-using Settings;
 using System.Xml;
 using System.Net.NetworkInformation;
 namespace BririRo

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Drawing;
 
 
-using Settings;
 using DalvoniaListViewLib;
 using Core;
 using System.Collections.Generic;

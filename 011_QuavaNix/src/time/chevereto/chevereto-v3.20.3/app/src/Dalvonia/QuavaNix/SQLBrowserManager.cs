@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using Dalvonia.CommonTypes;
-using Dalvonia.Settings;
+using Dalvonia;
 using LanreNor;
 using ListViewLib;
 using Dalvonia.LogManager;
