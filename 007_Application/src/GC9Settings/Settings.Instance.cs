@@ -175,6 +175,7 @@ namespace Dalvonia
         public void SaveConfig()
         {
             WriteFields(_Configurations, _configDoc.DocumentElement);
+            SetConfigNode("ActivationState", _State.ToString());
             SaveXml(_configDoc, _DalvoniaPaths.ConfigPath);
         }
 
@@ -195,7 +196,6 @@ namespace Dalvonia
         public bool SetState(ActivationState state)
         {
             _State = state;
-            SetConfigNode("ActivationState", state.ToString());
             SaveConfig();
             return true;
         }
