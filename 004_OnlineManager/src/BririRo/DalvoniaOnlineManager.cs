@@ -11,7 +11,6 @@ using System.Globalization;
 using Dalvonia;
 using System.Security.Cryptography;
 using LanreNor;
-using ChunkSizeCalculator;
 using System.Net.NetworkInformation;
 
 namespace BririRo

@@ -1,6 +1,4 @@
 using JalteTra;
-using GenieSettings;
-using SharedLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -142,11 +140,14 @@ namespace BririRo
                         }
                     case "deletecomplete":
                         {
+                            Dictionary<string, bool> dicFilesStates = new Dictionary<string, bool>();
                             foreach (XmlNode node in ResponseDoc.GetElementsByTagName("File"))
                             {
                                 string sPath = node.SelectSingleNode("Path").InnerText;
                                 string sSuccess = node.SelectSingleNode("Success").InnerText;
+                                dicFilesStates[sPath] = sSuccess == bool.TrueString || sSuccess == DalvoniaErrorCodes.Success.ToString();
                             }
+                            if (DeleteFilesComplete != null) DeleteFilesComplete(dicFilesStates);
                             break;
                         }
 

@@ -13,7 +13,6 @@ using LanreNor;
 using Timeline.Online;
 using Xceed.Zip;
 using Dalvonia;
-using DalvoniaGenieSysInfo;
 using BririRo.ChunkSizeCalculator;
 using Xceed.Compression;
 using JalteTra;

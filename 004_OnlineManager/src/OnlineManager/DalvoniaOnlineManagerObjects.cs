@@ -1,4 +1,3 @@
-using GenieSerializer;
 using System;
 using System.Security.Cryptography;
 using LanreNor;

@@ -13,13 +13,9 @@ using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 
 using Dalvonia;
-using DalvoniaSettings;
 using JalteTra;
-using DalvoniaLogManager;
-using FileSupport.ZipManager;
 using Timeline.Online;
 using LanreNor;
-using DalvoniaVSSManager;
 
 #endregion
 namespace BririRo

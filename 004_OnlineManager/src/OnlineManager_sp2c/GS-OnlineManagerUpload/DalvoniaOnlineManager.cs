@@ -22,7 +22,6 @@ using Timeline.Online;
 using AsyncFunction = System.Func<int>;
 using Action = System.Action;
 using LambdaFunction = System.Func<int, int>;
-using Message = LanreNor.Message;
 using Timer = System.Timers.Timer;
 
 namespace BririRo

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Linq;
 
 using JalteTra;
-using OnlineHandlerBase;
 using Dalvonia;
 using LanreNor;
 

@@ -12,7 +12,6 @@ using System.Threading;
 using System.Web.Services.Protocols;
 using Timeline.Online;
 using Dalvonia.InvisibleConfig;
-using OnlineHandlerBase;
 using Xceed.Compression;
 
 namespace Timeline.Online

@@ -12,7 +12,6 @@ namespace BririRo
     using System.Threading;
     using System.Xml;
     using LanreNor;
-    using DalvoniaHandler;
     using VSSManager;
 
     public partial class DalvoniaOnlineManager : SharedEvents

@@ -1,9 +1,7 @@
 #region Uusings
 
 
-using Genie.Services.Connector;
 using JalteTra;
-using MetadataDatabase;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -17,15 +15,12 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using Timeline.Online;
-using Timeline.Statistics;
 using Xceed.Compression;
 using Xceed.Compression.Formats;
 using Xceed.Zip.Factories;
 using Xceed.Zip.ReaderWriter;
 using Dalvonia;
-using Dalvonia.Core.Helpers.IPC;
 using LanreNor;
-using LanreNor.Enums;
 
 #endregion Uusings
 
@@ -118,8 +113,8 @@ namespace BririRo
                     ofGsXML.FileFlags = bCSFlagexist ? (ofGsXML.FileFlags | csFlag) : (ofGsXML.FileFlags & (~csFlag));
 
                     ofGsXML.FileOffset = 0;
-                    ofGsXML.FileStatus = LanreNor.OnlineFileStatus.Pending;
-                    ofGsXML.OnlineAction = LanreNor.OnlineAction.Upload;
+                    ofGsXML.FileStatus = OnlineFileStatus.Pending;
+                    ofGsXML.OnlineAction = OnlineAction.Upload;
 
                     XmlNodeList xlGssqlNodeList = doc.SelectNodes(@"OnlineApi/GSXml/GSSql");
                     if (xlGssqlNodeList != null)
@@ -254,8 +249,8 @@ namespace BririRo
 
 
                                 ofGsXML.FileOffset = 0;
-                                ofGsXML.FileStatus = LanreNor.OnlineFileStatus.Pending;
-                                ofGsXML.OnlineAction = LanreNor.OnlineAction.Upload;
+                                ofGsXML.FileStatus = OnlineFileStatus.Pending;
+                                ofGsXML.OnlineAction = OnlineAction.Upload;
 
 
 
@@ -329,7 +324,7 @@ namespace BririRo
                                     OnlineFile gsxmlExist;
                                     if (lstActionFiles.TryGetValue(ofGsXML.FileSource, out gsxmlExist))
                                     {
-                                        if (gsxmlExist.OnlineAction != LanreNor.OnlineAction.Upload)
+                                        if (gsxmlExist.OnlineAction != OnlineAction.Upload)
                                         {
                                             lock (lstActionFiles)
                                             {

@@ -9,7 +9,6 @@ using Dalvonia;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using OnlineHandlerBase;
 using System.Diagnostics;
 using LanreNor;
 using System.IO;

@@ -100,6 +100,7 @@ namespace BririRo
 
         void onlineObjecRename_RenameMultiFilesComplete(DalvoniaErrorCodes errorCode, string errorMessage, string[] filesNames)
         {
+            Dictionary<string, bool> dicFilesStates = new Dictionary<string, bool>();
 
             foreach (string sfileName in filesNames)
             {
@@ -112,9 +113,9 @@ namespace BririRo
                 {
                     lstFilesToBeRenamed.Remove(sfileName);
                 }
-
+                dicFilesStates[sfileName] = errorCode == DalvoniaErrorCodes.Success;
             }
-
+            if (RenameFilesComplete != null) RenameFilesComplete(dicFilesStates);
         }
         #endregion
 

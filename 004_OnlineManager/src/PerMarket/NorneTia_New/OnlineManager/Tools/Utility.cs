@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using Sql;
-using DalvoniaUpload.Upload;
-using LoggerFacility;
 
 namespace BririRo
 {

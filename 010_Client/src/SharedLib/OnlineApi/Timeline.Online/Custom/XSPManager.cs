@@ -10,11 +10,9 @@ using System.Security.Cryptography;
 using System.Net.Sockets;
 using JalteTra;
 using LanreNor;
-using OnlineHandlerBase;
 
 using Timeline.Online.Classes;
 
-using ZEncryption;
 using Xceed.Compression;
 using Xceed.Zip;
 using Xceed.FileSystem;
