@@ -18,9 +18,6 @@ using Xceed.Compression;
 using JalteTra;
 using System.Linq;
 using VSSManager;
-using Xceed.Compression.Formats;
-using Xceed.Archive.Util;
-using Xceed.Zip.Engine;
 
 namespace BririRo
 {
@@ -380,7 +377,7 @@ namespace BririRo
                         else if (enumError == Timeline.Online.VssChecker.VSSError.ForceVSS)
                         {
                             string sVssFilePath = oTempFile.VSSPath;
-                            VSSSnapshotManager.GetInstance().GetVssVolumePath(sDirtyFilePath, ref sVssFilePath);
+                            VSSSnapshotManager.GetInstance().GetVssVolumePath(sDirtyFilePath, out sVssFilePath);
 
                             oGSFileToUpload.sBackupFileSource = (!string.IsNullOrEmpty(sVssFilePath) ? sVssFilePath : sDirtyFilePath);
                         }

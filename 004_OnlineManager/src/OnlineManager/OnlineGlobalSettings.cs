@@ -252,7 +252,7 @@ namespace BririRo
 
         public OnlineGlobalSettings()
         {
-            sPluginName = "%DIR%\\%Name%.dll";
+            sPluginName = "%DIR%" + Path.DirectorySeparatorChar + "%Name%.dll";
             sClassName = "Timeline.Online.%Name%";
             nStreamingBufferSize = 4096;
             this.nPortNumber = 8001;

@@ -16,8 +16,6 @@ using System.Threading;
 using System.Xml;
 using Timeline.Online;
 using Xceed.Compression;
-using Xceed.Compression.Formats;
-using Xceed.Zip.Factories;
 using Xceed.Zip.ReaderWriter;
 using Dalvonia;
 using LanreNor;
