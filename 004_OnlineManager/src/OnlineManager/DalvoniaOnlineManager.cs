@@ -11,6 +11,7 @@ using System.Net.Security;
 using System.Timers;
 using LanreNor;
 using Timeline.Online;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using Xceed.Zip;
 using Dalvonia;
 using BririRo.ChunkSizeCalculator;

@@ -15,6 +15,7 @@ using System.Diagnostics.Eventing.Reader;
 using Dalvonia;
 using JalteTra;
 using Timeline.Online;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using LanreNor;
 
 #endregion

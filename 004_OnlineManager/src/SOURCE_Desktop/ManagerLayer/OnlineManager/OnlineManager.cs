@@ -15,6 +15,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using Timeline.Online;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using Xceed.Compression;
 using Xceed.Zip.ReaderWriter;
 using Dalvonia;
