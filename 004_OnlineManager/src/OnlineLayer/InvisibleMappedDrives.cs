@@ -1,18 +1,14 @@
-using System.IO;
-using System.Runtime.InteropServices;
-using System.Text;
+using System;
+using System.Collections.Generic;
 
 namespace Dalvonia.InvisibleConfig
 {
     /// <summary>
-    /// Maps UNC paths to the network drives mapped on this machine (mpr WNetGetConnection).
+    /// Converts between paths on the network drives mapped on this machine and their UNC paths.
     /// </summary>
     public class InvisibleMappedDrives
     {
         private static readonly InvisibleMappedDrives _instance = new InvisibleMappedDrives();
-
-        [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
-        private static extern int WNetGetConnection(string sLocalName, StringBuilder sRemoteName, ref int nLength);
 
         public static InvisibleMappedDrives GetInstance()
         {
@@ -21,16 +17,20 @@ namespace Dalvonia.InvisibleConfig
 
         public string UNCToMappedDrive(string sPath)
         {
-            if (!sPath.StartsWith(@"\\"))
-                return sPath;
-            foreach (DriveInfo oDrive in DriveInfo.GetDrives())
+            foreach (KeyValuePair<string, string> pair in LocalDrivesDetection.GetMappedDrivesWithPaths())
             {
-                if (oDrive.DriveType != DriveType.Network)
-                    continue;
-                StringBuilder sbRemote = new StringBuilder(512);
-                int nLength = sbRemote.Capacity;
-                if (WNetGetConnection(oDrive.Name.TrimEnd('\\'), sbRemote, ref nLength) == 0 && sPath.StartsWith(sbRemote.ToString(), System.StringComparison.OrdinalIgnoreCase))
-                    return oDrive.Name.TrimEnd('\\') + sPath.Substring(sbRemote.Length);
+                if (sPath.StartsWith(pair.Value, StringComparison.OrdinalIgnoreCase))
+                    return pair.Key.TrimEnd('\\') + sPath.Substring(pair.Value.Length);
+            }
+            return sPath;
+        }
+
+        public string MappedDriveToUNC(string sPath)
+        {
+            foreach (KeyValuePair<string, string> pair in LocalDrivesDetection.GetMappedDrivesWithPaths())
+            {
+                if (sPath.StartsWith(pair.Key.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                    return pair.Value + sPath.Substring(pair.Key.TrimEnd('\\').Length);
             }
             return sPath;
         }
