@@ -170,14 +170,16 @@ namespace Timeline.Online
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(sText ?? string.Empty));
         }
 
+        /// <summary>A path with '/' separators in this platform's form.</summary>
         public string LinuxToWindows(string sPath)
         {
-            return sPath;
+            return sPath == null ? null : sPath.Replace('/', Path.DirectorySeparatorChar);
         }
 
+        /// <summary>A server (Windows) path with '/' separators.</summary>
         public string WindowsToLinux(string sPath)
         {
-            return sPath;
+            return sPath == null ? null : sPath.Replace('\\', '/');
         }
 
         public byte[] ConvFileToByte(string sPath)
