@@ -8,23 +8,12 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Timers;
-using EXIFextractor;
-using IconOverLay;
-using LogManager;
-using Microsoft.Win32.TaskScheduler;
-using OnlineManager;
-using OnlineOperationInterface;
-using Watcher;
 using Xceed.Zip;
 using Xceed.Zip.ReaderWriter;
-using Zip;
-using Dalvonia.Generics;
 using Dalvonia.BackupManager;
 using Dalvonia.HybridBackup;
-using ProcessStarter = OnlineOperationInterface.ProcessStarter;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using Dalvonia.CommonTypes.Online;
 
 namespace Dalvonia.BackupManager
 {

@@ -3,38 +3,21 @@ using System.Linq;
 using System.Xml;
 using DordeLix;
 using System.ComponentModel;
-using OnlineManagerInterface;
 using System.IO;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.Scanner;
+using static Dalvonia.Scanner;
 using System.Collections.Generic;
-using MessageCodes;
-using DalvoniaStructs;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using DordeLix.NTFSWatcher;
-using Dalvonia.OnlineManager;
-using Dalvonia.LogManager;
 using Dalvonia.Versioning;
 using Dalvonia.ContinueBackupManager;
-using Dalvonia.Utilities;
-using DordeLix.ZFSWatcher;
 using System.Security.Cryptography.X509Certificates;
-using Dalvonia.CommonTypes.CachedClientsPool;
 using Dalvonia.xDeltaManager;
 using DordeLix;
-using DordeLix.CFSWatcher.WatcherOptimizer;
 using System.Windows.Forms;
 using Dalvonia.HybridBackup;
-using Scanner;
-using DordeLix.CFSWatcher;
-using Dalvonia.ZFS;
 
 using System.Threading;
-using OnlineManagerInterface.WCFServer;
-using Dalvonia.DirectoryComparing;
-using Dalvonia.CommonTypes.CachedClientsPool.WCF;
-using Dalvonia.Misc;
 
 namespace Dalvonia.BackupManager
 {
@@ -168,7 +151,7 @@ namespace Dalvonia.BackupManager
         public double dSettingsInterval;
         private long MaximumAllowedCacheCount = 10000;
         public ManualResetEvent mrePauseEvent = new ManualResetEvent(true);
-        public List<global::Scanner.GlobalRuleObj> _autoExcludeAndFiltersPaths = new List<global::Scanner.GlobalRuleObj>();
+        public List<Scanner.GlobalRuleObj> _autoExcludeAndFiltersPaths = new List<Scanner.GlobalRuleObj>();
 
         private PreviousJobRecovery oRecoveryObject;
         private VSSManager.VSSSnapshotManager _VSSManager;
@@ -682,7 +665,7 @@ namespace Dalvonia.BackupManager
                 m_backupList = BackupList;
                 oFilesPopulator = new FilesPopulator(currentIncludeHandler, BackupList);
                 oFilesPopulator.PopulatorCompletedEvent += new FilesPopulator.PopulatorCompleted(oFilesPopulator_PopulatorCompletedEvent);
-                bool bIncludeExcludeFound = oFilesPopulator.Start(true);
+                oFilesPopulator.Start(true);
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Starting file scanner");
             }
             catch (Exception ex)

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Win32.TaskScheduler;
 using Microsoft.Win32;
-using Xceed.Zip.Archive;
 using System.Diagnostics;
 using System.Timers;
 using JalteTra;
