@@ -12,7 +12,6 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using JalteTra;
-using Settings;
 using System.Xml;
 using System.Net.NetworkInformation;
 namespace BririRo
@@ -100,6 +99,7 @@ namespace BririRo
 
         void onlineObjecRename_RenameMultiFilesComplete(DalvoniaErrorCodes errorCode, string errorMessage, string[] filesNames)
         {
+            Dictionary<string, bool> dicFilesStates = new Dictionary<string, bool>();
 
             foreach (string sfileName in filesNames)
             {
@@ -112,9 +112,9 @@ namespace BririRo
                 {
                     lstFilesToBeRenamed.Remove(sfileName);
                 }
-
+                dicFilesStates[sfileName] = errorCode == DalvoniaErrorCodes.Success;
             }
-
+            if (RenameFilesComplete != null) RenameFilesComplete(dicFilesStates);
         }
         #endregion
 
