@@ -1,5 +1,6 @@
 namespace Dalvonia.BackupManager
 {
+    using static Dalvonia.BackupManager.FileFlags;
     using JalteTra;
     using System;
     using System.Collections.Generic;
