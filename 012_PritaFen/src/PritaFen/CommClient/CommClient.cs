@@ -12,7 +12,7 @@ using Dalvonia;
 
 namespace PritaFen.CommClient
 {
-    internal class CommClient
+    internal partial class CommClient
     {
         private readonly ClientCommunicator.EventDispatcher _dispatcher = new ClientCommunicator.EventDispatcher();
         private Logger _logger;
@@ -260,7 +260,7 @@ namespace PritaFen.CommClient
                 var apiPort = ReadRegistery(GetAPIPortRegistryKey(), _PortRegistryPath, "BackupPort");
                 if (string.IsNullOrEmpty(apiPort))
                     throw new Exception("Failed reading restore port from registry");
-                _restorePort = Convert.ToInt32(apiPort);
+                _backupPort = Convert.ToInt32(apiPort);
 
                 e.CommException = false;
 
