@@ -1,4 +1,3 @@
-using Dalvonia.FileLib;
 
 using System;
 

@@ -17,7 +17,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Xml;
 using Dalvonia;
-using Dalvonia.Scanner;
+using static Dalvonia.Scanner;
 using LanreNor;
 using DordeLix.Monitor;
 

@@ -4,11 +4,9 @@ using System.Linq;
 using System.Text;
 using Dalvonia;
 using System.Collections;
-using ScriptDataManager;
-using LogManager;
 using System.Xml;
 using System.IO;
-using Dalvonia.Core.OCR;
+using Languages = Dalvonia.Core.OCR.Languages;
 using LanreNor;
 
 

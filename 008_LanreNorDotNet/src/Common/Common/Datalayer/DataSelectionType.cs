@@ -34,5 +34,21 @@ namespace LanreNor
         ColdStorageSS = 13,
         [Description("OCR")]
         OCR = 14,
+
+        // the upper-case names the data-selection scanner uses
+        DESKTOP = Desktop,
+        PHOTOS = Photos,
+        MUSIC = Music,
+        VIDEOS = Videos,
+        FINANCIAL = Financial,
+        OFFICE = Office,
+        BOOKS = Books,
+        BOOKMARKS = Bookmarks,
+        DOCUMENTS = Documents,
+        MAIL = Mail,
+        FILES = FilesFolders,
+        COLDSTORAGE = ColdStorage,
+        COLDSTORAGECUSTOM = ColdStorageSS,
+        OCRSCAN = OCR,
     }
 }

@@ -18,12 +18,29 @@ namespace Dalvonia
             Folder = 2,
             FileFolder = File|Folder,
             
-            Invalid = 255
+            Invalid = 255,
+
+            // callers' names: a file rule (type 0 of the rules XML) and a folder rule (type 1, filters, excluded folders)
+            EXCLUDE_FILE = File,
+            EXCLUDE_FOLDER = Folder,
+            ByPath = File,
+            ByExt = Folder,
+            INCLUDE = File,
+            EXCLUDE = Folder,
+            Exclude = Folder
         }
         public enum MaskType
         {
             MaskInclude,
-            MaskExclude
+            MaskExclude,
+
+            // callers' names: only the masked files are kept (filters' MaskType "0"), or the masked files are left out
+            Include = MaskInclude,
+            RestrictedBackup = MaskInclude,
+            FilesExts = MaskInclude,
+            Exclude = MaskExclude,
+            ExludeMask = MaskExclude,
+            RegExp = MaskExclude
         }
         #endregion Enums
         public class GlobalRuleObj
