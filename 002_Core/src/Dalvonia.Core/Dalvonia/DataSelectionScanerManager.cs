@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using LanreNor;
-using DalvoniaDataManager;
+using static Dalvonia.DalvoniaDataManager;
 using System.Threading;
-using LanreNor.SharedEvents;
+using static LanreNor.SharedEvents;
 using System.IO;
 using System.Globalization;
 using System.Xml;
-using OnlineManager;
 
 namespace Dalvonia
 {
@@ -49,7 +48,7 @@ namespace Dalvonia
 
         private Dictionary<string, long> _SizeFilter = new Dictionary<string, long>();
 
-        private DalvoniaDataManager.DalvoniaDataManager _dalvoniaDataMan = new DalvoniaDataManager.DalvoniaDataManager();
+        private DalvoniaDataManager _dalvoniaDataMan = new DalvoniaDataManager();
 
         private int _counter;
 

@@ -616,7 +616,34 @@ namespace Dalvonia
             Data_Misc = 0x400,
             Data_Books = 0x800,
             Data_FilesFolders = 0x1000,
-            Data_OCR = 0x2000
+            Data_OCR = 0x2000,
+
+            // the names the engine, the data-selection scanner and the API callers use
+            None = Data_None,
+            Desktop = Data_Desktop,
+            Documents = Data_Documents,
+            MyDocuments = Data_Documents,
+            Email = Data_Email,
+            EMail = Data_Email,
+            EmailClients = Data_Email,
+            Pictures = Data_Photos,
+            MyPictures = Data_Photos,
+            Images = Data_Photos,
+            Videos = Data_Videos,
+            Music = Data_Music,
+            MyMusic = Data_Music,
+            Office = Data_Office,
+            Spreadsheet = Data_Office,
+            Bookmarks = Data_Bookmarks,
+            Bookmarks_Favorites = Data_Bookmarks,
+            Financial = Data_Financial,
+            Finacial = Data_Financial,
+            iPhone = Data_iPhone,
+            Misc = Data_Misc,
+            Others = Data_Misc,
+            Books = Data_Books,
+            Custom = Data_FilesFolders,
+            Customized_Copy = Data_FilesFolders
         }
         #endregion Enums
 
@@ -657,7 +684,11 @@ namespace Dalvonia
                 public enum PathType
                 {
                     TypeFile,
-                    TypeFolder
+                    TypeFolder,
+                    includeall, // a folder with all its subfolders
+                    File = TypeFile,
+                    Directory = TypeFolder,
+                    folder = TypeFolder
                 };
             };
 
@@ -677,7 +708,10 @@ namespace Dalvonia
                 public enum MaskType
                 {
                     MaskInclude,
-                    MaskExclude
+                    MaskExclude,
+                    include = MaskInclude,
+                    FilesExts = MaskInclude, // only files of these extensions
+                    exclude = MaskExclude
                 }
             };
 
