@@ -146,7 +146,6 @@ namespace BririRo
                         onlineObject.Abort(1);
 
                     bOnlineErrorOccured = true;
-                    vSendPipeMessage(xmlDocErrorMessage.OuterXml, true);
                 }
 
             }
