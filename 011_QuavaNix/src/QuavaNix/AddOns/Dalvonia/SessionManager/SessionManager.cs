@@ -8,8 +8,8 @@ using System.ServiceProcess;
 using System.Security.AccessControl;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
-using Dalvonia.CSWindowsServiceRecoveryProperty;
-using CommonWin32 = Dalvonia.CSWindowsServiceRecoveryProperty.CommonWin32;
+using CSWindowsServiceRecoveryProperty;
+using CommonWin32 = CSWindowsServiceRecoveryProperty.CommonWin32;
 using System.Windows.Forms;
 
 namespace Dalvonia
@@ -41,7 +41,7 @@ namespace Dalvonia
                     SessionLogger.LogString("Installer information read successfully");
 
                 //Check if there's an active session
-                List<Dalvonia.CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO> sessions = TerminalServicesHandlers.EnumerateSessions(string.Empty);
+                List<CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO> sessions = TerminalServicesHandlers.EnumerateSessions(string.Empty);
                 int activeSessionID = FindActiveSession(procInfo.sessionUsername, procInfo.sessionDomain, procInfo.sessionSID, sessions);
                 if (activeSessionID == -1)
                     activeSessionID = 0;
@@ -283,10 +283,10 @@ namespace Dalvonia
             }
             catch (Exception) { }
 
-            List<Dalvonia.CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO> sessions = TerminalServicesHandlers.EnumerateSessions(string.Empty);
+            List<CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO> sessions = TerminalServicesHandlers.EnumerateSessions(string.Empty);
             XmlDocument doc = new XmlDocument();
             XmlElement mainElem = doc.CreateElement("Sessions");
-            foreach (Dalvonia.CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO session in sessions)
+            foreach (CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO session in sessions)
             {
                 IntPtr ptrUser = TerminalServicesHandlers.QuerySessionInformation(IntPtr.Zero, session.SessionID, CommonWin32.WTS_INFO_CLASS.WTSUserName);
                 IntPtr ptrDomain = TerminalServicesHandlers.QuerySessionInformation(IntPtr.Zero, session.SessionID, CommonWin32.WTS_INFO_CLASS.WTSDomainName);
@@ -735,7 +735,7 @@ namespace Dalvonia
             IntPtr sessionToken = IntPtr.Zero;
             SessionLogger.LogString("Start Enumerating sessions");
             //enumerate all the sessions
-            List<Dalvonia.CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO> sessions = TerminalServicesHandlers.EnumerateSessions(string.Empty);
+            List<CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO> sessions = TerminalServicesHandlers.EnumerateSessions(string.Empty);
             SessionLogger.LogString(string.Format("Done Enumerating sessions. Found: {0} sessions", sessions.Count));
             SessionLogger.LogString("Finding Active session ID");
             //find the active session
@@ -931,7 +931,7 @@ namespace Dalvonia
         /// <param name="sessions">The sessions to search</param>
         /// 
         /// <returns>The matching session ID, or -1 if none was found</returns>
-        private int FindActiveSession(string username, string domain, string SID, List<Dalvonia.CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO> sessions)
+        private int FindActiveSession(string username, string domain, string SID, List<CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO> sessions)
         {
             SessionLogger.LogString("Finding active session");
 
@@ -943,7 +943,7 @@ namespace Dalvonia
                 return -1;
             }
 
-            foreach (Dalvonia.CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO session in sessions)
+            foreach (CSWindowsServiceRecoveryProperty.CommonWin32.WTS_SESSION_INFO session in sessions)
             {
                 SessionLogger.LogString("Checking sessionID: " + session.SessionID + " -Current State: " + session.State);
 
