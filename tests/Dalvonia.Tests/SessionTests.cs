@@ -18,7 +18,7 @@ namespace Dalvonia.Tests
         public void InstallerCredentialsAreSavedAndReadBack()
         {
             string dir = ProductDataFolder();
-            bool existed = Directory.Exists(dir);
+            bool existed = Directory.Exists(Path.GetDirectoryName(dir));
             try
             {
                 UserSession.SaveCredentials("installer", UserSession.StringToSecureString("p4ss"), "WORKGROUP", "S-1-5-21-7", UserSession.CredFileName);
@@ -31,7 +31,7 @@ namespace Dalvonia.Tests
             {
                 File.Delete(Path.Combine(dir, UserSession.CredFileName));
                 if (!existed)
-                    Directory.Delete(dir);
+                    Directory.Delete(Path.GetDirectoryName(dir), true);
             }
         }
 
@@ -47,7 +47,7 @@ namespace Dalvonia.Tests
         public void SessionsFileIsNotReadWhenTheSessionsManagerDidNotRun()
         {
             string dir = ProductDataFolder();
-            bool existed = Directory.Exists(dir);
+            bool existed = Directory.Exists(Path.GetDirectoryName(dir));
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "_sinf.xml");
             File.WriteAllText(file, "<Sessions><Session><Username>old</Username><Domain>D</Domain><ID>1</ID><State>0</State></Session></Sessions>");
@@ -59,7 +59,7 @@ namespace Dalvonia.Tests
             {
                 File.Delete(file);
                 if (!existed)
-                    Directory.Delete(dir);
+                    Directory.Delete(Path.GetDirectoryName(dir), true);
             }
         }
     }
