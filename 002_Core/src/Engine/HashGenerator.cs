@@ -48,13 +48,15 @@ namespace Dalvonia
             return sb.ToString();
         }
 
-        // Path keys: the first 8 bytes of the MD5 of the path; Windows paths ignore case.
+        // Path keys (snapshot DB, files lists sent as hashes): FNV-1a 64 of the UTF-8 path; Windows paths ignore case.
         public static ulong uComputeHashForString(string s)
         {
-            using (MD5 md5 = MD5.Create())
+            ulong hash = 14695981039346656037UL;
+            foreach (byte b in Encoding.UTF8.GetBytes(s))
             {
-                return BitConverter.ToUInt64(md5.ComputeHash(Encoding.UTF8.GetBytes(s)), 0);
+                hash = (hash ^ b) * 1099511628211UL;
             }
+            return hash;
         }
 
         public static ulong uComputeHashForStringInvariant(string s)
@@ -74,7 +76,7 @@ namespace Dalvonia
 
         public static ulong sComputeHashForString(string s, bool isMac)
         {
-            return isMac ? uComputeHashForString(s) : sComputeHashForString(s);
+            return isMac ? sComputeHashForStringInvariant(s) : sComputeHashForString(s);
         }
     }
 }
