@@ -3,15 +3,11 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.IO;
-using Dalvonia.Common;
-using Dalvonia.WPFUtiltiies;
-using Dalvonia.Win32_Interop;
 using Dalvonia.DataXMlHandler;
 using Dalvonia.Versioning;
 using Dalvonia.BackupManager;
 using LanreNor;
 using System.Globalization;
-using Settings;
 using Dalvonia.CommonTypes;
 
 

@@ -11,17 +11,14 @@ using System.Net.Security;
 using System.Timers;
 using LanreNor;
 using Timeline.Online;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using Xceed.Zip;
 using Dalvonia;
-using DalvoniaGenieSysInfo;
 using BririRo.ChunkSizeCalculator;
 using Xceed.Compression;
 using JalteTra;
 using System.Linq;
 using VSSManager;
-using Xceed.Compression.Formats;
-using Xceed.Archive.Util;
-using Xceed.Zip.Engine;
 
 namespace BririRo
 {
@@ -381,7 +378,7 @@ namespace BririRo
                         else if (enumError == Timeline.Online.VssChecker.VSSError.ForceVSS)
                         {
                             string sVssFilePath = oTempFile.VSSPath;
-                            VSSSnapshotManager.GetInstance().GetVssVolumePath(sDirtyFilePath, ref sVssFilePath);
+                            VSSSnapshotManager.GetInstance().GetVssVolumePath(sDirtyFilePath, out sVssFilePath);
 
                             oGSFileToUpload.sBackupFileSource = (!string.IsNullOrEmpty(sVssFilePath) ? sVssFilePath : sDirtyFilePath);
                         }
