@@ -17,6 +17,28 @@ namespace LanreNor
         Hybrid = 9,
         SQLDBBackup = 10,
         SQLDBUpload = 11,
-        InitializingBackup = 12
+        InitializingBackup = 12,
+        CES = 13,//The state while the cold storage (CES) job runs
+        VersioningEntriesRecover = 14,//The state while the versioning entries are read back from the database
+        DeDupCheckDone = 15,
+        Complete = 16,
+        ApplyingHybrideBackupPlugin = 17,
+        CompressingBackupPlugin = 18,
+        CreateMetadataFileBackupPlugin = 19,
+
+        // the callers' names for the states above
+        Unknown = Inactive,
+        FileListingInitialization = Preparing,
+        BPS_Checking = Scanning,
+        ScanningStartedByBackupLastRun = Scanning,
+        Processing = PreparingBackup,
+        BackupCopyProgress = Copying,
+        InUpload = Uploading,
+        InVerification = Verifying,
+        Waiting = WaitingForNextScheduleToRun,
+        HybridBackup = Hybrid,
+        SQLBackup = SQLDBBackup,
+        ProcessingSQL = SQLDBBackup,
+        UploadingSQL = SQLDBUpload
     }
 }
