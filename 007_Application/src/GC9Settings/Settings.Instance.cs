@@ -130,7 +130,7 @@ namespace Dalvonia
             foreach (XmlElement e in _appDoc.SelectNodes("/Settings/Paths/*"))
             {
                 string value = e.InnerText.Replace("{DATA}", data).Replace("{JOB}", Path.Combine(data, "Job"))
-                    .Replace("{ROOT}", AppDomain.CurrentDomain.BaseDirectory).Replace('/', Path.DirectorySeparatorChar);
+                    .Replace("{ROOT}", AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + "/").Replace('/', Path.DirectorySeparatorChar);
                 typeof(DalvoniaPaths).GetField(e.Name).SetValue(paths, value);
                 if (e.GetAttribute("dir") == "1")
                     Directory.CreateDirectory(value);

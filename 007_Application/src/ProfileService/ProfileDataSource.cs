@@ -102,7 +102,7 @@ namespace Dalvonia
             InitLocationValues();
         }
 
-        private static String GetAllUsersFolder(int FolderID)
+        internal static String GetAllUsersFolder(int FolderID)
         {
             if (!Platform.IsMacRunning())
             {

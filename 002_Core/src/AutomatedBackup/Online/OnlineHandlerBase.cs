@@ -56,7 +56,7 @@ namespace Dalvonia
 
         #region Abstract Methods
         public abstract void vSendOnlineHandlerRequest(MachineInfo oMachineInfo);
-        public abstract bool bComparePolicy(XmlNode xNodeData);
+        public virtual bool bComparePolicy(XmlNode xNodeData) { return true; }
         #endregion
         protected DalvoniaOnlineManager oBririRo;
 

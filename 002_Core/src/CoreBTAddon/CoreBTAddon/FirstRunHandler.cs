@@ -2,10 +2,7 @@ using System;
 using JalteTra;
 using System.Xml;
 using System.IO;
-using Dalvonia.DataHandler;
 using Dalvonia.CommonTypes;
-using OnlineManager;
-using Dalvonia.RegistryHost;
 
 using LanreNor;
 
@@ -261,13 +258,13 @@ namespace Dalvonia.FirstRunHandler
                 int iErrorCode = Convert.ToInt32(oResponseDocument.SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
                 if (iErrorCode == 0)
                 {
-                    string sPolicyXML = oResponseDocument.SelectSingleNode("OnlineApi/Response/Message/root").OuterXml;
+                    string sPolicyXML = oResponseDocument.SelectSingleNode("OnlineApi/Response/Message/Policy").OuterXml;
 
                     XmlDocument oPolicyXML = new XmlDocument();
 
                     oPolicyXML.LoadXml(sPolicyXML);
 
-                    if (oOnlineHandler.bComparePolicy(oPolicyXML.SelectSingleNode("root/data")) == false || bIsDataXMLExists() == false)
+                    if (oOnlineHandler.bComparePolicy(oPolicyXML.SelectSingleNode("Policy")) == false || bIsDataXMLExists() == false)
                     {
                         this.bPolicyChanged = true;
                     }

@@ -162,7 +162,7 @@ namespace LanreNor
         ARG_NOT_SET = InvalidArguments,
         ArgumentNull = InvalidArguments,
         InvalidArgument = InvalidArguments,
-        ACCOUNT_INCORRECT = AuthenticationError,
+        ACCOUNT_INCORRECT = InvalidPassword,
         AUTHENTICATIONERR = AuthenticationError,
         AUTHENTICATION_FAILED = AuthenticationError,
         AuthenticationFailed = AuthenticationError,

@@ -152,6 +152,7 @@ namespace Dalvonia.CommonTypes
             {
 
                 Settings settings = Settings.GetInstance();
+                sAppDataRootPath = settings._DalvoniaPaths.DataFolderPath;
                 sTempFolderPath = settings._DalvoniaPaths.OnlineTempPath;
                 sOnlinePurgeFolderPath = settings._DalvoniaPaths.OnlinePurgeTemp;
                 sDataXMLFilePath = settings._DalvoniaPaths.DataXMLPath;
