@@ -7,14 +7,12 @@ using System.Management;
 
 
 using Dalvonia.CommonTypes;
-using Dalvonia.OnlineManagement;
-using Dalvonia.EngineLogic;
 using LanreNor;
 using System.Security.Cryptography;
 using System.Text;
-using Win32.WindowsAPIs;
 using System.Globalization;
 using Microsoft.Win32;
+using static Dalvonia.Settings;
 
 
 namespace Dalvonia

@@ -156,7 +156,7 @@ namespace Dalvonia
                     xmlStrinb.Append("<ProgramFilesX64Path><![CDATA[" + Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "]]></ProgramFilesX64Path>");
                     xmlStrinb.Append("<WindowsPath><![CDATA[" + Environment.GetFolderPath(Environment.SpecialFolder.System) + "]]></WindowsPath>");
 
-                    string PublicMusic = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder((int)CSIDL.COMMON_MUSIC);
+                    string PublicMusic = XmlProfileDataSource.GetAllUsersFolder((int)CSIDL.COMMON_MUSIC);
                     try
                     {
                         if (Directory.Exists(PublicMusic))
@@ -166,7 +166,7 @@ namespace Dalvonia
                     {
                         CoreStaticMembers.ologger.LogException("Invalid public music path: " + PublicMusic, ex);
                     }
-                    string PublicPictures = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder((int)CSIDL.COMMON_PICTURES);
+                    string PublicPictures = XmlProfileDataSource.GetAllUsersFolder((int)CSIDL.COMMON_PICTURES);
                     try
                     {
                         if (Directory.Exists(PublicPictures))
@@ -177,7 +177,7 @@ namespace Dalvonia
                         CoreStaticMembers.ologger.LogException("Invalid public pictures path: " + PublicPictures, ex);
                     }
 
-                    string PublicVideos = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder((int)CSIDL.COMMON_VIDEO);
+                    string PublicVideos = XmlProfileDataSource.GetAllUsersFolder((int)CSIDL.COMMON_VIDEO);
                     try
                     {
                         if (Directory.Exists(PublicVideos))
