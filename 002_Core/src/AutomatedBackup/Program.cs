@@ -34,6 +34,8 @@ namespace Dalvonia
             if (oSettings.nLoadGlobalSettings("MainLog.txt") == -99)
                 throw new Exception("Error While Reading Settings Ex Message ::: " + oSettings.ErrorMessage);
             ologger = new JalteTra.Logger("DalvoniaCore", oSettings.logSettings);
+            CoreStaticMembers.oSettings = oSettings;
+            CoreStaticMembers.ologger = ologger;
 
             ologger.LogToFile("Log Init");
             ologger.LogToFile("OS Version: " + Environment.OSVersion.VersionString);
@@ -44,6 +46,10 @@ namespace Dalvonia
 
             qIncommingUIEvents = new Queue<ActionType>();
             SocketMessageRecieved = new AutoResetEvent(false);
+            SocketClient oSocketClient = new SocketClient();
+            oSocketClient.ServerMessageRecievedEvent += oSocketClient_ServerMessageRecievedEvent;
+            oSocketClient.ServerDisconectedEvent += oSocketClient_ServerDisconectedEvent;
+            oSocketClient.vConnect(Convert.ToInt32(args[0]));
 
             string sMachineSettingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onlinesetup.xml");
             CPUModesHandler oCPUModesHandler = new CPUModesHandler();
@@ -70,11 +76,6 @@ namespace Dalvonia
             {
             };
 
-
-            while(!Debugger.IsAttached)
-            {
-                Thread.Sleep(1000);
-            }
             oScheduler.InitializeAndStartBackup(ScanType.Reset, true);
 
 
