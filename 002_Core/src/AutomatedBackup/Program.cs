@@ -49,7 +49,8 @@ namespace Dalvonia
             SocketClient oSocketClient = new SocketClient();
             oSocketClient.ServerMessageRecievedEvent += oSocketClient_ServerMessageRecievedEvent;
             oSocketClient.ServerDisconectedEvent += oSocketClient_ServerDisconectedEvent;
-            oSocketClient.vConnect(Convert.ToInt32(args[0]));
+            oSettings.PortNumber = Convert.ToInt32(args[0]);
+            oSocketClient.vConnect(oSettings.PortNumber);
 
             string sMachineSettingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onlinesetup.xml");
             CPUModesHandler oCPUModesHandler = new CPUModesHandler();
