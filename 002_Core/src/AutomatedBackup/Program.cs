@@ -36,6 +36,7 @@ namespace Dalvonia
             ologger = new JalteTra.Logger("DalvoniaCore", oSettings.logSettings);
             CoreStaticMembers.oSettings = oSettings;
             CoreStaticMembers.ologger = ologger;
+            oSettings.SettingsFilePath = messageXML;
 
             ologger.LogToFile("Log Init");
             ologger.LogToFile("OS Version: " + Environment.OSVersion.VersionString);
