@@ -6,10 +6,7 @@ using LanreNor;
 using Transitions;
 using System.Threading;
 using System.Globalization;
-using UserInfo;
 using Dalvonia.CommonTypes;
-using Settings;
-using SharedLib;
 
 namespace Dalvonia
 {
@@ -79,7 +76,7 @@ namespace Dalvonia
                 this.Visible = false;
             }
 
-            GUNIXMessageBox.GMessageBox.Win32.SetForegroundWindow(this.Handle);
+            GMessageBox.Win32.SetForegroundWindow(this.Handle);
             _abortRetries = 0;
             StartMarquee();
             Thread t = new Thread(new ThreadStart(AbortJob));

@@ -5,12 +5,10 @@ using System.Text;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using DalvoniaListViewLib;
-using DalvoniaWin32;
 using System.Globalization;
 using System.Threading;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using ExceptionReporting;
 using Transitions;
 
 using System.Security.AccessControl;

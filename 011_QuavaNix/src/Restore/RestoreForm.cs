@@ -10,13 +10,10 @@ using System.Threading;
 using DalvoniaListViewLib;
 using QuavaNix.Restore;
 using Dalvonia.RestoreManager;
-using DalvoniaTransitions;
 using Dalvonia.Theme;
 using Dalvonia.CommonTypes;
-using Dalvonia.RestoreManager.Settings;
 using JalteTra;
 using Dalvonia.Forms;
-using Dalvonia.RestoreManager.SettingsWrapper;
 
 #endregion
 
@@ -438,7 +435,7 @@ namespace Dalvonia
                             }
                             if (lv.IsFolder)
                             {
-                                Font fnt = GHelper.GetFont();
+                                string fnt = GHelper.GetFont();
                                 Font lv_fnt = lv.Font;
                                 if (lv_fnt.Underline)
                                 {
@@ -454,7 +451,7 @@ namespace Dalvonia
                                 CursorIsHand = true;
                                 this.Cursor = Cursors.Hand;
 
-                                Font fnt = GHelper.GetFont();
+                                string fnt = GHelper.GetFont();
                                 Font lv_fnt = lv.Font;
                                 if (!lv_fnt.Underline)
                                 {
@@ -471,7 +468,7 @@ namespace Dalvonia
                             {
                                 CursorIsHand = true;
                                 this.Cursor = Cursors.Hand;
-                                Font fnt = GHelper.GetFont();
+                                string fnt = GHelper.GetFont();
                                 Font lv_fnt = lv.SubItems[3].Font;
                                 if (!lv_fnt.Underline)
                                 {
@@ -489,7 +486,7 @@ namespace Dalvonia
                         }
                         if (lv.IsFolder)
                         {
-                            Font fnt = GHelper.GetFont();
+                            string fnt = GHelper.GetFont();
                             Font lv_fnt = lv.Font;
                             if (lv_fnt.Underline)
                             {
@@ -499,7 +496,7 @@ namespace Dalvonia
                         }
                         else if (!_CurrentMachine.IsMac())
                         {
-                            Font fnt = GHelper.GetFont();
+                            string fnt = GHelper.GetFont();
                             Font lv_fnt = lv.SubItems[3].Font;
                             if (lv_fnt.Underline)
                             {

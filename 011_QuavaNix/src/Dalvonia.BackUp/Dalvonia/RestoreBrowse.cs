@@ -3,25 +3,17 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.IO;
 using Transitions;
-using LocalDriveMonitor;
 using System.ServiceModel;
 using Dalvonia.SQLBackupManager;
 using GMessageBox;
-using Restore;
 using Dalvonia.Theme;
-using Dalvonia.ExceptionHandler;
 using Dalvonia.CommonTypes;
-using globalCache;
-using Dalvonia.Servers;
-using Databases;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using log4net.Core;
-using RestoreWorkers;
-using Settings;
 using System.Linq;
-using UILanguages;
-using QuavaNixProgressBar;
+using static Dalvonia.RestoreWorkers;
+using static Dalvonia.Databases;
 namespace Dalvonia {
     public partial class RestoreForm : Form {
 

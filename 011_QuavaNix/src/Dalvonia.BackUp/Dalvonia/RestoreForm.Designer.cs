@@ -7,19 +7,16 @@ using System.IO;
 using System.Windows.Forms;
 using Dalvonia;
 using GMessageBox;
-using Restore;
 using QuavaNix;
 using Dalvonia.Theme;
 using Dalvonia.SQLBackupManager;
 using Dalvonia.CommonTypes;
-using RestoreWorkers;
-using Databases;
-using UILanguages;
 using System.Threading;
-using Dalvonia.Servers;
 
 #endregion Usings
 
+using static Dalvonia.RestoreWorkers;
+using static Dalvonia.Databases;
 namespace Dalvonia {
 
 

@@ -12,31 +12,14 @@ using System.Timers;
 
 using Dalvonia;
 using Dalvonia.CommonTypes;
-using Dalvonia.Plugin.Properties;
 
 
 using System.ServiceModel;
 using System.ServiceModel.Description;
-using DalvoniaLib.Controller;
-using DalvoniaLib.Helpers;
-using DalvoniaLib.Managers;
 using LanreNor;
-using DalvoniaLib.Licensing;
-using DalvoniaLib.Events;
-using DalvoniaLib.Callbacks;
-using DalvoniaLib.Types;
-using DalvoniaLib.History;
-using DalvoniaClient;
-using DalvoniaClient.Types;
-using DalvoniaClient.Helpers;
-using DalvoniaClient.Managers;
-using DalvoniaClient.Controllers;
 using QuavaNix;
 
 
-using DevNetGlobalCache;
-using LogManager;
-using DalvoniaLib.Policy;
 
 namespace Dalvonia
 {
@@ -135,7 +118,6 @@ namespace Dalvonia
     /////////////////////////////////////////////////////////////////////////////
     public partial class RestoreForm : Form
     {
-        private delegate void ShowLogDelegate();
         private void ShowLog()
         {
             if (InvokeRequired)
@@ -331,7 +313,6 @@ namespace Dalvonia
             return (!IsAbort() || _totalItemsFinished == _totalFilesCount) && (!isPopulating);
         }
 
-        private delegate void FinalizeRestoreDelegate();
         private void FinalizeRestore()
         {
             if (InvokeRequired)
@@ -424,8 +405,8 @@ namespace Dalvonia
             {
                 if (_backupContinueOpts.IsRestoreAndContinue && !_bPopulationAborted && _totalFailedCount > 0)
                 {
-                    QuavaNix.MigrationRestoreFail fail = new Restore.MigrationRestoreFail();
-                    fail.eventShowLog += new Restore.MigrationRestoreFail.ShowRestoreLogDelegate(ShowLog);
+                    QuavaNix.MigrationRestoreFail fail = new QuavaNix.MigrationRestoreFail();
+                    fail.eventShowLog += new QuavaNix.MigrationRestoreFail.ShowRestoreLogDelegate(ShowLog);
                     fail.StartPosition = FormStartPosition.CenterParent;
 
                     fail.ShowDialog();
@@ -452,7 +433,6 @@ namespace Dalvonia
 
             StartFinsishedTimer();
         }
-        System.Timers.Timer _finTimer = null;
         private void StartFinsishedTimer()
         {
             if (_finTimer != null && _finTimer.Enabled)

@@ -7,12 +7,9 @@ namespace Dalvonia
     using System.Net.NetworkInformation;
     using Transitions;
     using System.Drawing;
-    using CoreApp.Restore;
-    using Core;
     using Dalvonia.CommonTypes;
     using MyEnums = CoreApp.MyEnums;
     using System.Windows.Forms.VisualStyles;
-    using ExceptionReporter.WinForms;
 
     public partial class RestoreForm : Form
     {

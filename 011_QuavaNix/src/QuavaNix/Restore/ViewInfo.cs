@@ -1,6 +1,5 @@
 using System;
 using Dalvonia;
-using Dalvonia.WinFormControlLib.ListView;
 using QuavaNix;
 
 namespace QuavaNix.Restore

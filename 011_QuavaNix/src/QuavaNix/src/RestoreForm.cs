@@ -1,8 +1,6 @@
 #define LOG_ENABLED
 
-using eRestorePopulation;
 using Microsoft.Win32;
-using MozillaWrapper;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -14,18 +12,13 @@ using System.Threading;
 using Dalvonia;
 using QuavaNix;
 
-using ClientHelper;
-using ClientCommunicator.Modes;
-using CypherHandler;
 using LanreNor;
-using DevNetGlobalCache;
 using System.Globalization; 
 using Dalvonia.CommonTypes;
 using System.Security.Cryptography;
 using System.Web;
 using Newtonsoft.Json;
 
-using SharedLib;
 
 
 namespace Dalvonia

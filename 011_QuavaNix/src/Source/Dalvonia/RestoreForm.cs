@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 
-using LogManager; //INCLUDES Logger.cs
 
 using QuavaNix;
 using QuavaNix.Restore;
@@ -17,11 +16,8 @@ using QuavaNix.Restore;
 using Dalvonia.Forms.SQLRunNow;
 using System.Linq;
 using System.Globalization;
-using Dalvonia.BackupEngine.ZMetaData;
-using Dalvonia.Omaha;
 using LanreNor;
 using Dalvonia.SQLBackupManager;
-using Dalvonia.Zip2;
 using Dalvonia.CommonTypes;
 
 namespace Dalvonia

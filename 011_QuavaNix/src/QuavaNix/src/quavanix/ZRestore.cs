@@ -4,21 +4,12 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using ExceptionReporter;
-using ExceptionReporter.Core;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
-using Settings;
-using Core;
 using JalteTra;
-using SharedLib;
-using SharedLib.Service;
 using QuavaNix;
-using QuavaNix.BrowserManage;
-using QuavaNix.SQLBrowserManager;
-using QuavaNix.FileRestoreWorkers;
 using Dalvonia.Forms;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -27,7 +18,6 @@ using System.ServiceProcess;
 using System.DirectoryServices;
 using Xceed.Zip;
 using Newtonsoft.Json;
-using GetFilesAndFolders;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
 
@@ -330,7 +320,7 @@ namespace Dalvonia
 				_totalRestoreSize = 0;
 		private ulong _downloadSpeed = 0;
 
-		private QuavaNix.RestoreProgress _progressSet = new QuavaNix.RestoreProgress(0, 0, 0, 0);
+		private QuavaNix.RestoreProgress _progressSet = new QuavaNix.RestoreProgress();
 
 		#region Services
 		private System.Timers.Timer _coldStorageListCheckTimer = null;

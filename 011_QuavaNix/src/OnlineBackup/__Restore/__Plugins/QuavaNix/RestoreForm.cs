@@ -12,17 +12,14 @@ using QuavaNix;
 using Dalvonia.CommonTypes;
 using WSEnumerations = Dalvonia.Commons.DalvoniaWSCommunication.DalvoniaCommunicatorEnums;
 
-using ListViewLib;
 using System.Timers;
 using System.Security.Principal;
 using QuavaNix;
 using LanreNor;
-using Dalvonia.Commons;
 using System.IO;
 using System.ServiceModel;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
-using ManagedSendError;
 using System.Web;
 
 namespace Dalvonia

@@ -1,6 +1,5 @@
 namespace Dalvonia
 {
-    using DeviceID;
     using Microsoft.Win32;
     using Newtonsoft.Json;
     using System;

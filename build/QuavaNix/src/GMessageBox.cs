@@ -1,0 +1,22 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace GMessageBox
+{
+    /// <summary>The client's message box.</summary>
+    public static class MsgBox
+    {
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon,
+            MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1)
+        {
+            return MessageBox.Show(text, caption, buttons, icon, defaultButton);
+        }
+    }
+
+    public static class Win32
+    {
+        [DllImport("user32.dll")]
+        public static extern bool SetForegroundWindow(IntPtr hWnd);
+    }
+}

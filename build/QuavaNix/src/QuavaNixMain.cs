@@ -1,0 +1,56 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using Dalvonia;
+
+namespace QuavaNix
+{
+    /// <summary>The client app: shows the restore window, with a tray icon while a restore runs.</summary>
+    public static class QuavaNixMain
+    {
+        private static RestoreForm _restoreForm;
+        private static NotifyIcon _tray;
+
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            _restoreForm = new RestoreForm();
+            Application.Run(_restoreForm);
+            CloseApp();
+        }
+
+        public static bool IsInteractive()
+        {
+            return Environment.UserInteractive;
+        }
+
+        public static void ShowTray()
+        {
+            if (_tray == null)
+            {
+                _tray = new NotifyIcon { Icon = SystemIcons.Application, Text = GHelper.GetResourceString("APP_TITLE", true) };
+                _tray.DoubleClick += (s, e) => { if (_restoreForm != null) { _restoreForm.Show(); _restoreForm.Activate(); } };
+            }
+            _tray.Visible = true;
+        }
+
+        /// <summary>The restore window was closed while its restore goes on: it stays reachable from the tray.</summary>
+        public static void UIClosing()
+        {
+            ShowTray();
+        }
+
+        public static void CloseApp()
+        {
+            if (_tray != null)
+            {
+                _tray.Visible = false;
+                _tray.Dispose();
+                _tray = null;
+            }
+            Application.Exit();
+        }
+    }
+}
