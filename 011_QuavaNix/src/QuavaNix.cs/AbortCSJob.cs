@@ -56,7 +56,7 @@ namespace Dalvonia
 
         private void InitFormFonts()
         {
-            string admissionFont     = SharedLib.GHelper.GetFont();
+            string admissionFont     = GHelper.GetFont();
 
             this.lblInfo.Font        = new Font(admissionFont, 10, FontStyle.Regular, GraphicsUnit.Point);
         }

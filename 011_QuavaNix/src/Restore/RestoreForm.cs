@@ -881,7 +881,7 @@ namespace Dalvonia
         {
             if (_CurrentMachine.MachineStatus == Dalvonia.CommonTypes.MachineInfo.MachineStatus.Freeze ||
                 _CurrentMachine.MachineStatus == MachineInfo.MachineStatus.Offline ||
-                (_CurrentMachine.MachineFlags & MachineInfo.CHARSFlags.Mac) == MachineInfo.CHARSFlags.Mac ||
+                (_CurrentMachine.MachineFlags & MachineInfo.FlagsNumbers.MAC) == MachineInfo.FlagsNumbers.MAC ||
                 _CurrentMachine.isMobile())
             {
                 rbRestoreOriginal.Enabled = false;

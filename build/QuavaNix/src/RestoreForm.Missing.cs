@@ -243,7 +243,7 @@ namespace Dalvonia
             info.fileName = Path.GetFileName(fileName);
             info.ProgressSizeBytes = (ulong)Math.Max(0, transferred);
             info.TotalFileSizeBytes = (ulong)Math.Max(0, totalSize);
-            info.Count = (ulong)Math.Max(0, fileCount);
+            info.Count = Math.Max(0, fileCount);
             if (!_bFormClosing)
                 this.Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { new object[] { info } });
         }

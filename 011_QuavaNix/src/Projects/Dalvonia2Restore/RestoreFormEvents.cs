@@ -18,6 +18,7 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 using LanreNor;
 using QuavaNix;
+using JalteTra;
 
 
 
@@ -465,7 +466,7 @@ namespace Dalvonia
                         isDelted = true;
                         try
                         {
-                            DalvoniaLib.Policy.Policy.WriteRestoreRunCommandInRegistry(true);
+                            Policy.WriteRestoreRunCommandInRegistry(true);
                         }
                         catch (Exception)
                         {

@@ -8,7 +8,6 @@ namespace Dalvonia
     using Transitions;
     using System.Drawing;
     using Dalvonia.CommonTypes;
-    using MyEnums = CoreApp.MyEnums;
     using System.Windows.Forms.VisualStyles;
 
     public partial class RestoreForm : Form

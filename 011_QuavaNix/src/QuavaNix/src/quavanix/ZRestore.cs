@@ -16,7 +16,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.ServiceProcess;
 using System.DirectoryServices;
-using Xceed.Zip;
 using Newtonsoft.Json;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
@@ -500,7 +499,7 @@ namespace Dalvonia
 		}
 		private void Method_KeyDown(object sender, KeyEventArgs e)
 		{
-			if (_CurrentPage == Pages.Auth)
+			if (_CurrentPage == Pages.PageAuth)
 			{
 				if (e.KeyCode == Keys.Return)
 				{

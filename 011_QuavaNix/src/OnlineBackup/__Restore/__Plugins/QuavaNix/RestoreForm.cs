@@ -10,7 +10,6 @@ using System.ServiceProcess;
 using Dalvonia;
 using QuavaNix;
 using Dalvonia.CommonTypes;
-using WSEnumerations = Dalvonia.Commons.DalvoniaWSCommunication.DalvoniaCommunicatorEnums;
 
 using System.Timers;
 using System.Security.Principal;

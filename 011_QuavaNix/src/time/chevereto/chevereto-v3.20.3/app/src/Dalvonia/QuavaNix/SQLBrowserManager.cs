@@ -5,6 +5,7 @@ using System.Xml;
 using Dalvonia.CommonTypes;
 using Dalvonia.Settings;
 using Dalvonia;
+using CommonTypes = Dalvonia.CommonTypes;
 using LanreNor;
 using System.Threading;
 using System.Collections;
