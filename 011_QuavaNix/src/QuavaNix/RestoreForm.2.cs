@@ -472,7 +472,7 @@ namespace Dalvonia
                         if (sRestoreHybridCredentialsEnabled && !Directory.Exists(txtResOptHybridPath.Text))
                         {
                             //connect to network         
-                            if (Dalvonia.HybridBackup.HybridNetworkLocationsAccess.INSTANCE.ConnectToRemoteNetworkLocation(txtResOptHybridPath.Text, sRestoreHybridCredentialsPassword, sRestoreHybridCredentialsUsername, false) != Dalvonia.HybridBackup.NetworkLocationsAccessErrorCodes.NLAE_NO_ERROR)
+                            if (Dalvonia.HybridBackup.HybridNetworkLocationsAccess.INSTANCE.ConnectToRemoteNetworkLocation(txtResOptHybridPath.Text, sRestoreHybridCredentialsPassword, sRestoreHybridCredentialsUsername, false) != Dalvonia.HybridBackup.NetworkLocationsAccessErrorCodes.Success)
                             {
                                 throw new Exception("Hybrid directory does not exist");
                             }

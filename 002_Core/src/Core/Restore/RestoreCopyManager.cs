@@ -6,7 +6,6 @@ using System.Threading;
 using LanreNor;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
-using Dalvonia.Managers;
 using Dalvonia.xDeltaManager;
 using Dalvonia.DeltaManagers;
 using Dalvonia.InvisibleConfig;

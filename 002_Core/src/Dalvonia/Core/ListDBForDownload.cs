@@ -5,7 +5,6 @@ using System.Xml;
 using System.Text;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using FileExplorer;
 using Dalvonia.BackupManager;
 using JalteTra;
 using System.Threading;
@@ -566,11 +565,11 @@ namespace Dalvonia
                                             continue;
 
                                         _RestoreWorker.AddOrUpdateItemInRestoreList(murmer, fileInfo, true);
-                                        if (_RestoreWorker.VerifyFileDownload(ref fileInfo) != RestoreStatusCode.Success)
+                                        if (_RestoreWorker.VerifyFileDownload(ref fileInfo) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(item_id);
                                         }
-                                        else if (_RestoreWorker.VerifyHybridLocation(ref fileInfo) != RestoreStatusCode.Success)
+                                        else if (_RestoreWorker.VerifyHybridLocation(ref fileInfo) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(item_id);
                                         }
@@ -583,11 +582,11 @@ namespace Dalvonia
                                             continue;
 
                                         _RestoreWorker.AddOrUpdateItemInRestoreList(murmer2, fileInfo, true);
-                                        if (_RestoreWorker.VerifyFileDownload(ref fileInfo) != RestoreStatusCode.Success)
+                                        if (_RestoreWorker.VerifyFileDownload(ref fileInfo) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(item_id);
                                         }
-                                        else if (_RestoreWorker.VerifyHybridLocation(ref fileInfo) != RestoreStatusCode.Success)
+                                        else if (_RestoreWorker.VerifyHybridLocation(ref fileInfo) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(item_id);
                                         }
@@ -620,11 +619,11 @@ namespace Dalvonia
                             else if (_RestoreWorker.bIsColdStorageRestore || String.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(murmer).FilePath))
                             {
                                 _RestoreWorker.AddOrUpdateItemInRestoreList(murmer, fileInfo, true);
-                                if (_RestoreWorker.VerifyFileDownload(ref fileInfo) != RestoreStatusCode.Success)
+                                if (_RestoreWorker.VerifyFileDownload(ref fileInfo) != RestoreWorkers.DownloadVerificationError.Success)
                                 {
                                     AddToAbortList(item_id);
                                 }
-                                else if (_RestoreWorker.VerifyHybridLocation(ref fileInfo) != RestoreStatusCode.Success)
+                                else if (_RestoreWorker.VerifyHybridLocation(ref fileInfo) != RestoreWorkers.DownloadVerificationError.Success)
                                 {
                                     AddToAbortList(item_id);
                                 }

@@ -11,7 +11,7 @@ using System.Security;
 using System.Security.Cryptography;
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
-using Databases;
+using static Dalvonia.Databases;
 using Dalvonia.RestoreManager;
 
 namespace Dalvonia
@@ -1723,7 +1723,7 @@ namespace Dalvonia
                         if (item != null && !string.IsNullOrEmpty(item.FilePath))
                         {
                             item.Flags &= ~FileFlags.FlagsNumbers.RSyncDelta;
-                            item.Flags &= ~FileFlags.FlagsNumbers.RSyncSource;
+                            item.Flags &= ~FileFlags.FlagsNumbers.BlockSource;
                             AddOrUpdateItemInRestoreList(key, item, true);
                         }
                     }

@@ -9,7 +9,6 @@ using System.Threading;
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
 using LanreNor;
-using Dalvonia.OnlineManager;
 using JalteTra;
 
 using Dalvonia.RestoreManager;
@@ -694,11 +693,11 @@ namespace Dalvonia
                                         }
 
                                         _RestoreWorker.AddOrUpdateItemInRestoreList(idHash, oItem, true);
-                                        if (_RestoreWorker.VerifyFileDownload(ref oItem) != ErrorCodes.OFM_Ok)
+                                        if (_RestoreWorker.VerifyFileDownload(ref oItem) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(_Cold_Id);
                                         }
-                                        else if (_RestoreWorker.VerifyHybridLocation(ref oItem) != ErrorCodes.OFM_Ok)
+                                        else if (_RestoreWorker.VerifyHybridLocation(ref oItem) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(_Cold_Id);
                                         }
@@ -714,11 +713,11 @@ namespace Dalvonia
                                         }
 
                                         _RestoreWorker.AddOrUpdateItemInRestoreList(idHash_noblock, oItem, true);
-                                        if (_RestoreWorker.VerifyFileDownload(ref oItem) != ErrorCodes.OFM_Ok)
+                                        if (_RestoreWorker.VerifyFileDownload(ref oItem) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(_Cold_Id);
                                         }
-                                        else if (_RestoreWorker.VerifyHybridLocation(ref oItem) != ErrorCodes.OFM_Ok)
+                                        else if (_RestoreWorker.VerifyHybridLocation(ref oItem) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(_Cold_Id);
                                         }
@@ -757,11 +756,11 @@ namespace Dalvonia
                                 }
 
                                 _RestoreWorker.AddOrUpdateItemInRestoreList(idHash, oItem, true);
-                                if (_RestoreWorker.VerifyFileDownload(ref oItem) != ErrorCodes.OFM_Ok)
+                                if (_RestoreWorker.VerifyFileDownload(ref oItem) != RestoreWorkers.DownloadVerificationError.Success)
                                 {
                                     AddToAbortList(_Cold_Id);
                                 }
-                                else if (_RestoreWorker.VerifyHybridLocation(ref oItem) != ErrorCodes.OFM_Ok)
+                                else if (_RestoreWorker.VerifyHybridLocation(ref oItem) != RestoreWorkers.DownloadVerificationError.Success)
                                 {
                                     AddToAbortList(_Cold_Id);
                                 }

@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using JalteTra;
-using ManagedWifi;
 using Dalvonia.CommonTypes;
-using Dalvonia.DataManager;
 using LanreNor;
 
 #endregion

@@ -4,9 +4,8 @@ using System.Linq;
 using System.Text;
 using LanreNor;
 using Dalvonia.CommonTypes;
-using Dalvonia.CommonTypes.Exceptions;
 using System.Security;
-using Dalvonia.SQLBackupManager.SharedClass;
+using static Dalvonia.SQLBackupManager.SharedClass;
 namespace Dalvonia
 {
     public class ListBackupTypesForView : OnlineHandlerBase

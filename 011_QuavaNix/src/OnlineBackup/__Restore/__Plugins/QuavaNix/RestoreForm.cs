@@ -54,7 +54,7 @@ namespace Dalvonia
                         if (sReport == null)
                         {
                             sReport = new StatusReport();
-                            sReport.Type = StatusReport.ReportType.StatusRestoreStart;
+                            sReport.Type = StatusReport.ReportType.RestoreStarted;
                             sReport.ReportDateUTC = DateTime.UtcNow;
                         }
                         MachineInfo _mInfo = _restoreWorker.GetMachineInfo();
@@ -98,7 +98,7 @@ namespace Dalvonia
                         if (sReport2 == null)
                         {
                             sReport2 = new StatusReport();
-                            sReport2.Type = StatusReport.ReportType.StatusRestoreStop;
+                            sReport2.Type = StatusReport.ReportType.RestoreCompleted;
                             sReport2.ReportDateUTC = DateTime.UtcNow;
                             sReport2.JobRunCount = _stopReportCount;
                             sReport2.JobRunSize = _stopReportSize;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using Dalvonia.CommonTypes;
-using Dalvonia.Settings;
 using Dalvonia;
 using CommonTypes = Dalvonia.CommonTypes;
 using LanreNor;
@@ -238,7 +237,7 @@ namespace QuavaNix
                     machItem.IsEncrypted = Convert.ToBoolean(machineNode.Attributes.GetNamedItem("IsEx").Value);
                     machItem.EncPass = machineNode.Attributes.GetNamedItem("EncPass").Value;
                     machItem.MachineFlags = (CommonTypes.MachineInfo.FlagsNumbers)Convert.ToInt32(machineNode.Attributes.GetNamedItem("Flags").Value);
-                    if ((machItem.MachineFlags & CommonTypes.MachineInfo.FlagsNumbers.MachineArchived) != CommonTypes.MachineInfo.FlagsNumbers.MachineArchived)
+                    if ((machItem.MachineFlags & CommonTypes.MachineInfo.FlagsNumbers.HasSQLBackup) != CommonTypes.MachineInfo.FlagsNumbers.HasSQLBackup)
                         continue;
 
                     switch (machItem.MachineStatus)
