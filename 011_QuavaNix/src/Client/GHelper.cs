@@ -9,6 +9,7 @@ namespace Dalvonia
     public static class GHelper
     {
         private static readonly string[] _sizeUnits = { "B", "KB", "MB", "GB", "TB" };
+        private static readonly string[] _keyPrefixes = { "IDS_", "ID_", "LBL_", "BTN_" };
 
         /// <summary>The string of the resource dll (Rescources.dll); without it, the plain text the key names.</summary>
         public static string GetResourceString(string key, bool bGeneric = false)
@@ -26,7 +27,16 @@ namespace Dalvonia
             catch (Exception)
             {
             }
-            string text = key.Replace('_', ' ').Trim().ToLowerInvariant();
+            string text = key;
+            foreach (string prefix in _keyPrefixes)
+            {
+                if (text.StartsWith(prefix) && text.Length > prefix.Length)
+                {
+                    text = text.Substring(prefix.Length);
+                    break;
+                }
+            }
+            text = text.Replace('_', ' ').Trim().ToLowerInvariant();
             return text.Length == 0 ? text : char.ToUpperInvariant(text[0]) + text.Substring(1);
         }
 

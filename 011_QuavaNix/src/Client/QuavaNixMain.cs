@@ -5,7 +5,7 @@ using Dalvonia;
 
 namespace QuavaNix
 {
-    /// <summary>The client app: shows the restore window, with a tray icon while a restore runs.</summary>
+    /// <summary>The client app: starts the log and settings (as the engine does), shows the restore window, with a tray icon while a restore runs.</summary>
     public static class QuavaNixMain
     {
         private static RestoreForm _restoreForm;
@@ -14,6 +14,7 @@ namespace QuavaNix
         [STAThread]
         public static void Main(string[] args)
         {
+            DalvoniaBackupManager.InitLogAndSettings();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             _restoreForm = new RestoreForm();

@@ -3,27 +3,36 @@ using System.Drawing;
 
 namespace Dalvonia.Theme
 {
-    /// <summary>The client's colour theme: the colour of each ColorIds name.</summary>
+    /// <summary>The client's colour theme: the colour of each theme id (the forms' names are aliases of these ids).</summary>
     public static class ThemeLoader
     {
-        private static readonly Color _base = Color.FromArgb(0, 120, 215);
-        private static readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>
+        private static readonly Color _accent = Color.FromArgb(0, 120, 215);
+        private static readonly Dictionary<ColorIds, Color> _colors = new Dictionary<ColorIds, Color>
         {
-            { "BASE", _base }, { "HEADER", Color.White }, { "FOOTER", Color.FromArgb(240, 240, 240) },
-            { "BUTTON", _base }, { "Button", _base }, { "ButtonBlueColor", _base }, { "PROGRESS", _base },
-            { "LOADER", _base }, { "COLOR", _base }, { "DisabledButtonBackColor", Color.FromArgb(200, 200, 200) },
-            { "BtnPrimaryUpFore", Color.White }, { "BtnPrimaryUpBack", _base },
-            { "BtnPrimaryHoverBack", Color.FromArgb(0, 100, 190) }, { "BtnPrimaryPressedBack", Color.FromArgb(0, 84, 160) },
-            { "ForegroundWhite", Color.White }, { "BackgroundBlue", _base }, { "BackgroundBlueLight", Color.FromArgb(204, 228, 247) },
-            { "BackgroundBlueHover", Color.FromArgb(0, 100, 190) }, { "TabHeaderBack", Color.White },
-            { "TabFooterBack", Color.FromArgb(240, 240, 240) }, { "LinkColor", _base }, { "ActiveLinkColor", Color.FromArgb(0, 84, 160) },
-            { "EditableButtonsBack", Color.White },
+            { ColorIds.Common_background, Color.White },
+            { ColorIds.Common_main_text, Color.FromArgb(38, 38, 38) },
+            { ColorIds.Common_header, _accent },
+            { ColorIds.Common_header_text, Color.White },
+            { ColorIds.Common_footer, Color.FromArgb(240, 240, 240) },
+            { ColorIds.Common_footer_text, Color.FromArgb(38, 38, 38) },
+            { ColorIds.Common_footer_button_hover, Color.FromArgb(225, 225, 225) },
+            { ColorIds.Common_button, _accent },
+            { ColorIds.Common_button_hover, Color.FromArgb(0, 100, 190) },
+            { ColorIds.Common_button_click, Color.FromArgb(0, 84, 160) },
+            { ColorIds.Common_button_disabled, Color.FromArgb(200, 200, 200) },
+            { ColorIds.Common_button_text, Color.White },
+            { ColorIds.Common_progress_bar, _accent },
+            { ColorIds.Common_progress_bar_text, Color.White },
+            { ColorIds.Common_progress_bar_container, Color.FromArgb(225, 225, 225) },
+            { ColorIds.Signin_create_link, _accent },
+            { ColorIds.ActiveLinkColor, Color.FromArgb(0, 84, 160) },
+            { ColorIds.Restore_accent, _accent },
         };
 
         public static Color GetColor(ColorIds id)
         {
             Color c;
-            return _colors.TryGetValue(id.ToString(), out c) ? c : SystemColors.Control;
+            return _colors.TryGetValue(id, out c) ? c : SystemColors.Control;
         }
     }
 }
