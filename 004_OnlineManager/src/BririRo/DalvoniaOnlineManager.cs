@@ -11,7 +11,6 @@ using System.Globalization;
 using Dalvonia;
 using System.Security.Cryptography;
 using LanreNor;
-using ChunkSizeCalculator;
 using System.Net.NetworkInformation;
 
 namespace BririRo
@@ -147,7 +146,6 @@ namespace BririRo
                         onlineObject.Abort(1);
 
                     bOnlineErrorOccured = true;
-                    vSendPipeMessage(xmlDocErrorMessage.OuterXml, true);
                 }
 
             }

@@ -102,7 +102,7 @@ namespace Dalvonia
                 AbortCSJobHandler   csAbortJob  = new AbortCSJobHandler();
                 csAbortJob.SetWorker(this._worker);
 
-                Settings.Settings   appSettings = Settings.Settings.GetInstance();
+                Settings   appSettings = Settings.GetInstance();
                 appSettings._Configurations.TempServiceURL =  _worker.TempServer;
 
                 csAbortJob.SetSettings(appSettings);

@@ -1,14 +1,7 @@
 namespace Dalvonia.BackupManager
 {
-    using GenieDiagnostics;
-    using GenieGlacier;
+    using static Dalvonia.BackupManager.FileFlags;
     using JalteTra;
-    using GenieMessageBox;
-    using GenieStrings;
-    using Helper.BackupServers;
-    using Helper.Zip;
-    using Settings;
-    using Shared;
     using System;
     using System.Collections.Generic;
     using System.Drawing;
@@ -20,11 +13,9 @@ namespace Dalvonia.BackupManager
     using System.Threading;
     using System.Xml.Serialization;
     using Xceed.Zip;
-    using Xceed.Zip.Common.Filters;
     using Dalvonia.CommonTypes;
     using Dalvonia.DeltaManagers;
     using Dalvonia.xDeltaManager;
-    using PritaFenContracts.V330;
     using LanreNor;
 
     internal partial class BackupManager
@@ -94,7 +85,7 @@ namespace Dalvonia.BackupManager
                                                 lock (VssInstanceLock)
                                                 {
                                                     if (_VSSManager == null) { _VSSManager = VSSManager.VSSSnapshotManager.GetInstance(); _VSSManager.SetLog(CoreStaticMembers.ologger); }
-                                                    _VSSManager.GetVssVolumePath(sFullPath, ref strVssPath);
+                                                    _VSSManager.GetVssVolumePath(sFullPath, out strVssPath);
                                                 }
                                                 if (string.IsNullOrEmpty(strVssPath))
                                                 {
@@ -113,7 +104,7 @@ namespace Dalvonia.BackupManager
                                                     lock (VssInstanceLock)
                                                     {
                                                         if (_VSSManager == null) { _VSSManager = VSSManager.VSSSnapshotManager.GetInstance(); _VSSManager.SetLog(CoreStaticMembers.ologger); }
-                                                        _VSSManager.GetVssVolumePath(sFullPath, ref strVssPath);
+                                                        _VSSManager.GetVssVolumePath(sFullPath, out strVssPath);
                                                     }
                                                     if (string.IsNullOrEmpty(strVssPath))
                                                     {
@@ -514,7 +505,7 @@ namespace Dalvonia.BackupManager
                 }
 
                 CoreStaticMembers.ologger.LogToFile("Starting Cross-referencing backed up files with hybrid repo");
-                Stop(killS3Download: true); // Releveant to cloud hybrid backup only... Will kill S3/GZ downloads
+                Stop(); // Releveant to cloud hybrid backup only... Will kill S3/GZ downloads
                 // start indexing....
                 // This process starts by checking which files need to be copied,
                 // then it starts copying, whether the copy completes or it gets interrupted,

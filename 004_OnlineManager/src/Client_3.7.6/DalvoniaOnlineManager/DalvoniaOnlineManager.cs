@@ -13,13 +13,10 @@ using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 
 using Dalvonia;
-using DalvoniaSettings;
 using JalteTra;
-using DalvoniaLogManager;
-using FileSupport.ZipManager;
 using Timeline.Online;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using LanreNor;
-using DalvoniaVSSManager;
 
 #endregion
 namespace BririRo

@@ -1,6 +1,5 @@
 namespace BririRo
 {
-    using Settings;
     using System;
     using System.Collections.Generic;
     using System.Drawing;
@@ -12,7 +11,6 @@ namespace BririRo
     using System.Threading;
     using System.Xml;
     using LanreNor;
-    using DalvoniaHandler;
     using VSSManager;
 
     public partial class DalvoniaOnlineManager : SharedEvents
