@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.IO;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
 
@@ -51,29 +49,6 @@ namespace Dalvonia
             {
                 return new DpiChecker { dpiHorizontalResolution = (int)g.DpiX, dpiVerticalResolution = (int)g.DpiY };
             }
-        }
-    }
-
-    public static class SharedWin32
-    {
-        public static bool PathIsUNC(string path)
-        {
-            return !string.IsNullOrEmpty(path) && path.StartsWith(@"\\");
-        }
-    }
-
-    /// <summary>The local fixed drives a database can be restored to.</summary>
-    public static class LocalDrivesDetection
-    {
-        public static List<string> GetLocalDrives()
-        {
-            List<string> drives = new List<string>();
-            foreach (DriveInfo drive in DriveInfo.GetDrives())
-            {
-                if (drive.DriveType == DriveType.Fixed && drive.IsReady)
-                    drives.Add(drive.Name);
-            }
-            return drives;
         }
     }
 
