@@ -20,15 +20,16 @@ namespace QuavaNix
 
         public class MachineItem
         {
-            public string MachineName = string.Empty;
-            public string MachineGUID = string.Empty;
-            public string SystemAccount = string.Empty;
-            public string ComputerName = string.Empty;
-            public long MachineDate;
-            public bool IsEncrypted;
-            public string EncPass = string.Empty;
-            public MachineInfo.FlagsNumbers MachineFlags;
-            public MachineInfo.MachineStatus MachineStatus;
+            // properties, as the machines box binds to MachineName and MachineGUID
+            public string MachineName { get; set; }
+            public string MachineGUID { get; set; }
+            public string SystemAccount { get; set; }
+            public string ComputerName { get; set; }
+            public long MachineDate { get; set; }
+            public bool IsEncrypted { get; set; }
+            public string EncPass { get; set; }
+            public MachineInfo.FlagsNumbers MachineFlags { get; set; }
+            public MachineInfo.MachineStatus MachineStatus { get; set; }
             public Dictionary<RestoreOptions.MachinePaths, string> MachinePaths = new Dictionary<RestoreOptions.MachinePaths, string>();
 
             public bool IsMac()
@@ -190,8 +191,10 @@ namespace QuavaNix
                     }
                     item.MachineName = string.IsNullOrEmpty(nickName) ? string.Format("{0} ({1})", item.SystemAccount, item.ComputerName) : nickName;
                     item.MachineGUID = Attr(node, "GUID");
-                    long.TryParse(Attr(node, "Date"), out item.MachineDate);
-                    bool.TryParse(Attr(node, "IsEx"), out item.IsEncrypted);
+                    long date;
+                    long.TryParse(Attr(node, "Date"), out date);
+                    item.MachineDate = date;
+                    item.IsEncrypted = Attr(node, "IsEx").ToLower() == "true" || Attr(node, "IsEx") == "1";
                     item.EncPass = Attr(node, "EncPass");
                     int n;
                     int.TryParse(Attr(node, "Status"), out n);
