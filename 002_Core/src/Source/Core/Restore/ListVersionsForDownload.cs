@@ -85,7 +85,7 @@ namespace Dalvonia
                 throw new Exception("Invalid settings");
 
             if (_settingsDoc == null)
-                _settingsDoc = OnlineHandlerBase.xDocCreateSettingsXMLforOMCall(thisSettings, false, false);
+                _settingsDoc = xDocCreateSettingsXMLforOMCall(thisSettings, false, false);
             
             _ActionsDocs = null;
             _ActionsDocs = new XmlDocument[] { _settingsDoc, xDocCreateListFilesDownloadActionXML(oMachineInfo, isFolder) };
@@ -99,7 +99,7 @@ namespace Dalvonia
                 throw new Exception("Invalid settings");
 
             if (_settingsDoc == null)
-                _settingsDoc = OnlineHandlerBase.xDocCreateSettingsXMLforOMCall(thisSettings,false,false);
+                _settingsDoc = xDocCreateSettingsXMLforOMCall(thisSettings,false,false);
 
             _ActionsDocs = null;
             _ActionsDocs = new XmlDocument[] { _settingsDoc, xDocCreateColdStorageStartXML(oMachineInfo, isFolder) };
@@ -614,14 +614,14 @@ namespace Dalvonia
                                             continue; //the file is already there, skip
                                         
                                         _RestoreWorker.AddOrUpdateItemInRestoreList(fileHash, oRestoreFileInfoItemTemp, true);
-                                        RestoreWorkers.DownloadOptions downloadOptions = _RestoreWorker.VerifyFileDownload(ref oRestoreFileInfoItemTemp);
-                                        if (downloadOptions != RestoreWorkers.DownloadOptions.Ok)
+                                        RestoreWorkers.DownloadVerificationError downloadOptions = _RestoreWorker.VerifyFileDownload(ref oRestoreFileInfoItemTemp);
+                                        if (downloadOptions != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(Id);
                                         }
                                         else
                                         {
-                                            if(_RestoreWorker.VerifyHybridLocation(ref oRestoreFileInfoItemTemp) != RestoreWorkers.DownloadOptions.Ok)
+                                            if(_RestoreWorker.VerifyHybridLocation(ref oRestoreFileInfoItemTemp) != RestoreWorkers.DownloadVerificationError.Success)
                                             {
                                                 AddToAbortList(Id);
                                             }
@@ -634,14 +634,14 @@ namespace Dalvonia
                                             continue; //the file is already there, skip
 
                                         _RestoreWorker.AddOrUpdateItemInRestoreList(chunckId, oRestoreFileInfoItemTemp, true);
-                                        RestoreWorkers.DownloadOptions downloadOptions = _RestoreWorker.VerifyFileDownload(ref oRestoreFileInfoItemTemp);
-                                        if (downloadOptions != RestoreWorkers.DownloadOptions.Ok)
+                                        RestoreWorkers.DownloadVerificationError downloadOptions = _RestoreWorker.VerifyFileDownload(ref oRestoreFileInfoItemTemp);
+                                        if (downloadOptions != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(Id);
                                         }
                                         else
                                         {
-                                            if (_RestoreWorker.VerifyHybridLocation(ref oRestoreFileInfoItemTemp) != RestoreWorkers.DownloadOptions.Ok)
+                                            if (_RestoreWorker.VerifyHybridLocation(ref oRestoreFileInfoItemTemp) != RestoreWorkers.DownloadVerificationError.Success)
                                             {
                                                 AddToAbortList(Id);
                                             }
@@ -676,14 +676,14 @@ namespace Dalvonia
                                     continue; //the file is already there, skip
 
                                 _RestoreWorker.AddOrUpdateItemInRestoreList(fileHash, oRestoreFileInfoItemTemp, true);
-                                RestoreWorkers.DownloadOptions downloadOptions = _RestoreWorker.VerifyFileDownload(ref oRestoreFileInfoItemTemp);
-                                if (downloadOptions != RestoreWorkers.DownloadOptions.Ok)
+                                RestoreWorkers.DownloadVerificationError downloadOptions = _RestoreWorker.VerifyFileDownload(ref oRestoreFileInfoItemTemp);
+                                if (downloadOptions != RestoreWorkers.DownloadVerificationError.Success)
                                 {
                                     AddToAbortList(Id);
                                 }
                                 else
                                 {
-                                    if (_RestoreWorker.VerifyHybridLocation(ref oRestoreFileInfoItemTemp) != RestoreWorkers.DownloadOptions.Ok)
+                                    if (_RestoreWorker.VerifyHybridLocation(ref oRestoreFileInfoItemTemp) != RestoreWorkers.DownloadVerificationError.Success)
                                     {
                                         AddToAbortList(Id);
                                     }
