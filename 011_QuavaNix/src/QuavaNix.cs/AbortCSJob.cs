@@ -6,9 +6,7 @@ using LanreNor;
 using Transitions;
 using System.Threading;
 using System.Globalization;
-using UserInfo;
 using Dalvonia.CommonTypes;
-using SharedLib;
 
 namespace Dalvonia
 {
@@ -58,7 +56,7 @@ namespace Dalvonia
 
         private void InitFormFonts()
         {
-            string admissionFont     = SharedLib.GHelper.GetFont();
+            string admissionFont     = GHelper.GetFont();
 
             this.lblInfo.Font        = new Font(admissionFont, 10, FontStyle.Regular, GraphicsUnit.Point);
         }
@@ -78,7 +76,7 @@ namespace Dalvonia
                 this.Visible = false;
             }
 
-            GUNIXMessageBox.GMessageBox.Win32.SetForegroundWindow(this.Handle);
+            GMessageBox.Win32.SetForegroundWindow(this.Handle);
             _abortRetries = 0;
             StartMarquee();
             Thread t = new Thread(new ThreadStart(AbortJob));

@@ -5,12 +5,10 @@ using System.Text;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using DalvoniaListViewLib;
-using DalvoniaWin32;
 using System.Globalization;
 using System.Threading;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using ExceptionReporting;
 using Transitions;
 
 using System.Security.AccessControl;
@@ -474,7 +472,7 @@ namespace Dalvonia
                         if (sRestoreHybridCredentialsEnabled && !Directory.Exists(txtResOptHybridPath.Text))
                         {
                             //connect to network         
-                            if (Dalvonia.HybridBackup.HybridNetworkLocationsAccess.INSTANCE.ConnectToRemoteNetworkLocation(txtResOptHybridPath.Text, sRestoreHybridCredentialsPassword, sRestoreHybridCredentialsUsername, false) != Dalvonia.HybridBackup.NetworkLocationsAccessErrorCodes.NLAE_NO_ERROR)
+                            if (Dalvonia.HybridBackup.HybridNetworkLocationsAccess.INSTANCE.ConnectToRemoteNetworkLocation(txtResOptHybridPath.Text, sRestoreHybridCredentialsPassword, sRestoreHybridCredentialsUsername, false) != Dalvonia.HybridBackup.NetworkLocationsAccessErrorCodes.Success)
                             {
                                 throw new Exception("Hybrid directory does not exist");
                             }

@@ -4,9 +4,8 @@ using System.Text;
 using System.Xml;
 using Dalvonia.CommonTypes;
 using Dalvonia;
+using CommonTypes = Dalvonia.CommonTypes;
 using LanreNor;
-using ListViewLib;
-using Dalvonia.LogManager;
 using System.Threading;
 using System.Collections;
 using System.Globalization;
@@ -238,7 +237,7 @@ namespace QuavaNix
                     machItem.IsEncrypted = Convert.ToBoolean(machineNode.Attributes.GetNamedItem("IsEx").Value);
                     machItem.EncPass = machineNode.Attributes.GetNamedItem("EncPass").Value;
                     machItem.MachineFlags = (CommonTypes.MachineInfo.FlagsNumbers)Convert.ToInt32(machineNode.Attributes.GetNamedItem("Flags").Value);
-                    if ((machItem.MachineFlags & CommonTypes.MachineInfo.FlagsNumbers.MachineArchived) != CommonTypes.MachineInfo.FlagsNumbers.MachineArchived)
+                    if ((machItem.MachineFlags & CommonTypes.MachineInfo.FlagsNumbers.HasSQLBackup) != CommonTypes.MachineInfo.FlagsNumbers.HasSQLBackup)
                         continue;
 
                     switch (machItem.MachineStatus)
