@@ -366,6 +366,9 @@ namespace Dalvonia.BackupManager
       PermanentDeleted = (ulong) 4294967296, // 0x0000000100000000
       VirusRenameFile = (ulong) 8589934592, // 0x0000000200000000
       XCeedCompressed = (ulong) 17179869184, // 0x0000000400000000
+      Delta = BlockLevel, // a block level file stored as its delta
+      RsyncDelta = RSyncDelta,
+      RSyncSource = BlockSource, // the base an rsync delta applies to
     }
   }
 }

@@ -49,6 +49,7 @@ namespace Dalvonia.BackupManager
     {
         defaultMode,    // means other status not skipped
         skippedMode,    // status is skipped
+        FilesOnly = defaultMode,
     }
 
     internal interface IBackupPlugin
