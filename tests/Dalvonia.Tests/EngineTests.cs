@@ -1,5 +1,5 @@
 // Compiled when the engine is in Dalvonia.dll (it waits for the names listed in build/Dalvonia/Dalvonia.csproj,
-// "002_Core engine ... waiting"); Dalvonia.Tests.csproj then defines ENGINE.
+// "Engine, waiting"); Dalvonia.Tests.csproj then defines ENGINE.
 #if ENGINE
 using System;
 using System.Collections.Generic;
