@@ -165,7 +165,11 @@ namespace Dalvonia
         
         public enum enumDaysOfTheWeek
         {
-            Sunday=1,Monday=2,Tuesday=4,Wednesday=8,Thursday=16,Friday=32,Saturday=64,AllDays=128
+            Sunday=1,Monday=2,Tuesday=4,Wednesday=8,Thursday=16,Friday=32,Saturday=64,AllDays=128,
+            NoneOfTheAbove=0,
+            // the schedule callers' names
+            SUN=Sunday,MON=Monday,TUE=Tuesday,WED=Wednesday,THU=Thursday,FRI=Friday,SAT=Saturday,EVERYDAY=AllDays,
+            SUNDAY=Sunday,MONDAY=Monday,TUESDAY=Tuesday,WEDNESDAY=Wednesday,THURSDAY=Thursday,FRIDAY=Friday,SATURDAY=Saturday,ALL_DAYS=AllDays
         }
     }
     

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace Dalvonia
 {
-    public class DalvoniaDataManager
+    public partial class DalvoniaDataManager
     {
 
         #region Variables 
@@ -717,7 +717,7 @@ namespace Dalvonia
 
             #endregion SubClasses
         }
-        public class ColdStorageDataObject
+        public partial class ColdStorageDataObject
         {
             public List<ZDataObj> dataObj;
             public DalvoniaData dataType;

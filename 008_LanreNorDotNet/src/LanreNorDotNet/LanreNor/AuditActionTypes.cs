@@ -117,7 +117,11 @@ namespace LanreNor
             PermanentDeleteFile,
             StartSQLBackup,
             EndSQLBackup,
-            UploadSQLFile
+            UploadSQLFile,
+
+            // the SQL backup manager's names
+            SQLBackpCreationStarted = StartSQLBackup,
+            SQLBackupCreationSuccess = EndSQLBackup
 
         }
     }
