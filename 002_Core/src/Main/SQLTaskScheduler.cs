@@ -282,7 +282,7 @@ namespace Dalvonia.Scheduler
         {
             new SQLTaskScheduler();
 
-            string[] taskNames = Policy.GetSQLBackupTasks();
+            string[] taskNames = Policy.GetSQLBackupTasks().ToArray();
             foreach (string taskName in taskNames)
             {
                 try

@@ -117,7 +117,9 @@ namespace LanreNor
             PermanentDeleteFile,
             StartSQLBackup,
             EndSQLBackup,
-            UploadSQLFile
+            UploadSQLFile,
+            SQLBackpCreationStarted = StartSQLBackup, // SQLBackupManager's names
+            SQLBackupCreationSuccess = EndSQLBackup
 
         }
     }

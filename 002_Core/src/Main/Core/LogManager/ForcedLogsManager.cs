@@ -67,7 +67,7 @@ namespace Dalvonia.LogsManager
         private void SendLogsToServer(string CompressedLogsPath)
         {
             // Create the Upload system
-            _uploadHandler = new LanreNor.Upload(false, true,CompressedLogsPath);
+            _uploadHandler = new Upload(false, true,CompressedLogsPath);
             // Sets the event handlers
             this._uploadHandler.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(this.OnUploadError);
             this._uploadHandler.UploadFilesCompleteEvent += new OnlineHandlerBase.UploadFilesCompleteDelegate(this.OnUploadComplete);
