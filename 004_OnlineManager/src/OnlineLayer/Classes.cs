@@ -82,7 +82,10 @@ namespace Timeline.Online.Classes
         {
             if (_stream != null)
             {
-                Marshal.ReleaseComObject(_stream);
+                if (Marshal.IsComObject(_stream))
+                    Marshal.ReleaseComObject(_stream);
+                else
+                    (_stream as IDisposable)?.Dispose();
                 _stream = null;
             }
             base.Dispose(disposing);

@@ -166,7 +166,8 @@ namespace Dalvonia
         public enum enumDaysOfTheWeek
         {
             Sunday=1,Monday=2,Tuesday=4,Wednesday=8,Thursday=16,Friday=32,Saturday=64,AllDays=128
-            , SUNDAY=Sunday, MONDAY=Monday, TUESDAY=Tuesday, WEDNESDAY=Wednesday, THURSDAY=Thursday, FRIDAY=Friday, SATURDAY=Saturday, ALL_DAYS=AllDays, NoneOfTheAbove=AllDays // the SQL schedule files' names
+            , SUNDAY=Sunday, MONDAY=Monday, TUESDAY=Tuesday, WEDNESDAY=Wednesday, THURSDAY=Thursday, FRIDAY=Friday, SATURDAY=Saturday, ALL_DAYS=AllDays, NoneOfTheAbove=AllDays, // the SQL schedule files' names
+            SUN=Sunday, MON=Monday, TUE=Tuesday, WED=Wednesday, THU=Thursday, FRI=Friday, SAT=Saturday, EVERYDAY=AllDays // DalvoniaBackupManager's
         }
     }
     

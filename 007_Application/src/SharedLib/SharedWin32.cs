@@ -1,6 +1,6 @@
 namespace LanreNor
 {
-    public static class SharedWin32
+    public static partial class SharedWin32
     {
         // a UNC path: \\server\share...
         public static bool PathIsUNC(string path)

@@ -100,7 +100,7 @@ namespace Dalvonia.HybridBackup
                         _insertCommand = new SQLiteCommand("INSERT OR REPLACE INTO Files values(@fileID, @Path, @InsertDate, @Size, @Flags);", _connection);
 
                         _fileIdParam = _insertCommand.CreateParameter();
-                        _fileIdParam.ParameterName = "@FileId";
+                        _fileIdParam.ParameterName = "@fileID";
                         _insertCommand.Parameters.Add(_fileIdParam);
 
                         _pathParam = _insertCommand.CreateParameter();
@@ -152,12 +152,12 @@ namespace Dalvonia.HybridBackup
                         _deleteCommand = new SQLiteCommand("delete from files where fileID = @fileid;", _connection);
 
                         _delfileidParam = _deleteCommand.CreateParameter();
-                        _delfileidParam.ParameterName = "@FileId";
+                        _delfileidParam.ParameterName = "@fileid";
                         _deleteCommand.Parameters.Add(_delfileidParam);
 
                         _deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path;", _connection);
                         _delfilepathParam = _deletePathCommand.CreateParameter();
-                        _delfilepathParam.ParameterName = "@Path";
+                        _delfilepathParam.ParameterName = "@path";
                         _deletePathCommand.Parameters.Add(_delfilepathParam);
                     }
                 }

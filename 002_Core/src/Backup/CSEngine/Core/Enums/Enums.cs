@@ -103,6 +103,7 @@ namespace Dalvonia.CommonTypes
     {
         SmartMode = 0,
         TurboMode = 1,
+        None = -1, // no mode kept (CPUModesHandler before a suspend)
     }
 }
 
@@ -142,5 +143,6 @@ namespace Dalvonia.Scheduler
     {
         TypeFile = 0,
         TypeFolder = 1,
+        FileItem = TypeFile, // BackupScheduler.vRemoveFileFromBackup's name
     }
 }
