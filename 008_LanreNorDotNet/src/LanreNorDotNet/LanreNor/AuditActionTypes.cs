@@ -118,9 +118,7 @@ namespace LanreNor
             StartSQLBackup,
             EndSQLBackup,
             UploadSQLFile,
-
-            // the SQL backup manager's names
-            SQLBackpCreationStarted = StartSQLBackup,
+            SQLBackpCreationStarted = StartSQLBackup, // SQLBackupManager's names
             SQLBackupCreationSuccess = EndSQLBackup
 
         }
