@@ -9,15 +9,24 @@ namespace Dalvonia.InvisibleConfig
     public class InvisibleMappedDrives
     {
         private static readonly InvisibleMappedDrives _instance = new InvisibleMappedDrives();
+        private Dictionary<string, string> _mappedDrives;
 
         public static InvisibleMappedDrives GetInstance()
         {
             return _instance;
         }
 
+        /// <summary>Reads the mapped drives again (force) or the first time they are needed.</summary>
+        public void ReloadMappedDrives(bool force)
+        {
+            if (force || _mappedDrives == null)
+                _mappedDrives = LocalDrivesDetection.GetMappedDrivesWithPaths();
+        }
+
         public string UNCToMappedDrive(string sPath)
         {
-            foreach (KeyValuePair<string, string> pair in LocalDrivesDetection.GetMappedDrivesWithPaths())
+            ReloadMappedDrives(false);
+            foreach (KeyValuePair<string, string> pair in _mappedDrives)
             {
                 if (sPath.StartsWith(pair.Value, StringComparison.OrdinalIgnoreCase))
                     return pair.Key.TrimEnd('\\') + sPath.Substring(pair.Value.Length);
@@ -27,7 +36,8 @@ namespace Dalvonia.InvisibleConfig
 
         public string MappedDriveToUNC(string sPath)
         {
-            foreach (KeyValuePair<string, string> pair in LocalDrivesDetection.GetMappedDrivesWithPaths())
+            ReloadMappedDrives(false);
+            foreach (KeyValuePair<string, string> pair in _mappedDrives)
             {
                 if (sPath.StartsWith(pair.Key.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                     return pair.Value + sPath.Substring(pair.Key.TrimEnd('\\').Length);

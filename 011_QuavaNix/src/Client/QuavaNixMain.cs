@@ -6,7 +6,7 @@ using Dalvonia;
 namespace QuavaNix
 {
     /// <summary>The client app: starts the log and settings (as the engine does), shows the restore window, with a tray icon while a restore runs.</summary>
-    public static class QuavaNixMain
+    public static partial class QuavaNixMain
     {
         private static RestoreForm _restoreForm;
         private static NotifyIcon _tray;
@@ -15,6 +15,7 @@ namespace QuavaNix
         public static void Main(string[] args)
         {
             DalvoniaBackupManager.InitLogAndSettings();
+            StartBackupClient();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             _restoreForm = new RestoreForm();

@@ -710,6 +710,7 @@ namespace Dalvonia
                     MaskInclude,
                     MaskExclude,
                     include = MaskInclude,
+                    Include = MaskInclude,
                     FilesExts = MaskInclude, // only files of these extensions
                     exclude = MaskExclude
                 }

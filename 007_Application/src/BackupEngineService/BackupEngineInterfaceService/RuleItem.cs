@@ -19,7 +19,9 @@ namespace Dalvonia
         {
             TypeFile = 0,
             TypeFolder = 1,
-            TypeUndefined = 2
+            TypeUndefined = 2,
+            Map_Import_Include_Subfolders = TypeFolder, // a folder with its subfolders
+            Map_Import_Excluded_Subfolders = TypeFile // a single path, no subfolders
         }
 
         protected bool m_bExclude;

@@ -147,7 +147,8 @@ namespace Dalvonia.CommonTypes
         {
             Email,
             Facebook,
-            Google
+            Google,
+            SERVER // activated by the local API with an account and device token
         }
 
         public enum MachineStatus

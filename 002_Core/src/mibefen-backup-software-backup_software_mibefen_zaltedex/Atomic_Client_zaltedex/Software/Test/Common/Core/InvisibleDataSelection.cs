@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
-using Dalvonia.StorageDevice;
-using Dalvonia.RguConnectivity;
 using Dalvonia.CommonTypes;
-using Dalvonia.SettingsUI;
 using LanreNor;
 
 namespace Dalvonia.InvisibleConfig

@@ -5,10 +5,7 @@ using Dalvonia.CommonTypes;
 using Dalvonia;
 using LanreNor;
 using Dalvonia.ContinueBackupManager;
-using VSS;
-using Dalvonia.OnlineManager;
-using Dalvonia.ActivationUI;
-using Dalvonia.SettingsUI;
+using ActivationType = Dalvonia.CommonTypes.MachineInfo.ActivationType;
 
 namespace Dalvonia.InvisibleConfig
 {

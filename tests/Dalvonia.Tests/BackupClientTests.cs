@@ -1,0 +1,74 @@
+// Compiled when QuavaNix.exe builds with the backup client (its piece QuavaNixMain.Backup.cs and the Invisible* handlers
+// wait for the engine closure: see build/QuavaNix/QuavaNix.csproj, "Local API, backup client"); Dalvonia.Tests.csproj then
+// references bin/QuavaNix.exe and defines BACKUP_CLIENT.
+#if BACKUP_CLIENT
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml;
+using QuavaNix;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    /// <summary>Requests to the backup end QuavaNixMain hosts reach the class that does the job and its answer comes back.</summary>
+    public class BackupClientTests
+    {
+        private static readonly int Port = HostOnFreePort();
+
+        private static int HostOnFreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            QuavaNixMain.HostBackupClient(port);
+            return port;
+        }
+
+        // As CommClient forwards a request: a POST with a body and a Content-Type.
+        private static XmlDocument Invoke(string action, string body)
+        {
+            var client = new WebClient();
+            client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+            var answer = client.UploadString("http://127.0.0.1:" + Port + "/CloudBackupService/CloudClientInvoke?action=" + action + "&format=XML", body);
+            var doc = new XmlDocument();
+            doc.LoadXml(answer);
+            return doc;
+        }
+
+        [Fact]
+        public void GetStatusAnswersTheBackupManagersStatus()
+        {
+            var status = Invoke("GetStatus", "<root />").SelectSingleNode("root/status").InnerText;
+
+            Assert.True(Enum.IsDefined(typeof(BackupManagerStatus), status));
+        }
+
+        [Fact]
+        public void UpdateFiltersSavesTheFiltersTheBackupUses()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+            var answer = Invoke("UpdateFilters", "<root><filters><filter path=\"" + path + "\" mask=\"*.tmp\" masktype=\"2\" /></filters></root>");
+
+            Assert.Equal("0", answer.SelectSingleNode("root/error_code").InnerText);
+            var filters = new XmlDocument();
+            filters.Load(Settings.GetInstance()._DalvoniaPaths.FiltersPath);
+            Assert.NotNull(filters.SelectSingleNode("Filters/Filter[@Path='" + path + "' and @Mask='*.tmp' and @MaskType='2']"));
+        }
+
+        [Fact]
+        public void SetNetworkCredentialsKeepsThemEncrypted()
+        {
+            var answer = Invoke("SetNetworkCredentials", "<root><credentials><drive uri=\"\\\\nas\\backup\" username=\"u\" password=\"p\" domain=\"d\" /></credentials></root>");
+
+            Assert.Equal("0", answer.SelectSingleNode("root/error_code").InnerText);
+            var saved = "";
+            Assert.True(Settings.LoadSecureFile(Settings.GetInstance()._DalvoniaPaths.NetworkCredsFile, Settings.GetInstance()._MK, ref saved));
+            Assert.Contains("uri=\"\\\\nas\\backup\"", saved);
+        }
+    }
+}
+#endif
