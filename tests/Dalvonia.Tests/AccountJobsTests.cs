@@ -1,6 +1,3 @@
-// Compiled when the account handlers are in Dalvonia.dll (they wait for the engine closure: see build/Dalvonia/Dalvonia.csproj,
-// "Account jobs"); Dalvonia.Tests.csproj then defines ACCOUNT_JOBS.
-#if ACCOUNT_JOBS
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -208,4 +205,3 @@ namespace Dalvonia.Tests
         }
     }
 }
-#endif

@@ -1,6 +1,3 @@
-// Compiled when the engine is in Dalvonia.dll (it waits for the names listed in build/Dalvonia/Dalvonia.csproj,
-// "Engine, waiting"); Dalvonia.Tests.csproj then defines ENGINE.
-#if ENGINE
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -101,4 +98,3 @@ namespace Dalvonia.Tests
         }
     }
 }
-#endif

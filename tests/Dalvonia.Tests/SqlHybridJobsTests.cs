@@ -1,6 +1,3 @@
-// Compiled with the engine (ENGINE: see build/Dalvonia/Dalvonia.csproj, "Engine, waiting" and "SQL Server backup,
-// scheduling, hybrid ..., waiting with the engine").
-#if ENGINE
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -169,4 +166,3 @@ namespace Dalvonia.Tests
         }
     }
 }
-#endif
