@@ -33,7 +33,7 @@
 // Errors (LanreNor.DalvoniaErrorCodes): unknown account 2006, wrong password 2007, no machine GUID 2013, machine not
 // activated 2015, internal 2017, not found 2027, unknown action 2029, e-mail in use 2035.
 // Paths sent as hashes (Files IsHash="1", FILE_HASH) are matched by FNV-1a 64 of the lower-case UTF-8 path with '\'
-// turned to '/' and ':' removed.
+// turned to '/' and ':' removed (a Unix path's leading '/' kept).
 namespace Dalvonia.Server
 {
     using System;
@@ -385,7 +385,7 @@ namespace Dalvonia.Server
             foreach (XmlElement file in machine.SelectNodes("File"))
             {
                 string key = Key(file.GetAttribute("Path"));
-                if (path != null ? string.Equals(key, Key(path), StringComparison.OrdinalIgnoreCase) : PathHash(key) == hash)
+                if (path != null ? string.Equals(key, Key(path), StringComparison.OrdinalIgnoreCase) : PathHash(file.GetAttribute("Path")) == hash)
                 {
                     foreach (XmlElement version in file.SelectNodes("Version"))
                         sb.Append("<Version" + Attr("V_Number", version.GetAttribute("V_Number")) + Attr("Size", version.GetAttribute("Size"))
@@ -410,7 +410,7 @@ namespace Dalvonia.Server
             List<string> items = new List<string>();
             foreach (XmlElement file in machine.SelectNodes("File"))
             {
-                if (!Wanted(Key(file.GetAttribute("Path")), wanted, isHash))
+                if (!Wanted(file.GetAttribute("Path"), wanted, isHash))
                     continue;
                 XmlElement chosen = null;
                 foreach (XmlElement version in file.SelectNodes("Version"))
@@ -429,8 +429,9 @@ namespace Dalvonia.Server
             return Page(items, Number(s, "Index"), Number(s, "Limit"));
         }
 
-        private static bool Wanted(string key, List<string> wanted, bool isHash)
+        private static bool Wanted(string path, List<string> wanted, bool isHash)
         {
+            string key = Key(path);
             foreach (string item in wanted)
             {
                 if (isHash && item == "0")
@@ -442,7 +443,7 @@ namespace Dalvonia.Server
                     continue;
                 }
                 // the file itself or one of its folders
-                for (string part = key; part.Length > 0; part = part.Contains("/") ? part.Substring(0, part.LastIndexOf('/')) : "")
+                for (string part = HashKey(path); part.Length > 0; part = part.Contains("/") ? part.Substring(0, part.LastIndexOf('/')) : "")
                     if (PathHash(part) == item)
                         return true;
             }
@@ -824,10 +825,16 @@ namespace Dalvonia.Server
             return folderKey.Length == 0 || key.StartsWith(folderKey + "/", StringComparison.OrdinalIgnoreCase);
         }
 
-        private static string PathHash(string key)
+        // a path as the client hashes it: '\' turned to '/', ':' removed (a leading '/' of a Unix path kept)
+        private static string HashKey(string path)
+        {
+            return path.Replace('\\', '/').Replace(":", "").TrimEnd('/');
+        }
+
+        private static string PathHash(string path)
         {
             ulong hash = 14695981039346656037UL;
-            foreach (byte b in Encoding.UTF8.GetBytes(key.ToLowerInvariant()))
+            foreach (byte b in Encoding.UTF8.GetBytes(HashKey(path).ToLowerInvariant()))
                 hash = (hash ^ b) * 1099511628211UL;
             return hash.ToString();
         }

@@ -1,11 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Xml;
 using Dalvonia.CommonTypes;
-using JalteTra;
 using LanreNor;
 using Dalvonia.OnlineHandler;
 using Xunit;
@@ -16,54 +12,10 @@ namespace Dalvonia.Tests
     /// The account jobs through the handlers of 002 against bin/DalvoniaServer.exe, started for each test on a free
     /// 127.0.0.1 port with a data folder of its own holding one account; the client reaches it through its settings.
     /// </summary>
+    [Collection(TestServer.Collection)]
     public class AccountJobsTests
     {
         private const string Email = "owner@example.com", Password = "secret";
-
-        private sealed class Server : IDisposable
-        {
-            public readonly string Url, DataFolder;
-            private readonly Process _process;
-
-            public Server()
-            {
-                DataFolder = Path.Combine(Path.GetTempPath(), "dalv-server-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(DataFolder);
-                File.WriteAllText(Path.Combine(DataFolder, "accounts.xml"),
-                    "<Accounts><Account Email=\"" + Email + "\" Password=\"" + Password + "\"><Policy><Settings><EnableLog>1</EnableLog></Settings></Policy></Account></Accounts>");
-                TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                int port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-                Url = "http://127.0.0.1:" + port + "/";
-                _process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvoniaServer.exe") + "\" " + port + " \"" + DataFolder + "\"")
-                { UseShellExecute = false, RedirectStandardOutput = true });
-                _process.StandardOutput.ReadLine(); // "listening on ..."
-                Settings settings = Settings.GetInstance();
-                settings._Configurations.OnlineServiceURL = Url;
-                // the handlers send the main program's file version (BuildNumber); QuavaNix.exe is not built yet: the library beside it
-                settings.MainExecName = "Dalvonia.dll";
-                if (CoreStaticMembers.oSettings == null)
-                {
-                    CoreStaticMembers.oSettings = new GlobalSettings();
-                    CoreStaticMembers.oSettings.nLoadGlobalSettings("AccountJobsLog.txt");
-                    CoreStaticMembers.ologger = new Logger("AccountJobs", CoreStaticMembers.oSettings.logSettings);
-                }
-            }
-
-            public XmlDocument Index()
-            {
-                XmlDocument index = new XmlDocument();
-                index.Load(Path.Combine(DataFolder, "index.xml"));
-                return index;
-            }
-
-            public void Dispose()
-            {
-                _process.Kill();
-                _process.WaitForExit();
-            }
-        }
 
         /// <summary>Sends the handler's request and returns its answer (complete event) or its error code (error event).</summary>
         private static XmlDocument Run(OnlineHandlerBase handler, MachineInfo machine, out DalvoniaErrorCodes error)
@@ -95,7 +47,7 @@ namespace Dalvonia.Tests
         [Fact]
         public void A1_FirstRunActivatesThisMachineThenGetsPolicyAndUserInfo()
         {
-            using (Server server = new Server())
+            using (TestServer server = new TestServer(Email, Password))
             {
                 string onlineSetup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onlinesetup.xml");
                 string settingsFile = Path.Combine(server.DataFolder, "OnlineSettings.xml");
@@ -147,7 +99,7 @@ namespace Dalvonia.Tests
         [Fact]
         public void A2_SignupThenAccountAndMachineCalls()
         {
-            using (Server server = new Server())
+            using (TestServer server = new TestServer(Email, Password))
             {
                 MachineInfo machine = Machine("new@example.com", "pw1", "A2MACHINE1");
                 Run(new Signup(), machine);
@@ -192,7 +144,7 @@ namespace Dalvonia.Tests
         [Fact]
         public void WrongPasswordIsRefusedThroughTheHandlersErrorPath()
         {
-            using (Server server = new Server())
+            using (TestServer server = new TestServer(Email, Password))
             {
                 ListMachines list = new ListMachines();
                 list.SetSettings(Settings.GetInstance());

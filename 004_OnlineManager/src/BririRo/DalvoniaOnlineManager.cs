@@ -635,6 +635,7 @@ namespace BririRo
 
                     if (oFile != null)
                     {
+                        file.AppendChild(xmlDocDocCompleted.CreateElement("FileID")).InnerText = oFile.FiledID.ToString();
                         if (File.Exists(sName))
                         {
                             FileInfo oInfo = new FileInfo(sName);

@@ -128,6 +128,8 @@ namespace BririRo
                                 string sPath = node.SelectSingleNode("Path").InnerText;
                                 string sSuccess = node.SelectSingleNode("Success").InnerText;
                                 string sErrorCode = node.SelectSingleNode("ErrorCode").InnerText;
+                                if (ProgressDownloadSingleComplete != null && node.SelectSingleNode("FileID") != null)
+                                    ProgressDownloadSingleComplete(sPath, sSuccess == bool.TrueString, (DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), Convert.ToUInt64(node.SelectSingleNode("FileID").InnerText));
                             }
                             break;
                         }

@@ -83,7 +83,7 @@ namespace Dalvonia
             }
             else
             {
-                thisSettings.SetDownloadThreadCount(0);
+                thisSettings.SetDownloadThreadCount(1);
             }
 
             oBririRo.ProgressDownloadSingleComplete +=

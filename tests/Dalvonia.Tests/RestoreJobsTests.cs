@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+using BririRo;
+using Dalvonia.BackupManager;
+using Dalvonia.CommonTypes;
+using Dalvonia.DataXMlHandler;
+using Dalvonia.OnlineHandler;
+using LanreNor;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    /// <summary>
+    /// The restore window's jobs (R1-R4) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
+    /// ListFilesForDownload, the download feeder's DownloadHandler and RestoreWorkers' copy), against bin/DalvoniaServer.exe
+    /// holding a machine backed up through the client's own path (compressed and encrypted by the engine's compressor,
+    /// uploaded by DalvoniaOnlineManager).
+    /// </summary>
+    [Collection(TestServer.Collection)]
+    public class RestoreJobsTests
+    {
+        private const string Email = "restore@example.com", Password = "secret1", EncryptionPassword = "pässword";
+
+        private static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "restorejobs_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Signs up and activates a machine, then backs the files up as the engine does: compressed and encrypted into the cache, uploaded from there.</summary>
+        private static MachineInfo BackUp(TestServer server, string[] files)
+        {
+            MachineInfo machine = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = "RESTOREMACHINE" };
+            Signup signup = new Signup();
+            signup.OnlineHandlerActionCompleteEvent += x => { };
+            signup.OnlineHandlerErrorEvent += (c, m) => { };
+            signup.OnlineHandlerActionProgressEvent += p => { };
+            signup.vSendOnlineHandlerRequest(machine);
+
+            string cache = NewFolder();
+            for (int i = 0; i < files.Length; i++)
+            {
+                FileCompressor compressor = new FileCompressor();
+                XmlDocument settings = new XmlDocument();
+                settings.LoadXml("<Root><Settings><CopyBufferSize>65536</CopyBufferSize><DestinationFolderPath>" + cache +
+                    "</DestinationFolderPath><IsEncrypted>True</IsEncrypted><EncryptionPassWord>" + EncryptionPassword + "</EncryptionPassWord></Settings></Root>");
+                compressor.bSetSettings(settings);
+                compressor.DicStreamingRulesExtensionsTypes = new Dictionary<FilesExtensionsTypes, FilesExtensions>();
+                compressor.FileProcessingCompletedEvent += (f, code, bl) => { };
+                bool bAborted;
+                compressor.vProcessFile(new FileInfo(files[i]), "c" + i, true, out bAborted);
+            }
+
+            DalvoniaOnlineManager manager = new DalvoniaOnlineManager();
+            ManualResetEvent done = new ManualResetEvent(false);
+            // as the engine does, an uploaded cache file and its GSXml leave the cache
+            manager.UploadMultiFilesComplete += (uploaded, codes) =>
+            {
+                foreach (string file in Directory.GetFiles(cache))
+                    File.Delete(file);
+                done.Set();
+            };
+            manager.ErrorOccurred += (c, m) => done.Set();
+            manager.UploadProgress += (f, t, n, c, b, i, v) => { };
+            new Thread(() => manager.vPrepareActions(new[] { Action("<Action type='Settings' id='1'><Global><MaxTransfer>1</MaxTransfer><TempDir>" + NewFolder() + "</TempDir>"
+                + "<ChunkSize>1048576</ChunkSize><MaxDownloadFileSize>1048576</MaxDownloadFileSize><MaxDownloadedFilesPerGroup>10</MaxDownloadedFilesPerGroup>"
+                + "<MaxUploadFileSize>1048576</MaxUploadFileSize><MaxUploadedFilesPerGroup>10</MaxUploadedFilesPerGroup><MinUpdateRate>0</MinUpdateRate>"
+                + "<MaxNameLength>0</MaxNameLength><LongPathFolder>long</LongPathFolder><MergeFolder>merge</MergeFolder><Throttle>False</Throttle></Global>"
+                + "<Client Name='XSPManager'><ServerPageName>" + server.Url + "</ServerPageName><Username>" + Email + "</Username><Password>" + Password + "</Password>"
+                + "<GUID>" + machine.MachineGUID + "</GUID><MachineName>pc</MachineName></Client></Action>"),
+                Action("<Action type='Upload' id='1'><UploadDirectory>" + cache + "</UploadDirectory></Action>") }, false)) { IsBackground = true }.Start();
+            Assert.True(done.WaitOne(30000));
+            return machine;
+        }
+
+        private static XmlDocument Action(string sXml)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<OnlineApi><GUID></GUID>" + sXml + "</OnlineApi>");
+            return doc;
+        }
+
+        private static long Progress;
+
+        /// <summary>The restore window's worker for the chosen options (RestoreForm's restore button).</summary>
+        private static RestoreWorkers Worker(TestServer server, MachineInfo machine, RestoreOptions.RestoreLocation location, string target, string parent)
+        {
+            RestoreOptions options = new RestoreOptions();
+            options.RL = location;
+            options.RO = RestoreOptions.ReplaceOptions.AlwaysReplace;
+            options.sAlternativeLocation = target;
+            options.sCurrentViewParentPath = parent;
+            options.sDownloadCacheFolder = NewFolder() + "/";
+            RestoreWorkers worker = new RestoreWorkers();
+            worker.Options = options;
+            worker.SetMachineInfo(machine);
+            worker.TempServer = server.Url;
+            worker.IsCustomEncrypted = true;
+            worker.EncryptionPassword = EncryptionPassword;
+            return worker;
+        }
+
+        /// <summary>
+        /// PopulateFiles' list (ListFilesForDownload), then the download feeder: each file verified, downloaded by
+        /// DownloadHandler and queued for RestoreWorkers' copy (RestoreForm's DownloadComplete); returns the copy results.
+        /// </summary>
+        private static Dictionary<ulong, bool> Restore(TestServer server, RestoreWorkers worker, params RestoreWorkers.RestoreItemInfo[] items)
+        {
+            MachineInfo machine = worker.GetMachineInfo();
+            Settings settings = Settings.GetInstance();
+            settings._Configurations.TempServiceURL = server.Url;
+            settings.LoadOnlineSettings(machine.AccountEmail, machine.AccountPassWord, machine.MachineGUID, "", "", "", "");
+            Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> files = new Dictionary<string, RestoreWorkers.RestoreMachineItemInfo>();
+            files[machine.MachineGUID] = new RestoreWorkers.RestoreMachineItemInfo();
+            files[machine.MachineGUID].Items.AddRange(items);
+            ListFilesForDownload lister = new ListFilesForDownload();
+            lister.SetSettings(settings);
+            DalvoniaErrorCodes listed = DalvoniaErrorCodes.CLIENT_EXCEPTION;
+            lister.eventDownloadListFilesComplete += (code, w) => listed = code;
+            lister.eventDownloadListFilesError += code => listed = code;
+            lister.eventDownloadListFilesProgress += count => { };
+            lister.GetFilesList(machine, ref files, worker, false);
+            Assert.Equal(DalvoniaErrorCodes.Success, listed);
+
+            Dictionary<ulong, bool> copied = new Dictionary<ulong, bool>();
+            worker.eventWorkerCopyComplete += (id, ok, err) => { lock (copied) copied[id] = ok; };
+            worker.eventWorkerCopyProgress += (id, total, done) => Progress += (long)done;
+            List<RestoreWorkers.DownloadFileInfo> downloads = new List<RestoreWorkers.DownloadFileInfo>();
+            foreach (ulong id in worker.GetRestoreListKeys())
+            {
+                RestoreFileInfoItem item = worker.GetItemInRestoreListByID(id);
+                if (worker.VerifyFileDownload(ref item, false) != RestoreWorkers.DownloadVerificationError.None)
+                    continue;
+                item.TempCacheLocation = worker.Options.sDownloadCacheFolder + id;
+                worker.AddOrUpdateItemInRestoreList(id, item, true);
+                downloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = id, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
+            }
+            DownloadHandler downloader = new DownloadHandler();
+            downloader.IsRestore = true;
+            downloader.SetSettings(settings);
+            downloader.eventDownloadComplete += (code, id, error, bNeedCopy) =>
+            {
+                RestoreWorkers.CopyItem copy = new RestoreWorkers.CopyItem(true);
+                copy.RestoreItem = worker.GetItemInRestoreListByID(id);
+                worker.AddItemToCopyQueue(copy);
+            };
+            downloader.eventDownloadProgress += (f, t, n, c, b, i) => { };
+            downloader.eventDownloadError += code => { };
+            Thread download = new Thread(() => downloader.DoDownload(machine, downloads)) { IsBackground = true };
+            download.Start();
+            for (int i = 0; i < 300 && copied.Count < downloads.Count; i++)
+                Thread.Sleep(100);
+            downloader.vDownloadAbort(true);
+            worker.AbortWorker();
+            return copied;
+        }
+
+        [Fact]
+        public void R3_SelectedFilesAreRestoredToAnotherFolderWithTheirBackedUpBytes()
+        {
+            string dir = NewFolder();
+            byte[] data = new byte[200000];
+            new Random(1).NextBytes(data);
+            string source = Path.Combine(dir, "report.docx"), notes = Path.Combine(dir, "notes.txt");
+            File.WriteAllBytes(source, data);
+            File.WriteAllText(notes, "notes");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                MachineInfo machine = BackUp(server, new[] { source, notes });
+                string target = NewFolder();
+                RestoreWorkers worker = Worker(server, machine, RestoreOptions.RestoreLocation.RestoreAlternate, target, dir);
+                Dictionary<ulong, bool> copied = Restore(server, worker, new RestoreWorkers.RestoreItemInfo { Path = source, Version = -1 },
+                    new RestoreWorkers.RestoreItemInfo { Path = notes, Version = -1 });
+                Assert.Equal(new[] { true, true }, copied.Values);
+                Assert.True(Progress > 0);
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(target, "report.docx")));
+                Assert.Equal("notes", File.ReadAllText(Path.Combine(target, "notes.txt")));
+            }
+        }
+    }
+}
