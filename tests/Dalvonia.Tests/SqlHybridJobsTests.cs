@@ -49,9 +49,10 @@ namespace Dalvonia.Tests
             string folder = NewFolder();
             Settings settings = Settings.GetInstance();
             bool hybrid = settings._Configurations.EnbaleHybridBackup;
-            string hybridFolder = settings._Configurations.HybridBackupFolder;
+            string hybridFolder = settings._Configurations.HybridBackupFolder, hybridDB = settings._DalvoniaPaths.HybridDBPath;
             settings._Configurations.EnbaleHybridBackup = true;
             settings._Configurations.HybridBackupFolder = Path.Combine(folder, "hybrid");
+            settings._DalvoniaPaths.HybridDBPath = Path.Combine(folder, "Hybrid.db");
             try
             {
                 string source = Path.Combine(folder, "report.txt");
@@ -89,6 +90,7 @@ namespace Dalvonia.Tests
             {
                 settings._Configurations.EnbaleHybridBackup = hybrid;
                 settings._Configurations.HybridBackupFolder = hybridFolder;
+                settings._DalvoniaPaths.HybridDBPath = hybridDB;
             }
         }
 
