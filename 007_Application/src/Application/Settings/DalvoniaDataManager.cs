@@ -7,7 +7,7 @@ using System.Text;
 
 namespace Dalvonia
 {
-    public class DalvoniaDataManager
+    public partial class DalvoniaDataManager
     {
 
         #region Variables 
@@ -710,6 +710,7 @@ namespace Dalvonia
                     MaskInclude,
                     MaskExclude,
                     include = MaskInclude,
+                    Include = MaskInclude,
                     FilesExts = MaskInclude, // only files of these extensions
                     exclude = MaskExclude
                 }
@@ -717,7 +718,7 @@ namespace Dalvonia
 
             #endregion SubClasses
         }
-        public class ColdStorageDataObject
+        public partial class ColdStorageDataObject
         {
             public List<ZDataObj> dataObj;
             public DalvoniaData dataType;
