@@ -1,5 +1,5 @@
-// Compiled with the engine (ENGINE: see build/Dalvonia/Dalvonia.csproj, "Engine, waiting" and "SQL Server backup,
-// scheduling, hybrid ..., waiting with the engine").
+// Compiled with the engine (ENGINE: see build/Dalvonia/Dalvonia.csproj, "Engine, waiting" and "Issue 12's files,
+// waiting with the engine").
 #if ENGINE
 using System;
 using System.Collections.Generic;
@@ -49,10 +49,11 @@ namespace Dalvonia.Tests
             string folder = NewFolder();
             Settings settings = Settings.GetInstance();
             bool hybrid = settings._Configurations.EnbaleHybridBackup;
-            string hybridFolder = settings._Configurations.HybridBackupFolder, hybridDB = settings._DalvoniaPaths.HybridDBPath;
+            string hybridFolder = settings._Configurations.HybridBackupFolder, hybridDB = settings._DalvoniaPaths.HybridDBPath, password = settings._OnlineSettings.EncryptionPassword;
             settings._Configurations.EnbaleHybridBackup = true;
             settings._Configurations.HybridBackupFolder = Path.Combine(folder, "hybrid");
             settings._DalvoniaPaths.HybridDBPath = Path.Combine(folder, "Hybrid.db");
+            settings._OnlineSettings.EncryptionPassword = "h1-secret";
             try
             {
                 string source = Path.Combine(folder, "report.txt");
@@ -79,7 +80,7 @@ namespace Dalvonia.Tests
                 RestoreCopyManager.CopyFileInfo item = new RestoreCopyManager.CopyFileInfo
                 {
                     FileSource = copy, FileDestination = Path.Combine(folder, "restored.txt"), IsCompressed = true, IsEncrypted = true,
-                    EncryptionPassword = settings._OnlineSettings.EncryptionPassword, TotalSize = (ulong)new FileInfo(source).Length
+                    EncryptionPassword = "h1-secret", TotalSize = (ulong)new FileInfo(source).Length
                 };
                 RestoreErrors error = RestoreErrors.None;
                 Assert.True(restore.CopyFile(ref item, ref error));
@@ -91,6 +92,7 @@ namespace Dalvonia.Tests
                 settings._Configurations.EnbaleHybridBackup = hybrid;
                 settings._Configurations.HybridBackupFolder = hybridFolder;
                 settings._DalvoniaPaths.HybridDBPath = hybridDB;
+                settings._OnlineSettings.EncryptionPassword = password;
             }
         }
 
