@@ -71,10 +71,11 @@ namespace Dalvonia.Tests
 
                 string copy = manager.ApplyHybridBackup(uploaded, source, false);
 
-                Assert.Equal(manager.GetHybridPath(source, flags), copy);
                 Assert.True(File.Exists(copy));
                 Assert.NotEqual(File.ReadAllBytes(source), File.ReadAllBytes(copy));
                 RestoreWorkers worker = new RestoreWorkers();
+                worker.Options.sHybridLocation = settings._Configurations.HybridBackupFolder;
+                Assert.Equal(copy, worker.GetHybridPath(new RestoreFileInfoItem { FilePath = source, Flags = (FileFlags.FlagsNumbers)flags }));
                 RestoreCopyManager restore = new RestoreCopyManager(worker);
                 restore.eventCopyProgress += (id, total, done) => { };
                 RestoreCopyManager.CopyFileInfo item = new RestoreCopyManager.CopyFileInfo

@@ -922,7 +922,7 @@ namespace Dalvonia.BackupManager
         {
             string temp = filePath.Replace(":", "");
             temp = temp.Replace(@"\\", "\\");
-            temp = temp.TrimStart(new char[] {'\\'});
+            temp = temp.TrimStart(new char[] {'\\', '/'});
 
             string hybridPath = Path.Combine (Settings.GetInstance()._Configurations.HybridBackupFolder, temp);
 
