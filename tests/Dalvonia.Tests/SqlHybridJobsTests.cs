@@ -1,6 +1,3 @@
-// Compiled with the engine (ENGINE: see build/Dalvonia/Dalvonia.csproj, "Engine, waiting" and "Issue 12's files,
-// waiting with the engine").
-#if ENGINE
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -174,4 +171,3 @@ namespace Dalvonia.Tests
         }
     }
 }
-#endif
