@@ -96,5 +96,30 @@ namespace Dalvonia.Tests
             reopened.vTerminateDBVersioningManager();
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void BackedUpFileTheScanDoesNotFindIsADeletedItem()
+        {
+            string dir = NewFolder();
+            string kept = Path.Combine(dir, "kept.txt"), gone = Path.Combine(dir, "gone.txt");
+            string db = Path.Combine(dir, "versions.db");
+            DBVersioningManager written = new DBVersioningManager(db, false);
+            foreach (string file in new[] { kept, gone })
+            {
+                File.WriteAllText(file, file);
+                written.AddItem(file, File.GetLastWriteTimeUtc(file), file.Length, 2);
+            }
+            written.vTerminateDBVersioningManager();
+
+            VersioningManager reopened = new DBVersioningManager(db, true);
+            reopened.DeserializeFrom(db);
+            reopened.WaitTillProcessingFinish();
+            reopened.ConsumeItem(kept);
+            List<DeletedFile> deleted = reopened.GetDeletedItems();
+            Assert.Single(deleted);
+            Assert.Equal(gone, deleted[0].sFilePath);
+            reopened.vTerminateDBVersioningManager();
+            Directory.Delete(dir, true);
+        }
     }
 }
