@@ -19,7 +19,8 @@ namespace Dalvonia.Tests
     {
         private static string NewFolder()
         {
-            CoreStaticMembers.ologger = new JalteTra.Logger("EngineTests", new JalteTra.LogSettings());
+            if (CoreStaticMembers.ologger == null)
+                CoreStaticMembers.ologger = new JalteTra.Logger("EngineTests", new JalteTra.LogSettings());
             string dir = Path.Combine(Path.GetTempPath(), "EngineTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
