@@ -1,6 +1,4 @@
-// Compiled when QuavaNix.exe builds with the backup client (its piece QuavaNixMain.Backup.cs and the Invisible* handlers
-// wait for the engine closure: see build/QuavaNix/QuavaNix.csproj, "Local API, backup client"); Dalvonia.Tests.csproj then
-// references bin/QuavaNix.exe and defines BACKUP_CLIENT.
+// QuavaNix.exe (built before the tests, see Dalvonia.Tests.csproj) hosts its backup end here on a free port.
 #if BACKUP_CLIENT
 using System;
 using System.IO;

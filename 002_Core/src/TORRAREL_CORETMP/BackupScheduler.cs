@@ -1260,6 +1260,7 @@ namespace Dalvonia.Scheduler
                         oCPUModesHandler = new CPUModesHandler();
                         oCPUModesHandler.vIntializeWindowsEventsListiners();
                         BackupInitialized = true;
+                        eventBackupInitilaized.Set();
                     }
                     catch (Exception e)
                     {

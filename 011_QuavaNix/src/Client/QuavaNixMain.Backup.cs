@@ -38,7 +38,7 @@ namespace QuavaNix
             }
         }
 
-        /// <summary>Creates the backup manager and a ClientCommunicator on 127.0.0.1:port answering through it.</summary>
+        /// <summary>Creates the backup manager, a ClientCommunicator on 127.0.0.1:port answering through it, and starts the backup.</summary>
         internal static void HostBackupClient(int port)
         {
             _backupManager = new DalvoniaBackupManager();
@@ -50,6 +50,7 @@ namespace QuavaNix
             _backupHost = new WebServiceHost(new ClientCommunicator.ClientCommunicator(dispatcher), address);
             _backupHost.AddServiceEndpoint(typeof(IClientCommunicator), new WebHttpBinding(), address).Behaviors.Add(new WebHttpBehavior());
             _backupHost.Open();
+            _backupManager.vStartBackup();
         }
 
         // The port value CommClient reads: HKEY_LOCAL_MACHINE when it holds APIPORT or for a system backup, else HKEY_CURRENT_USER.
@@ -84,10 +85,14 @@ namespace QuavaNix
                 case CommActions.GetStatus:
                     return "<root><status>" + _backupManager.GetBackupManagerStatus() + "</status></root>";
                 case CommActions.StartBackupNow:
-                    _backupManager.vStartBackupNow();
-                    break;
                 case CommActions.PauseBackup:
-                    _backupManager.vPauseBackup();
+                    // both wait for the backup's initialization (the policy of an activated machine)
+                    if (!_backupManager.IsBackupInitialized())
+                        return Result(DalvoniaErrorCodes.OperationFailed, "The backup is not initialized");
+                    if (action == CommActions.StartBackupNow)
+                        _backupManager.vStartBackupNow();
+                    else
+                        _backupManager.vPauseBackup();
                     break;
                 case CommActions.ResumeBackup:
                     _backupManager.vResumeBackup();
@@ -112,17 +117,18 @@ namespace QuavaNix
                 case CommActions.UpdateDataSelection:
                     if (!new InvisibleDataSelection().ApplySelections(request, out runNow))
                         return Result(DalvoniaErrorCodes.OperationFailed, "Failed applying the data selection");
-                    _backupManager.RestartScanner();
+                    if (_backupManager.IsBackupInitialized())
+                        _backupManager.RestartScanner();
                     return RunNowIf(runNow);
                 case CommActions.UpdateSettings:
                     if (!new InvisibleSettings().ApplySettings(request, out needRestart, out runNow))
                         return Result(DalvoniaErrorCodes.OperationFailed, "Failed applying the settings");
-                    if (needRestart)
+                    if (needRestart && _backupManager.IsBackupInitialized())
                         _backupManager.RestartScanner();
                     return RunNowIf(runNow);
                 case CommActions.UpdateFilters:
                     new InvisibleFilters().ApplyFilters(request, out needRestart, out runNow);
-                    if (needRestart)
+                    if (needRestart && _backupManager.IsBackupInitialized())
                         _backupManager.ReloadFilters();
                     return RunNowIf(runNow);
                 case CommActions.ListDevices:
@@ -161,7 +167,7 @@ namespace QuavaNix
 
         private static string RunNowIf(bool runNow)
         {
-            if (runNow)
+            if (runNow && _backupManager.IsBackupInitialized())
                 _backupManager.vStartBackupNow();
             return Result(DalvoniaErrorCodes.Success, "");
         }
