@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace Dalvonia
 {
-    public partial class GetRemoteRestoreParams : OnlineHandlerBase
+    public class GetRemoteRestoreParams : OnlineHandlerBase
     {	
         public delegate void RemoteRestoreCompleteDelegate();
         public delegate void RemoteRestoreErrorDelegate(LanreNor.DalvoniaErrorCodes code);
