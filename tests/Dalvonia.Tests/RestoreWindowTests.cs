@@ -11,8 +11,8 @@ namespace Dalvonia.Tests
 {
     public class RestoreWindowTests
     {
-        // QuavaNix.exe, with a data root of its own (no account stored), starts and shows the restore window:
-        // RestoreForm's load (LoadFormState) ends and the program keeps running.
+        // QuavaNix.exe, with a data root and a registry of its own (no account stored, no ports of other tests),
+        // starts and shows the restore window: RestoreForm's load (LoadFormState) ends and the program keeps running.
         [Fact]
         public void QuavaNixOpensTheRestoreWindow()
         {
@@ -21,6 +21,7 @@ namespace Dalvonia.Tests
             string log = Path.Combine(root, "Zenmevio", "Dalvonia", "Logs", "MainLog.txt");
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "QuavaNix.exe") + "\"") { UseShellExecute = false };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = root;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
             bool shown = false, running;
             using (Process quavaNix = Process.Start(start))
             {
