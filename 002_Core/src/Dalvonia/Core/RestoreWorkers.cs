@@ -1723,7 +1723,7 @@ namespace Dalvonia
                         if (item != null && !string.IsNullOrEmpty(item.FilePath))
                         {
                             item.Flags &= ~FileFlags.FlagsNumbers.RSyncDelta;
-                            item.Flags &= ~FileFlags.FlagsNumbers.RSyncSource;
+                            item.Flags &= ~FileFlags.FlagsNumbers.BlockSource;
                             AddOrUpdateItemInRestoreList(key, item, true);
                         }
                     }
