@@ -4,15 +4,11 @@ using System.IO;
 using System.Threading;
 using System.Xml;
 using LanreNor;
-using Xunit;
-#if ENGINE
 using DordeLix.GSFilters;
-#endif
+using Xunit;
 
 namespace Dalvonia.Tests
 {
-    // The tests under ENGINE need the filters manager and the data-selection scanner, which wait for the engine's
-    // CoreStaticMembers (build/Dalvonia/Dalvonia.csproj, "data selection ... waiting"); Dalvonia.Tests.csproj defines ENGINE.
     public class DataSelectionTests
     {
         static string NewFolder()
@@ -63,7 +59,6 @@ namespace Dalvonia.Tests
             Assert.Equal(1, count);
         }
 
-#if ENGINE
         static SingleRuleItem Rule(string path, bool excluded)
         {
             return new SingleRuleItem(path, excluded, DalvoniaDataManager.DalvoniaData.Data_FilesFolders);
@@ -140,6 +135,5 @@ namespace Dalvonia.Tests
             Assert.True(done.WaitOne(10000));
             Assert.Equal("2", size);
         }
-#endif
     }
 }
