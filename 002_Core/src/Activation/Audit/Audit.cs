@@ -7,7 +7,7 @@ using LanreNor;
 
 namespace Dalvonia
 {
-    public class Audit : OnlineHandlerBase
+    public partial class Audit : OnlineHandlerBase
     {
         public override event OnlineHandlerBase.OnlineHandlerActionProgress OnlineHandlerActionProgressEvent;
         public override event OnlineHandlerBase.OnlineHandlerActionComplete OnlineHandlerActionCompleteEvent;
