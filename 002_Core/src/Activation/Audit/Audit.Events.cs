@@ -1,19 +1,20 @@
+using System.Collections.Generic;
 using LanreNor;
 
 namespace Dalvonia
 {
+    /// <summary>
+    /// The audit call's end as SQLBackupManager listens to it: the server's answer or its error.
+    /// </summary>
     public partial class Audit
     {
-        /// <summary>The audit entry was stored (the server's answer, as OnlineHandlerActionCompleteEvent has it).</summary>
         public event SharedEvents.ActionCompeleteDelegate ActionCompelete;
-
-        /// <summary>The audit entry was refused or not sent (the error code, as OnlineHandlerErrorEvent has it).</summary>
-        public event SharedEvents.ActionErrorDelegate ActionError;
+        public event SharedEvents.ActionCompeleteDelegate ActionError;
 
         public Audit()
         {
-            OnlineHandlerActionCompleteEvent += sXMLResponse => { if (ActionCompelete != null) ActionCompelete(DalvoniaErrorCodes.Success, null); };
-            OnlineHandlerErrorEvent += (enumErrorCode, sXMLResponse) => { if (ActionError != null) ActionError(enumErrorCode, null); };
+            OnlineHandlerActionCompleteEvent += (sXMLResponse) => ActionCompelete?.Invoke(DalvoniaErrorCodes.NoERROR, new Dictionary<string, string>() { { "Response", sXMLResponse } });
+            OnlineHandlerErrorEvent += (errorCode, sXMLResponse) => ActionError?.Invoke(errorCode, new Dictionary<string, string>() { { "Response", sXMLResponse } });
         }
     }
 }
