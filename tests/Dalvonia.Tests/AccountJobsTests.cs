@@ -194,12 +194,12 @@ namespace Dalvonia.Tests
         {
             using (Server server = new Server())
             {
-                ListMachines list = new ListMachines();
-                list.SetSettings(Settings.GetInstance());
-                DalvoniaErrorCodes error;
-                XmlDocument answer = Run(list, Machine(Email, "wrong", "A3MACHINE"), out error);
-                Assert.Null(answer);
-                Assert.Equal(DalvoniaErrorCodes.InvalidPassword, error);
+                ActivationManager activation = new ActivationManager();
+                DalvoniaErrorCodes? refused = null;
+                activation._actionComplete += (c, p) => Assert.True(false, "signed in with a wrong password");
+                activation._actionError += (c, p) => refused = c;
+                activation.ListMachines(Email, "wrong");
+                Assert.Equal(DalvoniaErrorCodes.ACCOUNT_INCORRECT, refused);
                 Assert.False(File.Exists(Path.Combine(server.DataFolder, "index.xml")));
             }
         }
