@@ -41,8 +41,6 @@ namespace Dalvonia.Tests
                 _process.StandardOutput.ReadLine(); // "listening on ..."
                 Settings settings = Settings.GetInstance();
                 settings._Configurations.OnlineServiceURL = Url;
-                // the handlers send the main program's file version (BuildNumber); QuavaNix.exe is not built yet: the library beside it
-                settings.MainExecName = "Dalvonia.dll";
                 if (CoreStaticMembers.oSettings == null)
                 {
                     CoreStaticMembers.oSettings = new GlobalSettings();
