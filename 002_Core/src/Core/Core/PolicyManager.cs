@@ -18,12 +18,12 @@ namespace Dalvonia
         public bool IshasPolicy()
         {
             XmlDocument tempCredentialDoc = new XmlDocument();
-            if (System.IO.File.Exists(_settingsObj._DalvoniaPaths._MachineInfoPath))
+            if (System.IO.File.Exists(_settingsObj._DalvoniaPaths.MachineInfoPath))
             {
                 string tempCredentialStr = string.Empty;
                 lock (Settings._machineInfoLock)
                 {
-                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths._MachineInfoPath, _settingsObj._MK, out tempCredentialStr);
+                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.MachineInfoPath, _settingsObj._MK, ref tempCredentialStr);
                 }
                 if (string.IsNullOrEmpty(tempCredentialStr))
                     throw new Exception("Failed to load temp credential file");
@@ -34,7 +34,7 @@ namespace Dalvonia
                 string tempCredentialStr = string.Empty;
                 lock (Settings._machineInfoLock)
                 {
-                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths._TempCredentialsPath, _settingsObj._MK, out tempCredentialStr);
+                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, ref tempCredentialStr);
                 }
                 if (string.IsNullOrEmpty(tempCredentialStr))
                     throw new Exception("Failed to load temp credential file");
