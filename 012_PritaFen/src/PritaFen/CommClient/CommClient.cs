@@ -291,10 +291,10 @@ namespace PritaFen.CommClient
                     httpreq.Method = "POST";
                     httpreq.ContentLength = 0;
                     httpreq.UserAgent = _userAgent;
+                    httpreq.ContentType = "application/x-www-form-urlencoded";
                     if (!string.IsNullOrEmpty(e.Request))
                     {
                         byte[] bytes = System.Text.Encoding.UTF8.GetBytes(e.Request);
-                        httpreq.ContentType = "application/x-www-form-urlencoded";
                         httpreq.ContentLength = bytes.Length;
 
                         // fill in data
