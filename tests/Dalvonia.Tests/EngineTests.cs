@@ -19,7 +19,8 @@ namespace Dalvonia.Tests
     {
         private static string NewFolder()
         {
-            CoreStaticMembers.ologger = new JalteTra.Logger("EngineTests", new JalteTra.LogSettings());
+            if (CoreStaticMembers.ologger == null)
+                CoreStaticMembers.ologger = new JalteTra.Logger("EngineTests", new JalteTra.LogSettings());
             string dir = Path.Combine(Path.GetTempPath(), "EngineTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
@@ -93,6 +94,31 @@ namespace Dalvonia.Tests
 
             File.WriteAllText(file, "version 2, longer");
             Assert.True(reopened.IsBackupNeeded(file));
+            reopened.vTerminateDBVersioningManager();
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void BackedUpFileTheScanDoesNotFindIsADeletedItem()
+        {
+            string dir = NewFolder();
+            string kept = Path.Combine(dir, "kept.txt"), gone = Path.Combine(dir, "gone.txt");
+            string db = Path.Combine(dir, "versions.db");
+            DBVersioningManager written = new DBVersioningManager(db, false);
+            foreach (string file in new[] { kept, gone })
+            {
+                File.WriteAllText(file, file);
+                written.AddItem(file, File.GetLastWriteTimeUtc(file), file.Length, 2);
+            }
+            written.vTerminateDBVersioningManager();
+
+            VersioningManager reopened = new DBVersioningManager(db, true);
+            reopened.DeserializeFrom(db);
+            reopened.WaitTillProcessingFinish();
+            reopened.ConsumeItem(kept);
+            List<DeletedFile> deleted = reopened.GetDeletedItems();
+            Assert.Single(deleted);
+            Assert.Equal(gone, deleted[0].sFilePath);
             reopened.vTerminateDBVersioningManager();
             Directory.Delete(dir, true);
         }

@@ -43,8 +43,6 @@ namespace Dalvonia.Tests
             Settings settings = Settings.GetInstance();
             settings._Configurations.OnlineServiceURL = Url;
             settings._Configurations.TempServiceURL = null;
-            // the handlers send the main program's file version (BuildNumber); QuavaNix.exe is not built yet: the library beside it
-            settings.MainExecName = "Dalvonia.dll";
             if (CoreStaticMembers.oSettings == null)
             {
                 CoreStaticMembers.oSettings = new GlobalSettings();
