@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Xml;
 using BririRo;
@@ -66,15 +67,38 @@ namespace Dalvonia.Tests
             };
             manager.ErrorOccurred += (c, m) => done.Set();
             manager.UploadProgress += (f, t, n, c, b, i, v) => { };
-            new Thread(() => manager.vPrepareActions(new[] { Action("<Action type='Settings' id='1'><Global><MaxTransfer>1</MaxTransfer><TempDir>" + NewFolder() + "</TempDir>"
+            new Thread(() => manager.vPrepareActions(new[] { SettingsAction(server, machine),
+                Action("<Action type='Upload' id='1'><UploadDirectory>" + cache + "</UploadDirectory></Action>") }, false)) { IsBackground = true }.Start();
+            Assert.True(done.WaitOne(30000));
+            return machine;
+        }
+
+        private static XmlDocument SettingsAction(TestServer server, MachineInfo machine)
+        {
+            return Action("<Action type='Settings' id='1'><Global><MaxTransfer>1</MaxTransfer><TempDir>" + NewFolder() + "</TempDir>"
                 + "<ChunkSize>1048576</ChunkSize><MaxDownloadFileSize>1048576</MaxDownloadFileSize><MaxDownloadedFilesPerGroup>10</MaxDownloadedFilesPerGroup>"
                 + "<MaxUploadFileSize>1048576</MaxUploadFileSize><MaxUploadedFilesPerGroup>10</MaxUploadedFilesPerGroup><MinUpdateRate>0</MinUpdateRate>"
                 + "<MaxNameLength>0</MaxNameLength><LongPathFolder>long</LongPathFolder><MergeFolder>merge</MergeFolder><Throttle>False</Throttle></Global>"
                 + "<Client Name='XSPManager'><ServerPageName>" + server.Url + "</ServerPageName><Username>" + Email + "</Username><Password>" + Password + "</Password>"
-                + "<GUID>" + machine.MachineGUID + "</GUID><MachineName>pc</MachineName></Client></Action>"),
-                Action("<Action type='Upload' id='1'><UploadDirectory>" + cache + "</UploadDirectory></Action>") }, false)) { IsBackground = true }.Start();
-            Assert.True(done.WaitOne(30000));
-            return machine;
+                + "<GUID>" + machine.MachineGUID + "</GUID><MachineName>pc</MachineName></Client></Action>");
+        }
+
+        /// <summary>The backup deletes a file removed from the machine: the online manager's delete action.</summary>
+        private static void Delete(TestServer server, MachineInfo machine, string file)
+        {
+            DalvoniaOnlineManager manager = new DalvoniaOnlineManager();
+            manager.DeleteFilesComplete += d => { };
+            manager.vPrepareActions(new[] { SettingsAction(server, machine), Action("<Action type='delete' id='4'><Path FileHash='h'>" + file + "</Path></Action>") });
+        }
+
+        private static QuavaNix.BrowserManage Browser(ManualResetEvent done)
+        {
+            QuavaNix.BrowserManage browser = new QuavaNix.BrowserManage();
+            browser.eventListMachineComplete += (m, p) => done.Set();
+            browser.eventMachinesListError += c => done.Set();
+            browser.eventListFilesComplete += (f, p, cs) => done.Set();
+            browser.eventListFilesError += c => done.Set();
+            return browser;
         }
 
         private static XmlDocument Action(string sXml)
@@ -157,6 +181,83 @@ namespace Dalvonia.Tests
             downloader.vDownloadAbort(true);
             worker.AbortWorker();
             return copied;
+        }
+
+        [Fact]
+        public void R1_SignInFindsTheServerThenListsTheBackedUpMachineAndAWrongPasswordIsRefused()
+        {
+            string dir = NewFolder();
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(dir, "b.txt"), "b");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                BackUp(server, new[] { Path.Combine(dir, "a.txt"), Path.Combine(dir, "b.txt") });
+                // AuthenticateUser -> GetServerURL (BrowserManage sends the GetServerURL handler) -> GetMachines
+                Dalvonia.GetFilesAndFolders.UserInfo user = new Dalvonia.GetFilesAndFolders.UserInfo { UserName = Email, Password = Password, IsManualLogin = true };
+                GetServerURL url = new GetServerURL();
+                url.SetSettings(Settings.GetInstance());
+                url.OnlineHandlerActionCompleteEvent += x => { XmlDocument d = new XmlDocument(); d.LoadXml(x); user.Server = d.SelectSingleNode("OnlineApi/Response/Message/Region/ServerURL").InnerText; };
+                url.OnlineHandlerErrorEvent += (c, m) => { };
+                url.OnlineHandlerActionProgressEvent += p => { };
+                url.vSendOnlineHandlerRequest(new MachineInfo { AccountEmail = Email, AccountPassWord = Password });
+                Assert.Equal(server.Url, user.Server);
+
+                ManualResetEvent done = new ManualResetEvent(false);
+                QuavaNix.BrowserManage browser = Browser(done);
+                List<QuavaNix.BrowserManage.MachineItem> machines = null;
+                browser.eventListMachineComplete += (m, p) => machines = m;
+                browser.GetMachinesList(user);
+                Assert.True(done.WaitOne(30000));
+                Assert.Equal("RESTOREMACHINE", Assert.Single(machines).MachineGUID);
+
+                DalvoniaErrorCodes refused = DalvoniaErrorCodes.Success;
+                done.Reset();
+                browser = Browser(done);
+                browser.eventMachinesListError += c => refused = c;
+                user.Password = "wrong1";
+                browser.GetMachinesList(user);
+                Assert.True(done.WaitOne(30000));
+                Assert.Equal(DalvoniaErrorCodes.InvalidPassword, refused);
+            }
+        }
+
+        [Fact]
+        public void R2_BrowseShowsTheFolderFilesWithTheDeletedOneAndAFilesVersions()
+        {
+            string dir = NewFolder();
+            string report = Path.Combine(dir, "report.docx"), notes = Path.Combine(dir, "notes.txt");
+            File.WriteAllText(notes, "notes");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                File.WriteAllText(report, "version 1");
+                MachineInfo machine = BackUp(server, new[] { report, notes });
+                File.WriteAllText(report, "version 2, longer");
+                BackUp(server, new[] { report, notes });
+                Delete(server, machine, notes);
+
+                Dalvonia.GetFilesAndFolders.UserInfo user = new Dalvonia.GetFilesAndFolders.UserInfo { UserName = Email, Password = Password, GUID = machine.MachineGUID, Server = server.Url };
+                ManualResetEvent done = new ManualResetEvent(false);
+                QuavaNix.BrowserManage browser = Browser(done);
+                System.Collections.ArrayList files = null;
+                browser.eventListFilesComplete += (f, p, cs) => files = f;
+                browser.GetFilesToView(user, dir, false, false);
+                Assert.True(done.WaitOne(30000));
+                Assert.Equal(new[] { "notes.txt:True", "report.docx:False" },
+                    files.Cast<Files>().Select(f => f.Name + ":" + f.IsDeleted).OrderBy(n => n).ToArray());
+
+                // the Versions dialog's call
+                ListVersions versions = new ListVersions();
+                Settings settings = Settings.GetInstance();
+                settings._Configurations.TempServiceURL = server.Url;
+                versions.SetSettings(settings);
+                versions.FilePath = report;
+                List<RestoreVersionInfo> listed = null;
+                versions.ListVersionsComplete += v => listed = v;
+                versions.OnlineHandlerErrorEvent += (c, m) => { };
+                versions.OnlineHandlerActionProgressEvent += p => { };
+                versions.GetVersions(machine);
+                Assert.Equal(new[] { 1, 2 }, listed.Select(v => v.VersionNumber).OrderBy(n => n).ToArray());
+            }
         }
 
         [Fact]
