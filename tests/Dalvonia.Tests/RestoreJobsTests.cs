@@ -129,26 +129,24 @@ namespace Dalvonia.Tests
         }
 
         /// <summary>
-        /// PopulateFiles' list (ListFilesForDownload), then the download feeder: each file verified, downloaded by
+        /// PopulateFiles (ListFilesForDownload), then the download feeder: each file verified, downloaded by
         /// DownloadHandler and queued for RestoreWorkers' copy (RestoreForm's DownloadComplete); returns the copy results.
         /// </summary>
         private static Dictionary<ulong, bool> Restore(TestServer server, RestoreWorkers worker, params RestoreWorkers.RestoreItemInfo[] items)
         {
             MachineInfo machine = worker.GetMachineInfo();
-            Settings settings = Settings.GetInstance();
-            settings._Configurations.TempServiceURL = server.Url;
-            settings.LoadOnlineSettings(machine.AccountEmail, machine.AccountPassWord, machine.MachineGUID, "", "", "", "");
             Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> files = new Dictionary<string, RestoreWorkers.RestoreMachineItemInfo>();
             files[machine.MachineGUID] = new RestoreWorkers.RestoreMachineItemInfo();
             files[machine.MachineGUID].Items.AddRange(items);
-            ListFilesForDownload lister = new ListFilesForDownload();
-            lister.SetSettings(settings);
-            DalvoniaErrorCodes listed = DalvoniaErrorCodes.CLIENT_EXCEPTION;
-            lister.eventDownloadListFilesComplete += (code, w) => listed = code;
-            lister.eventDownloadListFilesError += code => listed = code;
-            lister.eventDownloadListFilesProgress += count => { };
-            lister.GetFilesList(machine, ref files, worker, false);
-            Assert.Equal(DalvoniaErrorCodes.Success, listed);
+            PopulateFiles populate = new PopulateFiles(worker, false);
+            populate.SetFilesToPopulate(files);
+            populate.SetUserInfo(new GetFilesAndFolders.UserInfo { UserName = machine.AccountEmail, Password = machine.AccountPassWord, GUID = machine.MachineGUID, Server = server.Url });
+            populate.StartPopulating(false);
+            for (int i = 0; i < 300 && populate.IsRunning(); i++)
+                Thread.Sleep(100);
+            Assert.Equal(PopulateFiles.PopulationError.PE_None, populate.GetExitCode().ExitError);
+            worker = populate.GetFinishedWorker();
+            Settings settings = Settings.GetInstance();
 
             Dictionary<ulong, bool> copied = new Dictionary<ulong, bool>();
             worker.eventWorkerCopyComplete += (id, ok, err) => { lock (copied) copied[id] = ok; };
@@ -280,6 +278,17 @@ namespace Dalvonia.Tests
                 Assert.True(Progress > 0);
                 Assert.Equal(data, File.ReadAllBytes(Path.Combine(target, "report.docx")));
                 Assert.Equal("notes", File.ReadAllText(Path.Combine(target, "notes.txt")));
+
+                // a chosen version (the Versions dialog's pick): version 1 after a second backup
+                File.WriteAllText(source, "version 2");
+                BackUp(server, new[] { source, notes });
+                target = NewFolder();
+                worker = Worker(server, machine, RestoreOptions.RestoreLocation.RestoreAlternate, target, dir);
+                worker.IsVersionRestore = true;
+                worker.FileVersion = 1;
+                copied = Restore(server, worker, new RestoreWorkers.RestoreItemInfo { Path = source, Version = 1 });
+                Assert.Equal(new[] { true }, copied.Values);
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(target, "report.docx")));
             }
         }
     }

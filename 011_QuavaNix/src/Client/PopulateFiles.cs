@@ -83,6 +83,7 @@ namespace Dalvonia
                     _dbLister.SetSettings(settings);
                     _dbLister.eventDownloadListFilesComplete += (code, worker) => Complete(worker);
                     _dbLister.eventDownloadListFilesError += code => Error(code, forceCancelPreviousJobs);
+                    _dbLister.eventDownloadListFilesProgress += count => { }; // raised unchecked by the lister
                     _dbLister.GetDBBackupForDownload(info, ref _sqlFiles, _worker, _worker.bIsColdStorageRestore);
                 }
                 else
@@ -92,6 +93,7 @@ namespace Dalvonia
                     _filesLister.ForceResetCSJobs = forceCancelPreviousJobs;
                     _filesLister.eventDownloadListFilesComplete += (code, worker) => Complete(worker);
                     _filesLister.eventDownloadListFilesError += code => Error(code, forceCancelPreviousJobs);
+                    _filesLister.eventDownloadListFilesProgress += count => { }; // raised unchecked by the lister
                     _filesLister.GetFilesList(info, ref _files, _worker, _worker.bIsColdStorageRestore);
                 }
             });
