@@ -166,7 +166,7 @@ namespace LanreNor
         AUTHENTICATIONERR = AuthenticationError,
         AUTHENTICATION_FAILED = AuthenticationError,
         AuthenticationFailed = AuthenticationError,
-        Cloud_ErrorWrongCredentials = AuthenticationError,
+        Cloud_ErrorWrongCredentials = InvalidPassword,
         ERR_AUTHENTICATION = AuthenticationError,
         Cloud_AccountExpired = AccountExpired,
         ERR_ACCOUNT_EXPIRED = AccountExpired,
