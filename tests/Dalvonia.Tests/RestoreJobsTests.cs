@@ -215,7 +215,7 @@ namespace Dalvonia.Tests
                 user.Password = "wrong1";
                 browser.GetMachinesList(user);
                 Assert.True(done.WaitOne(30000));
-                Assert.Equal(DalvoniaErrorCodes.InvalidPassword, refused);
+                Assert.Equal(DalvoniaErrorCodes.Cloud_ErrorWrongCredentials, refused); // the window shows its authentication error
             }
         }
 
