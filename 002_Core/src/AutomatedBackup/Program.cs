@@ -77,6 +77,11 @@ namespace Dalvonia
             oScheduler.SendMessageEvent += (sMessage) =>
             {
             };
+            oScheduler._SendBackupProgress += (oProgressInfo) => { };
+            oScheduler._SendUIStatus += (oBackupStatus) => { };
+            oScheduler._SendSQLUIStatus += (oBackupStatus) => { };
+            oScheduler._actionComplete += (enumErrorCode, msg) => { };
+            oScheduler._actionError += (enumErrorCode, msg) => { };
 
             oScheduler.InitializeAndStartBackup(ScanType.Reset, true);
 
