@@ -16,7 +16,7 @@ namespace Dalvonia
 {
     static class Program
     {
-        private static AutoResetEvent SocketMessageRecieved;
+        private static Semaphore SocketMessageRecieved;
         private static Queue<ActionType> qIncommingUIEvents;
         public static Logger ologger;
         public static GlobalSettings oSettings;
@@ -46,7 +46,7 @@ namespace Dalvonia
             ologger.LogToFile("Processor Type: " + Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER"));
 
             qIncommingUIEvents = new Queue<ActionType>();
-            SocketMessageRecieved = new AutoResetEvent(false);
+            SocketMessageRecieved = new Semaphore(0, int.MaxValue);
             SocketClient oSocketClient = new SocketClient();
             oSocketClient.ServerMessageRecievedEvent += oSocketClient_ServerMessageRecievedEvent;
             oSocketClient.ServerDisconectedEvent += oSocketClient_ServerDisconectedEvent;
@@ -135,7 +135,7 @@ namespace Dalvonia
                 {
                     qIncommingUIEvents.Enqueue(oXmlProtocolHandler.enumReturnedActionType);
                 }
-                SocketMessageRecieved.Set();
+                SocketMessageRecieved.Release();
             }
         }
     }
