@@ -71,6 +71,10 @@ namespace Dalvonia
             {
                 oFirstRunHandler.bGetGroupPolicy();
                 oFirstRunHandler.bGetUserInfo();
+                MachineInfo oMachineInfo = new MachineInfo();
+                oMachineInfo.bloadMachineInfoFromDisk();
+                Settings.GetInstance().LoadOnlineSettings(oMachineInfo.AccountEmail, oMachineInfo.AccountPassWord, oMachineInfo.MachineGUID,
+                    oMachineInfo.MachineName, oMachineInfo.SystemAccount, oMachineInfo.EncryptionPassWord);
             }
 
             oScheduler = new BackupScheduler();
