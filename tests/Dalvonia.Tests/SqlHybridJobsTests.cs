@@ -46,9 +46,11 @@ namespace Dalvonia.Tests
             string folder = NewFolder();
             Settings settings = Settings.GetInstance();
             bool hybrid = settings._Configurations.EnbaleHybridBackup;
-            string hybridFolder = settings._Configurations.HybridBackupFolder;
+            string hybridFolder = settings._Configurations.HybridBackupFolder, hybridDB = settings._DalvoniaPaths.HybridDBPath, password = settings._OnlineSettings.EncryptionPassword;
             settings._Configurations.EnbaleHybridBackup = true;
             settings._Configurations.HybridBackupFolder = Path.Combine(folder, "hybrid");
+            settings._DalvoniaPaths.HybridDBPath = Path.Combine(folder, "Hybrid.db");
+            settings._OnlineSettings.EncryptionPassword = "h1-secret";
             try
             {
                 string source = Path.Combine(folder, "report.txt");
@@ -66,16 +68,17 @@ namespace Dalvonia.Tests
 
                 string copy = manager.ApplyHybridBackup(uploaded, source, false);
 
-                Assert.Equal(manager.GetHybridPath(source, flags), copy);
                 Assert.True(File.Exists(copy));
                 Assert.NotEqual(File.ReadAllBytes(source), File.ReadAllBytes(copy));
                 RestoreWorkers worker = new RestoreWorkers();
+                worker.Options.sHybridLocation = settings._Configurations.HybridBackupFolder;
+                Assert.Equal(copy, worker.GetHybridPath(new RestoreFileInfoItem { FilePath = source, Flags = (FileFlags.FlagsNumbers)flags }));
                 RestoreCopyManager restore = new RestoreCopyManager(worker);
                 restore.eventCopyProgress += (id, total, done) => { };
                 RestoreCopyManager.CopyFileInfo item = new RestoreCopyManager.CopyFileInfo
                 {
                     FileSource = copy, FileDestination = Path.Combine(folder, "restored.txt"), IsCompressed = true, IsEncrypted = true,
-                    EncryptionPassword = settings._OnlineSettings.EncryptionPassword, TotalSize = (ulong)new FileInfo(source).Length
+                    EncryptionPassword = "h1-secret", TotalSize = (ulong)new FileInfo(source).Length
                 };
                 RestoreErrors error = RestoreErrors.None;
                 Assert.True(restore.CopyFile(ref item, ref error));
@@ -86,6 +89,8 @@ namespace Dalvonia.Tests
             {
                 settings._Configurations.EnbaleHybridBackup = hybrid;
                 settings._Configurations.HybridBackupFolder = hybridFolder;
+                settings._DalvoniaPaths.HybridDBPath = hybridDB;
+                settings._OnlineSettings.EncryptionPassword = password;
             }
         }
 
