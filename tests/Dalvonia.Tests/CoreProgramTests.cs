@@ -7,6 +7,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Dalvonia.Tests
@@ -38,7 +39,9 @@ namespace Dalvonia.Tests
             core.BeginOutputReadLine();
             try
             {
-                using (TcpClient client = ui.AcceptTcpClient())
+                Task<TcpClient> accept = ui.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(60000), "DalvoniaCore.exe did not connect to the UI's port");
+                using (TcpClient client = accept.Result)
                 {
                     StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
                     writer.WriteLine("pause");
