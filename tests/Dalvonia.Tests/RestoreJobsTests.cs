@@ -1,0 +1,295 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using BririRo;
+using Dalvonia.BackupManager;
+using Dalvonia.CommonTypes;
+using Dalvonia.DataXMlHandler;
+using Dalvonia.OnlineHandler;
+using LanreNor;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    /// <summary>
+    /// The restore window's jobs (R1-R4) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
+    /// ListFilesForDownload, the download feeder's DownloadHandler and RestoreWorkers' copy), against bin/DalvoniaServer.exe
+    /// holding a machine backed up through the client's own path (compressed and encrypted by the engine's compressor,
+    /// uploaded by DalvoniaOnlineManager).
+    /// </summary>
+    [Collection(TestServer.Collection)]
+    public class RestoreJobsTests
+    {
+        private const string Email = "restore@example.com", Password = "secret1", EncryptionPassword = "pässword";
+
+        private static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "restorejobs_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Signs up and activates a machine, then backs the files up as the engine does: compressed and encrypted into the cache, uploaded from there.</summary>
+        private static MachineInfo BackUp(TestServer server, string[] files)
+        {
+            MachineInfo machine = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = "RESTOREMACHINE" };
+            Signup signup = new Signup();
+            signup.OnlineHandlerActionCompleteEvent += x => { };
+            signup.OnlineHandlerErrorEvent += (c, m) => { };
+            signup.OnlineHandlerActionProgressEvent += p => { };
+            signup.vSendOnlineHandlerRequest(machine);
+
+            string cache = NewFolder();
+            for (int i = 0; i < files.Length; i++)
+            {
+                FileCompressor compressor = new FileCompressor();
+                XmlDocument settings = new XmlDocument();
+                settings.LoadXml("<Root><Settings><CopyBufferSize>65536</CopyBufferSize><DestinationFolderPath>" + cache +
+                    "</DestinationFolderPath><IsEncrypted>True</IsEncrypted><EncryptionPassWord>" + EncryptionPassword + "</EncryptionPassWord></Settings></Root>");
+                compressor.bSetSettings(settings);
+                compressor.DicStreamingRulesExtensionsTypes = new Dictionary<FilesExtensionsTypes, FilesExtensions>();
+                compressor.FileProcessingCompletedEvent += (f, code, bl) => { };
+                bool bAborted;
+                compressor.vProcessFile(new FileInfo(files[i]), "c" + i, true, out bAborted);
+            }
+
+            DalvoniaOnlineManager manager = new DalvoniaOnlineManager();
+            ManualResetEvent done = new ManualResetEvent(false);
+            // as the engine does, an uploaded cache file and its GSXml leave the cache
+            manager.UploadMultiFilesComplete += (uploaded, codes) =>
+            {
+                foreach (string file in Directory.GetFiles(cache))
+                    File.Delete(file);
+                done.Set();
+            };
+            manager.ErrorOccurred += (c, m) => done.Set();
+            manager.UploadProgress += (f, t, n, c, b, i, v) => { };
+            new Thread(() => manager.vPrepareActions(new[] { SettingsAction(server, machine),
+                Action("<Action type='Upload' id='1'><UploadDirectory>" + cache + "</UploadDirectory></Action>") }, false)) { IsBackground = true }.Start();
+            Assert.True(done.WaitOne(30000));
+            return machine;
+        }
+
+        private static XmlDocument SettingsAction(TestServer server, MachineInfo machine)
+        {
+            return Action("<Action type='Settings' id='1'><Global><MaxTransfer>1</MaxTransfer><TempDir>" + NewFolder() + "</TempDir>"
+                + "<ChunkSize>1048576</ChunkSize><MaxDownloadFileSize>1048576</MaxDownloadFileSize><MaxDownloadedFilesPerGroup>10</MaxDownloadedFilesPerGroup>"
+                + "<MaxUploadFileSize>1048576</MaxUploadFileSize><MaxUploadedFilesPerGroup>10</MaxUploadedFilesPerGroup><MinUpdateRate>0</MinUpdateRate>"
+                + "<MaxNameLength>0</MaxNameLength><LongPathFolder>long</LongPathFolder><MergeFolder>merge</MergeFolder><Throttle>False</Throttle></Global>"
+                + "<Client Name='XSPManager'><ServerPageName>" + server.Url + "</ServerPageName><Username>" + Email + "</Username><Password>" + Password + "</Password>"
+                + "<GUID>" + machine.MachineGUID + "</GUID><MachineName>pc</MachineName></Client></Action>");
+        }
+
+        /// <summary>The backup deletes a file removed from the machine: the online manager's delete action.</summary>
+        private static void Delete(TestServer server, MachineInfo machine, string file)
+        {
+            DalvoniaOnlineManager manager = new DalvoniaOnlineManager();
+            manager.DeleteFilesComplete += d => { };
+            manager.vPrepareActions(new[] { SettingsAction(server, machine), Action("<Action type='delete' id='4'><Path FileHash='h'>" + file + "</Path></Action>") });
+        }
+
+        private static QuavaNix.BrowserManage Browser(ManualResetEvent done)
+        {
+            QuavaNix.BrowserManage browser = new QuavaNix.BrowserManage();
+            browser.eventListMachineComplete += (m, p) => done.Set();
+            browser.eventMachinesListError += c => done.Set();
+            browser.eventListFilesComplete += (f, p, cs) => done.Set();
+            browser.eventListFilesError += c => done.Set();
+            return browser;
+        }
+
+        private static XmlDocument Action(string sXml)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<OnlineApi><GUID></GUID>" + sXml + "</OnlineApi>");
+            return doc;
+        }
+
+        private static long Progress;
+
+        /// <summary>The restore window's worker for the chosen options (RestoreForm's restore button).</summary>
+        private static RestoreWorkers Worker(TestServer server, MachineInfo machine, RestoreOptions.RestoreLocation location, string target, string parent)
+        {
+            RestoreOptions options = new RestoreOptions();
+            options.RL = location;
+            options.RO = RestoreOptions.ReplaceOptions.AlwaysReplace;
+            options.sAlternativeLocation = target;
+            options.sCurrentViewParentPath = parent;
+            options.sDownloadCacheFolder = NewFolder() + "/";
+            RestoreWorkers worker = new RestoreWorkers();
+            worker.Options = options;
+            worker.SetMachineInfo(machine);
+            worker.TempServer = server.Url;
+            worker.IsCustomEncrypted = true;
+            worker.EncryptionPassword = EncryptionPassword;
+            return worker;
+        }
+
+        /// <summary>
+        /// PopulateFiles (ListFilesForDownload), then the download feeder: each file verified, downloaded by
+        /// DownloadHandler and queued for RestoreWorkers' copy (RestoreForm's DownloadComplete); returns the copy results.
+        /// </summary>
+        private static Dictionary<ulong, bool> Restore(TestServer server, RestoreWorkers worker, params RestoreWorkers.RestoreItemInfo[] items)
+        {
+            MachineInfo machine = worker.GetMachineInfo();
+            Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> files = new Dictionary<string, RestoreWorkers.RestoreMachineItemInfo>();
+            files[machine.MachineGUID] = new RestoreWorkers.RestoreMachineItemInfo();
+            files[machine.MachineGUID].Items.AddRange(items);
+            PopulateFiles populate = new PopulateFiles(worker, false);
+            populate.SetFilesToPopulate(files);
+            populate.SetUserInfo(new GetFilesAndFolders.UserInfo { UserName = machine.AccountEmail, Password = machine.AccountPassWord, GUID = machine.MachineGUID, Server = server.Url });
+            populate.StartPopulating(false);
+            for (int i = 0; i < 300 && populate.IsRunning(); i++)
+                Thread.Sleep(100);
+            Assert.Equal(PopulateFiles.PopulationError.PE_None, populate.GetExitCode().ExitError);
+            worker = populate.GetFinishedWorker();
+            Settings settings = Settings.GetInstance();
+
+            Dictionary<ulong, bool> copied = new Dictionary<ulong, bool>();
+            worker.eventWorkerCopyComplete += (id, ok, err) => { lock (copied) copied[id] = ok; };
+            worker.eventWorkerCopyProgress += (id, total, done) => Progress += (long)done;
+            List<RestoreWorkers.DownloadFileInfo> downloads = new List<RestoreWorkers.DownloadFileInfo>();
+            foreach (ulong id in worker.GetRestoreListKeys())
+            {
+                RestoreFileInfoItem item = worker.GetItemInRestoreListByID(id);
+                if (worker.VerifyFileDownload(ref item, false) != RestoreWorkers.DownloadVerificationError.None)
+                    continue;
+                item.TempCacheLocation = worker.Options.sDownloadCacheFolder + id;
+                worker.AddOrUpdateItemInRestoreList(id, item, true);
+                downloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = id, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
+            }
+            DownloadHandler downloader = new DownloadHandler();
+            downloader.IsRestore = true;
+            downloader.SetSettings(settings);
+            downloader.eventDownloadComplete += (code, id, error, bNeedCopy) =>
+            {
+                RestoreWorkers.CopyItem copy = new RestoreWorkers.CopyItem(true);
+                copy.RestoreItem = worker.GetItemInRestoreListByID(id);
+                worker.AddItemToCopyQueue(copy);
+            };
+            downloader.eventDownloadProgress += (f, t, n, c, b, i) => { };
+            downloader.eventDownloadError += code => { };
+            Thread download = new Thread(() => downloader.DoDownload(machine, downloads)) { IsBackground = true };
+            download.Start();
+            for (int i = 0; i < 300 && copied.Count < downloads.Count; i++)
+                Thread.Sleep(100);
+            downloader.vDownloadAbort(true);
+            worker.AbortWorker();
+            return copied;
+        }
+
+        [Fact]
+        public void R1_SignInFindsTheServerThenListsTheBackedUpMachineAndAWrongPasswordIsRefused()
+        {
+            string dir = NewFolder();
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(dir, "b.txt"), "b");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                BackUp(server, new[] { Path.Combine(dir, "a.txt"), Path.Combine(dir, "b.txt") });
+                // AuthenticateUser -> GetServerURL (BrowserManage sends the GetServerURL handler) -> GetMachines
+                Dalvonia.GetFilesAndFolders.UserInfo user = new Dalvonia.GetFilesAndFolders.UserInfo { UserName = Email, Password = Password, IsManualLogin = true };
+                GetServerURL url = new GetServerURL();
+                url.SetSettings(Settings.GetInstance());
+                url.OnlineHandlerActionCompleteEvent += x => { XmlDocument d = new XmlDocument(); d.LoadXml(x); user.Server = d.SelectSingleNode("OnlineApi/Response/Message/Region/ServerURL").InnerText; };
+                url.OnlineHandlerErrorEvent += (c, m) => { };
+                url.OnlineHandlerActionProgressEvent += p => { };
+                url.vSendOnlineHandlerRequest(new MachineInfo { AccountEmail = Email, AccountPassWord = Password });
+                Assert.Equal(server.Url, user.Server);
+
+                ManualResetEvent done = new ManualResetEvent(false);
+                QuavaNix.BrowserManage browser = Browser(done);
+                List<QuavaNix.BrowserManage.MachineItem> machines = null;
+                browser.eventListMachineComplete += (m, p) => machines = m;
+                browser.GetMachinesList(user);
+                Assert.True(done.WaitOne(30000));
+                Assert.Equal("RESTOREMACHINE", Assert.Single(machines).MachineGUID);
+
+                DalvoniaErrorCodes refused = DalvoniaErrorCodes.Success;
+                done.Reset();
+                browser = Browser(done);
+                browser.eventMachinesListError += c => refused = c;
+                user.Password = "wrong1";
+                browser.GetMachinesList(user);
+                Assert.True(done.WaitOne(30000));
+                Assert.Equal(DalvoniaErrorCodes.InvalidPassword, refused);
+            }
+        }
+
+        [Fact]
+        public void R2_BrowseShowsTheFolderFilesWithTheDeletedOneAndAFilesVersions()
+        {
+            string dir = NewFolder();
+            string report = Path.Combine(dir, "report.docx"), notes = Path.Combine(dir, "notes.txt");
+            File.WriteAllText(notes, "notes");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                File.WriteAllText(report, "version 1");
+                MachineInfo machine = BackUp(server, new[] { report, notes });
+                File.WriteAllText(report, "version 2, longer");
+                BackUp(server, new[] { report, notes });
+                Delete(server, machine, notes);
+
+                Dalvonia.GetFilesAndFolders.UserInfo user = new Dalvonia.GetFilesAndFolders.UserInfo { UserName = Email, Password = Password, GUID = machine.MachineGUID, Server = server.Url };
+                ManualResetEvent done = new ManualResetEvent(false);
+                QuavaNix.BrowserManage browser = Browser(done);
+                System.Collections.ArrayList files = null;
+                browser.eventListFilesComplete += (f, p, cs) => files = f;
+                browser.GetFilesToView(user, dir, false, false);
+                Assert.True(done.WaitOne(30000));
+                Assert.Equal(new[] { "notes.txt:True", "report.docx:False" },
+                    files.Cast<Files>().Select(f => f.Name + ":" + f.IsDeleted).OrderBy(n => n).ToArray());
+
+                // the Versions dialog's call
+                ListVersions versions = new ListVersions();
+                Settings settings = Settings.GetInstance();
+                settings._Configurations.TempServiceURL = server.Url;
+                versions.SetSettings(settings);
+                versions.FilePath = report;
+                List<RestoreVersionInfo> listed = null;
+                versions.ListVersionsComplete += v => listed = v;
+                versions.OnlineHandlerErrorEvent += (c, m) => { };
+                versions.OnlineHandlerActionProgressEvent += p => { };
+                versions.GetVersions(machine);
+                Assert.Equal(new[] { 1, 2 }, listed.Select(v => v.VersionNumber).OrderBy(n => n).ToArray());
+            }
+        }
+
+        [Fact]
+        public void R3_SelectedFilesAreRestoredToAnotherFolderWithTheirBackedUpBytes()
+        {
+            string dir = NewFolder();
+            byte[] data = new byte[200000];
+            new Random(1).NextBytes(data);
+            string source = Path.Combine(dir, "report.docx"), notes = Path.Combine(dir, "notes.txt");
+            File.WriteAllBytes(source, data);
+            File.WriteAllText(notes, "notes");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                MachineInfo machine = BackUp(server, new[] { source, notes });
+                string target = NewFolder();
+                RestoreWorkers worker = Worker(server, machine, RestoreOptions.RestoreLocation.RestoreAlternate, target, dir);
+                Dictionary<ulong, bool> copied = Restore(server, worker, new RestoreWorkers.RestoreItemInfo { Path = source, Version = -1 },
+                    new RestoreWorkers.RestoreItemInfo { Path = notes, Version = -1 });
+                Assert.Equal(new[] { true, true }, copied.Values);
+                Assert.True(Progress > 0);
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(target, "report.docx")));
+                Assert.Equal("notes", File.ReadAllText(Path.Combine(target, "notes.txt")));
+
+                // a chosen version (the Versions dialog's pick): version 1 after a second backup
+                File.WriteAllText(source, "version 2");
+                BackUp(server, new[] { source, notes });
+                target = NewFolder();
+                worker = Worker(server, machine, RestoreOptions.RestoreLocation.RestoreAlternate, target, dir);
+                worker.IsVersionRestore = true;
+                worker.FileVersion = 1;
+                copied = Restore(server, worker, new RestoreWorkers.RestoreItemInfo { Path = source, Version = 1 });
+                Assert.Equal(new[] { true }, copied.Values);
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(target, "report.docx")));
+            }
+        }
+    }
+}
