@@ -16,7 +16,7 @@ namespace Dalvonia
 {
     static class Program
     {
-        private static AutoResetEvent SocketMessageRecieved;
+        private static Semaphore SocketMessageRecieved;
         private static Queue<ActionType> qIncommingUIEvents;
         public static Logger ologger;
         public static GlobalSettings oSettings;
@@ -46,7 +46,7 @@ namespace Dalvonia
             ologger.LogToFile("Processor Type: " + Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER"));
 
             qIncommingUIEvents = new Queue<ActionType>();
-            SocketMessageRecieved = new AutoResetEvent(false);
+            SocketMessageRecieved = new Semaphore(0, int.MaxValue);
             SocketClient oSocketClient = new SocketClient();
             oSocketClient.ServerMessageRecievedEvent += oSocketClient_ServerMessageRecievedEvent;
             oSocketClient.ServerDisconectedEvent += oSocketClient_ServerDisconectedEvent;
@@ -71,12 +71,21 @@ namespace Dalvonia
             {
                 oFirstRunHandler.bGetGroupPolicy();
                 oFirstRunHandler.bGetUserInfo();
+                MachineInfo oMachineInfo = new MachineInfo();
+                oMachineInfo.bloadMachineInfoFromDisk();
+                Settings.GetInstance().LoadOnlineSettings(oMachineInfo.AccountEmail, oMachineInfo.AccountPassWord, oMachineInfo.MachineGUID,
+                    oMachineInfo.MachineName, oMachineInfo.SystemAccount, oMachineInfo.EncryptionPassWord);
             }
 
             oScheduler = new BackupScheduler();
             oScheduler.SendMessageEvent += (sMessage) =>
             {
             };
+            oScheduler._SendBackupProgress += (oProgressInfo) => { };
+            oScheduler._SendUIStatus += (oBackupStatus) => { };
+            oScheduler._SendSQLUIStatus += (oBackupStatus) => { };
+            oScheduler._actionComplete += (enumErrorCode, msg) => { };
+            oScheduler._actionError += (enumErrorCode, msg) => { };
 
             oScheduler.InitializeAndStartBackup(ScanType.Reset, true);
 
@@ -130,7 +139,7 @@ namespace Dalvonia
                 {
                     qIncommingUIEvents.Enqueue(oXmlProtocolHandler.enumReturnedActionType);
                 }
-                SocketMessageRecieved.Set();
+                SocketMessageRecieved.Release();
             }
         }
     }
