@@ -15,7 +15,7 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// The restore window's jobs (R1-R4) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
+    /// The restore window's jobs R1-R3 (R4, cold storage, is not run: see README) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
     /// ListFilesForDownload, the download feeder's DownloadHandler and RestoreWorkers' copy), against bin/DalvoniaServer.exe
     /// holding a machine backed up through the client's own path (compressed and encrypted by the engine's compressor,
     /// uploaded by DalvoniaOnlineManager).
@@ -25,6 +25,7 @@ namespace Dalvonia.Tests
     {
         private const string Email = "restore@example.com", Password = "secret1", EncryptionPassword = "pässword";
 
+        // lower case: the online manager lower-cases the cache folder's path when it uploads
         private static string NewFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "restorejobs_" + Guid.NewGuid().ToString("N"));
