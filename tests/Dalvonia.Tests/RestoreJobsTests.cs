@@ -24,6 +24,7 @@ namespace Dalvonia.Tests
     public class RestoreJobsTests
     {
         private const string Email = "restore@example.com", Password = "secret1", EncryptionPassword = "pässword";
+        private const string MachineGUID = "5e1f0c2a9b8d4e7fa3c6b2d1e0f49a87"; // 32 characters, as the window takes a machine's GUID
 
         // lower case: the online manager lower-cases the cache folder's path when it uploads
         private static string NewFolder()
@@ -36,7 +37,7 @@ namespace Dalvonia.Tests
         /// <summary>Signs up and activates a machine, then backs the files up as the engine does: compressed and encrypted into the cache, uploaded from there.</summary>
         private static MachineInfo BackUp(TestServer server, string[] files)
         {
-            MachineInfo machine = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = "RESTOREMACHINE" };
+            MachineInfo machine = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = MachineGUID };
             Signup signup = new Signup();
             signup.OnlineHandlerActionCompleteEvent += x => { };
             signup.OnlineHandlerErrorEvent += (c, m) => { };
@@ -207,7 +208,7 @@ namespace Dalvonia.Tests
                 browser.eventListMachineComplete += (m, p) => machines = m;
                 browser.GetMachinesList(user);
                 Assert.True(done.WaitOne(30000));
-                Assert.Equal("RESTOREMACHINE", Assert.Single(machines).MachineGUID);
+                Assert.Equal(MachineGUID, Assert.Single(machines).MachineGUID);
 
                 DalvoniaErrorCodes refused = DalvoniaErrorCodes.Success;
                 done.Reset();
