@@ -1,5 +1,4 @@
 // QuavaNix.exe (built before the tests, see Dalvonia.Tests.csproj) hosts its backup end here on a free port.
-#if BACKUP_CLIENT
 using System;
 using System.IO;
 using System.Net;
@@ -69,4 +68,3 @@ namespace Dalvonia.Tests
         }
     }
 }
-#endif

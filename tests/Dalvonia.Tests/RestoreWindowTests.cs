@@ -1,6 +1,3 @@
-// Compiled when QuavaNix.exe builds (it waits for the engine closure: see README.md, "Restore window");
-// Dalvonia.Tests.csproj then defines RESTORE_UI.
-#if RESTORE_UI
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -41,4 +38,3 @@ namespace Dalvonia.Tests
         }
     }
 }
-#endif
