@@ -1,6 +1,3 @@
-// Compiled when DalvoniaCore.exe is in the build (it waits for the engine closure: see build/DalvoniaCore/DalvoniaCore.csproj);
-// Dalvonia.Tests.csproj then defines DALVONIA_CORE.
-#if DALVONIA_CORE
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -86,4 +83,3 @@ namespace Dalvonia.Tests
         }
     }
 }
-#endif
