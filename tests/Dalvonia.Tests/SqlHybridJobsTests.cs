@@ -37,6 +37,8 @@ namespace Dalvonia.Tests
         private static BackupManager.BackupManager NewBackupManager()
         {
             BackupList list = new BackupList();
+            if (!File.Exists(CoreStaticMembers.oSettings.PolicyXMLFilePath)) // as an activated machine holds it
+                File.WriteAllText(CoreStaticMembers.oSettings.PolicyXMLFilePath, "<Policy />");
             return new BackupManager.BackupManager(new DataXMLHandler(CoreStaticMembers.oSettings.PolicyXMLFilePath, list), list);
         }
 
