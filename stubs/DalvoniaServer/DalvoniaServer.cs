@@ -21,7 +21,7 @@
 //   PutFullFiles/UploadThumbs: body = files XML (FilesXMLLength bytes) + the contents one after the other; answer
 //   <Files><File>code</File>...</Files>. PutChunkedFile/PutCSEFile/PutData/SendLogs/UploadSQLBackupFiles: body = chunk,
 //   headers fileName (base64 UTF-8 path), chunkOffset, isLast. CheckDeDuplication/AddPendingFiles: files XML, answer
-//   <Files><File>0 (held) | 2021 (not held)</File>...</Files>. NewFolder: answer <Folders><Folder>0</Folder>...</Folders>.
+//   <Files><File>2020 (held) | 2021 (not held)</File>...</Files>. NewFolder: answer <Folders><Folder>0</Folder>...</Folders>.
 //   Delete (marks deleted) / Remove: <Files><File>path</File></Files>. Rename: <Files><File Path="" NewPath="" /></Files>.
 //   DownloadMultipleFile: <Files><File><Source/><Destination/></File></Files>; answer = descriptor XML
 //   <Files><File><fileDestination/><fileSize/><offset/><errorCode/></File></Files>, "\n\n", then the contents.
@@ -50,7 +50,7 @@ namespace Dalvonia.Server
     public class DalvoniaServer
     {
         private const int InvalidUsername = 2006, InvalidPassword = 2007, MachineGUIDNotSent = 2013, DeletedMachine = 2015,
-            InternalException = 2017, DedupNotExist = 2021, NotFound = 2027, InvalidActionHeader = 2029, UsedEmail = 2035;
+            InternalException = 2017, DedupExist = 2020, DedupNotExist = 2021, NotFound = 2027, InvalidActionHeader = 2029, UsedEmail = 2035;
 
         private class ServerError : Exception
         {
@@ -525,7 +525,7 @@ namespace Dalvonia.Server
                 XmlElement file = FileEntry(machine, FilePath(node), false);
                 XmlElement last = file == null ? null : Latest(file);
                 string hash = Field(node, "fileHash", "FileHash");
-                codes.Add(last != null && !string.IsNullOrEmpty(hash) && last.GetAttribute("Hash") == hash ? "0" : DedupNotExist.ToString());
+                codes.Add(last != null && !string.IsNullOrEmpty(hash) && last.GetAttribute("Hash") == hash ? DedupExist.ToString() : DedupNotExist.ToString());
             }
             return codes;
         }

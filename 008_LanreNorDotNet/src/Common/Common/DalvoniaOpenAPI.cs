@@ -206,7 +206,7 @@ namespace LanreNor
         GenismSoftError = InternalException,
         DeDupCheckFailed = DedupError,
         CheckDedupFileNotFound = DedupNotExist,
-        NewDeduplication = DedupNotExist,
+        NewDeduplication = DedupExist,
         ZEC_UPLOAD_ID_NOT_FOUND = UploadIDNotExists,
         SQLOnlineManagerErr_OMReturnedFailedStatus = OperationFailed,
         ERR_ACCOUNT_NOT_AUTHORIZED = AuthorizationError,
