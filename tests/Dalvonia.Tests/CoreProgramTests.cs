@@ -17,13 +17,12 @@ namespace Dalvonia.Tests
         public void PauseAndResumeLinesFromTheUiReachTheSchedulerAndClosingTheUiEndsTheCore()
         {
             string home = Path.Combine(Path.GetTempPath(), "dalv-core-" + Guid.NewGuid().ToString("N"));
-            string dataRoot = Path.Combine(home, ".config", "Zenmevio", "Dalvonia");
-            Directory.CreateDirectory(Path.Combine(dataRoot, "Job"));
-            // no server answers here: activation fails and the backup starts with the policy and rules of an earlier run
+            string dataRoot = Path.Combine(home, ".config", "zenmevio", "dalvonia");
+            Directory.CreateDirectory(Path.Combine(dataRoot, "job"));
+            // no server answers here: activation fails and the backup starts with the policy of an earlier run
             File.WriteAllText(Path.Combine(dataRoot, "config.xml"), "<Settings><OnlineServiceURL>http://127.0.0.1:" + FreePort() + "/</OnlineServiceURL></Settings>");
-            File.WriteAllText(Path.Combine(dataRoot, "Job", "Policy.xml"), "<Policy />");
-            File.WriteAllText(Path.Combine(dataRoot, "Job", "Rules.xml"), "<Rulesxml><Root><StreamRules /></Root></Rulesxml>");
-            string log = Path.Combine(dataRoot, "Logs", "MainLog.txt");
+            File.WriteAllText(Path.Combine(dataRoot, "job", "Policy.xml"), "<Policy />");
+            string log = Path.Combine(dataRoot, "logs", "MainLog.txt");
 
             TcpListener ui = new TcpListener(IPAddress.Loopback, 0);
             ui.Start();

@@ -31,13 +31,14 @@ namespace Dalvonia.Tests
         [Fact]
         public void CofEmptiesTheCachesOfTheDataFolderAndLeavesTheOthers()
         {
-            string data = Path.Combine(_users, "me", ".config", _brand.CompanyName, _brand.ProductName);
-            Touch(data, "BackupCache", "sub", "f");
-            Touch(data, "DeDupTemp", "f");
-            Touch(data, "ThumbsCache", "f");
-            string kept = Touch(data, "Job", "Data.xml");
+            // the data root's names are lower-case under Mono (Settings.UpdatePaths)
+            string data = Path.Combine(_users, "me", ".config", _brand.CompanyName.ToLowerInvariant(), _brand.ProductName.ToLowerInvariant());
+            Touch(data, "backupcache", "sub", "f");
+            Touch(data, "deduptemp", "f");
+            Touch(data, "thumbscache", "f");
+            string kept = Touch(data, "job", "Data.xml");
             Run("-cof");
-            foreach (string cache in new[] { "BackupCache", "DeDupTemp", "ThumbsCache" })
+            foreach (string cache in new[] { "backupcache", "deduptemp", "thumbscache" })
                 Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(data, cache)));
             Assert.True(File.Exists(kept));
         }

@@ -15,7 +15,7 @@ namespace Dalvonia.Tests
         {
             string bin = Path.GetDirectoryName(typeof(RestoreWindowTests).Assembly.Location);
             string root = Path.Combine(Path.GetTempPath(), "quavanix-" + Guid.NewGuid().ToString("N"));
-            string log = Path.Combine(root, "Zenmevio", "Dalvonia", "Logs", "MainLog.txt");
+            string log = Path.Combine(root, "zenmevio", "dalvonia", "logs", "MainLog.txt");
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "QuavaNix.exe") + "\"") { UseShellExecute = false };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = root;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");

@@ -6,6 +6,8 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Xml.Serialization;
 using Dalvonia;
+using Xceed.Zip;
+using Xceed.Zip.ReaderWriter;
 using STATSTG = System.Runtime.InteropServices.ComTypes.STATSTG;
 
 namespace Timeline.Online.Classes
@@ -118,14 +120,15 @@ namespace Timeline.Online.Classes
     }
 
     /// <summary>
-    /// Compresses a file on the fly into oCompressedOutputStream, from which the uploader takes chunks.
+    /// Zips a file on the fly into oCompressedOutputStream, from which the uploader takes chunks: one item, as the backup
+    /// cache's files (FileCompressor), encrypted (WinZip AES 256) with the encryption password when the file's flags say so.
     /// The compressed bytes not yet uploaded and the state are kept in the online temp folder
     /// (hash_Remaing.dat, hash_CompressedFileInfo.xml) so an interrupted upload resumes.
     /// </summary>
     public class OntheflyZipStreamXceedClass
     {
-        public MemoryStream oCompressedOutputStream = new MemoryStream();
-        private DeflateStream _compressor;
+        public MemoryStream oCompressedOutputStream = new CompressedOutputStream();
+        private ZipWriter _compressor;
         private readonly string _sFileName;
         private readonly bool _bEncrypted;
 
@@ -133,7 +136,19 @@ namespace Timeline.Online.Classes
         {
             _bEncrypted = bEncrypted;
             _sFileName = sFileName;
-            _compressor = new DeflateStream(oCompressedOutputStream, CompressionLevel.Optimal, true);
+            ZipItemLocalHeader header = new ZipItemLocalHeader();
+            header.CompressionLevel = Xceed.Compression.CompressionLevel.Normal;
+            header.CompressionMethod = Xceed.Compression.CompressionMethod.Deflated;
+            header.FileName = "\\" + Path.GetFileName(sFileName ?? "");
+            string sPassword = Settings.GetInstance()._OnlineSettings.EncryptionPassword;
+            if (bEncrypted && !string.IsNullOrEmpty(sPassword))
+            {
+                header.EncryptionMethod = EncryptionMethod.WinZipAes256;
+                header.EncryptionPassword = sPassword;
+            }
+            _compressor = new ZipWriter(oCompressedOutputStream, true);
+            _compressor.DefaultPasswordTextEncoding = System.Text.Encoding.UTF8;
+            _compressor.WriteItemLocalHeader(header);
         }
 
         private static string sStatePath(string sFilePath, string sSuffix)
@@ -143,13 +158,12 @@ namespace Timeline.Online.Classes
 
         public void vCompress(byte[] buffer, int nCount)
         {
-            _compressor.Write(buffer, 0, nCount);
-            _compressor.Flush();
+            _compressor.WriteItemData(buffer, 0, nCount);
         }
 
         public void vCloseCompressedStream()
         {
-            _compressor.Dispose();
+            _compressor.CloseZipFile();
         }
 
         public void oReadRemaingFromDisk(string sFilePath, out CompressedFileInfo oInfo)
@@ -189,6 +203,19 @@ namespace Timeline.Online.Classes
         {
             _compressor.Dispose();
             oCompressedOutputStream.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The compressed bytes not yet uploaded. The uploader sets the length of all the file's compressed bytes (the chunks
+    /// sent and those kept), and -1 once compression ends: a length past the bytes kept leaves them as they are.
+    /// </summary>
+    public class CompressedOutputStream : MemoryStream
+    {
+        public override void SetLength(long value)
+        {
+            if (value >= 0 && value <= Length)
+                base.SetLength(value);
         }
     }
 

@@ -125,11 +125,20 @@ namespace Dalvonia
         // every path under the data root ({DATA}), its Job folder ({JOB}) or the programs' folder ({ROOT}), as Settings.xml lists them
         public void UpdatePaths()
         {
-            string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), _brandingVars.CompanyName, _brandingVars.ProductName);
+            // the engine lower-cases the paths of its cache files (Windows' file names ignore case), so where they don't (Mono)
+            // the folders under the application-data folder have lower-case names
+            bool lower = Path.DirectorySeparatorChar == '/';
+            string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), lower ? (_brandingVars.CompanyName + "/" + _brandingVars.ProductName).ToLowerInvariant() : Path.Combine(_brandingVars.CompanyName, _brandingVars.ProductName));
             object paths = new DalvoniaPaths();
             foreach (XmlElement e in _appDoc.SelectNodes("/Settings/Paths/*"))
             {
-                string value = e.InnerText.Replace("{DATA}", data).Replace("{JOB}", Path.Combine(data, "Job"))
+                string text = e.InnerText;
+                if (lower && (text.StartsWith("{DATA}") || text.StartsWith("{JOB}")))
+                {
+                    int folders = e.GetAttribute("dir") == "1" ? text.Length : text.LastIndexOf('/'); // a file keeps its name
+                    text = text.Substring(0, folders).ToLowerInvariant().Replace("{data}", "{DATA}").Replace("{job}", "{JOB}") + text.Substring(folders);
+                }
+                string value = text.Replace("{DATA}", data).Replace("{JOB}", Path.Combine(data, lower ? "job" : "Job"))
                     .Replace("{ROOT}", AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + "/").Replace('/', Path.DirectorySeparatorChar);
                 typeof(DalvoniaPaths).GetField(e.Name).SetValue(paths, value);
                 if (e.GetAttribute("dir") == "1")

@@ -270,6 +270,8 @@ namespace Dalvonia.FirstRunHandler
                     }
                     
                     Settings.SaveXml(oPolicyXML, CoreStaticMembers.oSettings.PolicyXMLFilePath);
+                    if (!File.Exists(CoreStaticMembers.oSettings.SmartSelectionsFilePath))
+                        File.Copy(Settings.GetInstance()._DalvoniaPaths.RootDirectory + "SmartSelection.xml", CoreStaticMembers.oSettings.SmartSelectionsFilePath);
 
                     oOnlineHandler.vCreateLockFile(sGroupPolicyLockFileName);
 

@@ -70,11 +70,11 @@ namespace BririRo
                             else if (errorCode[i] == DalvoniaErrorCodes.RemovalCancelledByUser)
                             {
                                 sbErrorFilesBuilder.Append(string.Format(XmlTemplates.CheckDeDuplicationFailed, string.IsNullOrEmpty(oFile.CallBackPath) ? sEncodeBase64(filesName[i].Replace("|DeDup", "")) : sEncodeBase64(oFile.CallBackPath), sEncodeBase64(oFile.FileName.Replace("|DeDup", "")), sEncodeBase64(oFile.FileSource.Replace("|DeDup", "")), Convert.ToInt32(errorCode[i]), sArrFilesIDz[i]));
-                                if (File.Exists(oFile.FileName + ".GSxml"))
+                                if (File.Exists(oFile.FileName + ".gsxml"))
                                 {
                                     if (!File.Exists(oFile.FileName + "._GSxml"))
                                     {
-                                        File.Move(oFile.FileName + ".GSxml", oFile.FileName + "._GSxml");
+                                        File.Move(oFile.FileName + ".gsxml", oFile.FileName + "._GSxml");
                                     }
                                 }
                                 else
@@ -86,7 +86,7 @@ namespace BririRo
                             else
                             {
                                 sbErrorFilesBuilder.Append(string.Format(XmlTemplates.CheckDeDuplicationFailed, string.IsNullOrEmpty(oFile.CallBackPath) ? sEncodeBase64(filesName[i].Replace("|DeDup", "")) : sEncodeBase64(oFile.CallBackPath), sEncodeBase64(oFile.FileName.Replace("|DeDup", "")), sEncodeBase64(oFile.FileSource.Replace("|DeDup", "")), Convert.ToInt32(errorCode[i]), sArrFilesIDz[i]));
-                                File.Delete(oFile.FileName + ".GSxml");
+                                File.Delete(oFile.FileName + ".gsxml");
                             }
                         }
                         else

@@ -298,7 +298,7 @@ namespace LanreNor
         ZEC_FILE_MODIFIED = 4076,
         ZEC_INTERNAL_LOCAL_ERROR_IN_READING_FILE = 4077,
         UploadManagerUploadRequested = 4078,
-        RemovalCancelledByUser = 4079,
+        RemovalCancelledByUser = DedupNotExist,
         NoNetworkConnection = 4080,
         NO_NETWORK_CONNECTION = NoNetworkConnection,
         NoNetWorkConnection = NoNetworkConnection,
