@@ -10,12 +10,14 @@
 //                 the answers of Activate/GetUserInfo (root/...) and GetMachinePolicy. Nothing else about plans is told.
 //   index.xml     machines (made by Activate), their files, folders and versions; written by the server.
 //   blobs/        the uploaded content of each version (blobs/<id>); GET /download/<id> returns it (File@URL).
+//   Cold-storage restore jobs are kept in index.xml under their machine: <ColdJob ID Started Aborted><File ID .../>.
 //
 // Every request (POST, or GET for GetChunkOfFile) names its operation in the "Action" header.
 // Metafunctions (the handlers' ClientXml, sent by the plugin's GeneralSOAPFunction): the body is
 //   <Root><Settings><Action>Name</Action>...</Settings></Root> (or an OnlineApi document holding it); the function is
 //   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email and AccountPassWord|Password, plain.
-//   Answer: headers errorCode/errorMessage; the body is the XML the handlers read under OnlineApi/Response/Message.
+//   Answer: headers errorCode/errorMessage; the body is the XML the handlers read under OnlineApi/Response/Message
+//   (one element, or several side by side: DownloadMultipleCold answers JobID and Files).
 // Storage (XSPManager): headers Email|userName, Password|passWord (plain, or as the plugin's SH1: hex SHA-1 of
 //   lower-case Email + hex SHA-1 of the password + TimeStamp), TimeStamp|timeStamp, MachineGUID|GUID (made by Activate).
 //   PutFullFiles/UploadThumbs: body = files XML (FilesXMLLength bytes) + the contents one after the other; answer
@@ -253,6 +255,13 @@ namespace Dalvonia.Server
                 case "Rename":
                     Apply(function, Machine(account, guid), s.SelectSingleNode("Files"));
                     return "";
+                case "DownloadMultipleCold":
+                    return DownloadMultipleCold(Machine(account, guid), s);
+                case "StartRestoreCold":
+                case "ListCompletedCold":
+                case "AbortJob":
+                case "AbortFiles":
+                    return ColdJobAction(function, ColdJob(Machine(account, guid), Field(s, "JobID"), false), s);
             }
             // Reports and other calls whose answer the handlers don't read: nothing in the data to answer with.
             return "";
@@ -427,6 +436,65 @@ namespace Dalvonia.Server
                         + Attr("V_Number", chosen.GetAttribute("V_Number")) + " />");
             }
             return Page(items, Number(s, "Index"), Number(s, "Limit"));
+        }
+
+        // A cold-storage restore: the files Download would list become a cold job of the machine (JobID -1 makes a new
+        // one); the answer gives the job's ID beside the files, each with its ID in the job and no URL yet.
+        private string DownloadMultipleCold(XmlElement machine, XmlElement s)
+        {
+            XmlElement job = ColdJob(machine, Field(s, "JobID"), true);
+            XmlDocument listed = new XmlDocument();
+            listed.LoadXml(Download(machine, s, false));
+            foreach (XmlElement file in listed.DocumentElement.SelectNodes("File"))
+            {
+                job.SetAttribute("LastFileID", (int.Parse(job.GetAttribute("LastFileID")) + 1).ToString());
+                file.SetAttribute("ID", job.GetAttribute("LastFileID"));
+                job.AppendChild(_index.ImportNode(file, false));
+                file.RemoveAttribute("URL");
+            }
+            Save();
+            return "<JobID>" + job.GetAttribute("ID") + "</JobID>" + listed.DocumentElement.OuterXml;
+        }
+
+        private XmlElement ColdJob(XmlElement machine, string id, bool create)
+        {
+            foreach (XmlElement job in machine.SelectNodes("ColdJob"))
+                if (job.GetAttribute("ID") == id && !job.HasAttribute("Aborted"))
+                    return job;
+            if (!create || (id ?? "-1") != "-1")
+                throw new ServerError(NotFound, "No such cold storage job");
+            XmlElement created = (XmlElement)machine.AppendChild(_index.CreateElement("ColdJob"));
+            created.SetAttribute("ID", (_index.SelectNodes("//ColdJob").Count).ToString());
+            created.SetAttribute("LastFileID", "0");
+            return created;
+        }
+
+        // StartRestoreCold drops the Skip files and starts the job (its files are then out of cold storage);
+        // ListCompletedCold drops the files the client confirms (FileIDs) and lists the rest of a started job;
+        // AbortFiles drops the Files, AbortJob the whole job. IDs are separated by '|'.
+        private string ColdJobAction(string function, XmlElement job, XmlElement s)
+        {
+            List<string> ids = new List<string>((Field(s, function == "StartRestoreCold" ? "Skip" : function == "AbortFiles" ? "Files" : "FileIDs") ?? "").Split('|'));
+            foreach (XmlElement file in new List<XmlNode>(job.SelectNodes("File").Cast<XmlNode>()))
+                if (function == "AbortJob" || ids.Contains(file.GetAttribute("ID")))
+                    job.RemoveChild(file);
+            if (function == "AbortJob")
+                job.SetAttribute("Aborted", "1");
+            if (function == "StartRestoreCold")
+                job.SetAttribute("Started", "1");
+            Save();
+            if (function != "ListCompletedCold")
+                return "";
+            StringBuilder sb = new StringBuilder("<Files" + Attr("IsThereMore", job.HasAttribute("Started") ? "false" : "true") + ">");
+            foreach (XmlElement file in job.SelectNodes("File"))
+            {
+                string url = file.GetAttribute("URL");
+                if (job.HasAttribute("Started"))
+                    sb.Append("<File" + Attr("ID", file.GetAttribute("ID")) + Attr("Path", file.GetAttribute("Path")) + Attr("URL", url) + Attr("Flag", file.GetAttribute("Flag"))
+                        + Attr("Status", File.Exists(BlobPath(url.Substring(url.LastIndexOf('/') + 1))) ? "1" : "2") + Attr("Start", "0")
+                        + Attr("End", Math.Max(0, long.Parse(file.GetAttribute("C_Size")) - 1).ToString()) + " />");
+            }
+            return sb.Append("</Files>").ToString();
         }
 
         private static bool Wanted(string path, List<string> wanted, bool isHash)

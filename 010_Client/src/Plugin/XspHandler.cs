@@ -294,7 +294,7 @@ namespace Timeline.Online
         /// <summary>
         /// A MetaFunction: POSTs the client XML (Root/Settings/Action names the function) to the server page,
         /// with the function in the Action header. The answer: errorCode from the errorCode header, sMessage the body's
-        /// XML (or, without a body, the errorMessage header), sMeta the function's name.
+        /// XML elements (or, without a body, the errorMessage header), sMeta the function's name.
         /// </summary>
         public override bool GeneralSOAPFunction(string sClientXML, out DalvoniaErrorCodes errorCode, out string sMessage, out string sMeta)
         {
@@ -329,8 +329,8 @@ namespace Timeline.Online
                 if (sBody.Trim() != string.Empty)
                 {
                     XmlDocument xResult = new XmlDocument();
-                    xResult.LoadXml(sBody);
-                    sMessage = xResult.DocumentElement.OuterXml;
+                    xResult.LoadXml("<Message>" + System.Text.RegularExpressions.Regex.Replace(sBody, @"^\s*<\?xml[^>]*\?>", "") + "</Message>");
+                    sMessage = xResult.DocumentElement.InnerXml;
                 }
             }
             catch (Exception ex)

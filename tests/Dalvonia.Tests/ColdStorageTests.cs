@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using BririRo;
+using Dalvonia.BackupManager;
+using Dalvonia.CommonTypes;
+using Dalvonia.DataXMlHandler;
+using LanreNor;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    /// <summary>
+    /// Cold storage: R4 (the restore window's cold-storage restore: the job made by ListFilesForDownload, the list check of
+    /// ColdStorageListCompleteHandler, AbortCSJobHandler, AbortCSFilesHandler) against bin/DalvoniaServer.exe holding a
+    /// machine backed up through DalvoniaOnlineManager; the cold job kept on disk (CSDBManager); the data selection's
+    /// cold-storage folders (ColdStorageValidator).
+    /// </summary>
+    [Collection(TestServer.Collection)]
+    public class ColdStorageTests
+    {
+        private const string Email = "cold@example.com", Password = "secret1";
+        private const string MachineGUID = "0c4f1d2e3b5a46978a1b2c3d4e5f6a7b";
+
+        // lower case: the online manager lower-cases the cache folder's path when it uploads
+        private static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "coldstorage_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        private static XmlDocument Action(string sXml)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<OnlineApi><GUID></GUID>" + sXml + "</OnlineApi>");
+            return doc;
+        }
+
+        /// <summary>Signs up and activates a machine, then backs the files up as the engine does: compressed into the cache, uploaded from there.</summary>
+        private static MachineInfo BackUp(TestServer server, params string[] files)
+        {
+            MachineInfo machine = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = MachineGUID };
+            Signup signup = new Signup();
+            signup.OnlineHandlerActionCompleteEvent += x => { };
+            signup.OnlineHandlerErrorEvent += (c, m) => { };
+            signup.OnlineHandlerActionProgressEvent += p => { };
+            signup.vSendOnlineHandlerRequest(machine);
+
+            string cache = NewFolder();
+            for (int i = 0; i < files.Length; i++)
+            {
+                FileCompressor compressor = new FileCompressor();
+                XmlDocument settings = new XmlDocument();
+                settings.LoadXml("<Root><Settings><CopyBufferSize>65536</CopyBufferSize><DestinationFolderPath>" + cache + "</DestinationFolderPath></Settings></Root>");
+                compressor.bSetSettings(settings);
+                compressor.DicStreamingRulesExtensionsTypes = new Dictionary<FilesExtensionsTypes, FilesExtensions>();
+                compressor.FileProcessingCompletedEvent += (f, code, bl) => { };
+                bool bAborted;
+                compressor.vProcessFile(new FileInfo(files[i]), "c" + i, true, out bAborted);
+            }
+            DalvoniaOnlineManager manager = new DalvoniaOnlineManager();
+            ManualResetEvent done = new ManualResetEvent(false);
+            manager.UploadMultiFilesComplete += (uploaded, codes) => done.Set();
+            manager.ErrorOccurred += (c, m) => done.Set();
+            manager.UploadProgress += (f, t, n, c, b, i, v) => { };
+            XmlDocument settingsAction = Action("<Action type='Settings' id='1'><Global><MaxTransfer>1</MaxTransfer><TempDir>" + NewFolder() + "</TempDir>"
+                + "<ChunkSize>1048576</ChunkSize><MaxDownloadFileSize>1048576</MaxDownloadFileSize><MaxDownloadedFilesPerGroup>10</MaxDownloadedFilesPerGroup><MaxUploadFileSize>1048576</MaxUploadFileSize><MaxUploadedFilesPerGroup>10</MaxUploadedFilesPerGroup><MinUpdateRate>0</MinUpdateRate>"
+                + "<MaxNameLength>0</MaxNameLength><LongPathFolder>long</LongPathFolder><MergeFolder>merge</MergeFolder><Throttle>False</Throttle></Global>"
+                + "<Client Name='XSPManager'><ServerPageName>" + server.Url + "</ServerPageName><Username>" + Email + "</Username><Password>" + Password + "</Password>"
+                + "<GUID>" + MachineGUID + "</GUID><MachineName>pc</MachineName></Client></Action>");
+            new Thread(() => manager.vPrepareActions(new[] { settingsAction,
+                Action("<Action type='Upload' id='1'><UploadDirectory>" + cache + "</UploadDirectory></Action>") }, false)) { IsBackground = true }.Start();
+            Assert.True(done.WaitOne(30000));
+            return machine;
+        }
+
+        /// <summary>The restore window's worker for a cold-storage restore to another folder.</summary>
+        private static RestoreWorkers ColdWorker(TestServer server, MachineInfo machine)
+        {
+            RestoreWorkers worker = new RestoreWorkers();
+            worker.Options.RL = RestoreOptions.RestoreLocation.RestoreAlternate;
+            worker.Options.RO = RestoreOptions.ReplaceOptions.AlwaysReplace;
+            worker.Options.sAlternativeLocation = NewFolder();
+            worker.Options.sDownloadCacheFolder = NewFolder() + "/";
+            worker.SetMachineInfo(machine);
+            worker.TempServer = server.Url;
+            worker.bIsColdStorageRestore = true;
+            return worker;
+        }
+
+        /// <summary>PopulateFiles' ListFilesForDownload: DownloadMultipleCold lists the files into a cold job, StartRestoreCold starts it.</summary>
+        private static RestoreWorkers Populate(TestServer server, RestoreWorkers worker, params string[] files)
+        {
+            MachineInfo machine = worker.GetMachineInfo();
+            worker.Options.sCurrentViewParentPath = Path.GetDirectoryName(files[0]);
+            Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> items = new Dictionary<string, RestoreWorkers.RestoreMachineItemInfo>();
+            items[machine.MachineGUID] = new RestoreWorkers.RestoreMachineItemInfo();
+            items[machine.MachineGUID].Items.AddRange(files.Select(f => new RestoreWorkers.RestoreItemInfo { Path = f, Version = -1 }));
+            PopulateFiles populate = new PopulateFiles(worker, false);
+            populate.SetFilesToPopulate(items);
+            populate.SetUserInfo(new GetFilesAndFolders.UserInfo { UserName = machine.AccountEmail, Password = machine.AccountPassWord, GUID = machine.MachineGUID, Server = server.Url });
+            populate.StartPopulating(false);
+            for (int i = 0; i < 300 && populate.IsRunning(); i++)
+                Thread.Sleep(100);
+            Assert.Equal(PopulateFiles.PopulationError.PE_None, populate.GetExitCode().ExitError);
+            return populate.GetFinishedWorker();
+        }
+
+        /// <summary>The restore window's list check (SendColdStorageListCheckRequest), confirming the IDs it got last time.</summary>
+        private static ColdStorageListCompleteHandler ListCompleted(RestoreWorkers worker, string job, Dictionary<string, List<int>> confirmed)
+        {
+            ColdStorageListCompleteHandler list = new ColdStorageListCompleteHandler();
+            list.SetSettings(Settings.GetInstance());
+            list.SetWorker(worker);
+            list.SetLastReceivedIDs(confirmed);
+            list.vSendOnlineHandlerRequest(worker.GetMachineInfo(), job);
+            return list;
+        }
+
+        private static ulong Key(RestoreWorkers worker, string name)
+        {
+            return worker.GetRestoreListKeys().Single(k => worker.GetItemInRestoreListByID(k).FilePath.EndsWith(name));
+        }
+
+        [Fact]
+        public void R4_AColdRestoreIsAJobWhoseReadyFileIsListedWithItsURLUntilTheJobIsAborted()
+        {
+            string dir = NewFolder();
+            string file = Path.Combine(dir, "archive.txt"), other = Path.Combine(dir, "other.txt");
+            File.WriteAllText(file, "kept in cold storage");
+            File.WriteAllText(other, "not restored");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                RestoreWorkers worker = Populate(server, ColdWorker(server, BackUp(server, file, other)), file);
+                KeyValuePair<string, string> job = Assert.Single(worker.sColdStorageJobIDs);
+                Assert.Equal(MachineGUID, job.Value);
+
+                ColdStorageListCompleteHandler list = ListCompleted(worker, job.Key, new Dictionary<string, List<int>>());
+                Assert.Equal(DalvoniaErrorCodes.Success, list.GetLastError());
+                Assert.Equal(new[] { Key(worker, "archive.txt") }, list.GetSuccessKeys());
+                Assert.StartsWith(server.Url + "download/", worker.GetItemInRestoreListByID(Key(worker, "archive.txt")).DownloadURL);
+
+                // the window's AbortCSJob: the server drops the job, a later list check of it fails
+                AbortCSJobHandler abort = new AbortCSJobHandler();
+                abort.SetSettings(Settings.GetInstance());
+                abort.SetWorker(worker);
+                DalvoniaErrorCodes aborted = DalvoniaErrorCodes.InternalException;
+                abort.eventAbortCSJobComplete += c => aborted = c;
+                abort.eventAbortCSJobError += c => aborted = c;
+                abort.vSendOnlineHandlerRequest(worker.GetMachineInfo(), job.Key, job.Value);
+                Assert.Equal(DalvoniaErrorCodes.Success, aborted);
+                Assert.NotEqual(DalvoniaErrorCodes.Success, ListCompleted(worker, job.Key, new Dictionary<string, List<int>>()).GetLastError());
+            }
+        }
+
+        [Fact]
+        public void R4_AnAbortedFileIsNoLongerListedAndConfirmedFilesLeaveNothingMore()
+        {
+            string dir = NewFolder();
+            string a = Path.Combine(dir, "a.txt"), b = Path.Combine(dir, "b.txt");
+            File.WriteAllText(a, "a");
+            File.WriteAllText(b, "b");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                RestoreWorkers worker = Populate(server, ColdWorker(server, BackUp(server, a, b)), a, b);
+                string job = Assert.Single(worker.sColdStorageJobIDs).Key;
+                Assert.Equal(2, ListCompleted(worker, job, new Dictionary<string, List<int>>()).GetSuccessKeys().Count);
+
+                AbortCSFilesHandler abortFiles = new AbortCSFilesHandler();
+                abortFiles.SetSettings(Settings.GetInstance());
+                abortFiles.SetWorker(worker);
+                abortFiles.SetFiles(new List<ulong> { worker.GetItemInRestoreListByID(Key(worker, "a.txt")).CSFileID });
+                abortFiles.vSendOnlineHandlerRequest(worker.GetMachineInfo(), job);
+                Assert.Equal(AbortCSFilesHandler.AbortFilesResult.AbortSucess, abortFiles.GetAbortResult());
+
+                ColdStorageListCompleteHandler list = ListCompleted(worker, job, new Dictionary<string, List<int>>());
+                Assert.Equal(new[] { Key(worker, "b.txt") }, list.GetSuccessKeys());
+                // the window confirms what it got: nothing is left and the server has no more (the window ends the restore)
+                list = ListCompleted(worker, job, list.GetLastCSIDs());
+                Assert.Empty(list.GetSuccessKeys());
+                Assert.False(list.IsAnyDataReceived);
+                Assert.False(list.IsThereMore());
+            }
+        }
+
+        [Fact]
+        public void AColdRestoreJobIsKeptOnDiskAndReadBackToContinueIt()
+        {
+            string dir = NewFolder();
+            string file = Path.Combine(dir, "archive.txt"), other = Path.Combine(dir, "other.txt");
+            File.WriteAllText(file, "kept in cold storage");
+            File.WriteAllText(other, "not restored");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                // the window's InitCSDB, then the population writes each listed file into CSRestore.db
+                RestoreWorkers worker = ColdWorker(server, BackUp(server, file, other));
+                Assert.True(worker.InitCSRestoreJob(true));
+                Assert.True(worker.InitCSRestoreDBForWriting());
+                worker = Populate(server, worker, file);
+                Assert.True(worker.CreateCSRestoreJobXml());
+                worker.ForceCommitAllPendingTransactions(false);
+
+                RestoreWorkers resumed = new RestoreWorkers();
+                resumed.bIsColdStorageRestore = true;
+                resumed.DBFileInfoProgressCbk = count => { };
+                Assert.True(resumed.LoadCSReastoreInfoFromXml());
+                Assert.True(resumed.InitCSRestoreJob(false));
+                Assert.True(resumed.ReadFileInfoFromDB());
+                Assert.Equal(worker.sColdStorageJobIDs, resumed.sColdStorageJobIDs);
+                ulong key = Key(worker, "archive.txt");
+                Assert.Equal(new[] { key }, resumed.GetRestoreListKeys());
+                Assert.Equal(worker.GetItemInRestoreListByID(key).FilePath, resumed.GetItemInRestoreListByID(key).FilePath);
+            }
+        }
+
+        [Fact]
+        public void AFileUnderAColdStorageFolderIsColdUnlessAPlainItemTakesItOrThePlanHasNoColdStorage()
+        {
+            string dir = NewFolder();
+            string archive = Path.Combine(dir, "archive");
+            Directory.CreateDirectory(archive);
+            File.WriteAllText(Path.Combine(archive, "keep.txt"), "k");
+            Settings settings = Settings.GetInstance();
+            int storageType = settings._Configurations.StorageType;
+            try
+            {
+                foreach (int type in new[] { (int)StorageType.InstantAndColdStorage, (int)StorageType.InstantStorage })
+                {
+                    // the data selection as the settings write it: the archive folder cold, one of its files plain
+                    settings._Configurations.StorageType = type;
+                    XmlDocument doc = new XmlDocument();
+                    XmlElement items = (XmlElement)doc.AppendChild(doc.CreateElement("Data"));
+                    new SingleRuleItem(archive, false, DalvoniaDataManager.DalvoniaData.Data_FilesFolders, isColdStorage: true).WriteToXML(ref items);
+                    new SingleRuleItem(Path.Combine(archive, "keep.txt"), false, DalvoniaDataManager.DalvoniaData.Data_FilesFolders).WriteToXML(ref items);
+                    string data = Path.Combine(dir, "data" + type + ".xml");
+                    doc.Save(data);
+
+                    ColdStorageValidator validator = new ColdStorageValidator(data);
+                    Assert.Equal(type == (int)StorageType.InstantAndColdStorage, validator.IsColdStorageFile(Path.Combine(archive, "old.txt"), false));
+                    Assert.False(validator.IsColdStorageFile(Path.Combine(archive, "keep.txt"), false));
+                    Assert.False(validator.IsColdStorageFile(Path.Combine(dir, "other.txt"), false));
+                }
+            }
+            finally
+            {
+                settings._Configurations.StorageType = storageType;
+            }
+        }
+    }
+}
