@@ -218,6 +218,44 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void ASeededFileIsRecordedInTheSignatureDBAndTakesTheServersFileID()
+        {
+            // the CES job (DalvoniaBackupManager.vStartCESJob): a new seed drive, its signature DB, a file's record from its GSXml
+            string dir = NewFolder(), file = Path.Combine(dir, "seed.txt");
+            File.WriteAllText(file, "seeded");
+            FileCompressor compressor = new FileCompressor();
+            XmlDocument settings = new XmlDocument();
+            settings.LoadXml("<Root><Settings><CopyBufferSize>65536</CopyBufferSize><DestinationFolderPath>" + dir + "</DestinationFolderPath></Settings></Root>");
+            compressor.bSetSettings(settings);
+            compressor.DicStreamingRulesExtensionsTypes = new Dictionary<FilesExtensionsTypes, FilesExtensions>();
+            compressor.FileProcessingCompletedEvent += (f, code, bl) => { };
+            bool bAborted;
+            compressor.vProcessFile(new FileInfo(file), "c0", true, out bAborted);
+
+            if (CoreStaticMembers.ologger == null)
+            {
+                CoreStaticMembers.oSettings = new GlobalSettings();
+                CoreStaticMembers.oSettings.nLoadGlobalSettings("ColdStorageLog.txt");
+                CoreStaticMembers.ologger = new JalteTra.Logger("ColdStorage", CoreStaticMembers.oSettings.logSettings);
+            }
+            CSEHandler handler = CoreStaticMembers.oCSHandler = new CSEHandler();
+            handler.vCreateNewGUID();
+            handler.vGenerateMetaDataForFile(Path.Combine(dir, "c0.txt.gsxml"), "enc-hash", handler.FileSequeceONHD, file, string.Empty);
+            CSEFile seeded = handler.oGetOnlineInfoForCSEFile(file.ToUpperInvariant());
+            Assert.Equal("enc-hash", seeded.sCSEHash);
+            Assert.Equal(1, seeded.lFileSequeceNumber);
+
+            // after the upload the engine records the server's file ID (BackupManager's upload complete)
+            handler.vUpdateFileIDFromServer("42", file);
+            handler.vTerminateSigFileDB();
+            using (System.Data.SQLite.SQLiteConnection db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Settings.GetInstance()._DalvoniaPaths.CESSignTemp + "\\Signature.xml_" + handler.HDGUID))
+            {
+                db.Open();
+                Assert.Equal("42", new System.Data.SQLite.SQLiteCommand("SELECT FileIDFromServer FROM CESFiles", db).ExecuteScalar());
+            }
+        }
+
+        [Fact]
         public void AFileUnderAColdStorageFolderIsColdUnlessAPlainItemTakesItOrThePlanHasNoColdStorage()
         {
             string dir = NewFolder();
