@@ -464,7 +464,7 @@ namespace Dalvonia.Server
             if (!create || (id ?? "-1") != "-1")
                 throw new ServerError(NotFound, "No such cold storage job");
             XmlElement created = (XmlElement)machine.AppendChild(_index.CreateElement("ColdJob"));
-            created.SetAttribute("ID", (_index.SelectNodes("//ColdJob").Count).ToString());
+            created.SetAttribute("ID", _index.SelectNodes("//ColdJob").Count.ToString());
             created.SetAttribute("LastFileID", "0");
             return created;
         }
@@ -485,11 +485,12 @@ namespace Dalvonia.Server
             Save();
             if (function != "ListCompletedCold")
                 return "";
-            StringBuilder sb = new StringBuilder("<Files" + Attr("IsThereMore", job.HasAttribute("Started") ? "false" : "true") + ">");
+            bool started = job.HasAttribute("Started");
+            StringBuilder sb = new StringBuilder("<Files" + Attr("IsThereMore", started ? "false" : "true") + ">");
             foreach (XmlElement file in job.SelectNodes("File"))
             {
                 string url = file.GetAttribute("URL");
-                if (job.HasAttribute("Started"))
+                if (started)
                     sb.Append("<File" + Attr("ID", file.GetAttribute("ID")) + Attr("Path", file.GetAttribute("Path")) + Attr("URL", url) + Attr("Flag", file.GetAttribute("Flag"))
                         + Attr("Status", File.Exists(BlobPath(url.Substring(url.LastIndexOf('/') + 1))) ? "1" : "2") + Attr("Start", "0")
                         + Attr("End", Math.Max(0, long.Parse(file.GetAttribute("C_Size")) - 1).ToString()) + " />");

@@ -40,7 +40,10 @@ namespace Dalvonia.Tests
             return doc;
         }
 
-        /// <summary>Signs up and activates a machine, then backs the files up as the engine does: compressed into the cache, uploaded from there.</summary>
+        /// <summary>
+        /// Signs up and activates a machine, then backs the files up as the engine does: compressed into the cache, uploaded from
+        /// there (at least two files: a single one takes the online manager's single-file path, which under Mono uploads nothing).
+        /// </summary>
         private static MachineInfo BackUp(TestServer server, params string[] files)
         {
             MachineInfo machine = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = MachineGUID };
