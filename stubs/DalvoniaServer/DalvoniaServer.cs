@@ -196,7 +196,7 @@ namespace Dalvonia.Server
 
         private string Meta(string function, XmlElement s)
         {
-            string email = Field(s, "AccountEmail", "Email");
+            string email = Field(s, "AccountEmail", "Email", "Username");
             string password = Field(s, "AccountPassWord", "Password");
             switch (function)
             {
@@ -252,6 +252,23 @@ namespace Dalvonia.Server
                 case "Remove":
                 case "Rename":
                     Apply(function, Machine(account, guid), s.SelectSingleNode("Files"));
+                    return "";
+                case "ResetLogsFlags":
+                case "CMF":
+                    // the logs came / the missing files were listed: the send-logs flags (16, 32, 64) or the missing-files flag (512) go
+                    account.SetAttribute("Flags", (Number(account, "Flags") & (function == "CMF" ? ~512L : ~112L)).ToString());
+                    account.OwnerDocument.Save(Path.Combine(_dataFolder, "accounts.xml"));
+                    return "";
+                case "ListAllFiles":
+                case "LMF":
+                case "GetDeletedFiles":
+                    return MachineFiles(Machine(account, guid), function, s);
+                case "FilesReport":
+                case "FilesReportFailed":
+                case "StatusReport":
+                case "SendMachineStatistics":
+                case "UpdateBackupDate":
+                    Report(Machine(account, guid), function, s);
                     return "";
             }
             // Reports and other calls whose answer the handlers don't read: nothing in the data to answer with.
@@ -427,6 +444,37 @@ namespace Dalvonia.Server
                         + Attr("V_Number", chosen.GetAttribute("V_Number")) + " />");
             }
             return Page(items, Number(s, "Index"), Number(s, "Limit"));
+        }
+
+        // ListAllFiles: the files held (IsColdStorage "True": none, the server holds no cold storage), a page of Limit for each
+        // Index; LMF: the files whose content the server lost; GetDeletedFiles: the files deleted (Flag 8).
+        private string MachineFiles(XmlElement machine, string function, XmlElement s)
+        {
+            List<string> items = new List<string>();
+            foreach (XmlElement file in machine.SelectNodes("File[Version]"))
+            {
+                XmlElement last = Latest(file);
+                bool deleted = (ulong.Parse(file.GetAttribute("Flag")) & 8) != 0;
+                if (function == "GetDeletedFiles" ? deleted : function == "LMF" ? !File.Exists(BlobPath(last.GetAttribute("Blob")))
+                    : !deleted && Field(s, "IsColdStorage") != "True")
+                    items.Add("<File" + Attr("Path", file.GetAttribute("Path")) + Attr("Size", last.GetAttribute("Size")) + Attr("O_Size", last.GetAttribute("O_Size"))
+                        + Attr("M_date", last.GetAttribute("M_Date")) + " />");
+            }
+            long limit = Number(s, "Limit");
+            return Page(items, Number(s, "Index") * limit, limit);
+        }
+
+        // A report or statistics of the machine: the last of each kind is kept (what it tells, without the sign-in fields).
+        private void Report(XmlElement machine, string function, XmlElement s)
+        {
+            XmlElement report = (XmlElement)machine.SelectSingleNode("Report[@Action='" + function + "']") ?? (XmlElement)machine.AppendChild(_index.CreateElement("Report"));
+            report.SetAttribute("Action", function);
+            report.SetAttribute("Date", DateTime.UtcNow.ToFileTimeUtc().ToString());
+            report.InnerXml = "";
+            foreach (XmlNode field in s.ChildNodes)
+                if (!Array.Exists(new string[] { "Action", "AccountEmail", "AccountPassWord", "Username", "Password", "GUID" }, name => name == field.Name))
+                    report.AppendChild(_index.ImportNode(field, true));
+            Save();
         }
 
         private static bool Wanted(string path, List<string> wanted, bool isHash)

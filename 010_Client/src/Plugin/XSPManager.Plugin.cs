@@ -1,3 +1,4 @@
+extern alias dalvonia;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using JalteTra;
@@ -106,10 +107,12 @@ namespace Timeline.Online
 
 namespace LanreNor
 {
-    /// <summary>Win32 calls of the plugin (shlwapi).</summary>
+    /// <summary>Win32 calls of the plugin: shlwapi's SHCreateStreamOnFile is Dalvonia.dll's read stream (SharedWin32.Stream.cs).</summary>
     internal static class SharedWin32
     {
-        [DllImport("shlwapi.dll", EntryPoint = "SHCreateStreamOnFileW", CharSet = CharSet.Unicode, ExactSpelling = true, PreserveSig = false)]
-        public static extern void SHCreateStreamOnFile(string fileName, uint mode, ref IStream stream);
+        public static void SHCreateStreamOnFile(string fileName, uint mode, ref IStream stream)
+        {
+            dalvonia::LanreNor.SharedWin32.SHCreateStreamOnFile(fileName, mode, out stream);
+        }
     }
 }

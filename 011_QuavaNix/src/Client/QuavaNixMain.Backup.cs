@@ -31,6 +31,7 @@ namespace QuavaNix
             try
             {
                 HostBackupClient(ReadBackupPort());
+                new System.Threading.Thread(() => GetUserFlags(false)) { IsBackground = true }.Start();
             }
             catch (Exception ex)
             {
@@ -42,6 +43,7 @@ namespace QuavaNix
         internal static void HostBackupClient(int port)
         {
             _backupManager = new DalvoniaBackupManager();
+            _backupManager._UserUpdateFlagsComplete += OnUserFlags;
             var dispatcher = new EventDispatcher();
             dispatcher.InvokeActionEvent += DispatchBackupRequest;
             dispatcher.GetActionEvent += DispatchBackupRequest;

@@ -100,6 +100,8 @@ namespace Dalvonia
 
         private void InitializeAndSendOnlineReport()
         {
+            _onlineReportThread = new Thread(SendOnlineReport);
+            _onlineReportThread.Start();
         }
 
         /// <summary>
@@ -116,6 +118,13 @@ namespace Dalvonia
 
         private void SendOnlineReport()
         {
+            lock (_backedupFiles)
+                _reportHandler.SetFiles(_tempBackedupList);
+            _reportHandler.SetSettings(Settings.GetInstance());
+            _reportHandler.SetPendingCount(GetPendingCount());
+            MachineInfo mi = new MachineInfo();
+            mi.bloadMachineInfoFromDisk();
+            _reportHandler.vSendOnlineHandlerRequest(mi);
         }
 
         /// <summary>

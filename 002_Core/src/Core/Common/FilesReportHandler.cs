@@ -130,7 +130,7 @@ namespace Dalvonia
                 oBririRo.MetaFunctionCompleteEvent += OnReportSent;
                 oBririRo.ErrorOccurred += OnReportError;
 
-                CreateFilesReportRequest(oMachineInfo);
+                oBririRo.vPrepareActions(new[] { xDocCreateSettingsXMLforOMCall(_thisSettings, false), CreateFilesReportRequest(oMachineInfo) }, true);
             }
             catch (Exception exp)
             {

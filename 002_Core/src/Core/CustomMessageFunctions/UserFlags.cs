@@ -52,6 +52,8 @@ namespace Dalvonia
             bMandatoryUpdate = Convert.ToBoolean(nUserFlags & 0x800);
             bSendADP = Convert.ToBoolean(nUserFlags & 0x1000);
             bIsSendLogsStartBackup = Convert.ToBoolean(nUserFlags & 0x10);
+            bIsSendLogsNoBackup = Convert.ToBoolean(nUserFlags & 0x20);
+            bIsSendLogsAfterDay = Convert.ToBoolean(nUserFlags & 0x40);
 
             bIsStartBackup = Convert.ToBoolean(nUserFlags & 0x2000);
            
