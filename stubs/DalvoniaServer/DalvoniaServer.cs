@@ -16,6 +16,10 @@
 //   <Root><Settings><Action>Name</Action>...</Settings></Root> (or an OnlineApi document holding it); the function is
 //   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email and AccountPassWord|Password, plain.
 //   Answer: headers errorCode/errorMessage; the body is the XML the handlers read under OnlineApi/Response/Message.
+//   ResetLogsFlags / CMF clear the account's send-logs (16, 32, 64) / missing-files (512) Flags. ListAllFiles (page Index of
+//   Limit), LMF and GetDeletedFiles answer <Files IsThereMore=""><File Path Size O_Size M_date/></Files>: the files held, those
+//   whose content is lost, those deleted. FilesReport(Failed), StatusReport, SendMachineStatistics and UpdateBackupDate are
+//   kept on the machine in index.xml as <Report Action="" Date="">(the request's fields)</Report>.
 // Storage (XSPManager): headers Email|userName, Password|passWord (plain, or as the plugin's SH1: hex SHA-1 of
 //   lower-case Email + hex SHA-1 of the password + TimeStamp), TimeStamp|timeStamp, MachineGUID|GUID (made by Activate).
 //   PutFullFiles/UploadThumbs: body = files XML (FilesXMLLength bytes) + the contents one after the other; answer

@@ -1,9 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
 using System.Xml;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
+using Dalvonia.Versioning;
 using LanreNor;
 using QuavaNix;
 using Xunit;
@@ -18,6 +22,16 @@ namespace Dalvonia.Tests
     public class EngineJobsTests
     {
         private const string Email = "jobs@example.com", Password = "secret2";
+
+        public EngineJobsTests()
+        {
+            if (CoreStaticMembers.oSettings == null)
+            {
+                CoreStaticMembers.oSettings = new GlobalSettings();
+                CoreStaticMembers.oSettings.nLoadGlobalSettings("EngineJobsLog.txt");
+                CoreStaticMembers.ologger = new JalteTra.Logger("EngineJobs", CoreStaticMembers.oSettings.logSettings);
+            }
+        }
 
         private static MachineInfo Activate()
         {
@@ -49,6 +63,152 @@ namespace Dalvonia.Tests
                     return found;
             }
             return null;
+        }
+
+        /// <summary>A storage action as XSPManager sends it, e.g. a file put on the server by an earlier backup (PutFullFiles).</summary>
+        private static void Post(TestServer server, MachineInfo machine, string action, string files, string contents = "")
+        {
+            WebClient client = new WebClient();
+            client.Headers["Action"] = action;
+            client.Headers["Email"] = Email;
+            client.Headers["Password"] = Password;
+            client.Headers["MachineGUID"] = machine.MachineGUID;
+            client.Headers["FilesXMLLength"] = Encoding.UTF8.GetByteCount(files).ToString();
+            client.UploadData(server.Url, Encoding.UTF8.GetBytes(files + contents));
+        }
+
+        private static void Hold(TestServer server, MachineInfo machine, string path, DateTime date)
+        {
+            Post(server, machine, "PutFullFiles", "<Files><File Path=\"" + path + "\" Size=\"4\" MDate=\"" + date.ToFileTimeUtc() + "\" /></Files>", "data");
+        }
+
+        /// <summary>A versions DB (as the engine's) holding the paths, each backed up at the date with 4 bytes.</summary>
+        private static VersioningManager Versions(DateTime date, params string[] paths)
+        {
+            string db = Path.Combine(Path.GetTempPath(), "enginejobs_" + Guid.NewGuid().ToString("N") + ".db");
+            DBVersioningManager written = new DBVersioningManager(db, false);
+            foreach (string path in paths)
+                written.AddItem(path, date, 4, 2);
+            written.vTerminateDBVersioningManager();
+            VersioningManager versions = new DBVersioningManager(db, true);
+            versions.DeserializeFrom(db);
+            versions.WaitTillProcessingFinish();
+            return versions;
+        }
+
+        [Fact]
+        public void VerifyDropsFromTheVersionsDBWhatTheServerDoesNotHoldThenConfirms()
+        {
+            using (TestServer server = new TestServer("owner@example.com", "unused"))
+            {
+                MachineInfo machine = Activate();
+                DateTime date = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+                Hold(server, machine, "C/data/kept.txt", date); // the server keeps a Windows path as C/..., the client maps it back
+                VersioningManager versions = Versions(date, "C:/data/kept.txt", "C:/data/gone.txt");
+                VersioningManager engineVersions = CoreStaticMembers.oVersioningManager;
+                CoreStaticMembers.oVersioningManager = versions;
+                Settings.GetInstance()._Configurations.LastSuccessScan = DateTime.Now;
+                try
+                {
+                    DalvoniaBackupManager manager = new DalvoniaBackupManager();
+                    manager.VerifyInit();
+                    Assert.True(versions.IsBackedup("C:/data/kept.txt"));
+                    Assert.False(versions.IsBackedup("C:/data/gone.txt"));
+                    for (int i = 0; i < 300 && manager.IsVerifyBackupRunning(); i++)
+                        Thread.Sleep(100);
+                    Assert.Equal(DateTime.MinValue, Settings.GetInstance()._Configurations.LastSuccessScan); // ConfirmVerify: a full scan next
+                }
+                finally
+                {
+                    CoreStaticMembers.oVersioningManager = engineVersions;
+                    versions.vTerminateDBVersioningManager();
+                }
+            }
+        }
+
+        [Fact]
+        public void MissingFilesAreListedFromTheServerThenConfirmed()
+        {
+            using (TestServer server = new TestServer("owner@example.com", "unused"))
+            {
+                MachineInfo machine = Activate();
+                Hold(server, machine, "C/data/lost.txt", DateTime.UtcNow);
+                File.Delete(Path.Combine(server.DataFolder, "blobs", ((XmlElement)server.Index().SelectSingleNode("//Version")).GetAttribute("Blob")));
+                XmlDocument accounts;
+                Account(server, out accounts).SetAttribute("Flags", "512"); // HasMissingFiles
+                accounts.Save(Path.Combine(server.DataFolder, "accounts.xml"));
+                Settings.GetInstance()._Configurations.LastSuccessScan = DateTime.Now;
+
+                DalvoniaBackupManager manager = new DalvoniaBackupManager();
+                manager.LMFInit();
+                for (int i = 0; i < 300 && manager.IsLMFRunning(); i++)
+                    Thread.Sleep(100);
+
+                Assert.Equal("0", Account(server, out accounts).GetAttribute("Flags"));
+                Assert.Equal(DateTime.MinValue, Settings.GetInstance()._Configurations.LastSuccessScan);
+            }
+        }
+
+        [Fact]
+        public void FilesDeletedOnTheWebComeBackFromTheServer()
+        {
+            using (TestServer server = new TestServer("owner@example.com", "unused"))
+            {
+                MachineInfo machine = Activate();
+                Hold(server, machine, "C/data/kept.txt", DateTime.UtcNow);
+                Hold(server, machine, "C/data/old.txt", DateTime.UtcNow);
+                Post(server, machine, "Delete", "<Files><File>C/data/old.txt</File></Files>");
+                AccountManager account = new AccountManager();
+                string deleted = null;
+                account._actionComplete += (code, values) => deleted = values["DeletedFiles"];
+
+                account.GetDeletedFiles();
+
+                XmlDocument files = new XmlDocument();
+                files.LoadXml(deleted);
+                Assert.Equal("C/data/old.txt", ((XmlElement)Assert.Single(files.SelectNodes("Files/File").Cast<XmlNode>())).GetAttribute("Path"));
+            }
+        }
+
+        [Fact]
+        public void RestoredFilesGoIntoTheSnapshotDBTheEngineReads()
+        {
+            Settings settings = Settings.GetInstance();
+            string dbPath = settings._DalvoniaPaths.DBPath, restored = Path.Combine(Path.GetTempPath(), "enginejobs_" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(restored, "data");
+            settings._DalvoniaPaths.DBPath = restored + ".db";
+            try
+            {
+                RestoreWorkers worker = new RestoreWorkers();
+                worker.DBProgressEvent += percent => { };
+                worker.AddOrUpdateItemInRestoreList(1, new RestoreFileInfoItem { FilePath = "C/data/a.txt", RestoreLocation = restored, ModDate = File.GetLastWriteTimeUtc(restored), FileSizeFlat = 4 });
+
+                Assert.True(worker.CreateBackupDB());
+
+                VersioningManager versions = new DBVersioningManager(settings._DalvoniaPaths.DBPath, true);
+                versions.DeserializeFrom(settings._DalvoniaPaths.DBPath);
+                versions.WaitTillProcessingFinish();
+                Assert.False(versions.IsBackupNeeded(restored));
+                versions.vTerminateDBVersioningManager();
+                worker.AbortWorker();
+            }
+            finally
+            {
+                settings._DalvoniaPaths.DBPath = dbPath;
+            }
+        }
+
+        [Fact]
+        public void PendingDedupChecksOfAnEarlierRunAreDropped()
+        {
+            Directory.CreateDirectory(CoreStaticMembers.oSettings.DeDupTempFolderPath);
+            string stale = Path.Combine(CoreStaticMembers.oSettings.DeDupTempFolderPath, Guid.NewGuid().ToString("N") + "._GSxml");
+            File.WriteAllText(stale, "<GSXml />");
+            string[] names;
+            DalvoniaErrorCodes[] codes;
+
+            Assert.Contains(stale, new PreviousJobRecovery().sArrCheckForPendingCheckDeDupGSXML(out names, out codes));
+            Assert.False(File.Exists(stale));
         }
 
         [Fact]
@@ -94,10 +254,14 @@ namespace Dalvonia.Tests
                 SendMachineStatistics statistics = new SendMachineStatistics();
                 statistics.OnlineHandlerActionCompleteEvent += x => { };
                 statistics.vSendOnlineHandlerRequest(machine);
+                UpdateBackupDate backupDate = new UpdateBackupDate();
+                backupDate.OnlineHandlerActionCompleteEvent += x => { };
+                backupDate.vSendOnlineHandlerRequest(machine);
 
                 Assert.NotNull(WaitFor(server, "Index/Machine/Report[@Action='FilesReport']/Files/File[.='/tmp/report/a.txt']"));
                 Assert.Equal("3", WaitFor(server, "Index/Machine/Report[@Action='StatusReport']/BackupRunCount").InnerText);
                 Assert.Equal("1", WaitFor(server, "Index/Machine/Report[@Action='SendMachineStatistics']/EnableStreaming").InnerText);
+                Assert.NotNull(WaitFor(server, "Index/Machine/Report[@Action='UpdateBackupDate']"));
             }
         }
     }
