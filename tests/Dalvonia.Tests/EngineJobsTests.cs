@@ -240,6 +240,26 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void SendLogsAfterADayWaitsADayFromTheLastForcedSend()
+        {
+            using (TestServer server = new TestServer("owner@example.com", "unused"))
+            {
+                Activate();
+                XmlDocument accounts;
+                Account(server, out accounts).SetAttribute("Flags", "64"); // SendLogsAfterDay
+                accounts.Save(Path.Combine(server.DataFolder, "accounts.xml"));
+                Settings.GetInstance()._Configurations.LastForcedLogsSent = DateTime.Now.AddHours(-23);
+
+                QuavaNixMain.OnUserFlags(64);
+                Assert.Equal("64", Account(server, out accounts).GetAttribute("Flags"));
+
+                Settings.GetInstance()._Configurations.LastForcedLogsSent = DateTime.Now.AddHours(-25);
+                QuavaNixMain.OnUserFlags(64);
+                Assert.Equal("0", Account(server, out accounts).GetAttribute("Flags"));
+            }
+        }
+
+        [Fact]
         public void ReportsAndStatisticsReachTheMachineOnTheServer()
         {
             using (TestServer server = new TestServer("other@example.com", "unused"))
