@@ -16,7 +16,8 @@
 //   <Root><Settings><Action>Name</Action>...</Settings></Root> (or an OnlineApi document holding it); the function is
 //   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email and AccountPassWord|Password, plain.
 //   Answer: headers errorCode/errorMessage; the body is the XML the handlers read under OnlineApi/Response/Message.
-//   ResetLogsFlags / CMF clear the account's send-logs (16, 32, 64) / missing-files (512) Flags. ListAllFiles (page Index of
+//   ResetLogsFlags / CMF clear the account's send-logs (16, 32, 64) / missing-files (512) Flags; SetADP keeps the account's
+//   DeploymentPassword (as sent) and clears its SendADP flag (4096). ListAllFiles (page Index of
 //   Limit), LMF and GetDeletedFiles answer <Files IsThereMore=""><File Path Size O_Size M_date/></Files>: the files held, those
 //   whose content is lost, those deleted. FilesReport(Failed), StatusReport, SendMachineStatistics and UpdateBackupDate are
 //   kept on the machine in index.xml as <Report Action="" Date="">(the request's fields)</Report>.
@@ -256,6 +257,11 @@ namespace Dalvonia.Server
                 case "Remove":
                 case "Rename":
                     Apply(function, Machine(account, guid), s.SelectSingleNode("Files"));
+                    return "";
+                case "SetADP":
+                    account.SetAttribute("DeploymentPassword", Field(s, "DeploymentPassword")); // as sent: RSA-encrypted, base64
+                    account.SetAttribute("Flags", (Number(account, "Flags") & ~4096L).ToString());
+                    account.OwnerDocument.Save(Path.Combine(_dataFolder, "accounts.xml"));
                     return "";
                 case "ResetLogsFlags":
                 case "CMF":

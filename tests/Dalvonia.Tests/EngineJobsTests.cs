@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -256,6 +257,33 @@ namespace Dalvonia.Tests
                 Settings.GetInstance()._Configurations.LastForcedLogsSent = DateTime.Now.AddHours(-25);
                 QuavaNixMain.OnUserFlags(64);
                 Assert.Equal("0", Account(server, out accounts).GetAttribute("Flags"));
+            }
+        }
+
+        [Fact]
+        public void SendADPFlagGetsTheDeploymentPasswordToTheServerEncryptedWithTheDeploymentKey()
+        {
+            using (TestServer server = new TestServer("owner@example.com", "unused"))
+            {
+                Activate();
+                XmlDocument accounts;
+                Account(server, out accounts).SetAttribute("Flags", "4096"); // SendADP
+                accounts.Save(Path.Combine(server.DataFolder, "accounts.xml"));
+                RSACryptoServiceProvider key = new RSACryptoServiceProvider(1024);
+                string dppk = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dppk.enc"); // the installer's public key file
+                Settings.SaveSecureFile(dppk, Settings.GetInstance()._DK, key.ToXmlString(false));
+                try
+                {
+                    QuavaNixMain.OnUserFlags(4096);
+                }
+                finally
+                {
+                    File.Delete(dppk);
+                }
+
+                XmlElement account = Account(server, out accounts);
+                Assert.Equal("0", account.GetAttribute("Flags"));
+                Assert.Equal(Password, Encoding.UTF8.GetString(key.Decrypt(Convert.FromBase64String(account.GetAttribute("DeploymentPassword")), false)));
             }
         }
 

@@ -1,6 +1,7 @@
 // Piece of QuavaNixMain (missing from the first commit): the user flags. They come from the server's GetUserFlags answer
 // (AccountManager, polled every 15 minutes) and from the backup's uploads (DalvoniaBackupManager._UserUpdateFlagsComplete);
-// the flags that ask for the logs send them (ForcedLogsManager), a missing-files flag starts the missing files' listing (LMF).
+// the flags that ask for the logs send them (ForcedLogsManager), SendADP the deployment password (UpdatePassword), a
+// missing-files flag starts the missing files' listing (LMF).
 using System;
 using System.Threading;
 using Dalvonia;
@@ -44,6 +45,13 @@ namespace QuavaNix
                 reset.vSendOnlineHandlerRequest(machine);
                 if (userFlags.IsSendLogsStartBackup && _backupManager != null && _backupManager.IsBackupInitialized())
                     _backupManager.vStartBackupNow();
+            }
+            if (userFlags.IsSendADP) // the server asks for the deployment password: UpdatePassword sends it (SetADP)
+            {
+                UpdatePassword adp = new UpdatePassword();
+                MachineInfo machine = new MachineInfo();
+                machine.bloadMachineInfoFromDisk();
+                adp.vSendOnlineHandlerRequest(machine);
             }
             if (userFlags.IsGlacierReauth && _backupManager != null && !_backupManager.IsLMFRunning())
                 new Thread(_backupManager.LMFInit) { IsBackground = true }.Start();
