@@ -14,7 +14,7 @@
 // Every request (POST, or GET for GetChunkOfFile) names its operation in the "Action" header.
 // Metafunctions (the handlers' ClientXml, sent by the plugin's GeneralSOAPFunction): the body is
 //   <Root><Settings><Action>Name</Action>...</Settings></Root> (or an OnlineApi document holding it); the function is
-//   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email and AccountPassWord|Password, plain.
+//   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email|Username and AccountPassWord|Password, plain.
 //   Answer: headers errorCode/errorMessage; the body is the XML the handlers read under OnlineApi/Response/Message.
 //   ResetLogsFlags / CMF clear the account's send-logs (16, 32, 64) / missing-files (512) Flags; SetADP keeps the account's
 //   DeploymentPassword (as sent) and clears its SendADP flag (4096). ListAllFiles (page Index of
