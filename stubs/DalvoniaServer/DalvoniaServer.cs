@@ -15,9 +15,14 @@
 // Every request (POST, or GET for GetChunkOfFile) names its operation in the "Action" header.
 // Metafunctions (the handlers' ClientXml, sent by the plugin's GeneralSOAPFunction): the body is
 //   <Root><Settings><Action>Name</Action>...</Settings></Root> (or an OnlineApi document holding it); the function is
-//   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email and AccountPassWord|Password, plain.
+//   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email|Username and AccountPassWord|Password, plain.
 //   Answer: headers errorCode/errorMessage; the body is the XML the handlers read under OnlineApi/Response/Message
 //   (one element, or several side by side: DownloadMultipleCold answers JobID and Files).
+//   ResetLogsFlags / CMF clear the account's send-logs (16, 32, 64) / missing-files (512) Flags; SetADP keeps the account's
+//   DeploymentPassword (as sent) and clears its SendADP flag (4096). ListAllFiles (page Index of
+//   Limit), LMF and GetDeletedFiles answer <Files IsThereMore=""><File Path Size O_Size M_date/></Files>: the files held, those
+//   whose content is lost, those deleted. FilesReport(Failed), StatusReport, SendMachineStatistics and UpdateBackupDate are
+//   kept on the machine in index.xml as <Report Action="" Date="">(the request's fields)</Report>.
 // Storage (XSPManager): headers Email|userName, Password|passWord (plain, or as the plugin's SH1: hex SHA-1 of
 //   lower-case Email + hex SHA-1 of the password + TimeStamp), TimeStamp|timeStamp, MachineGUID|GUID (made by Activate).
 //   PutFullFiles/UploadThumbs: body = files XML (FilesXMLLength bytes) + the contents one after the other; answer
@@ -198,7 +203,7 @@ namespace Dalvonia.Server
 
         private string Meta(string function, XmlElement s)
         {
-            string email = Field(s, "AccountEmail", "Email");
+            string email = Field(s, "AccountEmail", "Email", "Username");
             string password = Field(s, "AccountPassWord", "Password");
             switch (function)
             {
@@ -262,6 +267,28 @@ namespace Dalvonia.Server
                 case "AbortJob":
                 case "AbortFiles":
                     return ColdJobAction(function, ColdJob(Machine(account, guid), Field(s, "JobID"), false), s);
+                case "SetADP":
+                    account.SetAttribute("DeploymentPassword", Field(s, "DeploymentPassword")); // as sent: RSA-encrypted, base64
+                    account.SetAttribute("Flags", (Number(account, "Flags") & ~4096L).ToString());
+                    account.OwnerDocument.Save(Path.Combine(_dataFolder, "accounts.xml"));
+                    return "";
+                case "ResetLogsFlags":
+                case "CMF":
+                    // the logs came / the missing files were listed: the send-logs flags (16, 32, 64) or the missing-files flag (512) go
+                    account.SetAttribute("Flags", (Number(account, "Flags") & (function == "CMF" ? ~512L : ~112L)).ToString());
+                    account.OwnerDocument.Save(Path.Combine(_dataFolder, "accounts.xml"));
+                    return "";
+                case "ListAllFiles":
+                case "LMF":
+                case "GetDeletedFiles":
+                    return MachineFiles(Machine(account, guid), function, s);
+                case "FilesReport":
+                case "FilesReportFailed":
+                case "StatusReport":
+                case "SendMachineStatistics":
+                case "UpdateBackupDate":
+                    Report(Machine(account, guid), function, s);
+                    return "";
             }
             // Reports and other calls whose answer the handlers don't read: nothing in the data to answer with.
             return "";
@@ -496,6 +523,37 @@ namespace Dalvonia.Server
                         + Attr("End", Math.Max(0, long.Parse(file.GetAttribute("C_Size")) - 1).ToString()) + " />");
             }
             return sb.Append("</Files>").ToString();
+        }
+
+        // ListAllFiles: the files held (IsColdStorage "True": none, the server holds no cold storage), a page of Limit for each
+        // Index; LMF: the files whose content the server lost; GetDeletedFiles: the files deleted (Flag 8).
+        private string MachineFiles(XmlElement machine, string function, XmlElement s)
+        {
+            List<string> items = new List<string>();
+            foreach (XmlElement file in machine.SelectNodes("File[Version]"))
+            {
+                XmlElement last = Latest(file);
+                bool deleted = (ulong.Parse(file.GetAttribute("Flag")) & 8) != 0;
+                if (function == "GetDeletedFiles" ? deleted : function == "LMF" ? !File.Exists(BlobPath(last.GetAttribute("Blob")))
+                    : !deleted && Field(s, "IsColdStorage") != "True")
+                    items.Add("<File" + Attr("Path", file.GetAttribute("Path")) + Attr("Size", last.GetAttribute("Size")) + Attr("O_Size", last.GetAttribute("O_Size"))
+                        + Attr("M_date", last.GetAttribute("M_Date")) + " />");
+            }
+            long limit = Number(s, "Limit");
+            return Page(items, Number(s, "Index") * limit, limit);
+        }
+
+        // A report or statistics of the machine: the last of each kind is kept (what it tells, without the sign-in fields).
+        private void Report(XmlElement machine, string function, XmlElement s)
+        {
+            XmlElement report = (XmlElement)machine.SelectSingleNode("Report[@Action='" + function + "']") ?? (XmlElement)machine.AppendChild(_index.CreateElement("Report"));
+            report.SetAttribute("Action", function);
+            report.SetAttribute("Date", DateTime.UtcNow.ToFileTimeUtc().ToString());
+            report.InnerXml = "";
+            foreach (XmlNode field in s.ChildNodes)
+                if (!Array.Exists(new string[] { "Action", "AccountEmail", "AccountPassWord", "Username", "Password", "GUID" }, name => name == field.Name))
+                    report.AppendChild(_index.ImportNode(field, true));
+            Save();
         }
 
         private static bool Wanted(string path, List<string> wanted, bool isHash)
