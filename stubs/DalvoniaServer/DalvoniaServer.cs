@@ -29,7 +29,7 @@
 //   <Files><File>code</File>...</Files>. PutChunkedFile/PutCSEFile/PutData/SendLogs/UploadSQLBackupFiles: body = chunk,
 //   headers fileName (base64 UTF-8 path), chunkOffset, isLast. CheckDeDuplication/AddPendingFiles: files XML, answer
 //   <Files><File>2020 (held) | 2021 (not held)</File>...</Files>. NewFolder: answer <Folders><Folder>0</Folder>...</Folders>.
-//   Delete (marks deleted) / Remove: <Files><File>path</File></Files>. Rename: <Files><File Path="" NewPath="" /></Files>.
+//   Delete (marks deleted) / Remove: <Files><File>path (or its hash)</File></Files>. Rename: <Files><File Path="" NewPath="" /></Files>.
 //   DownloadMultipleFile: <Files><File><Source/><Destination/></File></Files>; answer = descriptor XML
 //   <Files><File><fileDestination/><fileSize/><offset/><errorCode/></File></Files>, "\n\n", then the contents.
 //   GetChunkOfFile: headers fileName (base64), chunkOffset, chunkSize; answer header fileSize, body = the chunk.
@@ -680,8 +680,8 @@ namespace Dalvonia.Server
                 foreach (XmlElement file in new List<XmlNode>(machine.SelectNodes("File").Cast<XmlNode>()))
                 {
                     string path = file.GetAttribute("Path");
-                    if (!Under(from, Key(path)) && !string.Equals(from, Key(path), StringComparison.OrdinalIgnoreCase))
-                        continue;
+                    if (!Under(from, Key(path)) && !string.Equals(from, Key(path), StringComparison.OrdinalIgnoreCase) && from != PathHash(path))
+                        continue; // a file is named by its path, or (a purge's Delete) by its path's hash
                     if (action == "Delete")
                         file.SetAttribute("Flag", (ulong.Parse(file.GetAttribute("Flag")) | 8).ToString());
                     else if (action == "Rename")
