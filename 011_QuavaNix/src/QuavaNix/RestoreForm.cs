@@ -534,7 +534,7 @@ namespace Dalvonia
             txtPath = _sCurrentParentPath;
             makeNavButtons();
 
-            if (_CurrentPage == Pages.PageBrowse)
+            if (_CurrentPage == Pages.PageAuth)
             {
                 if (LanreNor.MSSQLVerifier.IsMSSQLInstalled() == true &&
                     Settings.GetInstance()._OnlineSettings.IsRestoreEnabled() == true &&
