@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using BririRo;
 using Dalvonia.BackupManager;
@@ -16,7 +18,8 @@ namespace Dalvonia.Tests
 {
     /// <summary>
     /// The restore window's jobs R1-R3 (R4, cold storage, is not run: see README) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
-    /// ListFilesForDownload, the download feeder's DownloadHandler and RestoreWorkers' copy), against bin/DalvoniaServer.exe
+    /// ListFilesForDownload, the download feeder's DownloadHandler and RestoreWorkers' copy, the abort button's calls) or through the window itself
+    /// (its sign-in, its restore log), against bin/DalvoniaServer.exe
     /// holding a machine backed up through the client's own path (compressed and encrypted by the engine's compressor,
     /// uploaded by DalvoniaOnlineManager).
     /// </summary>
@@ -110,6 +113,17 @@ namespace Dalvonia.Tests
             return doc;
         }
 
+        /// <summary>The restore window's own members (RestoreForm's pieces keep them private).</summary>
+        private static FieldInfo Field(string name)
+        {
+            return typeof(RestoreForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+        }
+
+        private static object Call(object form, string method, params object[] args)
+        {
+            return typeof(RestoreForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+
         private static long Progress;
 
         /// <summary>The restore window's worker for the chosen options (RestoreForm's restore button).</summary>
@@ -136,6 +150,12 @@ namespace Dalvonia.Tests
         /// </summary>
         private static Dictionary<ulong, bool> Restore(TestServer server, RestoreWorkers worker, params RestoreWorkers.RestoreItemInfo[] items)
         {
+            return Restore(server, worker, null, items);
+        }
+
+        /// <param name="abort">the user's Abort (BtnAbortRestoreClick's calls), pressed while the first file is copied</param>
+        private static Dictionary<ulong, bool> Restore(TestServer server, RestoreWorkers worker, Action<RestoreWorkers, DownloadHandler> abort, params RestoreWorkers.RestoreItemInfo[] items)
+        {
             MachineInfo machine = worker.GetMachineInfo();
             Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> files = new Dictionary<string, RestoreWorkers.RestoreMachineItemInfo>();
             files[machine.MachineGUID] = new RestoreWorkers.RestoreMachineItemInfo();
@@ -151,7 +171,17 @@ namespace Dalvonia.Tests
             Settings settings = Settings.GetInstance();
 
             Dictionary<ulong, bool> copied = new Dictionary<ulong, bool>();
-            worker.eventWorkerCopyComplete += (id, ok, err) => { lock (copied) copied[id] = ok; };
+            DownloadHandler downloader = new DownloadHandler();
+            ManualResetEvent aborted = new ManualResetEvent(false);
+            worker.eventWorkerCopyComplete += (id, ok, err) =>
+            {
+                lock (copied) copied[id] = ok;
+                if (abort != null && !worker.IsWorkerAborted())
+                {
+                    new Thread(() => { abort(worker, downloader); aborted.Set(); }).Start();
+                    aborted.WaitOne(30000);
+                }
+            };
             worker.eventWorkerCopyProgress += (id, total, done) => Progress += (long)done;
             List<RestoreWorkers.DownloadFileInfo> downloads = new List<RestoreWorkers.DownloadFileInfo>();
             foreach (ulong id in worker.GetRestoreListKeys())
@@ -163,7 +193,6 @@ namespace Dalvonia.Tests
                 worker.AddOrUpdateItemInRestoreList(id, item, true);
                 downloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = id, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
             }
-            DownloadHandler downloader = new DownloadHandler();
             downloader.IsRestore = true;
             downloader.SetSettings(settings);
             downloader.eventDownloadComplete += (code, id, error, bNeedCopy) =>
@@ -176,8 +205,13 @@ namespace Dalvonia.Tests
             downloader.eventDownloadError += code => { };
             Thread download = new Thread(() => downloader.DoDownload(machine, downloads)) { IsBackground = true };
             download.Start();
-            for (int i = 0; i < 300 && copied.Count < downloads.Count; i++)
+            for (int i = 0; i < 300 && copied.Count < downloads.Count && !aborted.WaitOne(0); i++)
                 Thread.Sleep(100);
+            if (abort != null)
+            {
+                Assert.True(aborted.WaitOne(30000));
+                Thread.Sleep(2000); // time for the copies an abort that failed would still make
+            }
             downloader.vDownloadAbort(true);
             worker.AbortWorker();
             return copied;
@@ -218,6 +252,48 @@ namespace Dalvonia.Tests
                 browser.GetMachinesList(user);
                 Assert.True(done.WaitOne(30000));
                 Assert.Equal(DalvoniaErrorCodes.Cloud_ErrorWrongCredentials, refused); // the window shows its authentication error
+            }
+        }
+
+        [Fact]
+        public void R1_SigningInOnTheWindowTurnsItToTheFilesPage()
+        {
+            string dir = NewFolder();
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                BackUp(server, new[] { Path.Combine(dir, "a.txt") });
+                RestoreForm form = null;
+                Thread ui = new Thread(() =>
+                {
+                    form = new RestoreForm();
+                    Field("_UserInfo").SetValue(form, new GetFilesAndFolders.UserInfo()); // no account stored on disk: the sign-in page
+                    Application.Run(form);
+                });
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.Start();
+                FieldInfo page = Field("_CurrentPage");
+                for (int i = 0; i < 300 && (form == null || !form.IsHandleCreated); i++)
+                    Thread.Sleep(100);
+                Assert.Equal("PageAuth", page.GetValue(form).ToString());
+                // the window asks the main service (AppConfig's ServerPageName) for the account's server
+                XmlNode serverPage = ((XmlDocument)typeof(Settings).GetField("_configDoc", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .GetValue(Settings.GetInstance())).SelectSingleNode("/Settings/ServerPageName");
+                string shippedPage = serverPage.InnerText;
+                serverPage.InnerText = server.Url;
+                form.Invoke(new Action(() =>
+                {
+                    ((TextBox)Field("txtUserName").GetValue(form)).Text = Email;
+                    ((TextBox)Field("txtPassword").GetValue(form)).Text = Password;
+                    Call(form, "btnLogin_Click", null, EventArgs.Empty);
+                }));
+                for (int i = 0; i < 300 && page.GetValue(form).ToString() != "PageBrowse"; i++)
+                    Thread.Sleep(100);
+                string shown = page.GetValue(form).ToString();
+                serverPage.InnerText = shippedPage;
+                form.Invoke(new Action(Application.ExitThread));
+                ui.Join(10000);
+                Assert.Equal("PageBrowse", shown);
             }
         }
 
@@ -291,6 +367,54 @@ namespace Dalvonia.Tests
                 copied = Restore(server, worker, new RestoreWorkers.RestoreItemInfo { Path = source, Version = 1 });
                 Assert.Equal(new[] { true }, copied.Values);
                 Assert.Equal(data, File.ReadAllBytes(Path.Combine(target, "report.docx")));
+            }
+        }
+
+        [Fact]
+        public void R3_TheRestoreLogListsTheRestoredFiles()
+        {
+            string dir = NewFolder();
+            string report = Path.Combine(dir, "report.docx"), notes = Path.Combine(dir, "notes.txt");
+            File.WriteAllText(report, "report");
+            File.WriteAllText(notes, "notes");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            using (RestoreForm form = new RestoreForm())
+            {
+                MachineInfo machine = BackUp(server, new[] { report, notes });
+                string target = NewFolder();
+                RestoreWorkers worker = Worker(server, machine, RestoreOptions.RestoreLocation.RestoreAlternate, target, dir);
+                // the window's restore: its CopyComplete ends each file (a closing form shows no progress)
+                foreach (var field in new Dictionary<string, object> { { "_restoreWorker", worker }, { "_bFormClosing", true }, { "_restoreFinishEvent", new GCountdownEvent(2) } })
+                    Field(field.Key).SetValue(form, field.Value);
+                worker.eventWorkerCopyComplete += (id, ok, err) => Call(form, "CopyComplete", id, ok, err);
+                Restore(server, worker, new RestoreWorkers.RestoreItemInfo { Path = report, Version = -1 }, new RestoreWorkers.RestoreItemInfo { Path = notes, Version = -1 });
+
+                // the finish page's Show log (BtnShowLogClick) builds the log, then opens it
+                string path = (string)Call(form, "BuildRestoreLog"), log = File.ReadAllText(path);
+                Assert.Equal(Path.Combine(Settings.GetInstance()._DalvoniaPaths.DataFolderPath, "RestoreLog.htm"), path);
+                foreach (string file in new[] { "report.docx", "notes.txt" })
+                    Assert.Contains(Path.Combine(target, file) + " <span style=\"color:green;\">(" + GHelper.GetResourceString("RESTORE_LOG_SUCCESS") + ")", log);
+            }
+        }
+
+        [Fact]
+        public void R3_AbortStopsARunningRestore()
+        {
+            string dir = NewFolder();
+            string[] files = Enumerable.Range(1, 4).Select(i => Path.Combine(dir, "file" + i + ".txt")).ToArray();
+            foreach (string file in files)
+                File.WriteAllText(file, file);
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                MachineInfo machine = BackUp(server, files);
+                string target = NewFolder();
+                RestoreWorkers worker = Worker(server, machine, RestoreOptions.RestoreLocation.RestoreAlternate, target, dir);
+                // RestoreForm.BtnAbortRestoreClick, the user having confirmed
+                Dictionary<ulong, bool> copied = Restore(server, worker, (w, downloader) => { w.AbortWorker(); downloader.vDownloadAbort(false); },
+                    files.Select(f => new RestoreWorkers.RestoreItemInfo { Path = f, Version = -1 }).ToArray());
+                Assert.True(worker.IsWorkerAborted());
+                Assert.Single(copied);
+                Assert.Single(Directory.GetFiles(target));
             }
         }
     }

@@ -168,7 +168,7 @@ namespace Dalvonia
                 return "";
             }
 
-            LanreNor.PathHelper.AddBS(logPathHtm);
+            logPathHtm = LanreNor.PathHelper.AddBS(logPathHtm);
             logPathHtm += "RestoreLog.htm";
 
             //If log already exists, we have to delete it so fresh data can be added to it
