@@ -25,10 +25,11 @@ namespace DalvoniaListViewLib
         public bool IsColdStorageRoot;
         public bool IsSpecial;
 
+        // the state image is the tri-state box; Checked is the box a click toggles (Mono keeps it apart from the state image)
         public CheckState CheckState
         {
-            get { return StateImageIndex < 0 ? CheckState.Unchecked : (CheckState)StateImageIndex; }
-            set { StateImageIndex = (int)value; }
+            get { return StateImageIndex == (int)CheckState.Indeterminate ? CheckState.Indeterminate : Checked ? CheckState.Checked : CheckState.Unchecked; }
+            set { Checked = value == CheckState.Checked; StateImageIndex = (int)value; }
         }
     }
 }
