@@ -256,20 +256,21 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R1_SigningInOnTheWindowTurnsItToTheFilesPage()
+        public void R1_SigningInOnTheWindowTurnsItToTheFilesPageWhereACheckedFolderLeadsToTheOptions()
         {
             string dir = NewFolder();
-            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(dir, "notes.txt"), "notes");
+            File.WriteAllText(Path.Combine(dir, "report.docx"), "report");
             using (TestServer server = new TestServer("owner@example.com", "secret"))
             {
-                BackUp(server, new[] { Path.Combine(dir, "a.txt") });
+                BackUp(server, new[] { Path.Combine(dir, "notes.txt"), Path.Combine(dir, "report.docx") });
                 RestoreForm form = null;
                 Thread ui = new Thread(() =>
                 {
                     form = new RestoreForm();
                     Field("_UserInfo").SetValue(form, new GetFilesAndFolders.UserInfo()); // no account stored on disk: the sign-in page
                     Application.Run(form);
-                });
+                }) { IsBackground = true };
                 ui.SetApartmentState(ApartmentState.STA);
                 ui.Start();
                 FieldInfo page = Field("_CurrentPage");
@@ -291,9 +292,18 @@ namespace Dalvonia.Tests
                     Thread.Sleep(100);
                 string shown = page.GetValue(form).ToString();
                 serverPage.InnerText = shippedPage;
+                // a click checks the machine's top folder (Mono toggles the item's Checked), then Next
+                form.BeginInvoke(new Action(() =>
+                {
+                    ((ListView)Field("myListView1").GetValue(form)).Items[0].Checked = true;
+                    Call(form, "btnRestoreViewNext_Click", null, EventArgs.Empty);
+                }));
+                for (int i = 0; i < 100 && page.GetValue(form).ToString() != "PageOption"; i++)
+                    Thread.Sleep(100);
+                shown += " " + page.GetValue(form);
                 form.Invoke(new Action(Application.ExitThread));
                 ui.Join(10000);
-                Assert.Equal("PageBrowse", shown);
+                Assert.Equal("PageBrowse PageOption", shown);
             }
         }
 
