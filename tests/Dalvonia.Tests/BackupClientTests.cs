@@ -20,7 +20,12 @@ namespace Dalvonia.Tests
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            // hosted with no backup started: the engine's backup loop, on a pool thread, would hold up the test domain's unload
+            var settings = Settings.GetInstance();
+            var state = settings._State;
+            settings._State = Settings.ActivationState.Free;
             QuavaNixMain.HostBackupClient(port);
+            settings._State = state;
             return port;
         }
 
