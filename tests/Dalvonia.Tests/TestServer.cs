@@ -26,12 +26,12 @@ namespace Dalvonia.Tests
         public readonly string Url, DataFolder;
         private readonly Process _process;
 
-        public TestServer(string email, string password)
+        public TestServer(string email, string password, string filters = "")
         {
             DataFolder = Path.Combine(Path.GetTempPath(), "dalv-server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
             File.WriteAllText(Path.Combine(DataFolder, "accounts.xml"),
-                "<Accounts><Account Email=\"" + email + "\" Password=\"" + password + "\"><Policy><Settings><EnableLog>1</EnableLog></Settings></Policy></Account></Accounts>");
+                "<Accounts><Account Email=\"" + email + "\" Password=\"" + password + "\"><Policy><Settings><EnableLog>1</EnableLog></Settings>" + filters + "</Policy></Account></Accounts>");
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
