@@ -19,7 +19,7 @@ namespace Dalvonia.Tests
     /// <summary>
     /// The restore window's jobs R1-R3 (R4, cold storage, is not run: see README) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
     /// ListFilesForDownload, the download feeder's DownloadHandler and RestoreWorkers' copy, the abort button's calls) or through the window itself
-    /// (its sign-in, its restore log), against bin/DalvoniaServer.exe
+    /// (its sign-in and restore, its restore log), against bin/DalvoniaServer.exe
     /// holding a machine backed up through the client's own path (compressed and encrypted by the engine's compressor,
     /// uploaded by DalvoniaOnlineManager).
     /// </summary>
@@ -256,11 +256,13 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R1_SigningInOnTheWindowTurnsItToTheFilesPageWhereACheckedFolderLeadsToTheOptions()
+        public void R3_SigningInOnTheWindowTurnsItToTheFilesPageWhereACheckedFolderIsRestoredToAnotherFolder()
         {
             string dir = NewFolder();
+            byte[] data = new byte[200000];
+            new Random(2).NextBytes(data);
             File.WriteAllText(Path.Combine(dir, "notes.txt"), "notes");
-            File.WriteAllText(Path.Combine(dir, "report.docx"), "report");
+            File.WriteAllBytes(Path.Combine(dir, "report.docx"), data);
             using (TestServer server = new TestServer("owner@example.com", "secret"))
             {
                 BackUp(server, new[] { Path.Combine(dir, "notes.txt"), Path.Combine(dir, "report.docx") });
@@ -301,9 +303,25 @@ namespace Dalvonia.Tests
                 for (int i = 0; i < 100 && page.GetValue(form).ToString() != "PageOption"; i++)
                     Thread.Sleep(100);
                 shown += " " + page.GetValue(form);
+                // another folder (a rooted path of this machine), then the restore button; the encryption password as the
+                // password dialog would give it (the stand-in's machine list names no encryption)
+                string target = NewFolder();
+                GetFilesAndFolders.UserInfo user = (GetFilesAndFolders.UserInfo)Field("_UserInfo").GetValue(form);
+                user.IsEncrypted = true;
+                user.EncryptionPassword = EncryptionPassword;
+                form.BeginInvoke(new Action(() =>
+                {
+                    ((RadioButton)Field("rbRestoreAlternateLocation").GetValue(form)).Checked = true;
+                    ((TextBox)Field("txtBoxAlteranteLoc").GetValue(form)).Text = target;
+                    Call(form, "btnRestoreOptionsNext_Click", null, EventArgs.Empty);
+                }));
+                for (int i = 0; i < 300 && page.GetValue(form).ToString() != "PageFinish"; i++)
+                    Thread.Sleep(100);
+                shown += " " + page.GetValue(form);
                 form.Invoke(new Action(Application.ExitThread));
                 ui.Join(10000);
-                Assert.Equal("PageBrowse PageOption", shown);
+                Assert.Equal("PageBrowse PageOption PageFinish", shown);
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(target + dir, "report.docx")));
             }
         }
 

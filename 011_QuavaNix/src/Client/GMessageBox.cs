@@ -16,7 +16,20 @@ namespace GMessageBox
 
     public static class Win32
     {
-        [DllImport("user32.dll")]
-        public static extern bool SetForegroundWindow(IntPtr hWnd);
+        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
+        private static extern bool NativeSetForegroundWindow(IntPtr hWnd);
+
+        /// <summary>Brings the window to the front; where user32 has no such call (Mono) it stays where it is.</summary>
+        public static bool SetForegroundWindow(IntPtr hWnd)
+        {
+            try
+            {
+                return NativeSetForegroundWindow(hWnd);
+            }
+            catch (EntryPointNotFoundException)
+            {
+                return false;
+            }
+        }
     }
 }

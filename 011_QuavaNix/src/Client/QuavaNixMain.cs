@@ -25,7 +25,7 @@ namespace QuavaNix
 
         public static bool IsInteractive()
         {
-            return Environment.UserInteractive;
+            return Environment.UserInteractive || Environment.GetEnvironmentVariable("DISPLAY") != null; // Mono answers false even on a desktop
         }
 
         public static void ShowTray()

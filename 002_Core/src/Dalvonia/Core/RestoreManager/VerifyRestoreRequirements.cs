@@ -221,6 +221,9 @@ namespace Dalvonia
             //since the regex is only going to evaluate drive letter paths
             if (SharedWin32.PathIsUNC(path))
                 return true;
+            //where the separator is '/' (Mono on Unix) a rooted path stands for a drive-letter one
+            if (Path.DirectorySeparatorChar == '/' && Path.IsPathRooted(path))
+                return true;
 
             Regex rexForBackupSource = new Regex(@"^[a-zA-Z]:\\$");
 
@@ -469,6 +472,8 @@ namespace Dalvonia
 
         public static string GetLocalPathFromRemotePath(string RemotePath)
         {
+            if (Path.DirectorySeparatorChar == '/' && !Regex.IsMatch(RemotePath, @"^/*[a-zA-Z](/|$)"))
+                return "/" + RemotePath.TrimStart('/'); //not a drive letter's: a path of this machine, rooted (Mono on Unix)
             string InputPath = RemotePath;
             //convert forward slash to backward slashes
             InputPath = InputPath.Replace('/', Path.DirectorySeparatorChar);
@@ -699,6 +704,14 @@ namespace Dalvonia
                         if (Settings.GetInstance().IsSystemBackup())
                             tmpFilePath = InvisibleMappedDrives.GetInstance().MappedDriveToUNC(tmpFilePath);
 
+
+                        //where the separator is '/' (Mono on Unix) a file not under a drive letter is restored to its path rooted
+                        if (Path.DirectorySeparatorChar == '/' && !Regex.IsMatch(tmpFilePath, @"^/*[a-zA-Z](/|$)"))
+                        {
+                            item.RestoreLocation = BuildPathBasedOnMachine("/" + tmpFilePath.TrimStart('/'), Options);
+                            bRet = true;
+                            break;
+                        }
 
                         int pos = -1;
 

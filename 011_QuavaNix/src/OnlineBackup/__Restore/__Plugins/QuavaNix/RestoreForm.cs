@@ -460,7 +460,7 @@ namespace Dalvonia
                     bForceRefresh = true,
                 };
 
-                    this.Invoke(new ComputeProgressDelegate(ComputeProgress), new[] { t });
+                    this.Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { new object[] { t } });
                 
                 if (_restoreWorker.bIsColdStorageRestore)
                 {
@@ -699,7 +699,7 @@ namespace Dalvonia
                 };
 
                     ComputeProgressDelegate computeDelegate = new ComputeProgressDelegate(ComputeProgress);
-                    this.Invoke(computeDelegate, new object[] { zeroProgress });
+                    this.Invoke(computeDelegate, new object[] { new object[] { zeroProgress } });
                 
                 if (ContinueOldCSRestore)
                 {
@@ -746,7 +746,7 @@ namespace Dalvonia
                             zeroProgress.TotalFileSizeBytes = nRestoreSize;
                             zeroProgress.bComplete = true;
                             zeroProgress.bForceRefresh = true;
-                            this.Invoke(computeDelegate, new object[] { zeroProgress });
+                            this.Invoke(computeDelegate, new object[] { new object[] { zeroProgress } });
                         }
                         if (nFlatSize > 0)
                         {
@@ -755,7 +755,7 @@ namespace Dalvonia
                             zeroProgress.TotalFileSizeBytes = nFlatSize;
                             zeroProgress.bComplete = true;
                             zeroProgress.bForceRefresh = true;
-                            this.Invoke(computeDelegate, new object[] { zeroProgress });
+                            this.Invoke(computeDelegate, new object[] { new object[] { zeroProgress } });
 
                         }
                         if (nDeltaSize > 0)
@@ -765,7 +765,7 @@ namespace Dalvonia
                             zeroProgress.TotalFileSizeBytes = nDeltaSize;
                             zeroProgress.bComplete = true;
                             zeroProgress.bForceRefresh = true;
-                            this.Invoke(computeDelegate, new object[] { zeroProgress });
+                            this.Invoke(computeDelegate, new object[] { new object[] { zeroProgress } });
 
                         }
                     }
