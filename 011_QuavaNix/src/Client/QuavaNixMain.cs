@@ -44,8 +44,13 @@ namespace QuavaNix
             ShowTray();
         }
 
+        private static bool _closing;
+
         public static void CloseApp()
         {
+            if (_closing)
+                return; // Mono's Application.Exit raises the closing form's FormClosing again, which calls here
+            _closing = true;
             if (_tray != null)
             {
                 _tray.Visible = false;
