@@ -22,8 +22,7 @@ namespace Dalvonia.Tests
     [Collection(TestServer.Collection)]
     public class ColdStorageTests
     {
-        private const string Email = "cold@example.com", Password = "secret1";
-        private const string MachineGUID = "0c4f1d2e3b5a46978a1b2c3d4e5f6a7b";
+        private const string Email = RestoreJobsTests.Email, Password = RestoreJobsTests.Password, MachineGUID = RestoreJobsTests.MachineGUID;
 
         // lower case: the online manager lower-cases the cache folder's path when it uploads
         private static string NewFolder()
@@ -31,54 +30,6 @@ namespace Dalvonia.Tests
             string dir = Path.Combine(Path.GetTempPath(), "coldstorage_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
-        }
-
-        private static XmlDocument Action(string sXml)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<OnlineApi><GUID></GUID>" + sXml + "</OnlineApi>");
-            return doc;
-        }
-
-        /// <summary>
-        /// Signs up and activates a machine, then backs the files up as the engine does: compressed into the cache, uploaded from
-        /// there (at least two files: a single one takes the online manager's single-file path, which under Mono uploads nothing).
-        /// </summary>
-        private static MachineInfo BackUp(TestServer server, params string[] files)
-        {
-            MachineInfo machine = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = MachineGUID };
-            Signup signup = new Signup();
-            signup.OnlineHandlerActionCompleteEvent += x => { };
-            signup.OnlineHandlerErrorEvent += (c, m) => { };
-            signup.OnlineHandlerActionProgressEvent += p => { };
-            signup.vSendOnlineHandlerRequest(machine);
-
-            string cache = NewFolder();
-            for (int i = 0; i < files.Length; i++)
-            {
-                FileCompressor compressor = new FileCompressor();
-                XmlDocument settings = new XmlDocument();
-                settings.LoadXml("<Root><Settings><CopyBufferSize>65536</CopyBufferSize><DestinationFolderPath>" + cache + "</DestinationFolderPath></Settings></Root>");
-                compressor.bSetSettings(settings);
-                compressor.DicStreamingRulesExtensionsTypes = new Dictionary<FilesExtensionsTypes, FilesExtensions>();
-                compressor.FileProcessingCompletedEvent += (f, code, bl) => { };
-                bool bAborted;
-                compressor.vProcessFile(new FileInfo(files[i]), "c" + i, true, out bAborted);
-            }
-            DalvoniaOnlineManager manager = new DalvoniaOnlineManager();
-            ManualResetEvent done = new ManualResetEvent(false);
-            manager.UploadMultiFilesComplete += (uploaded, codes) => done.Set();
-            manager.ErrorOccurred += (c, m) => done.Set();
-            manager.UploadProgress += (f, t, n, c, b, i, v) => { };
-            XmlDocument settingsAction = Action("<Action type='Settings' id='1'><Global><MaxTransfer>1</MaxTransfer><TempDir>" + NewFolder() + "</TempDir>"
-                + "<ChunkSize>1048576</ChunkSize><MaxDownloadFileSize>1048576</MaxDownloadFileSize><MaxDownloadedFilesPerGroup>10</MaxDownloadedFilesPerGroup><MaxUploadFileSize>1048576</MaxUploadFileSize><MaxUploadedFilesPerGroup>10</MaxUploadedFilesPerGroup><MinUpdateRate>0</MinUpdateRate>"
-                + "<MaxNameLength>0</MaxNameLength><LongPathFolder>long</LongPathFolder><MergeFolder>merge</MergeFolder><Throttle>False</Throttle></Global>"
-                + "<Client Name='XSPManager'><ServerPageName>" + server.Url + "</ServerPageName><Username>" + Email + "</Username><Password>" + Password + "</Password>"
-                + "<GUID>" + MachineGUID + "</GUID><MachineName>pc</MachineName></Client></Action>");
-            new Thread(() => manager.vPrepareActions(new[] { settingsAction,
-                Action("<Action type='Upload' id='1'><UploadDirectory>" + cache + "</UploadDirectory></Action>") }, false)) { IsBackground = true }.Start();
-            Assert.True(done.WaitOne(30000));
-            return machine;
         }
 
         /// <summary>The restore window's worker for a cold-storage restore to another folder.</summary>
@@ -138,7 +89,7 @@ namespace Dalvonia.Tests
             File.WriteAllText(other, "not restored");
             using (TestServer server = new TestServer("owner@example.com", "secret"))
             {
-                RestoreWorkers worker = Populate(server, ColdWorker(server, BackUp(server, file, other)), file);
+                RestoreWorkers worker = Populate(server, ColdWorker(server, RestoreJobsTests.BackUp(server, file, other)), file);
                 KeyValuePair<string, string> job = Assert.Single(worker.sColdStorageJobIDs);
                 Assert.Equal(MachineGUID, job.Value);
 
@@ -169,7 +120,7 @@ namespace Dalvonia.Tests
             File.WriteAllText(b, "b");
             using (TestServer server = new TestServer("owner@example.com", "secret"))
             {
-                RestoreWorkers worker = Populate(server, ColdWorker(server, BackUp(server, a, b)), a, b);
+                RestoreWorkers worker = Populate(server, ColdWorker(server, RestoreJobsTests.BackUp(server, a, b)), a, b);
                 string job = Assert.Single(worker.sColdStorageJobIDs).Key;
                 Assert.Equal(2, ListCompleted(worker, job, new Dictionary<string, List<int>>()).GetSuccessKeys().Count);
 
@@ -200,7 +151,7 @@ namespace Dalvonia.Tests
             using (TestServer server = new TestServer("owner@example.com", "secret"))
             {
                 // the window's InitCSDB, then the population writes each listed file into CSRestore.db
-                RestoreWorkers worker = ColdWorker(server, BackUp(server, file, other));
+                RestoreWorkers worker = ColdWorker(server, RestoreJobsTests.BackUp(server, file, other));
                 Assert.True(worker.InitCSRestoreJob(true));
                 Assert.True(worker.InitCSRestoreDBForWriting());
                 worker = Populate(server, worker, file);

@@ -26,8 +26,8 @@ namespace Dalvonia.Tests
     [Collection(TestServer.Collection)]
     public class RestoreJobsTests
     {
-        private const string Email = "restore@example.com", Password = "secret1", EncryptionPassword = "pässword";
-        private const string MachineGUID = "5e1f0c2a9b8d4e7fa3c6b2d1e0f49a87"; // 32 characters, as the window takes a machine's GUID
+        internal const string Email = "restore@example.com", Password = "secret1", EncryptionPassword = "pässword";
+        internal const string MachineGUID = "5e1f0c2a9b8d4e7fa3c6b2d1e0f49a87"; // 32 characters, as the window takes a machine's GUID
 
         // lower case: the online manager lower-cases the cache folder's path when it uploads
         private static string NewFolder()
@@ -38,7 +38,7 @@ namespace Dalvonia.Tests
         }
 
         /// <summary>Signs up and activates a machine, then backs the files up as the engine does: compressed and encrypted into the cache, uploaded from there.</summary>
-        private static MachineInfo BackUp(TestServer server, string[] files)
+        internal static MachineInfo BackUp(TestServer server, params string[] files)
         {
             MachineInfo machine = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = MachineGUID };
             Signup signup = new Signup();
