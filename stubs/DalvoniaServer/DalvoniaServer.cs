@@ -339,8 +339,21 @@ namespace Dalvonia.Server
             foreach (XmlElement machine in Machines(account))
                 sb.Append("<Machine" + Attr("GUID", machine.GetAttribute("GUID")) + Attr("Status", machine.GetAttribute("Status"))
                     + Attr("ComputerName", machine.GetAttribute("ComputerName")) + Attr("UsedSpace", UsedSpace(machine).ToString())
-                    + Attr("ColdUsedSpace", "0") + Attr("LastActivityDate", machine.GetAttribute("LastActivityDate")) + Attr("DataURL", _url) + " />");
+                    + Attr("ColdUsedSpace", "0") + Attr("LastActivityDate", machine.GetAttribute("LastActivityDate")) + Attr("DataURL", _url) + EncryptedAttrs(machine) + " />");
             return sb.Append("</Machines>").ToString();
+        }
+
+        // An encrypted file's hash ends with "_" and the hash of the machine's encryption password: the machine is encrypted
+        // (IsEx) and the window checks a password against that hash (EncPass).
+        private static string EncryptedAttrs(XmlElement machine)
+        {
+            foreach (XmlElement version in machine.SelectNodes("File/Version"))
+            {
+                string hash = version.GetAttribute("Hash");
+                if (hash.IndexOf('_') >= 0 && hash.Substring(hash.IndexOf('_') + 1).Length > 0)
+                    return Attr("IsEx", "1") + Attr("EncPass", hash.Substring(hash.IndexOf('_') + 1));
+            }
+            return "";
         }
 
         private string Activate(XmlElement account, string guid, string computerName)

@@ -48,6 +48,8 @@ namespace Dalvonia.Tests
                         string blob = Path.Combine(server.DataFolder, "blobs", a.GetAttribute("Blob"));
                         Assert.Equal("alpha content", Unzip(blob, EncryptionPassword));
                         Assert.ThrowsAny<Exception>(() => Unzip(blob, "other"));
+                        // the password's hash goes with the file's: the restore window checks a password against it
+                        Assert.EndsWith("_" + Settings.GetSHA(EncryptionPassword), a.GetAttribute("Hash"));
 
                         File.Move(Path.Combine(data, "sub", "b.txt"), Path.Combine(data, "sub", "b2.txt"));
                         File.AppendAllText(Path.Combine(data, "a.txt"), " changed");

@@ -264,6 +264,8 @@ namespace Dalvonia
             _OnlineSettings.MachineName = machineName;
             _OnlineSettings.SystemAccount = systemAccount;
             _OnlineSettings.EncryptionPassword = encryptionPassword;
+            // the password's hash goes up with each encrypted file's hash (FilesHashGenerator): the restore window checks a password by it
+            _OnlineSettings.HashedEncryptionPassword = string.IsNullOrEmpty(encryptionPassword) ? string.Empty : GetSHA(encryptionPassword);
             _OnlineSettings.ServerURL = string.IsNullOrEmpty(serverURL) ? _Configurations.OnlineServiceURL : serverURL;
             _OnlineSettings.TempDir = _DalvoniaPaths.OnlineTempPath;
             _OnlineSettings.LogPath = _DalvoniaPaths.LogsFolder;

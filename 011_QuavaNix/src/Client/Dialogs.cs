@@ -1,7 +1,5 @@
 using System;
 using System.Drawing;
-using System.Security.Cryptography;
-using System.Text;
 using System.Windows.Forms;
 using Dalvonia;
 using Dalvonia.SQLBackupManager;
@@ -118,23 +116,12 @@ namespace Dalvonia.Restore
             _password = DialogLayout.Input(this, "PASSWORD", 80, true);
             ok.Click += (s, e) =>
             {
-                _verified = string.Equals(Hash(_password.Text), _hash, StringComparison.OrdinalIgnoreCase);
+                _verified = string.Equals(Settings.GetSHA(_password.Text), _hash, StringComparison.OrdinalIgnoreCase);
                 if (_verified)
                     DialogResult = DialogResult.OK;
                 else
                     GHelper.GMessageBox(GHelper.GetResourceString("ERR_INVALID_PASSWORD", true), Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             };
-        }
-
-        private static string Hash(string password)
-        {
-            StringBuilder sb = new StringBuilder();
-            using (SHA256 sha = SHA256.Create())
-            {
-                foreach (byte b in sha.ComputeHash(Encoding.UTF8.GetBytes(password)))
-                    sb.Append(b.ToString("X2"));
-            }
-            return sb.ToString();
         }
 
         public bool IsPasswordVerified()
