@@ -8,7 +8,8 @@
 //                 adds one). Further attributes of an Account (e.g. PlanType, Flags) are handed on as they stand in
 //                 ListMachines' Machines/Account and GetUserFlags' Flags; its child elements (e.g. <Plan>, <Policy>) in
 //                 the answers of Activate/GetUserInfo (root/...) and GetMachinePolicy. Nothing else about plans is told.
-//   index.xml     machines (made by Activate), their files, folders and versions; written by the server.
+//   index.xml     machines (made by Activate), their files, folders and versions; written by the server. A machine
+//                 whose files' hashes end with "_<hash of its encryption password>" is listed encrypted (IsEx, EncPass).
 //   blobs/        the uploaded content of each version (blobs/<id>); GET /download/<id> returns it (File@URL).
 //   Cold-storage restore jobs are kept in index.xml under their machine: <ColdJob ID Started Aborted><File ID .../>.
 //
