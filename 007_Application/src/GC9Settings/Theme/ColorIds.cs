@@ -137,9 +137,9 @@ namespace Dalvonia.Theme
         BUTTON_FG = Common_button_text,
         BtnPrimaryUpFore = Common_button_text,
         ForegroundWhite = Common_button_text,
-        PROGRESS_BAR_FG = Common_progress_bar,
+        PROGRESS_BAR_FG = Common_progress_bar_container,
         PROGRESS_BAR_TEXT = Common_progress_bar_text,
-        PROGRESS_BAR_BAND = Common_progress_bar_container,
+        PROGRESS_BAR_BAND = Common_progress_bar,
         LinkColor = Signin_create_link,
         LOADER_BAND = Restore_accent,
         COLOR_RESTORE_ABORT_PANEL_MARQUEE = Restore_accent
