@@ -51,17 +51,18 @@ namespace Dalvonia.Tests
                         // the password's hash goes with the file's: the restore window checks a password against it
                         Assert.EndsWith("_" + Settings.GetSHA(EncryptionPassword), a.GetAttribute("Hash"));
 
+                        // renamed on the server, or (when Mono's watcher tells the rename as a delete and a new file) uploaded anew
+                        // and the old path marked deleted
                         File.Move(Path.Combine(data, "sub", "b.txt"), Path.Combine(data, "sub", "b2.txt"));
+                        WaitForFile(server, data + "/sub/b2.txt", "Version[@V_Number='1']");
+                        WaitForFile(server, data + "/sub/b.txt", "", "[floor(@Flag div 8) mod 2 = 0]", false);
                         File.AppendAllText(Path.Combine(data, "a.txt"), " changed");
                         File.Delete(Path.Combine(data, "d.txt"));
                         Directory.CreateDirectory(Path.Combine(data, "new"));
                         File.WriteAllText(Path.Combine(data, "new", "c.txt"), "gamma");
-                        WaitForFile(server, data + "/sub/b2.txt", "Version[@V_Number='1']");
-                        WaitForFile(server, data + "/d.txt", "(floor(@Flag div 8) mod 2 = 1)");
+                        WaitForFile(server, data + "/d.txt", "", "[floor(@Flag div 8) mod 2 = 1]");
                         WaitForFile(server, data + "/new/c.txt", "Version");
                         WaitForFile(server, data + "/a.txt", "Version[@V_Number='2']");
-                        // renamed on the server, or (when Mono's watcher tells the rename as a delete and a new file) marked deleted
-                        Assert.Null(server.Index().SelectSingleNode("Index/Machine/File[@Path='" + data + "/sub/b.txt' and floor(@Flag div 8) mod 2 = 0]"));
                     }
                     Assert.True(core.WaitForExit(60000));
                 }
@@ -124,22 +125,22 @@ namespace Dalvonia.Tests
             }
         }
 
-        // The file's entry on the server once it matches the condition (XPath on the File element), within 3 minutes.
-        private static XmlElement WaitForFile(TestServer server, string path, string condition)
+        // The file's entry on the server (or its child), with the filter, once there (or, present false, once gone), within 3 minutes.
+        private static XmlElement WaitForFile(TestServer server, string path, string child, string filter = "", bool present = true)
         {
-            string xpath = "Index/Machine/File[@Path='" + path + "']" + (condition.Length == 0 ? "" : condition.StartsWith("(") ? "[" + condition + "]" : "/" + condition);
+            string xpath = "Index/Machine/File[@Path='" + path + "']" + filter + (child.Length == 0 ? "" : "/" + child);
             for (int i = 0; i < 360; i++)
             {
                 try
                 {
                     XmlNode found = server.Index().SelectSingleNode(xpath);
-                    if (found != null)
+                    if ((found != null) == present)
                         return (XmlElement)found;
                 }
                 catch (Exception) { } // not written yet, or being written
                 Thread.Sleep(500);
             }
-            Assert.Fail("not on the server: " + xpath);
+            Assert.Fail((present ? "not on the server: " : "still on the server: ") + xpath);
             return null;
         }
         // DalvoniaCore.exe connects to the UI's port (args[0]); each line the UI sends goes through XMLProtocolHandler and
