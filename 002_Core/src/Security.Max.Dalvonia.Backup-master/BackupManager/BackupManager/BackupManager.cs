@@ -438,6 +438,8 @@ namespace Dalvonia.BackupManager
             List<DeletedFile> tempDeletedFileList;
             lock (this.lstWatcherDeletedFiles)
             {
+                if (!bShouldStartOMForPurge)
+                    return; // a purge is running: the files deleted since go with the next one
                 tempDeletedFileList = new List<DeletedFile>(this.lstWatcherDeletedFiles);
                 lstWatcherDeletedFiles.Clear();
             }
