@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Xml.Serialization;
@@ -129,13 +128,9 @@ namespace Timeline.Online.Classes
     {
         public MemoryStream oCompressedOutputStream = new CompressedOutputStream();
         private ZipWriter _compressor;
-        private readonly string _sFileName;
-        private readonly bool _bEncrypted;
 
         public OntheflyZipStreamXceedClass(bool bEncrypted, string sFileName)
         {
-            _bEncrypted = bEncrypted;
-            _sFileName = sFileName;
             ZipItemLocalHeader header = new ZipItemLocalHeader();
             header.CompressionLevel = Xceed.Compression.CompressionLevel.Normal;
             header.CompressionMethod = Xceed.Compression.CompressionMethod.Deflated;

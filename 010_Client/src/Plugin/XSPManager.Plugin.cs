@@ -1,5 +1,4 @@
 extern alias dalvonia;
-using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using JalteTra;
 

@@ -1042,8 +1042,8 @@ namespace Dalvonia
                                 }
                             }
 
-                            if (Path.DirectorySeparatorChar == '/' && !System.Text.RegularExpressions.Regex.IsMatch(txt, "^/*[a-zA-Z](/|$)"))
-                                txt = "/" + txt.TrimStart('/'); //as for a folder below
+                            if (VerifyRestoreRequirements.IsRootedLocalPath(txt))
+                                txt = "/" + txt.TrimStart('/'); //hashed rooted, as its backup names it
                             clientXmlContent.Append("<File><![CDATA[" + (isMac ? HashGenerator.sComputeHashForString(txt, isMac) : Platform.ComputeHashEx(txt)) + "]]></File>");
                         }
                     }
@@ -1067,8 +1067,8 @@ namespace Dalvonia
                             }
                         }
 
-                        if (Path.DirectorySeparatorChar == '/' && !addRootFolders && !System.Text.RegularExpressions.Regex.IsMatch(txt, "^/*[a-zA-Z](/|$)"))
-                            txt = "/" + txt.TrimStart('/'); //not a drive letter's: a path of this machine (Mono on Unix), hashed rooted as its backup names it
+                        if (!addRootFolders && VerifyRestoreRequirements.IsRootedLocalPath(txt))
+                            txt = "/" + txt.TrimStart('/'); //hashed rooted, as its backup names it
                         string tmpString = isMac ? HashGenerator.sComputeHashForString(txt, isMac).ToString() : Platform.ComputeHashEx(txt).ToString();
                         clientXmlContent.Append("<File><![CDATA[" + ((addRootFolders == true) ? 0.ToString() : tmpString) + "]]></File>");
                     }

@@ -470,10 +470,16 @@ namespace Dalvonia
             return false;
         }
 
+        // where the separator is '/' (Mono on Unix) a backed-up path not under a drive letter is one of this machine: rooted
+        public static bool IsRootedLocalPath(string path)
+        {
+            return Path.DirectorySeparatorChar == '/' && !Regex.IsMatch(path, @"^/*[a-zA-Z](/|$)");
+        }
+
         public static string GetLocalPathFromRemotePath(string RemotePath)
         {
-            if (Path.DirectorySeparatorChar == '/' && !Regex.IsMatch(RemotePath, @"^/*[a-zA-Z](/|$)"))
-                return "/" + RemotePath.TrimStart('/'); //not a drive letter's: a path of this machine, rooted (Mono on Unix)
+            if (IsRootedLocalPath(RemotePath))
+                return "/" + RemotePath.TrimStart('/');
             string InputPath = RemotePath;
             //convert forward slash to backward slashes
             InputPath = InputPath.Replace('/', Path.DirectorySeparatorChar);
@@ -705,8 +711,8 @@ namespace Dalvonia
                             tmpFilePath = InvisibleMappedDrives.GetInstance().MappedDriveToUNC(tmpFilePath);
 
 
-                        //where the separator is '/' (Mono on Unix) a file not under a drive letter is restored to its path rooted
-                        if (Path.DirectorySeparatorChar == '/' && !Regex.IsMatch(tmpFilePath, @"^/*[a-zA-Z](/|$)"))
+                        //a file not under a drive letter (Mono on Unix) is restored to its path rooted
+                        if (IsRootedLocalPath(tmpFilePath))
                         {
                             item.RestoreLocation = BuildPathBasedOnMachine("/" + tmpFilePath.TrimStart('/'), Options);
                             bRet = true;
