@@ -53,6 +53,7 @@ namespace QuavaNix
             _backupHost.AddServiceEndpoint(typeof(IClientCommunicator), new WebHttpBinding(), address).Behaviors.Add(new WebHttpBehavior());
             _backupHost.Open();
             _backupManager.vStartBackup();
+            _backupManager.vStartSQLBackup();
         }
 
         // The port value CommClient reads: HKEY_LOCAL_MACHINE when it holds APIPORT or for a system backup, else HKEY_CURRENT_USER.

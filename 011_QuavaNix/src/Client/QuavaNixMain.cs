@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Dalvonia;
+using Dalvonia.CommonTypes;
+using Dalvonia.PIN;
 
 namespace QuavaNix
 {
@@ -15,11 +17,17 @@ namespace QuavaNix
         public static void Main(string[] args)
         {
             DalvoniaBackupManager.InitLogAndSettings();
+            var serverCheck = new ServerCheck();
+            serverCheck.logEvent += (message, type, status) => CoreStaticMembers.ologger.LogToFile(message, status, type);
+            serverCheck.IsServerAndSameUser();
             StartBackupClient();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            _restoreForm = new RestoreForm();
-            Application.Run(_restoreForm);
+            if (ClientAccess.Instance().AllowAccess())
+            {
+                _restoreForm = new RestoreForm();
+                Application.Run(_restoreForm);
+            }
             CloseApp();
         }
 

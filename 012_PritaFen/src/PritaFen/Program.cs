@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using CSWindowsServiceRecoveryProperty;
 using JalteTra;
 using PritaFen.CommClient;
 
@@ -34,7 +35,11 @@ namespace PritaFen
             if (!_client.IsBackupClientListening())
             {
                 _client.LogToFile("Backup client not answering, starting QuavaNix.exe");
-                Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QuavaNix.exe")) { UseShellExecute = false });
+                var quavaNix = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QuavaNix.exe");
+                // as the service it is, in the active user's session; where no session is found (as under Mono), directly
+                var sessions = SessionInfo.SessionInfo.GetSessions().FindAll(s => s.state == CommonWin32.WTS_CONNECTSTATE_CLASS.WTSActive);
+                if (sessions.Count == 0 || !SessionInfo.SessionInfo.RunProcessInSession(quavaNix, string.Empty, sessions[0].sessionID))
+                    Process.Start(new ProcessStartInfo(quavaNix) { UseShellExecute = false });
                 for (var i = 0; i < 60 && !_client.IsBackupClientListening(); i++)
                     Thread.Sleep(1000);
             }
