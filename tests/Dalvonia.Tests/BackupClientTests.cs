@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml;
+using Microsoft.Win32.TaskScheduler;
 using QuavaNix;
 using Xunit;
 
@@ -59,6 +60,33 @@ namespace Dalvonia.Tests
             var filters = new XmlDocument();
             filters.Load(Settings.GetInstance()._DalvoniaPaths.FiltersPath);
             Assert.NotNull(filters.SelectSingleNode("Filters/Filter[@Path='" + path + "' and @Mask='*.tmp' and @MaskType='2']"));
+        }
+
+        [Fact]
+        public void UpdateSettingsWithAScheduleRegistersTheBackupTask()
+        {
+            var settings = Settings.GetInstance();
+            var name = settings.GetValue("AppConfig:WindowsStartBackupSchedulerTaskName", Settings.SettingsType.String).ToString();
+            File.Delete(settings._DalvoniaPaths.InvisibleClientSettingsPath); // else the same settings as saved are not applied again
+            try
+            {
+                // every Monday, Wednesday and Friday at 21:00, no end time
+                var answer = Invoke("UpdateSettings", "<root><settings><enable_backup_interval>0</enable_backup_interval><schedule_start_time>1260</schedule_start_time><schedule_end_time>-1</schedule_end_time><schedule_days>42</schedule_days></settings></root>");
+
+                Assert.Equal("0", answer.SelectSingleNode("root/error_code").InnerText);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                var task = new TaskService().GetTask(name);
+                var trigger = (WeeklyTrigger)Assert.Single(task.Definition.Triggers);
+                Assert.Equal(DaysOfTheWeek.Monday | DaysOfTheWeek.Wednesday | DaysOfTheWeek.Friday, trigger.DaysOfWeek);
+                Assert.Equal(DateTime.Today.AddHours(21), trigger.StartBoundary);
+                Assert.Equal("-Backup", Assert.Single(task.Definition.Actions).Arguments);
+                Assert.NotNull(Invoke("GetStatus", "<root />").SelectSingleNode("root/status"));
+            }
+            finally
+            {
+                Invoke("UpdateSettings", "<root><settings><enable_backup_interval>1</enable_backup_interval></settings></root>");
+            }
         }
 
         [Fact]
