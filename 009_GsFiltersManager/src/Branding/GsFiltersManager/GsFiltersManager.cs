@@ -789,9 +789,9 @@ namespace DordeLix.GSFilters
 
                     oFilter.enumItemType = (ItemType)Convert.ToInt32(itemNode.Attributes["type"].Value);
 
-                    if (oFilter.enumItemType == ItemType.Folder && oFilter.sItemPath.EndsWith(@"\"))
+                    if (oFilter.enumItemType == ItemType.Folder && oFilter.sItemPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
-                        oFilter.sItemPath = oFilter.sItemPath.TrimEnd('\\');
+                        oFilter.sItemPath = oFilter.sItemPath.TrimEnd(Path.DirectorySeparatorChar);
                     }
 
                     XmlAttribute oMaskTypeAttr = itemNode.Attributes["masktype"];

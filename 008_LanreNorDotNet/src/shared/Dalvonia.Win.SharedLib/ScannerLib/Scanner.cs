@@ -344,7 +344,7 @@ namespace Dalvonia
                         bIsGlobalRule = true;
                         stPathLower = Scanner._GlobalGUID;
                     }
-                    else if ((Rule.RuleType & ExcludeRule.Folder) == ExcludeRule.Folder && !stPathLower.EndsWith("\\"))
+                    else if ((Rule.RuleType & ExcludeRule.Folder) == ExcludeRule.Folder && !stPathLower.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
                         stPathLower = AppendBS(stPathLower);
                     }
@@ -894,8 +894,8 @@ namespace Dalvonia
             {
                 if (string.IsNullOrEmpty(stPath))
                     return stPath;
-                if (!stPath.EndsWith("\\"))
-                    stPath += "\\";
+                if (!stPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    stPath += Path.DirectorySeparatorChar;
                 return stPath;
             }
 

@@ -53,8 +53,8 @@ namespace Dalvonia
             if (string.IsNullOrEmpty(stPath))
                 return stPath;
 
-            if (!stPath.EndsWith("\\"))
-                stPath += "\\";
+            if (!stPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                stPath += Path.DirectorySeparatorChar;
 
             return stPath;
         }
