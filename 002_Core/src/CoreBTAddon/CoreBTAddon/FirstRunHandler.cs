@@ -272,6 +272,8 @@ namespace Dalvonia.FirstRunHandler
                     Settings.SaveXml(oPolicyXML, CoreStaticMembers.oSettings.PolicyXMLFilePath);
                     if (!File.Exists(CoreStaticMembers.oSettings.SmartSelectionsFilePath))
                         File.Copy(Settings.GetInstance()._DalvoniaPaths.RootDirectory + "SmartSelection.xml", CoreStaticMembers.oSettings.SmartSelectionsFilePath);
+                    new Policy().ApplyPolicy(oPolicyXML);
+                    Policy.ApplyOnRegistry(Settings.GetInstance()._Configurations.AllowBackupMarkers, Settings.GetInstance()._Configurations.EnableContextMenu);
 
                     oOnlineHandler.vCreateLockFile(sGroupPolicyLockFileName);
 
