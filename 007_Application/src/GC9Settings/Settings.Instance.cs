@@ -263,7 +263,8 @@ namespace Dalvonia
             _OnlineSettings.MachineGUID = machineGUID;
             _OnlineSettings.MachineName = machineName;
             _OnlineSettings.SystemAccount = systemAccount;
-            _OnlineSettings.EncryptionPassword = encryptionPassword;
+            // none is null: the backup tests EncryptionPassword == null for unencrypted files
+            _OnlineSettings.EncryptionPassword = string.IsNullOrEmpty(encryptionPassword) ? null : encryptionPassword;
             // the password's hash goes up with each encrypted file's hash (FilesHashGenerator): the restore window checks a password by it
             _OnlineSettings.HashedEncryptionPassword = string.IsNullOrEmpty(encryptionPassword) ? string.Empty : GetSHA(encryptionPassword);
             _OnlineSettings.ServerURL = string.IsNullOrEmpty(serverURL) ? _Configurations.OnlineServiceURL : serverURL;
