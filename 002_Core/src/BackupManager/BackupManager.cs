@@ -32,6 +32,16 @@ namespace Dalvonia.BackupManager
                 {
                     return;
                 }
+                //nor a path the scan's rules (auto-exclude lists, filters) leave out; the scan reaches a file through its
+                //folders, the watcher does not: an excluded folder's rule takes all below it (no inclusion rule passed)
+                ScanOptions oScanOption = new ScanOptions();
+                oScanOption.CreateExcludedPathsList();
+                oScanOption.AddGlobalRules(_autoExcludeAndFiltersPaths);
+                oScanOption.m_bAllowNonLocalDrives = Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
+                if (oScanOption.IsPathExcluded(oChangeEventParam.OldPath.FullName, ExcludeRule.EXCLUDE_FILE, false))
+                {
+                    return;
+                }
                 if (CoreStaticMembers.oVersioningManager.IsBackupNeeded(oChangeEventParam.OldPath.FullName))
                 {
                     

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
 using LanreNor;
+using DordeLix.GSFilters;
 
 namespace DordeLix
 {
@@ -18,7 +19,8 @@ namespace DordeLix
 
     /// <summary>
     /// The file watcher: watches the folders of the data selection (FileSystemWatcher) and reports created,
-    /// changed, renamed and deleted items outside the auto-exclude paths, and drives that get connected.
+    /// changed, renamed and deleted items outside the auto-exclude paths, created, changed and renamed ones only when
+    /// the data selection's filters (GsFiltersManager over the data XML) take them, and drives that get connected.
     /// </summary>
     public class DordeLix
     {
@@ -28,6 +30,7 @@ namespace DordeLix
 
         private List<FileSystemWatcher> m_lstWatchers = new List<FileSystemWatcher>();
         private List<string> m_lstExcluded = new List<string>();
+        private GsFiltersManager m_oFilters;
 
         public event DordeLixEvents.FileChangeEventDelegate eventFileChanged;
         public event DordeLixEvents.FolderChangeEventDelegate eventFolderChanged;
@@ -61,6 +64,9 @@ namespace DordeLix
             {
                 m_lstExcluded.AddRange(lstReadPaths(sAutoExcludeXMLPath, false));
             }
+            m_oFilters = new GsFiltersManager();
+            List<string> lstSelectedDrives;
+            m_oFilters.bLoadFilters(sDataXMLPath, out lstSelectedDrives);
             List<string> watched = new List<string>();
             foreach (string sPath in lstReadPaths(sDataXMLPath, true))
             {
@@ -106,11 +112,20 @@ namespace DordeLix
             }
         }
 
+        // auto-excluded, or not taken by the data selection's filters (as the scan leaves it out)
+        private bool bIsLeftOut(string sPath, bool bFolder)
+        {
+            List<GsFilter> lstMatched;
+            string sJunction;
+            return bIsExcluded(sPath) || m_oFilters.enumCheckForInclusion(sPath, out lstMatched, out sJunction, false, bFolder) != InclusionType.Included;
+        }
+
         private void vOnChanged(string sPath, EventChangeType eType)
         {
-            if (bIsExcluded(sPath))
+            bool bFolder = Directory.Exists(sPath);
+            if (bIsLeftOut(sPath, bFolder))
                 return;
-            if (Directory.Exists(sPath))
+            if (bFolder)
             {
                 if (eventFolderChanged != null)
                     eventFolderChanged(new FolderChangeEvent(new DirectoryInfo(sPath), eType));
@@ -123,9 +138,10 @@ namespace DordeLix
 
         private void vOnRenamed(string sOldPath, string sNewPath)
         {
-            if (bIsExcluded(sNewPath) && bIsExcluded(sOldPath))
+            bool bFolder = Directory.Exists(sNewPath);
+            if (bIsLeftOut(sNewPath, bFolder) && bIsLeftOut(sOldPath, bFolder))
                 return;
-            if (Directory.Exists(sNewPath))
+            if (bFolder)
             {
                 if (eventFolderChanged != null)
                     eventFolderChanged(new FolderChangeEvent(new DirectoryInfo(sOldPath), new DirectoryInfo(sNewPath)));

@@ -733,6 +733,9 @@ namespace Dalvonia.BackupManager
                 oScanOption.m_bAllowNonLocalDrives = Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
                 oScanOption.m_Invariant = Settings.GetInstance().IsIntelli();
                 oScanOption.m_followJunctions = !Settings.GetInstance()._Configurations.DontFollowJunctions;
+                //the new folder itself, as the scan checks each folder it enters (all below an excluded folder)
+                if (oScanOption.IsPathExcluded(oChangeEventParam.OldPath.FullName, Scanner.ExcludeRule.EXCLUDE_FOLDER, false))
+                    return;
                 (new SearchDir(oChangeEventParam.OldPath.ToString(), m_backupList) { oScanOption = oScanOption }).StartSearching(false);
             }
         }
