@@ -103,7 +103,7 @@ namespace Dalvonia.Tests
             }
         }
 
-        private static Process StartCore(string home, int uiPort)
+        internal static Process StartCore(string home, int uiPort)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvoniaCore.exe") + "\" "
                 + uiPort + " \"" + Path.Combine(home, "OnlineSettings.xml") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
@@ -126,7 +126,7 @@ namespace Dalvonia.Tests
         }
 
         // The file's entry on the server (or its child), with the filter, once there (or, present false, once gone), within 3 minutes.
-        private static XmlElement WaitForFile(TestServer server, string path, string child, string filter = "", bool present = true)
+        internal static XmlElement WaitForFile(TestServer server, string path, string child, string filter = "", bool present = true)
         {
             string xpath = "Index/Machine/File[@Path='" + path + "']" + filter + (child.Length == 0 ? "" : "/" + child);
             for (int i = 0; i < 360; i++)

@@ -42,7 +42,8 @@ namespace Dalvonia.Tests
             _process.StandardOutput.ReadLine(); // "listening on ..."
             Settings settings = Settings.GetInstance();
             settings._Configurations.OnlineServiceURL = Url;
-            settings._Configurations.TempServiceURL = null;
+            settings._Configurations.TempServiceURL = string.Empty;
+            settings.SaveConfig(); // a policy applied (Policy.ApplyPolicy) reloads the settings from config.xml
             if (CoreStaticMembers.oSettings == null)
             {
                 CoreStaticMembers.oSettings = new GlobalSettings();
