@@ -344,17 +344,17 @@ namespace Dalvonia.Tests
                 QuavaNix.BrowserManage browser = Browser(done);
                 System.Collections.ArrayList files = null;
                 browser.eventListFilesComplete += (f, p, cs) => files = f;
-                browser.GetFilesToView(user, dir, false, false);
+                browser.GetFilesToView(user, dir.TrimStart('/'), false, false); // as the window browses: its paths are not rooted
                 Assert.True(done.WaitOne(30000));
                 Assert.Equal(new[] { "notes.txt:True", "report.docx:False" },
                     files.Cast<Files>().Select(f => f.Name + ":" + f.IsDeleted).OrderBy(n => n).ToArray());
 
-                // the Versions dialog's call
+                // the Versions dialog's call, with the path the window passes (the listed file's)
                 ListVersions versions = new ListVersions();
                 Settings settings = Settings.GetInstance();
                 settings._Configurations.TempServiceURL = server.Url;
                 versions.SetSettings(settings);
-                versions.FilePath = report;
+                versions.FilePath = files.Cast<Files>().Single(f => f.Name == "report.docx").FilePath;
                 List<RestoreVersionInfo> listed = null;
                 versions.ListVersionsComplete += v => listed = v;
                 versions.OnlineHandlerErrorEvent += (c, m) => { };

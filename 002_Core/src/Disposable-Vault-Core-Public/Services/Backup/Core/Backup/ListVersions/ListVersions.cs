@@ -185,6 +185,8 @@ namespace Dalvonia
                     FilePath = FilePath.TrimStart('/');
                 }
 
+                if (VerifyRestoreRequirements.IsRootedLocalPath(FilePath))
+                    FilePath = "/" + FilePath.TrimStart('/'); //hashed rooted, as its backup names it
                 bool isMac = (oMachineInfo.Flags & MachineInfo.FlagsNumbers.IsMac) == MachineInfo.FlagsNumbers.IsMac;
                 ulong pathHash = isMac ? HashGenerator.sComputeHashForString(FilePath, isMac) : Platform.ComputeHashEx(FilePath);
 
