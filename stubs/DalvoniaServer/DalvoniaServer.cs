@@ -59,6 +59,8 @@ namespace Dalvonia.Server
     {
         private const int InvalidUsername = 2006, InvalidPassword = 2007, MachineGUIDNotSent = 2013, DeletedMachine = 2015,
             InternalException = 2017, DedupExist = 2020, DedupNotExist = 2021, NotFound = 2027, InvalidActionHeader = 2029, UsedEmail = 2035;
+        private const ulong FolderFlag = 1, ColdStorageFlag = 262144; // FileFlags: a folder; a file backed up to cold storage
+        private const string ColdStorageRoot = "Cold Storage";
 
         private class ServerError : Exception
         {
@@ -402,15 +404,22 @@ namespace Dalvonia.Server
             return sb.ToString();
         }
 
+        // The files backed up to cold storage (Flag ColdStorageFlag) are listed under "Cold Storage/" (an entry of the top
+        // folder while there are any), the others as they are.
         private string ListFiles(XmlElement machine, string browsePath, long index, long limit)
         {
             string key = Key(browsePath);
+            bool cold = key == ColdStorageRoot || key.StartsWith(ColdStorageRoot + "/");
+            if (cold)
+                key = key.Substring(ColdStorageRoot.Length).Trim('/');
             int depth = key.Length == 0 ? 0 : key.Split('/').Length;
             SortedDictionary<string, XmlElement> entries = new SortedDictionary<string, XmlElement>(StringComparer.OrdinalIgnoreCase);
+            bool anyCold = false;
             foreach (XmlElement file in machine.SelectNodes("File"))
             {
                 string[] parts = file.GetAttribute("Path").Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
-                if (parts.Length <= depth || !Under(key, Key(file.GetAttribute("Path"))))
+                anyCold |= IsCold(file);
+                if (parts.Length <= depth || !Under(key, Key(file.GetAttribute("Path"))) || IsCold(file) != cold)
                     continue;
                 if (parts.Length == depth + 1)
                     entries[parts[depth]] = file;
@@ -422,9 +431,17 @@ namespace Dalvonia.Server
             {
                 XmlElement last = entry.Value == null ? null : Latest(entry.Value);
                 items.Add("<File" + Attr("Path", entry.Key) + Attr("Size", last == null ? "0" : last.GetAttribute("Size"))
-                    + Attr("M_Date", last == null ? "0" : last.GetAttribute("M_Date")) + Attr("Flag", entry.Value == null ? "1" : entry.Value.GetAttribute("Flag")) + " />");
+                    + Attr("M_Date", last == null ? "0" : last.GetAttribute("M_Date"))
+                    + Attr("Flag", entry.Value == null ? (FolderFlag | (cold ? ColdStorageFlag : 0)).ToString() : entry.Value.GetAttribute("Flag")) + " />");
             }
+            if (!cold && key.Length == 0 && anyCold)
+                items.Add("<File" + Attr("Path", ColdStorageRoot) + Attr("Size", "0") + Attr("M_Date", "0") + Attr("Flag", (FolderFlag | ColdStorageFlag).ToString()) + " />");
             return Page(items, index, limit);
+        }
+
+        private static bool IsCold(XmlElement file)
+        {
+            return (ulong.Parse(file.GetAttribute("Flag")) & ColdStorageFlag) != 0;
         }
 
         private string ListFileVersions(XmlElement machine, XmlElement s)
@@ -486,8 +503,13 @@ namespace Dalvonia.Server
             XmlElement job = ColdJob(machine, Field(s, "JobID"), true);
             XmlDocument listed = new XmlDocument();
             listed.LoadXml(Download(machine, s, false));
-            foreach (XmlElement file in listed.DocumentElement.SelectNodes("File"))
+            foreach (XmlElement file in new List<XmlNode>(listed.DocumentElement.SelectNodes("File").Cast<XmlNode>()))
             {
+                if (!IsCold(file))
+                {
+                    listed.DocumentElement.RemoveChild(file); // only the files held in cold storage
+                    continue;
+                }
                 job.SetAttribute("LastFileID", (int.Parse(job.GetAttribute("LastFileID")) + 1).ToString());
                 file.SetAttribute("ID", job.GetAttribute("LastFileID"));
                 job.AppendChild(_index.ImportNode(file, false));
@@ -539,7 +561,7 @@ namespace Dalvonia.Server
             return sb.Append("</Files>").ToString();
         }
 
-        // ListAllFiles: the files held (IsColdStorage "True": none, the server holds no cold storage), a page of Limit for each
+        // ListAllFiles: the files held, in cold storage (IsColdStorage "True") or not, a page of Limit for each
         // Index; LMF: the files whose content the server lost; GetDeletedFiles: the files deleted (Flag 8).
         private string MachineFiles(XmlElement machine, string function, XmlElement s)
         {
@@ -549,7 +571,7 @@ namespace Dalvonia.Server
                 XmlElement last = Latest(file);
                 bool deleted = (ulong.Parse(file.GetAttribute("Flag")) & 8) != 0;
                 if (function == "GetDeletedFiles" ? deleted : function == "LMF" ? !File.Exists(BlobPath(last.GetAttribute("Blob")))
-                    : !deleted && Field(s, "IsColdStorage") != "True")
+                    : !deleted && IsCold(file) == (Field(s, "IsColdStorage") == "True"))
                     items.Add("<File" + Attr("Path", file.GetAttribute("Path")) + Attr("Size", last.GetAttribute("Size")) + Attr("O_Size", last.GetAttribute("O_Size"))
                         + Attr("M_date", last.GetAttribute("M_Date")) + " />");
             }

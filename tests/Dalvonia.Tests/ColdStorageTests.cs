@@ -75,21 +75,53 @@ namespace Dalvonia.Tests
             return list;
         }
 
+        /// <summary>The window's browse (BrowserManage.GetFilesToView) of a folder of the machine.</summary>
+        private static List<Files> Browse(TestServer server, string path)
+        {
+            ManualResetEvent done = new ManualResetEvent(false);
+            System.Collections.ArrayList files = null;
+            QuavaNix.BrowserManage browser = new QuavaNix.BrowserManage();
+            browser.eventListFilesComplete += (f, p, cs) => { files = f; done.Set(); };
+            browser.eventListFilesError += c => done.Set();
+            browser.GetFilesToView(new GetFilesAndFolders.UserInfo { UserName = Email, Password = Password, GUID = MachineGUID, Server = server.Url }, path, path.StartsWith("Cold Storage"), false);
+            Assert.True(done.WaitOne(30000));
+            return files.Cast<Files>().ToList();
+        }
+
+        /// <summary>The restore window's abort-files timer ticking with these files in its abort list; returns what the list keeps.</summary>
+        private static List<ulong> AbortFilesTick(RestoreWorkers worker, params ulong[] keys)
+        {
+            using (RestoreForm form = new RestoreForm())
+            {
+                RestoreJobsTests.Field("_restoreWorker").SetValue(form, worker);
+                RestoreJobsTests.Call(form, "AddCSFilesToAbortList", keys.ToList());
+                RestoreJobsTests.Call(form, "CSAbortFilesElapsed", null, null);
+                return (List<ulong>)RestoreJobsTests.Field("_abortList").GetValue(form);
+            }
+        }
+
         private static ulong Key(RestoreWorkers worker, string name)
         {
             return worker.GetRestoreListKeys().Single(k => worker.GetItemInRestoreListByID(k).FilePath.EndsWith(name));
         }
 
         [Fact]
-        public void R4_AColdRestoreIsAJobWhoseReadyFileIsListedWithItsURLUntilTheJobIsAborted()
+        public void R4_AColdRestoreOfAFileListedUnderColdStorageIsAJobWhoseReadyFileIsListedWithItsURLUntilTheJobIsAborted()
         {
             string dir = NewFolder();
-            string file = Path.Combine(dir, "archive.txt"), other = Path.Combine(dir, "other.txt");
-            File.WriteAllText(file, "kept in cold storage");
-            File.WriteAllText(other, "not restored");
+            string[] cold = { Path.Combine(dir, "archive.txt"), Path.Combine(dir, "old.txt") }, plain = { Path.Combine(dir, "notes.txt"), Path.Combine(dir, "other.txt") };
+            foreach (string file in cold.Concat(plain))
+                File.WriteAllText(file, file);
             using (TestServer server = new TestServer("owner@example.com", "secret"))
             {
-                RestoreWorkers worker = Populate(server, ColdWorker(server, RestoreJobsTests.BackUp(server, file, other)), file);
+                MachineInfo machine = RestoreJobsTests.BackUp(server, true, cold);
+                RestoreJobsTests.BackUp(server, plain);
+                // the window: Cold Storage in the machine's top folder, the cold files in it (not the files backed up plain)
+                Files coldRoot = Assert.Single(Browse(server, ""), f => f.Name == "Cold Storage");
+                Assert.True(coldRoot.IsColdStorage);
+                List<Files> listed = Browse(server, coldRoot.FilePath + "/" + dir.TrimStart('/'));
+                Assert.Equal(new[] { "archive.txt", "old.txt" }, listed.Select(f => f.Name).ToArray());
+                RestoreWorkers worker = Populate(server, ColdWorker(server, machine), listed[0].FilePath);
                 KeyValuePair<string, string> job = Assert.Single(worker.sColdStorageJobIDs);
                 Assert.Equal(MachineGUID, job.Value);
 
@@ -120,16 +152,12 @@ namespace Dalvonia.Tests
             File.WriteAllText(b, "b");
             using (TestServer server = new TestServer("owner@example.com", "secret"))
             {
-                RestoreWorkers worker = Populate(server, ColdWorker(server, RestoreJobsTests.BackUp(server, a, b)), a, b);
+                RestoreWorkers worker = Populate(server, ColdWorker(server, RestoreJobsTests.BackUp(server, true, a, b)), a, b);
                 string job = Assert.Single(worker.sColdStorageJobIDs).Key;
                 Assert.Equal(2, ListCompleted(worker, job, new Dictionary<string, List<int>>()).GetSuccessKeys().Count);
 
-                AbortCSFilesHandler abortFiles = new AbortCSFilesHandler();
-                abortFiles.SetSettings(Settings.GetInstance());
-                abortFiles.SetWorker(worker);
-                abortFiles.SetFiles(new List<ulong> { worker.GetItemInRestoreListByID(Key(worker, "a.txt")).CSFileID });
-                abortFiles.vSendOnlineHandlerRequest(worker.GetMachineInfo(), job);
-                Assert.Equal(AbortCSFilesHandler.AbortFilesResult.AbortSucess, abortFiles.GetAbortResult());
+                // a skipped file: the window's abort-files timer sends it (AbortCSFilesHandler) by the ID the server listed it with
+                Assert.Empty(AbortFilesTick(worker, Key(worker, "a.txt")));
 
                 ColdStorageListCompleteHandler list = ListCompleted(worker, job, new Dictionary<string, List<int>>());
                 Assert.Equal(new[] { Key(worker, "b.txt") }, list.GetSuccessKeys());
@@ -138,6 +166,32 @@ namespace Dalvonia.Tests
                 Assert.Empty(list.GetSuccessKeys());
                 Assert.False(list.IsAnyDataReceived);
                 Assert.False(list.IsThereMore());
+            }
+        }
+
+        [Fact]
+        public void R4_AFileToAbortThatTheServerHasNotListedOrThatItRefusesIsKeptForTheNextTick()
+        {
+            string dir = NewFolder();
+            string a = Path.Combine(dir, "a.txt"), b = Path.Combine(dir, "b.txt");
+            File.WriteAllText(a, "a");
+            File.WriteAllText(b, "b");
+            using (TestServer server = new TestServer("owner@example.com", "secret"))
+            {
+                RestoreWorkers worker = Populate(server, ColdWorker(server, RestoreJobsTests.BackUp(server, true, a, b)), a);
+                string job = Assert.Single(worker.sColdStorageJobIDs).Key;
+                ulong key = Key(worker, "a.txt");
+                // not listed yet: the server gave it no ID in its job
+                Assert.Equal(new[] { key }, AbortFilesTick(worker, key));
+                Assert.Single(ListCompleted(worker, job, new Dictionary<string, List<int>>()).GetSuccessKeys());
+                // the job is gone on the server: AbortFiles fails
+                AbortCSJobHandler abort = new AbortCSJobHandler();
+                abort.SetSettings(Settings.GetInstance());
+                abort.SetWorker(worker);
+                abort.eventAbortCSJobComplete += c => { };
+                abort.eventAbortCSJobError += c => { };
+                abort.vSendOnlineHandlerRequest(worker.GetMachineInfo(), job, MachineGUID);
+                Assert.Equal(new[] { key }, AbortFilesTick(worker, key));
             }
         }
 
@@ -151,7 +205,7 @@ namespace Dalvonia.Tests
             using (TestServer server = new TestServer("owner@example.com", "secret"))
             {
                 // the window's InitCSDB, then the population writes each listed file into CSRestore.db
-                RestoreWorkers worker = ColdWorker(server, RestoreJobsTests.BackUp(server, file, other));
+                RestoreWorkers worker = ColdWorker(server, RestoreJobsTests.BackUp(server, true, file, other));
                 Assert.True(worker.InitCSRestoreJob(true));
                 Assert.True(worker.InitCSRestoreDBForWriting());
                 worker = Populate(server, worker, file);

@@ -17,7 +17,7 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// The restore window's jobs R1-R3 (R4, cold storage, is not run: see README) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
+    /// The restore window's jobs R1-R3 (R4, cold storage: ColdStorageTests) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
     /// ListFilesForDownload, the download feeder's DownloadHandler and RestoreWorkers' copy, the abort button's calls) or through the window itself
     /// (its sign-in and restore, its restore log), against bin/DalvoniaServer.exe
     /// holding a machine backed up through the client's own path (compressed and encrypted by the engine's compressor,
@@ -40,6 +40,12 @@ namespace Dalvonia.Tests
         /// <summary>Signs up and activates a machine, then backs the files up as the engine does: compressed and encrypted into the cache, uploaded from there.</summary>
         internal static MachineInfo BackUp(TestServer server, params string[] files)
         {
+            return BackUp(server, false, files);
+        }
+
+        /// <param name="cold">the files are under a cold-storage folder: their GSXml carries the ColdStorage flag, as the engine writes it</param>
+        internal static MachineInfo BackUp(TestServer server, bool cold, params string[] files)
+        {
             MachineInfo machine = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = MachineGUID };
             Signup signup = new Signup();
             signup.OnlineHandlerActionCompleteEvent += x => { };
@@ -58,7 +64,9 @@ namespace Dalvonia.Tests
                 compressor.DicStreamingRulesExtensionsTypes = new Dictionary<FilesExtensionsTypes, FilesExtensions>();
                 compressor.FileProcessingCompletedEvent += (f, code, bl) => { };
                 bool bAborted;
-                compressor.vProcessFile(new FileInfo(files[i]), "c" + i, true, out bAborted);
+                string cached = compressor.vProcessFile(new FileInfo(files[i]), "c" + i, !cold, out bAborted);
+                if (cold)
+                    compressor.bGenerateMetaDataFile(cached + ".gsxml", false, string.Empty, true);
             }
 
             DalvoniaOnlineManager manager = new DalvoniaOnlineManager();
@@ -72,9 +80,13 @@ namespace Dalvonia.Tests
             };
             manager.ErrorOccurred += (c, m) => done.Set();
             manager.UploadProgress += (f, t, n, c, b, i, v) => { };
+            int storageType = Settings.GetInstance()._Configurations.StorageType;
+            if (cold)
+                Settings.GetInstance()._Configurations.StorageType = (int)StorageType.InstantAndColdStorage; // the online manager keeps the flag for such a plan only
             new Thread(() => manager.vPrepareActions(new[] { SettingsAction(server, machine),
                 Action("<Action type='Upload' id='1'><UploadDirectory>" + cache + "</UploadDirectory></Action>") }, false)) { IsBackground = true }.Start();
             Assert.True(done.WaitOne(30000));
+            Settings.GetInstance()._Configurations.StorageType = storageType;
             return machine;
         }
 
@@ -114,12 +126,12 @@ namespace Dalvonia.Tests
         }
 
         /// <summary>The restore window's own members (RestoreForm's pieces keep them private).</summary>
-        private static FieldInfo Field(string name)
+        internal static FieldInfo Field(string name)
         {
             return typeof(RestoreForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
         }
 
-        private static object Call(object form, string method, params object[] args)
+        internal static object Call(object form, string method, params object[] args)
         {
             return typeof(RestoreForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
         }

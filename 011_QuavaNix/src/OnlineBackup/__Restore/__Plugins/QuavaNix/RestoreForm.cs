@@ -545,10 +545,42 @@ namespace Dalvonia
 
         void CSAbortFilesElapsed(object sender, ElapsedEventArgs e)
         {
+            List<ulong> files;
+            lock (_abortFileLock)
+            {
+                files = new List<ulong>(_abortList);
+                _abortList.Clear();
+            }
+            if (files.Count > 0)
+            {
+                CSAbortFiles(files);
+            }
         }
 
         void CSAbortFiles(List<ulong>files)
         {
+            // the server knows a file of its cold job by its ID there (CSFileID, given when it lists the file)
+            List<ulong> notSent = files.Where(key => _restoreWorker.GetItemInRestoreListByID(key) == null || _restoreWorker.GetItemInRestoreListByID(key).CSFileID == 0).ToList();
+            List<ulong> ids = files.Except(notSent).Select(key => _restoreWorker.GetItemInRestoreListByID(key).CSFileID).ToList();
+            foreach (KeyValuePair<string, string> job in _restoreWorker.sColdStorageJobIDs)
+            {
+                AbortCSFilesHandler abortFiles = new AbortCSFilesHandler();
+                Settings settings = Settings.GetInstance();
+                settings._Configurations.TempServiceURL = _restoreWorker.TempServer;
+                abortFiles.SetSettings(settings);
+                abortFiles.SetWorker(_restoreWorker);
+                abortFiles.SetFiles(ids);
+                abortFiles.vSendOnlineHandlerRequest(_restoreWorker.GetMachineInfo(), job.Key);
+                if (abortFiles.GetAbortResult() != AbortCSFilesHandler.AbortFilesResult.AbortSucess)
+                {
+                    CoreStaticMembers.ologger.LogError("Failed aborting cold storage files of job: " + job.Key);
+                    notSent = files;
+                }
+            }
+            if (notSent.Count > 0)
+            {
+                AddCSFilesToAbortList(notSent); // sent on the next tick
+            }
         }
 
         void StopAbortFilesTimer()
