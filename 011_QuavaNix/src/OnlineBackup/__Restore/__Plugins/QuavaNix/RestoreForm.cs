@@ -505,6 +505,11 @@ namespace Dalvonia
 
             if (!_bFormClosing)
             {
+                if (!FilesRestore && !IsAbort())
+                {
+                    // the database backups are downloaded: restore them (FinalizeRestore then recovers the database)
+                    RestoreSQLDB();
+                }
                 // Close progress UI and show finish UI
                 FinishDelegate fd = new FinishDelegate(FinalizeRestore);
                 this.Invoke(fd, null);
