@@ -18,7 +18,8 @@
 //   <Root><Settings><Action>Name</Action>...</Settings></Root> (or an OnlineApi document holding it); the function is
 //   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email|Username and AccountPassWord|Password, plain.
 //   Answer: headers errorCode/errorMessage; the body is the XML the handlers read under OnlineApi/Response/Message
-//   (one element, or several side by side: DownloadMultipleCold answers JobID and Files).
+//   (one element, or several side by side: DownloadMultipleCold answers JobID and Files). The metafunction ListFiles lists
+//   the files backed up with the ColdStorage flag (262144) under "Cold Storage/" only; ListAllFiles with IsColdStorage "True" them.
 //   ResetLogsFlags / CMF clear the account's send-logs (16, 32, 64) / missing-files (512) Flags; SetADP keeps the account's
 //   DeploymentPassword (as sent) and clears its SendADP flag (4096). ListAllFiles (page Index of
 //   Limit), LMF and GetDeletedFiles answer <Files IsThereMore=""><File Path Size O_Size M_date/></Files>: the files held, those
