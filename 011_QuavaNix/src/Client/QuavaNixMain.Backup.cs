@@ -92,7 +92,7 @@ namespace QuavaNix
                     if (!_backupManager.IsBackupInitialized())
                         return Result(DalvoniaErrorCodes.OperationFailed, "The backup is not initialized");
                     if (action == CommActions.StartBackupNow)
-                        _backupManager.vStartBackupNow();
+                        return RunNowIf(true);
                     else
                         _backupManager.vPauseBackup();
                     break;
@@ -115,12 +115,21 @@ namespace QuavaNix
                     var pending = new InvisibleListPendingFiles(_backupManager).ListFiles(request);
                     return ListAnswer(pending.ErrorCode, pending.ErrorMessage, pending.ItemsXML);
                 case CommActions.Activate:
-                    return Result(new InvisibleActivation().ActivateMachine(request), "");
+                    // once activated, the backup starts as it does at the client's start
+                    var activated = new InvisibleActivation().ActivateMachine(request);
+                    if (activated == DalvoniaErrorCodes.Success)
+                        _backupManager.vStartBackup();
+                    return Result(activated, "");
                 case CommActions.UpdateDataSelection:
                     if (!new InvisibleDataSelection().ApplySelections(request, out runNow))
                         return Result(DalvoniaErrorCodes.OperationFailed, "Failed applying the data selection");
                     if (_backupManager.IsBackupInitialized())
+                    {
+                        // the engine reads the new selection again: its scanner, filters and watcher
                         _backupManager.RestartScanner();
+                        _backupManager.ReloadFilters();
+                        _backupManager.RestartWatcher();
+                    }
                     return RunNowIf(runNow);
                 case CommActions.UpdateSettings:
                     if (!new InvisibleSettings().ApplySettings(request, out needRestart, out runNow))
@@ -169,7 +178,11 @@ namespace QuavaNix
 
         private static string RunNowIf(bool runNow)
         {
-            if (runNow && _backupManager.IsBackupInitialized())
+            // a stopped backup starts anew, as the engine restarts it after its own abort (ReIndexHybridBackup): the stop
+            // reset the event vStartBackupNow waits for
+            if (runNow && _backupManager.IsBackupInitialized() && _backupManager.GetBackupManagerStatus() == BackupManagerStatus.Aborted)
+                _backupManager.vStartBackup();
+            else if (runNow && _backupManager.IsBackupInitialized())
                 _backupManager.vStartBackupNow();
             return Result(DalvoniaErrorCodes.Success, "");
         }
