@@ -8,7 +8,8 @@
 //                 adds one). Further attributes of an Account (e.g. PlanType, Flags) are handed on as they stand in
 //                 ListMachines' Machines/Account and GetUserFlags' Flags; its child elements (e.g. <Plan>, <Policy>) in
 //                 the answers of Activate/GetUserInfo (root/...) and GetMachinePolicy. Nothing else about plans is told.
-//   index.xml     machines (made by Activate), their files, folders and versions; written by the server. A machine
+//   index.xml     machines (made by Activate, keeping its ComputerName, SystemAccount, Flags and first date, which
+//                 ListMachines answers), their files, folders and versions; written by the server. A machine
 //                 whose files' hashes end with "_<hash of its encryption password>" is listed encrypted (IsEx, EncPass).
 //   blobs/        the uploaded content of each version (blobs/<id>); GET /download/<id> returns it (File@URL).
 //   Cold-storage restore jobs are kept in index.xml under their machine: <ColdJob ID Started Aborted><File ID .../>.
@@ -18,7 +19,8 @@
 //   <Root><Settings><Action>Name</Action>...</Settings></Root> (or an OnlineApi document holding it); the function is
 //   Root/Settings/Action, else the Action header. Sign-in: AccountEmail|Email|Username and AccountPassWord|Password, plain.
 //   Answer: headers errorCode/errorMessage; the body is the XML the handlers read under OnlineApi/Response/Message
-//   (one element, or several side by side: DownloadMultipleCold answers JobID and Files).
+//   (one element, or several side by side: DownloadMultipleCold answers JobID and Files). ListFiles and ListFileVersions
+//   give a file's own Size (the uncompressed size its upload sent), not the stored zip's.
 //   ResetLogsFlags / CMF clear the account's send-logs (16, 32, 64) / missing-files (512) Flags; SetADP keeps the account's
 //   DeploymentPassword (as sent) and clears its SendADP flag (4096). ListAllFiles (page Index of
 //   Limit), LMF and GetDeletedFiles answer <Files IsThereMore=""><File Path Size O_Size M_date/></Files>: the files held, those
@@ -230,7 +232,7 @@ namespace Dalvonia.Server
                 case "ActivateSQLMachine":
                 case "SignupAndActivate":
                 case "SignupAndActivateByToken":
-                    return Activate(account, guid, Field(s, "ComputerName"));
+                    return Activate(account, guid, Field(s, "ComputerName"), Field(s, "SystemAccount"), Field(s, "Flags"));
                 case "GetUserInfo":
                 case "GetUserMachinesInfo":
                     return "<root>" + User(account) + Children(account) + "</root>";
@@ -339,7 +341,8 @@ namespace Dalvonia.Server
             sb.Append(" />");
             foreach (XmlElement machine in Machines(account))
                 sb.Append("<Machine" + Attr("GUID", machine.GetAttribute("GUID")) + Attr("Status", machine.GetAttribute("Status"))
-                    + Attr("ComputerName", machine.GetAttribute("ComputerName")) + Attr("UsedSpace", UsedSpace(machine).ToString())
+                    + Attr("ComputerName", machine.GetAttribute("ComputerName")) + Attr("SystemAccount", machine.GetAttribute("SystemAccount"))
+                    + Attr("Flags", machine.GetAttribute("Flags")) + Attr("Date", machine.GetAttribute("Date")) + Attr("UsedSpace", UsedSpace(machine).ToString())
                     + Attr("ColdUsedSpace", "0") + Attr("LastActivityDate", machine.GetAttribute("LastActivityDate")) + Attr("DataURL", _url) + EncryptedAttrs(machine) + " />");
             return sb.Append("</Machines>").ToString();
         }
@@ -357,7 +360,7 @@ namespace Dalvonia.Server
             return "";
         }
 
-        private string Activate(XmlElement account, string guid, string computerName)
+        private string Activate(XmlElement account, string guid, string computerName, string systemAccount, string flags)
         {
             if (string.IsNullOrEmpty(guid))
                 throw new ServerError(MachineGUIDNotSent, "No machine GUID");
@@ -370,8 +373,12 @@ namespace Dalvonia.Server
                 _index.DocumentElement.AppendChild(machine);
             }
             machine.SetAttribute("ComputerName", computerName ?? "");
+            machine.SetAttribute("SystemAccount", systemAccount ?? "");
+            machine.SetAttribute("Flags", flags ?? "0");
             machine.SetAttribute("Status", "0");
             machine.SetAttribute("LastActivityDate", DateTime.UtcNow.ToFileTimeUtc().ToString());
+            if (!machine.HasAttribute("Date"))
+                machine.SetAttribute("Date", machine.GetAttribute("LastActivityDate"));
             Save();
             XmlNode policy = account.SelectSingleNode("Policy");
             return "<root>" + User(account) + "<Machines><Machine><GUID>" + Escape(guid) + "</GUID><UsedSpace>" + UsedSpace(machine)
@@ -421,7 +428,7 @@ namespace Dalvonia.Server
             foreach (KeyValuePair<string, XmlElement> entry in entries)
             {
                 XmlElement last = entry.Value == null ? null : Latest(entry.Value);
-                items.Add("<File" + Attr("Path", entry.Key) + Attr("Size", last == null ? "0" : last.GetAttribute("Size"))
+                items.Add("<File" + Attr("Path", entry.Key) + Attr("Size", last == null ? "0" : last.GetAttribute("O_Size"))
                     + Attr("M_Date", last == null ? "0" : last.GetAttribute("M_Date")) + Attr("Flag", entry.Value == null ? "1" : entry.Value.GetAttribute("Flag")) + " />");
             }
             return Page(items, index, limit);
@@ -438,7 +445,7 @@ namespace Dalvonia.Server
                 if (path != null ? string.Equals(key, Key(path), StringComparison.OrdinalIgnoreCase) : PathHash(file.GetAttribute("Path")) == hash)
                 {
                     foreach (XmlElement version in file.SelectNodes("Version"))
-                        sb.Append("<Version" + Attr("V_Number", version.GetAttribute("V_Number")) + Attr("Size", version.GetAttribute("Size"))
+                        sb.Append("<Version" + Attr("V_Number", version.GetAttribute("V_Number")) + Attr("Size", version.GetAttribute("O_Size"))
                             + Attr("M_Date", version.GetAttribute("M_Date")) + Attr("B_Date", version.GetAttribute("B_Date")) + " />");
                     return sb.Append("</Versions>").ToString();
                 }
