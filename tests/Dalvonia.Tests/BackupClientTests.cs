@@ -40,6 +40,63 @@ namespace Dalvonia.Tests
             return doc;
         }
 
+        // The API's activation sends the account token as the account's e-mail and password.
+        private const string Token = "account-token@example.com";
+
+        private static string Code(XmlDocument answer)
+        {
+            return answer.SelectSingleNode("root/error_code").InnerText;
+        }
+
+        private static XmlDocument Activate(TestServer server, string token)
+        {
+            File.WriteAllText(Path.Combine(server.DataFolder, "accounts.xml"), "<Accounts><Account Email=\"" + Token + "\" Password=\"" + Token + "\" /></Accounts>");
+            return Invoke("Activate", "<root><activate><account_token>" + token + "</account_token><device_token>device-1</device_token></activate></root>");
+        }
+
+        private static string StartBackupNow()
+        {
+            string code;
+            for (int i = 0; (code = Code(Invoke("StartBackupNow", "<root />"))) == "2026" && i < 100; i++)
+                System.Threading.Thread.Sleep(200);
+            return code;
+        }
+
+        // An account with no policy (its data selection comes later): once activated the backup starts (StartBackupNow no
+        // longer answers 2026); an account token the server doesn't know is refused with its code.
+        [Fact]
+        public void ActivateThroughTheApiActivatesThisMachineAndStartsTheBackup()
+        {
+            using (TestServer server = new TestServer(Token, Token))
+            {
+                Assert.Equal("2006", Code(Activate(server, "unknown@example.com")));
+
+                Assert.Equal("0", Code(Activate(server, Token)));
+
+                Assert.NotNull(server.Index().SelectSingleNode("Index/Machine[@Email='" + Token + "' and @Status='0']"));
+                Assert.Equal("0", StartBackupNow());
+                Invoke("StopBackup", "<root />");
+            }
+        }
+
+        // The stop reset what a run waits for: StartBackupNow after it starts the backup anew (it hung).
+        [Fact]
+        public void StartBackupNowAfterStopBackupStartsTheBackupAgain()
+        {
+            using (TestServer server = new TestServer(Token, Token))
+            {
+                Assert.Equal("0", Code(Activate(server, Token)));
+                Assert.Equal("0", StartBackupNow());
+                Assert.Equal("0", Code(Invoke("StopBackup", "<root />")));
+                Assert.Equal("Aborted", Invoke("GetStatus", "<root />").SelectSingleNode("root/status").InnerText);
+
+                Assert.Equal("0", StartBackupNow());
+
+                Assert.NotEqual("Aborted", Invoke("GetStatus", "<root />").SelectSingleNode("root/status").InnerText);
+                Invoke("StopBackup", "<root />");
+            }
+        }
+
         [Fact]
         public void GetStatusAnswersTheBackupManagersStatus()
         {

@@ -43,6 +43,8 @@ namespace Dalvonia.Tests
             Settings settings = Settings.GetInstance();
             settings._Configurations.OnlineServiceURL = Url;
             settings._Configurations.TempServiceURL = null;
+            foreach (ServerInfo server in settings.Servers.Values)
+                server.ServerURL = Url; // the servers an activation asks for the account's server URL
             if (CoreStaticMembers.oSettings == null)
             {
                 CoreStaticMembers.oSettings = new GlobalSettings();
