@@ -44,6 +44,8 @@ namespace Dalvonia.Tests
             settings._Configurations.OnlineServiceURL = Url;
             settings._Configurations.TempServiceURL = string.Empty;
             settings.SaveConfig(); // a policy applied (Policy.ApplyPolicy) reloads the settings from config.xml
+            foreach (ServerInfo server in settings.Servers.Values)
+                server.ServerURL = Url; // the servers an activation asks for the account's server URL
             if (CoreStaticMembers.oSettings == null)
             {
                 CoreStaticMembers.oSettings = new GlobalSettings();
