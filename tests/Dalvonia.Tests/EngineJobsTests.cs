@@ -54,6 +54,19 @@ namespace Dalvonia.Tests
             return (XmlElement)accounts.SelectSingleNode("Accounts/Account[@Email='" + Email + "']");
         }
 
+        private static string Flags(TestServer server)
+        {
+            XmlDocument accounts;
+            return Account(server, out accounts).GetAttribute("Flags");
+        }
+
+        private static void SetFlags(TestServer server, string flags)
+        {
+            XmlDocument accounts;
+            Account(server, out accounts).SetAttribute("Flags", flags);
+            accounts.Save(Path.Combine(server.DataFolder, "accounts.xml"));
+        }
+
         /// <summary>Waits (up to 30 s) for the server's data to hold a node.</summary>
         private static XmlElement WaitFor(TestServer server, string xpath)
         {
@@ -135,9 +148,7 @@ namespace Dalvonia.Tests
                 MachineInfo machine = Activate();
                 Hold(server, machine, "C/data/lost.txt", DateTime.UtcNow);
                 File.Delete(Path.Combine(server.DataFolder, "blobs", ((XmlElement)server.Index().SelectSingleNode("//Version")).GetAttribute("Blob")));
-                XmlDocument accounts;
-                Account(server, out accounts).SetAttribute("Flags", "512"); // HasMissingFiles
-                accounts.Save(Path.Combine(server.DataFolder, "accounts.xml"));
+                SetFlags(server, "512"); // HasMissingFiles
                 Settings.GetInstance()._Configurations.LastSuccessScan = DateTime.Now;
 
                 DalvoniaBackupManager manager = new DalvoniaBackupManager();
@@ -145,7 +156,7 @@ namespace Dalvonia.Tests
                 for (int i = 0; i < 300 && manager.IsLMFRunning(); i++)
                     Thread.Sleep(100);
 
-                Assert.Equal("0", Account(server, out accounts).GetAttribute("Flags"));
+                Assert.Equal("0", Flags(server));
                 Assert.Equal(DateTime.MinValue, Settings.GetInstance()._Configurations.LastSuccessScan);
             }
         }
@@ -218,9 +229,7 @@ namespace Dalvonia.Tests
             using (TestServer server = new TestServer("owner@example.com", "unused"))
             {
                 Activate();
-                XmlDocument accounts;
-                Account(server, out accounts).SetAttribute("Flags", "32"); // SendLogsNoBackup
-                accounts.Save(Path.Combine(server.DataFolder, "accounts.xml"));
+                SetFlags(server, "32"); // SendLogsNoBackup
                 // lower case: the online manager lower-cases the upload folder's path (README, "Backup engine's start")
                 string logs = Settings.GetInstance()._DalvoniaPaths.LogsFolder;
                 Settings.GetInstance()._DalvoniaPaths.LogsFolder = Path.Combine(Path.GetTempPath(), "enginejobs_" + Guid.NewGuid().ToString("N"));
@@ -236,7 +245,7 @@ namespace Dalvonia.Tests
                 {
                     Settings.GetInstance()._DalvoniaPaths.LogsFolder = logs;
                 }
-                Assert.Equal("0", Account(server, out accounts).GetAttribute("Flags"));
+                Assert.Equal("0", Flags(server));
             }
         }
 
@@ -246,17 +255,15 @@ namespace Dalvonia.Tests
             using (TestServer server = new TestServer("owner@example.com", "unused"))
             {
                 Activate();
-                XmlDocument accounts;
-                Account(server, out accounts).SetAttribute("Flags", "64"); // SendLogsAfterDay
-                accounts.Save(Path.Combine(server.DataFolder, "accounts.xml"));
+                SetFlags(server, "64"); // SendLogsAfterDay
                 Settings.GetInstance()._Configurations.LastForcedLogsSent = DateTime.Now.AddHours(-23);
 
                 QuavaNixMain.OnUserFlags(64);
-                Assert.Equal("64", Account(server, out accounts).GetAttribute("Flags"));
+                Assert.Equal("64", Flags(server));
 
                 Settings.GetInstance()._Configurations.LastForcedLogsSent = DateTime.Now.AddHours(-25);
                 QuavaNixMain.OnUserFlags(64);
-                Assert.Equal("0", Account(server, out accounts).GetAttribute("Flags"));
+                Assert.Equal("0", Flags(server));
             }
         }
 
@@ -266,9 +273,7 @@ namespace Dalvonia.Tests
             using (TestServer server = new TestServer("owner@example.com", "unused"))
             {
                 Activate();
-                XmlDocument accounts;
-                Account(server, out accounts).SetAttribute("Flags", "4096"); // SendADP
-                accounts.Save(Path.Combine(server.DataFolder, "accounts.xml"));
+                SetFlags(server, "4096"); // SendADP
                 RSACryptoServiceProvider key = new RSACryptoServiceProvider(1024);
                 string dppk = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dppk.enc"); // the installer's public key file
                 Settings.SaveSecureFile(dppk, Settings.GetInstance()._DK, key.ToXmlString(false));
@@ -281,6 +286,7 @@ namespace Dalvonia.Tests
                     File.Delete(dppk);
                 }
 
+                XmlDocument accounts;
                 XmlElement account = Account(server, out accounts);
                 Assert.Equal("0", account.GetAttribute("Flags"));
                 Assert.Equal(Password, Encoding.UTF8.GetString(key.Decrypt(Convert.FromBase64String(account.GetAttribute("DeploymentPassword")), false)));

@@ -565,8 +565,15 @@ namespace Dalvonia
         void CSAbortFiles(List<ulong>files)
         {
             // the server knows a file of its cold job by its ID there (CSFileID, given when it lists the file)
-            List<ulong> notSent = files.Where(key => _restoreWorker.GetItemInRestoreListByID(key) == null || _restoreWorker.GetItemInRestoreListByID(key).CSFileID == 0).ToList();
-            List<ulong> ids = files.Except(notSent).Select(key => _restoreWorker.GetItemInRestoreListByID(key).CSFileID).ToList();
+            List<ulong> ids = new List<ulong>(), notSent = new List<ulong>();
+            foreach (ulong key in files)
+            {
+                RestoreFileInfoItem item = _restoreWorker.GetItemInRestoreListByID(key);
+                if (item == null || item.CSFileID == 0)
+                    notSent.Add(key);
+                else
+                    ids.Add(item.CSFileID);
+            }
             foreach (KeyValuePair<string, string> job in _restoreWorker.sColdStorageJobIDs)
             {
                 AbortCSFilesHandler abortFiles = new AbortCSFilesHandler();
