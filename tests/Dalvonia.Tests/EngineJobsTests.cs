@@ -72,9 +72,13 @@ namespace Dalvonia.Tests
         {
             for (int i = 0; i < 300; i++, Thread.Sleep(100))
             {
-                XmlElement found = File.Exists(Path.Combine(server.DataFolder, "index.xml")) ? (XmlElement)server.Index().SelectSingleNode(xpath) : null;
-                if (found != null)
-                    return found;
+                try
+                {
+                    XmlElement found = File.Exists(Path.Combine(server.DataFolder, "index.xml")) ? (XmlElement)server.Index().SelectSingleNode(xpath) : null;
+                    if (found != null)
+                        return found;
+                }
+                catch (XmlException) { } // being written by the server: read again next round
             }
             return null;
         }
