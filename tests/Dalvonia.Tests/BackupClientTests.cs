@@ -63,6 +63,15 @@ namespace Dalvonia.Tests
             return code;
         }
 
+        // The backup an activation started is stopped and the client left as hosted, with no backup to start: else a later
+        // request that starts a stopped backup (UpdateFilters) starts one that reloads the settings while the next test points
+        // them at its server, and that the test domain's unload waits for.
+        private static void StopAsHosted()
+        {
+            Invoke("StopBackup", "<root />");
+            Settings.GetInstance()._State = Settings.ActivationState.Free;
+        }
+
         // An account with no policy (its data selection comes later): once activated the backup starts (StartBackupNow no
         // longer answers 2026); an account token the server doesn't know is refused with its code.
         [Fact]
@@ -74,9 +83,15 @@ namespace Dalvonia.Tests
 
                 Assert.Equal("0", Code(Activate(server, Token)));
 
-                Assert.NotNull(server.Index().SelectSingleNode("Index/Machine[@Email='" + Token + "' and @Status='0']"));
-                Assert.Equal("0", StartBackupNow());
-                Invoke("StopBackup", "<root />");
+                try
+                {
+                    Assert.NotNull(server.Index().SelectSingleNode("Index/Machine[@Email='" + Token + "' and @Status='0']"));
+                    Assert.Equal("0", StartBackupNow());
+                }
+                finally
+                {
+                    StopAsHosted();
+                }
             }
         }
 
@@ -86,15 +101,21 @@ namespace Dalvonia.Tests
         {
             using (TestServer server = new TestServer(Token, Token))
             {
-                Assert.Equal("0", Code(Activate(server, Token)));
-                Assert.Equal("0", StartBackupNow());
-                Assert.Equal("0", Code(Invoke("StopBackup", "<root />")));
-                Assert.Equal("Aborted", Invoke("GetStatus", "<root />").SelectSingleNode("root/status").InnerText);
+                try
+                {
+                    Assert.Equal("0", Code(Activate(server, Token)));
+                    Assert.Equal("0", StartBackupNow());
+                    Assert.Equal("0", Code(Invoke("StopBackup", "<root />")));
+                    Assert.Equal("Aborted", Invoke("GetStatus", "<root />").SelectSingleNode("root/status").InnerText);
 
-                Assert.Equal("0", StartBackupNow());
+                    Assert.Equal("0", StartBackupNow());
 
-                Assert.NotEqual("Aborted", Invoke("GetStatus", "<root />").SelectSingleNode("root/status").InnerText);
-                Invoke("StopBackup", "<root />");
+                    Assert.NotEqual("Aborted", Invoke("GetStatus", "<root />").SelectSingleNode("root/status").InnerText);
+                }
+                finally
+                {
+                    StopAsHosted();
+                }
             }
         }
 
