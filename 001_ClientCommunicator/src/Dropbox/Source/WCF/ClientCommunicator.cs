@@ -80,7 +80,7 @@ namespace ClientCommunicator
                     var header = e.RequestHeaders.GetKey(i);
                     foreach (var value in e.RequestHeaders.GetValues(i))
                     {
-                        headers.AppendLine(string.Format("\t{0}: {1}", header, value));
+                        headers.AppendLine(string.Format("\t{0}: {1}", header, IsSensitiveHeader(header) ? "<hidden>" : value));
                     }
                 }
 
@@ -155,6 +155,13 @@ namespace ClientCommunicator
         private static bool IsCredentialsAction(string action)
         {
             return action != null && string.Equals(action.Trim(), CommActions.SetNetworkCredentials.ToString(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static bool IsSensitiveHeader(string header)
+        {
+            return header != null && (string.Equals(header, "Authorization", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(header, "Proxy-Authorization", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(header, "Cookie", StringComparison.OrdinalIgnoreCase));
         }
     }
 }
