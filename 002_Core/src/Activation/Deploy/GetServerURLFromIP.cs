@@ -72,8 +72,12 @@ namespace Dalvonia
 
                 OnlineHandlerActionCompleteEvent(sMetaActionResult);
             }
-            catch(Exception)
-            { }      
+            catch(Exception Exp)
+            {
+                CoreStaticMembers.ologger.LogToFile("GetServerURLFromIP --- oBririRo_MetaFunctionCompleteEvent Exception ::: " + Exp.Message, JalteTra.LogActionStatus.FAILURE, JalteTra.LogActionType.STACK_TRACE);
+                if (OnlineHandlerErrorEvent != null)
+                    OnlineHandlerErrorEvent(DalvoniaErrorCodes.eOnlineInvalidResultString, Exp.Message);
+            }      
         }
 
         #endregion
