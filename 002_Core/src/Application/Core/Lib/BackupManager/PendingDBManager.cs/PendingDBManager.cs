@@ -268,14 +268,14 @@ namespace Dalvonia.BackupManager
                    return false;
                }
                CoreStaticMembers.ologger.LogToFile("Creating Hybrid DB");
-               _bIsConnected = false;
+               bool bOpened = false;
                var strConnectionString = new SQLiteConnectionStringBuilder();
                strConnectionString.Add("Data Source", _dbPath);
                SQLiteConnection sqlConnection = new SQLiteConnection(strConnectionString.ConnectionString);
                try
                {
                    sqlConnection.Open();
-                   _bIsConnected = true;
+                   bOpened = true;
 
                    var command = new SQLiteCommand(sqlConnection);
                    command.CommandText =
@@ -298,7 +298,7 @@ namespace Dalvonia.BackupManager
                        JalteTra.LogActionStatus.StatusError, JalteTra.LogActionType.ActionRun);
                }
 
-               if (_bIsConnected) sqlConnection.Close();
+               if (bOpened) sqlConnection.Close();
            }
 
             return false;
@@ -638,7 +638,10 @@ namespace Dalvonia.BackupManager
                     reader = command.ExecuteReader();
                     while (reader.Read())
                     {
-                        MaxHash = reader.GetInt64(reader.GetOrdinal("LastHash"));
+                        if (!reader.IsDBNull(reader.GetOrdinal("LastHash")))
+                        {
+                            MaxHash = reader.GetInt64(reader.GetOrdinal("LastHash"));
+                        }
                     }
                 }
                 catch (Exception e)
@@ -796,7 +799,7 @@ namespace Dalvonia.BackupManager
                 try
                 {
                     command = new SQLiteCommand(
-                        $"SELECT * FROM Files WHERE fileID = {(long)Platform.ComputeHash(path)}",
+                        $"SELECT * FROM Files WHERE fileID = {(long)Platform.ComputeHash(path.ToLowerInvariant())}",
                         _connection);
                     reader = command.ExecuteReader();
                     while (reader.Read())
