@@ -45,7 +45,7 @@ namespace Dalvonia.BackupManager
                 if (CoreStaticMembers.oVersioningManager.IsBackupNeeded(oChangeEventParam.OldPath.FullName))
                 {
                     
-                         if (m_backupList.AddEntry(oChangeEventParam.OldPath, false, PendingReason.NotBackedUp))
+                         if (m_backupList.AddEntry(oChangeEventParam.OldPath, false, PendingReason.NotBackedUp) && oFilesPopulator != null)
                             oFilesPopulator.nPopulatedCount++;
                          
                     if (!bPopulatorEventSet)
@@ -298,6 +298,8 @@ namespace Dalvonia.BackupManager
                 CoreStaticMembers.ologger.LogToFile(forcedVSSExtensions);
 
                 // SHARING VIOLATION
+                rulesHandler.SharingViolationPaths.Clear();
+                rulesHandler.DicSharingViolationExtensions.Clear();
                 rulesHandler.LoadSharingViolationRules();
             }
         }
