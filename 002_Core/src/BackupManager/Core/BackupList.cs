@@ -191,7 +191,14 @@ namespace Dalvonia.BackupManager
                         int tryCount = 0;
                         while (File.Exists(_pendingDBPath) && tryCount++ < 10)
                         {
-                            File.Delete(_pendingDBPath);
+                            try
+                            {
+                                File.Delete(_pendingDBPath);
+                            }
+                            catch (Exception ex)
+                            {
+                                CoreStaticMembers.ologger.LogException("failed deleting pending DB", ex);
+                            }
                         }
 
                         _dbManager = new PendingDBManager(_pendingDBPath);
@@ -1144,6 +1151,8 @@ namespace Dalvonia.BackupManager
 
                                 reason = m_dicIndexToItemPath[m_nCurrentIndex].reason;
 
+                                m_nCurrentIndex++;
+
                                 return m_dicItemPathToInfo[lowPath];
                             }
                         }
@@ -1219,6 +1228,8 @@ namespace Dalvonia.BackupManager
                                         m_dicItemPathToInfo[lowPath] = new BackupItem(new FileInfo(PathHelper.GetWindowsPhysicalPath(lowPath)), BackupItemStatus.NotProcessed);
                                 }
 
+                                m_nCurrentIndex++;
+
                                 return m_dicItemPathToInfo[lowPath];
                             }
                         }
@@ -1253,7 +1264,12 @@ namespace Dalvonia.BackupManager
 
                     lock (this)
                     {
-                        string lowPath = m_dicIndexToItemPath[n].lowPath;
+                        int[] keys = new int[m_dicIndexToItemPath.Keys.Count];
+                        m_dicIndexToItemPath.Keys.CopyTo(keys, 0);
+                        Array.Sort(keys);
+                        int nKey = keys[n];
+
+                        string lowPath = m_dicIndexToItemPath[nKey].lowPath;
                         if (m_dicItemPathToInfo[lowPath] == null)
                         {
                             if (Directory.Exists(lowPath))
@@ -1262,7 +1278,7 @@ namespace Dalvonia.BackupManager
                                 m_dicItemPathToInfo[lowPath] = new BackupItem(new FileInfo(PathHelper.GetWindowsPhysicalPath(lowPath)), BackupItemStatus.NotProcessed);
                         }
 
-                        reason = m_dicIndexToItemPath[n].reason;
+                        reason = m_dicIndexToItemPath[nKey].reason;
 
                         return m_dicItemPathToInfo[lowPath].enumFileStatus == BackupItemStatus.NotProcessed ? m_dicItemPathToInfo[lowPath] : null;
                     }
@@ -1361,9 +1377,10 @@ namespace Dalvonia.BackupManager
 
         public string[] lstGetCopyOfList()
         {
-            string[] arrRet = new string[m_dicItemPathToInfo.Keys.Count];
-            lock (this.m_dicItemPathToInfo)
+            string[] arrRet;
+            lock (this)
             {
+                arrRet = new string[m_dicItemPathToInfo.Keys.Count];
                 int nCount = 0;
                 foreach (System.Collections.Generic.KeyValuePair<string, BackupItem> item in this.m_dicItemPathToInfo)
                 {
