@@ -159,12 +159,15 @@ namespace Dalvonia.BackupManager
         {
             string sQueFile = Path.Combine(oSettings._DalvoniaPaths.JobFolder, "Queue.xml");
             XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.XmlResolver = null;
 
             //write into xml file
             try
             {
+                if (File.Exists(sQueFile))
+                    xmlDoc.Load(sQueFile);
 
-                XmlElement elemData = xmlDoc.CreateElement("Data");
+                XmlElement elemData = xmlDoc.DocumentElement ?? xmlDoc.CreateElement("Data");
 
 
 
@@ -197,7 +200,8 @@ namespace Dalvonia.BackupManager
                     }
                 }
 
-                xmlDoc.AppendChild(elemData);
+                if (elemData.ParentNode == null)
+                    xmlDoc.AppendChild(elemData);
                 Settings.SaveXml(xmlDoc, sQueFile);
                 return true;
             }
@@ -232,12 +236,12 @@ namespace Dalvonia.BackupManager
                     foreach (string sslitedPath in lstPaths)
                     {
                         string sPath = sConvertFilePathFromRelative(sslitedPath);
-                        sPath = Settings.XPathLiteral(sPath);
+                        string sPathLiteral = Settings.XPathLiteral(sPath.TrimEnd(new char[] { '\\' }));
                         try
                         {
-                            if (xmlDoc.SelectSingleNode("Data/Item[@path=" + sPath.TrimEnd(new char[] { '\\' }) + "]") != null)
+                            if (xmlDoc.SelectSingleNode("Data/Item[@path=" + sPathLiteral + "]") != null)
                             {
-                                XmlNode xmlNodeParent = xmlDoc.SelectSingleNode("Data/Item[@path=" + sPath.TrimEnd(new char[] { '\\' }) + "]");
+                                XmlNode xmlNodeParent = xmlDoc.SelectSingleNode("Data/Item[@path=" + sPathLiteral + "]");
                                 XmlAttribute attrExclude = xmlDoc.CreateAttribute("exclude");
                                 attrExclude.InnerText = "1";
                                 xmlNodeParent.Attributes.Append(attrExclude);
