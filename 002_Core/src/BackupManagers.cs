@@ -113,6 +113,8 @@ namespace Dalvonia.BackupManager
       this.isWebDeleted = Convert.ToBoolean(flags & 32UL);
       this.isColdStorage = Convert.ToBoolean(flags & 262144UL);
       this.isOCR = Convert.ToBoolean(flags & 67108864UL);
+      this.isDeleted = Convert.ToBoolean(flags & 8UL);
+      this.isHybrid = Convert.ToBoolean(flags & 4194304UL);
     }
 
     public FileFlags()
