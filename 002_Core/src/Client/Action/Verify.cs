@@ -24,6 +24,7 @@ namespace Dalvonia.DeleteFix
         private List<ulong> _filesRef;
         private bool isColdStorage = false;
         private readonly ManualResetEvent _batchCompleteEvent;
+        private DalvoniaErrorCodes _lastError = DalvoniaErrorCodes.Dalvonia_No_Error;
         private Settings thisSettings;
         public Verify()
             : base()
@@ -74,14 +75,16 @@ namespace Dalvonia.DeleteFix
 
         public void VerifyDone()
         {
-            eventVerifyComplete(DalvoniaErrorCodes.Dalvonia_No_Error, _filesRef);
+            eventVerifyComplete(_lastError, _filesRef);
         }
 
         private void oBririRo_ErrorOccurred(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
         {
             if (_info != null)
             {
-                _delSendReq.BeginInvoke(_info, null, null);
+                _lastError = errorCode;
+                _batchCompleteEvent.Set();
+                OnlineHandlerErrorEvent(errorCode, errorMessage);
             }
             else
             {
@@ -102,7 +105,9 @@ namespace Dalvonia.DeleteFix
                 {
                     if (_info != null)
                     {
-                        _delSendReq.BeginInvoke(_info, null, null);
+                        CoreStaticMembers.ologger.LogError("Online handler returned error code: " + errorCodeNode.InnerText);
+                        _lastError = (DalvoniaErrorCodes)Convert.ToInt32(errorCodeNode.InnerText);
+                        _batchCompleteEvent.Set();
                     }
 
                     return;
@@ -177,19 +182,15 @@ namespace Dalvonia.DeleteFix
                     else
                     {
                         CoreStaticMembers.ologger.LogError("Failed getting files node list, possible xml malformation");
-                        if (_info != null)
-                        {
-                            _delSendReq.BeginInvoke(_info, null, null);
-                        }
+                        _lastError = DalvoniaErrorCodes.eOnlineInvalidResultString;
+                        _batchCompleteEvent.Set();
                     }
                 }
                 else
                 {
                     CoreStaticMembers.ologger.LogError("Malformed incomplete Files xml node in response");
-                    if (_info != null)
-                    {
-                        _delSendReq.BeginInvoke(_info, null, null);
-                    }
+                    _lastError = DalvoniaErrorCodes.eOnlineInvalidResultString;
+                    _batchCompleteEvent.Set();
                 }
             }
             catch (Exception ex)
@@ -197,7 +198,8 @@ namespace Dalvonia.DeleteFix
                 CoreStaticMembers.ologger.LogToFile("Exception while parsing result, possible xml malformation", JalteTra.LogActionStatus.Error, JalteTra.LogActionType.FatalError);
                 CoreStaticMembers.ologger.LogToFile("Resturned xml: " + sMetaActionResult, JalteTra.LogActionStatus.Error, JalteTra.LogActionType.FatalError);
                 CoreStaticMembers.ologger.LogToFile("Exception message: " + ex.Message);
-                _delSendReq.BeginInvoke(_info, null, null);
+                _lastError = DalvoniaErrorCodes.eOnlineInvalidResultString;
+                _batchCompleteEvent.Set();
             }
         }
 
