@@ -50,13 +50,16 @@ namespace Dalvonia
 
         public void GetDatabasesList(MachineInfo Info, bool bIsColdStorage, bool forceColdStorage)
         {
-            _bIsColdStorage = false;
+            _bIsColdStorage = bIsColdStorage;
             _Databases.Clear();
 
             _info = Info;
             _Index = 0;
+            this.oBririRo.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             this.oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+            this.oBririRo.ErrorOccurred -= new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             this.oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
+            _delSendReq -= new SendRequestDel(this.vSendOnlineHandlerRequest);
             _delSendReq += new SendRequestDel(this.vSendOnlineHandlerRequest);
             this.vSendOnlineHandlerRequest(Info);
         }
