@@ -124,7 +124,11 @@ namespace Dalvonia.BackupManager
 
                 do
                 {
-                    File.Delete (destination);
+                    try
+                    {
+                        File.Delete (destination);
+                    }
+                    catch (Exception) { }
                     ++delcounter;
                 }
                 while (File.Exists (destination) && delcounter < 5);
@@ -257,8 +261,10 @@ namespace Dalvonia.BackupManager
                     comStreamWrapper.Close ();
                     comStreamWrapper.Dispose ();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    CoreStaticMembers.ologger.LogException ("Exception finishing Hybrid+ file: " + source, ex);
+                    abort = true;
                 }
             }
 
@@ -286,6 +292,7 @@ namespace Dalvonia.BackupManager
                     if (fiSourceFile.Length != (long) totalRead)
                     {
                         deletefile = false;
+                        abort = true;
                         CoreStaticMembers.ologger.LogError ("Failed copying hybrid file, the destination file differs in size");
                         do
                         {
@@ -817,7 +824,11 @@ namespace Dalvonia.BackupManager
                                 sizeToAdd = true;
                                 do
                                 {
-                                    File.Delete (hybridPath);
+                                    try
+                                    {
+                                        File.Delete (hybridPath);
+                                    }
+                                    catch (Exception) { }
                                     deleteSucceeded = !File.Exists(hybridPath);
                                     deleteTryCounter++;
                                 }
@@ -840,6 +851,7 @@ namespace Dalvonia.BackupManager
                                 // Backup Size Limit Scenario
                                 if (settings._Configurations.LimitHybridBackupSize)
                                 {
+                                    totalFreeSpace = GetHybridDriveFreeSpace ();
                                     if ((totalSize >= sizeLimit
                                         || sizeLimit - totalSize < currentFileSize
                                         || totalFreeSpace <= currentFileSize

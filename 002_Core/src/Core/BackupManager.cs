@@ -257,7 +257,11 @@ namespace Dalvonia.BackupManager
                 int deleteTrials = 0;
                 do
                 {
-                    File.Delete(destination);
+                    try
+                    {
+                        File.Delete(destination);
+                    }
+                    catch (Exception) { }
                     deleteTrials++;
                 } while (File.Exists(destination) && deleteTrials < 5);
 
