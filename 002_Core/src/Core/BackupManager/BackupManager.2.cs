@@ -141,15 +141,7 @@ namespace Dalvonia.BackupManager
                             {
                                 try
                                 {
-                                    try
-                                    {
-                                        File.Delete(sFile);
-                                    }
-                                    catch
-                                    {
-
-                                    }
-                                    if (Path.GetExtension(sFile) == ".gsxml")
+                                    if (String.Equals(Path.GetExtension(sFile), ".gsxml", StringComparison.OrdinalIgnoreCase))
                                     {
                                         String originalFilePath = String.Empty;
                                         originalFilePath = sGetFilePathFromGSXMl(sFile);
@@ -157,6 +149,14 @@ namespace Dalvonia.BackupManager
                                         {
                                             m_backupList.GetEntry(originalFilePath, false).enumFileStatus = BackupItemStatus.NotProcessed;
                                         }
+                                    }
+                                    try
+                                    {
+                                        File.Delete(sFile);
+                                    }
+                                    catch
+                                    {
+
                                     }
                                 }
                                 catch (Exception)
