@@ -267,7 +267,7 @@ namespace Dalvonia.BackupManager
                             CoreStaticMembers.ologger.LogToFile($"Check dedup failed on file {sFullPath}. Error: {errorCode[i]}");
                             CoreStaticMembers.ologger.LogToFile("Adding file to skipped list: " + sFullPath);
                             var bItem = new BackupItem(new FileInfo(sFullPath), BackupItemStatus.NotProcessed);
-                            DicSkippedFiles.Add(sFullPath.ToLower(), new SkippedItems(bItem, PendingReason.FailedUpload));
+                            DicSkippedFiles[sFullPath.ToLower()] = new SkippedItems(bItem, PendingReason.FailedUpload);
                             m_backupList.AddEntry(bItem.fsiFile, false, PendingReason.FailedUpload);
                         }
                         mrePauseEvent.WaitOne();
@@ -277,13 +277,6 @@ namespace Dalvonia.BackupManager
                         }
                     }
                     while (bBackupManagerResumed && isLast);
-                    try
-                    {
-                        oDeDupTempLimitSemaphore.Release(1);
-                    }
-                    catch(SemaphoreFullException)
-                    {
-                    }    
                 }
                 catch (Exception ex)
                 {
@@ -297,6 +290,19 @@ namespace Dalvonia.BackupManager
                         catch
                         {
                         }
+                    }
+                }
+                finally
+                {
+                    try
+                    {
+                        oDeDupTempLimitSemaphore.Release(1);
+                    }
+                    catch(SemaphoreFullException)
+                    {
+                    }
+                    catch(ObjectDisposedException)
+                    {
                     }
                 }
             } // end for
@@ -400,7 +406,7 @@ namespace Dalvonia.BackupManager
                         {
                             CoreStaticMembers.ologger.LogToFile("Adding file to skipped list: " + fileName);
                             var bItem = new BackupItem(new FileInfo(fileName), BackupItemStatus.NotProcessed);
-                            DicSkippedFiles.Add(fileName.ToLower(), new SkippedItems(bItem, PendingReason.FailedUpload));
+                            DicSkippedFiles[fileName.ToLower()] = new SkippedItems(bItem, PendingReason.FailedUpload);
                             m_backupList.AddEntry(bItem.fsiFile, false, PendingReason.FailedUpload);
                         }
                         else
