@@ -183,14 +183,15 @@ namespace Dalvonia
 
                 if (_tempBackedupList.Count > 0)
                 {
-                    FilesReportHelper.ReportFileInfo[] newFiles = new FilesReportHelper.ReportFileInfo[QueueCount];
+                    FilesReportHelper.ReportFileInfo[] newFiles = new FilesReportHelper.ReportFileInfo[_backedupFiles.Count];
                     _backedupFiles.CopyTo(newFiles, 0);
 
                     bool copyBackedupList = false;
                     if (newFiles.Length < QueueCount)
                     {
                         copyBackedupList = true;
-                        _tempBackedupList.CopyTo(0, newFiles, newFiles.Length, QueueCount - newFiles.Length);
+                        Array.Resize(ref newFiles, newFiles.Length + _tempBackedupList.Count);
+                        _tempBackedupList.CopyTo(0, newFiles, _backedupFiles.Count, _tempBackedupList.Count);
                     }
 
                     _tempBackedupList.Clear();
@@ -199,7 +200,8 @@ namespace Dalvonia
                     if (copyBackedupList)
                     {
                         _tempBackedupList.Sort(new FilesReportHelper.ReportFileInfoDateDescendingComparer());
-                        _tempBackedupList.RemoveRange(999, _tempBackedupList.Count - QueueCount);
+                        if (_tempBackedupList.Count > QueueCount)
+                            _tempBackedupList.RemoveRange(999, _tempBackedupList.Count - QueueCount);
                     }
                 }
                 else
