@@ -60,6 +60,8 @@ namespace Dalvonia
 
         void GetPolicyObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes enumErrorCode, string sXMLResponse)
         {
+            if (_actionError != null)
+                _actionError(enumErrorCode, null);
         }
 
         void GetPolicyObj_OnlineHandlerActionCompleteEvent(string sXMLResponse)
@@ -70,16 +72,19 @@ namespace Dalvonia
                 XmlDocument machineInfoDoc = new XmlDocument();
                 machineInfoDoc.LoadXml(sXMLResponse);
                 int ErrorCode = Convert.ToInt32(machineInfoDoc.SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
-                string Response = machineInfoDoc.SelectSingleNode("OnlineApi/Response/Message/Policy").OuterXml;
                 if (ErrorCode == 0)
                 {
+                    string Response = machineInfoDoc.SelectSingleNode("OnlineApi/Response/Message/Policy").OuterXml;
                     Dictionary<string, string> oResult = new Dictionary<string, string>();
                     oResult.Add("PolicyXML", Response);
                     _actionComplete((DalvoniaErrorCodes)ErrorCode, oResult);
-                }                                              
+                }
+                else
+                    GetPolicyObj_OnlineHandlerErrorEvent((DalvoniaErrorCodes)ErrorCode, sXMLResponse);
 	        }
 	        catch (Exception ex)
 	        {		        
+                GetPolicyObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes.ONLINE_QUERY_RESULT_RETRIEVAL_FAILED, sXMLResponse);
 	        }
         }
     }
