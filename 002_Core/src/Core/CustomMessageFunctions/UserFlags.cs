@@ -329,6 +329,21 @@ namespace Dalvonia
             set
             {
                 nUserFlags = value;
+
+                bPolicyUpdated = Convert.ToBoolean(nUserFlags & 0x1);
+                bAccountUpdated = Convert.ToBoolean(nUserFlags & 0x2);
+                bSoftwareUpdated = Convert.ToBoolean(nUserFlags & 0x4);
+                bHashDeleted = Convert.ToBoolean(nUserFlags & 0x8);
+                bRemoteRestore = Convert.ToBoolean(nUserFlags & 0x80);
+                bGlacierReauth = Convert.ToBoolean(nUserFlags & 0x200);
+                bUrgentUpdate = Convert.ToBoolean(nUserFlags & 0x400);
+                bMandatoryUpdate = Convert.ToBoolean(nUserFlags & 0x800);
+                bSendADP = Convert.ToBoolean(nUserFlags & 0x1000);
+                bIsSendLogsStartBackup = Convert.ToBoolean(nUserFlags & 0x10);
+                bIsSendLogsNoBackup = Convert.ToBoolean(nUserFlags & 0x20);
+                bIsSendLogsAfterDay = Convert.ToBoolean(nUserFlags & 0x40);
+
+                bIsStartBackup = Convert.ToBoolean(nUserFlags & 0x2000);
             }
         }
 
