@@ -339,15 +339,18 @@ namespace Dalvonia
         }
         void oScheduler__actionProgress(LanreNor.DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            _actionProgress(errorCode, param);
+            if (_actionProgress != null)
+                _actionProgress(errorCode, param);
         }
         void oScheduler__actionComplete(LanreNor.DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            _actionComplete(errorCode, param);
+            if (_actionComplete != null)
+                _actionComplete(errorCode, param);
         }
         void oScheduler__actionError(LanreNor.DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            _actionError(errorCode, param);
+            if (_actionError != null)
+                _actionError(errorCode, param);
         }
         public bool IsBackupInitializing()
         {
@@ -674,7 +677,12 @@ namespace Dalvonia
                 CoreStaticMembers.ologger.LogToFile(@"Backup Start Time: " + StartTime.ToLongTimeString());
                 CoreStaticMembers.ologger.LogToFile(@"Backup End Time: " + StopTime.ToLongTimeString());
                 if (StartTime > StopTime && StopTime != DateTime.MaxValue)
-                    StopTime = StopTime.AddDays(1);
+                {
+                    if (DateTime.Now < StopTime)
+                        StartTime = StartTime.AddDays(-1);
+                    else
+                        StopTime = StopTime.AddDays(1);
+                }
                 CoreStaticMembers.ologger.LogToFile(@"Backup End Time: " + StopTime.ToLongTimeString());
                 Dalvonia.DaysOfWeek.enumDaysOfTheWeek DayPattern = (Dalvonia.DaysOfWeek.enumDaysOfTheWeek)cSettings.ScheduleDays;
                 bool bWorkOnToday = false;
