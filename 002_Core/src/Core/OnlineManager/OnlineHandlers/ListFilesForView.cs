@@ -77,8 +77,11 @@ namespace Dalvonia
             _restoreToken = restoreToken;
 
 
+            oBririRo.MetaFunctionCompleteEvent -= new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             oBririRo.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+            oBririRo.ErrorOccurred -= new LanreNor.SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             oBririRo.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
+            _delSendReq -= new SendRequestDel(vSendOnlineHandlerRequest);
             _delSendReq += new SendRequestDel(vSendOnlineHandlerRequest);
             vSendOnlineHandlerRequest(Info);
             
