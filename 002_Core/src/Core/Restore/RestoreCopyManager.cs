@@ -229,14 +229,17 @@ namespace Dalvonia
                 if (cpyItem.RestoreItem == null)
                 {
                     CoreStaticMembers.ologger.LogError("File info is corrupted...");
+                    continue;
                 }
                 RestoreFileInfoItem item = cpyItem.RestoreItem;
                 bool bSuccess = false;
                 RestoreErrors error = RestoreErrors.Unknown;
                 string sDestination = item.RestoreLocation;
+                ulong FileId = 0;
+                bool bReported = false;
                 try
                 {
-                    ulong FileId = Platform.ComputeHash(item.FilePath);
+                    FileId = Platform.ComputeHash(item.FilePath);
                     if ((item.IsBlockFile || item.IsBlockSource))
                     {
                         if (!item.IsBlockSource)
@@ -260,8 +263,9 @@ namespace Dalvonia
                             if (sLongNameFile.Length >= CoreStaticMembers.MAX_PATH)
                             {
                                 CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + sLongNameFile, LogActionStatus.Failed, LogActionType.Copy);
-                                this.eventCopyComplete(FileId, false, RestoreErrors.PathTooLong);
-                                continue;
+                                error = RestoreErrors.PathTooLong;
+                                sDestination = String.Empty;
+                                throw new Exception("File path is larger than windows max path: " + sLongNameFile);
                             }
                             FileCount++;
                             bFileNameChanged = true;
@@ -300,7 +304,7 @@ namespace Dalvonia
                             CoreStaticMembers.ologger.LogError("Expected File Size (Flat): " + item.FileSizeFlat);
                             CoreStaticMembers.ologger.LogError("Expected File Size (Compressed): " + item.FileSizeCompressed);
                             CoreStaticMembers.ologger.LogError("Downloaded File Size: " + fi.Length);
-                            this.eventCopyComplete(fileInfo.FileId, false, RestoreErrors.Download);
+                            error = RestoreErrors.Download;
                             throw new Exception("Downloaded file differs in size from original");
                         }
                     }
@@ -459,6 +463,7 @@ namespace Dalvonia
                         CoreStaticMembers.ologger.LogToFile("Exception Message: " + ex.Message, LogActionStatus.Failed, LogActionType.Restore);
                     }
 
+                    bReported = true;
                     this.eventCopyComplete(fileInfo.FileId, bSuccess, error);
                     
                 }
@@ -466,6 +471,8 @@ namespace Dalvonia
                 {
                     CoreStaticMembers.ologger.LogToFile("Exception while copying file: " + (item != null ? sDestination : string.Empty), LogActionStatus.Failed, LogActionType.Restore);
                     CoreStaticMembers.ologger.LogToFile("Exception: " + ex.Message, LogActionStatus.Failed, LogActionType.Restore);
+                    if (!bReported && !(ex is ThreadAbortException))
+                        this.eventCopyComplete(FileId, false, error == RestoreErrors.None ? RestoreErrors.Copy : error);
                 }
                 finally
                 {
@@ -553,8 +560,9 @@ namespace Dalvonia
                             if (sLongNameFile.Length >= CoreStaticMembers.MAX_PATH)
                             {
                                 CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + sLongNameFile, LogActionStatus.Failed, LogActionType.Copy);
-                                this.eventXDeltaComplete(fileId, false, RestoreErrors.PathTooLong);
-                                continue;
+                                error = RestoreErrors.PathTooLong;
+                                sDestination = String.Empty;
+                                throw new Exception("File path is larger than windows max path: " + sLongNameFile);
                             }
                             FileCount++;
                             bFileNameChanged = true;
@@ -665,7 +673,7 @@ namespace Dalvonia
                 {
                     CoreStaticMembers.ologger.LogToFile("Exception while copying file: " + (item != null ? blockSource.RestoreLocation : string.Empty), LogActionStatus.Failed, LogActionType.Restore);
                     CoreStaticMembers.ologger.LogToFile("Exception: " + ex.Message, LogActionStatus.Failed, LogActionType.Restore);
-                    this.eventXDeltaComplete(fileId, bSuccess, RestoreErrors.Extract);
+                    this.eventXDeltaComplete(fileId, bSuccess, error == RestoreErrors.None ? RestoreErrors.Extract : error);
                 }
                 finally
                 {
@@ -1025,6 +1033,8 @@ namespace Dalvonia
                     {
                         CoreStaticMembers.ologger.LogError("Failed renaming file from: " + sFinalSourceLocation +
                                                            "to: " + fileInfo.FileDestination);
+                        error = RestoreErrors.Copy;
+                        return false;
                     }
                 }
             }
