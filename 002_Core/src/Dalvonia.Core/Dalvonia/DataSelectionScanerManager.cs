@@ -189,7 +189,11 @@ namespace Dalvonia
         /// <param name="DataType">Data type of thread</param>
         public void Stop(DataSelectionType DataType)
         {
-            _counter = 0;
+            Thread target = GetScanThread(DataType);
+            if (target != null && target.IsAlive)
+            {
+                _counter--;
+            }
             if (othread != null && DataType == DataSelectionType.DESKTOP)
             {
                 othread.Abort();
@@ -240,6 +244,26 @@ namespace Dalvonia
             }
         }
 
+        private Thread GetScanThread(DataSelectionType DataType)
+        {
+            switch (DataType)
+            {
+                case DataSelectionType.DESKTOP: return othread;
+                case DataSelectionType.PHOTOS: return othread1;
+                case DataSelectionType.MUSIC: return othread2;
+                case DataSelectionType.VIDEOS: return othread3;
+                case DataSelectionType.FINANCIAL: return othread4;
+                case DataSelectionType.OFFICE: return othread5;
+                case DataSelectionType.BOOKS: return othread6;
+                case DataSelectionType.BOOKMARKS: return othread7;
+                case DataSelectionType.DOCUMENTS: return othread8;
+                case DataSelectionType.MAIL: return othread9;
+                case DataSelectionType.FILES: return othread10;
+                case DataSelectionType.COLDSTORAGE: return othread11;
+                default: return null;
+            }
+        }
+
         public void ForceSetDB()
         {
             if (Dalvonia.CommonTypes.CoreStaticMembers.oVersioningManager != null)
@@ -251,6 +275,7 @@ namespace Dalvonia
         public void Start()
         {
             Scanner.InitFilesList();
+            _counter += 10;
 
             Dictionary<string, string> temp = new Dictionary<string, string>();
 
@@ -1131,6 +1156,13 @@ namespace Dalvonia
             {
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception while scanning data: " + DataType.ToString());
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Message: ", ex);
+                if (!(ex is ThreadAbortException))
+                {
+                    _counter--;
+                    Dictionary<string, string> param = new Dictionary<string, string>();
+                    param.Add("DataType", DataType.ToString());
+                    _actionComplete(DalvoniaErrorCodes.SUCCESS, param);
+                }
             }
         }
 
