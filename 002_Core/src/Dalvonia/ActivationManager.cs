@@ -418,8 +418,8 @@ namespace Dalvonia
                                             bool IsCurrentMachineMoreRecent = false;
                                             try
                                             {
-                                                DateTime lastActivityDate = DateTime.FromFileTime(Convert.ToInt64(lastActivityNode));
-                                                if (lastActivityDate < lastActivityDateTime)
+                                                DateTime lastActivityDate = DateTime.FromFileTime(Convert.ToInt64(lastActivityNode.InnerText));
+                                                if (lastActivityDate > lastActivityDateTime)
                                                 {
                                                     IsCurrentMachineMoreRecent = true;
                                                     lastActivityDateTime = lastActivityDate;
@@ -710,6 +710,7 @@ namespace Dalvonia
         {
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(String.Empty);
             _activateWithToken = false;
+            LastActError = 0;
             CoreStaticMembers.ologger.LogToFile("ENTER Activate", JalteTra.LogActionStatus.Normal, JalteTra.LogActionType.Logic);
             
 			ActivationgObj = new Activate();
@@ -719,7 +720,7 @@ namespace Dalvonia
             
             machineInfo = new MachineInfo();
                 
-            if (param != null || !machineInfo.bIsOnlineSetupLoaded)
+            if (param != null)
             {
 				Dictionary<string, string> accInfo = (Dictionary<string, string>)param;
                 
@@ -791,12 +792,18 @@ namespace Dalvonia
             ActivationgObj.vSendOnlineHandlerRequest(machineInfo);
 			
 				
+            if ((int)LastActError != 0)
+            {
+                if (_actionError != null)
+                    _actionError(LastActError, null);
+            }
         }
 
         public void ActivateWithToken(string email, string password, string token, string policyName, ulong instantLimit, ulong coldLimit)
         {
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(String.Empty);
             _activateWithToken = true;
+            LastActError = 0;
             CoreStaticMembers.ologger.LogToFile("ENTER ActivateWithToken", JalteTra.LogActionStatus.Normal, JalteTra.LogActionType.Logic);
 
             ActTok = new ActivateWithToken();
@@ -879,6 +886,7 @@ namespace Dalvonia
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(String.Empty);
             CoreStaticMembers.ologger.LogToFile("ENTER Activate", JalteTra.LogActionStatus.Normal, JalteTra.LogActionType.Logic);
             
+            LastActError = 0;
 			ActivationgObj = new Signup();
             ActivationgObj.OnlineHandlerActionCompleteEvent += new OnlineHandlerBase.OnlineHandlerActionComplete(this.ActivationgObj_OnlineHandlerActionCompleteEvent);
             ActivationgObj.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(this.ActivationgObj_OnlineHandlerErrorEvent);
@@ -886,7 +894,7 @@ namespace Dalvonia
             
             machineInfo = new MachineInfo();
                 
-            if (param != null || !machineInfo.bIsOnlineSetupLoaded)
+            if (param != null)
             {
 				Dictionary<string, string> accInfo = (Dictionary<string, string>)param;
                 
@@ -946,6 +954,11 @@ namespace Dalvonia
 			// Now send activation request to server and wait for complete or error events
 			CoreStaticMembers.ologger.LogToFile("Send Activation Request to Server", JalteTra.LogActionStatus.Normal, JalteTra.LogActionType.Logic);
             ActivationgObj.vSendOnlineHandlerRequest(machineInfo);
+            if ((int)LastActError != 0)
+            {
+                if (_actionError != null)
+                    _actionError(LastActError, null);
+            }
         }
 
         #endregion
