@@ -155,7 +155,7 @@ namespace Dalvonia.HybridBackup
                         _delfileidParam.ParameterName = "@fileid";
                         _deleteCommand.Parameters.Add(_delfileidParam);
 
-                        _deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path;", _connection);
+                        _deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path ESCAPE '!';", _connection);
                         _delfilepathParam = _deletePathCommand.CreateParameter();
                         _delfilepathParam.ParameterName = "@path";
                         _deletePathCommand.Parameters.Add(_delfilepathParam);
@@ -210,13 +210,18 @@ namespace Dalvonia.HybridBackup
                     }
                     return false;
                 }
+                private static string EscapeLike(string value)
+                {
+                    return value.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_");
+                }
                 public bool DeleteFile(string path, bool isDirectory = false)
                 {
                     lock (LockObj)
                     {
                         try
                         {
-                            _delfilepathParam.Value = path + (isDirectory?"%":"");
+                            string dir = (path ?? "").TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
+                            _delfilepathParam.Value = isDirectory ? EscapeLike(dir) + System.IO.Path.DirectorySeparatorChar + "%" : EscapeLike(path ?? "");
 
                             _deletePathCommand.ExecuteNonQuery();
                             _queryCount++;
@@ -289,13 +294,13 @@ namespace Dalvonia.HybridBackup
                 }
                 CoreStaticMembers.ologger.LogToFile("Creating Hybrid DB");
 
-                _bIsConnected = false;
+                bool bOpened = false;
                 DbConnectionStringBuilder b = new SQLiteConnectionStringBuilder { { @"Data Source", _dbPath } };
                 SQLiteConnection connection = new SQLiteConnection(b.ConnectionString);
                 try
                 {
                     connection.Open();
-                    _bIsConnected = true;
+                    bOpened = true;
                     DbCommand command = new SQLiteCommand(connection);
                     
                     command.CommandText = @"CREATE TABLE IF NOT EXISTS Files (fileID INTEGER PRIMARY KEY,
@@ -314,7 +319,7 @@ namespace Dalvonia.HybridBackup
                     CoreStaticMembers.ologger.LogToFile("Failed creating database: " + _dbPath, JalteTra.LogActionStatus.Fail, JalteTra.LogActionType.Error);
                     CoreStaticMembers.ologger.LogToFile("Exception Message: " + e.Message, JalteTra.LogActionStatus.Fail, JalteTra.LogActionType.Error);
                 }
-                if (_bIsConnected)
+                if (bOpened)
                 {
                     connection.Close();
                 }
@@ -529,6 +534,7 @@ namespace Dalvonia.HybridBackup
 
                         if (ret == false)
                         {
+                            ForceCommitTransactions(false);
                             DeInitWriters();
                             CheckInitWriters();
                             tryCount++;
@@ -644,7 +650,9 @@ namespace Dalvonia.HybridBackup
                             fileInfo.Flags = (UInt64)reader.GetInt64(reader.GetOrdinal("Flags"));
                             totalFilesSize += fileInfo.FileSize;
 
-                            filesList[fileInfo.InsertDate] = fileInfo;
+                            DateTime key = fileInfo.InsertDate;
+                            while (filesList.ContainsKey(key)) { key = key.AddTicks(1); }
+                            filesList[key] = fileInfo;
                         }
                         catch (Exception e)
                         {
