@@ -154,12 +154,13 @@ namespace Dalvonia
             _LastSentProgressDate = DateTime.MinValue;
             _RestoreWorker = worker;
             _ListfilesRequest = new Dictionary<string, bool>();
+            _ListSQLBackupFiles = new Dictionary<ulong, RestoreWorkers.RestoreSQLItemInfo>();
 
 
             // add events
             oBririRo.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             oBririRo.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
-            _delSendReq += new SendRequestDel(vSendOnlineHandlerRequestWithType);
+            _delSendReq = new SendRequestDel(vSendOnlineHandlerRequestWithType);
 
             if (_RestoreWorker.bIsColdStorageRestore)
                 _filesToAbort = new List<string>();
@@ -176,6 +177,7 @@ namespace Dalvonia
                 _sourceMachineGUID = machine.Key;
                 _sourceMachineFlags = machine.Value.MachineFlags;
                 _coldRestoreJob = machine.Value.ColdJobID;
+                usedMurmers.Clear();
 
                 foreach (RestoreWorkers.RestoreSQLItemInfo path in machine.Value.Items)
                 {
@@ -258,7 +260,7 @@ namespace Dalvonia
                     oBririRo.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_CSStartSuccess);
                     oBririRo.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oBririRo_CSStrartError);
                     _delSendReq -= new SendRequestDel(vSendOnlineHandlerRequestWithType);
-                    _delSendReq += new SendRequestDel(vSendStartHandlerRequest);
+                    _delSendReq = new SendRequestDel(vSendStartHandlerRequest);
 
                     _batchCompleteEvent.Reset();
                     vSendStartHandlerRequest(Info, usedMurmers.Count == 0);
@@ -275,10 +277,9 @@ namespace Dalvonia
         void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
             #region ErrorInvoke
-            if (_info != null)
-            {
-                _delSendReq.BeginInvoke(_info,_isFolder, null, null);
-            }
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
             #endregion
         }
 
@@ -348,7 +349,6 @@ namespace Dalvonia
         {
             try
             {
-                _ListSQLBackupFiles = new Dictionary<ulong, RestoreWorkers.RestoreSQLItemInfo>();
 
                 XmlDocument result_doc = new XmlDocument();
                 result_doc.XmlResolver = null;
@@ -502,7 +502,6 @@ namespace Dalvonia
                                     }
                                 }
                             }
-                            _ListSQLBackupFiles.Add(murmer, sqlItemInfo);
 
                             long mdate = Convert.ToInt64(node.Attributes.GetNamedItem("M_date").Value);
                             long bdate = Convert.ToInt64(node.Attributes.GetNamedItem("B_date").Value);
@@ -633,6 +632,7 @@ namespace Dalvonia
                                 continue;
                             }
              
+                            _ListSQLBackupFiles[murmer] = sqlItemInfo;
                             _RestoreWorker.nTotalCopySize += fileInfo.FileSizeFlat;
                             _RestoreWorker.nTotalDownloadSize += fileInfo.FileSizeCompressed;
                             _RestoreWorker.nTotalDBRestoreSize += fileInfo.FileSizeFlat;
