@@ -89,7 +89,7 @@ namespace Dalvonia
                     return false;
                 }
 
-                if (restoreItem.FileSizeFlat == 0)
+                if (restoreItem.FileSizeFlat == 0 && Options.RO != RestoreOptions.ReplaceOptions.RO_DONT_REPLACE && Options.RO != RestoreOptions.ReplaceOptions.RO_REPLACE_BY_MODIFICATION_DATE)
                 {
                     CreateZeroByteFile(restoreItem);
                     bFailed = false;
@@ -351,7 +351,7 @@ namespace Dalvonia
 
             //test further by creating a temp file in the specified location
             //this is probably a more reliable method to check if the destination is accessible than the .NET IO functions
-            string dummypath = dirpath + "dummy.txt";
+            string dummypath = dirpath + "dummy" + Guid.NewGuid().ToString("N") + ".txt";
 
             FileStream dummystream = null;
 
