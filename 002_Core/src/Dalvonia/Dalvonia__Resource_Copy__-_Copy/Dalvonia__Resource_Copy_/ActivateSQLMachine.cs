@@ -32,6 +32,8 @@ namespace Dalvonia
 
         private void oBririRo_MetaFunctionCompleteEvent(string sMetaActionResult)
         {
+            oBririRo.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+            oBririRo.ErrorOccurred -= new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             try
             {
                 XmlDocument xDocMeta = new XmlDocument();
