@@ -556,5 +556,10 @@ namespace Dalvonia
 
             return xmlDocXML;
         }
+
+        protected static string sEscapeCData(string sValue)
+        {
+            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
+        }
     }
 }

@@ -59,8 +59,8 @@ namespace Dalvonia
                 FileVersionInfo FileVersion = FileVersionInfo.GetVersionInfo(Settings.GetInstance()._DalvoniaPaths.RootDirectory + Settings.GetInstance().MainExecName);
                 sActionParams.Append("<Root><Settings>");
                 sActionParams.Append("<Action>IsMachineAlive</Action>");
-                sActionParams.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sActionParams.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sActionParams.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sActionParams.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sActionParams.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sActionParams.Append("</Settings></Root>");
 
@@ -73,6 +73,8 @@ namespace Dalvonia
             }
             return xmldoc;
         }
+
+
 
         public string sGetUserInfoXMLPath { get; set; }
     }
