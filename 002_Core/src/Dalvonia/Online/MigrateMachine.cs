@@ -196,6 +196,7 @@ namespace Dalvonia
             catch (Exception oEx)
             {
                 CoreStaticMembers.ologger.LogToFile("Activate --- sCreateActivateActionXML Exception ::: " + oEx.Message);
+                throw;
             }
             return xmldoc;
         }
