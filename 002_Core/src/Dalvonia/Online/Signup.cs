@@ -92,7 +92,7 @@ namespace Dalvonia
                 StringBuilder sActionParams = new StringBuilder();
 
                 string resellerID = Settings.GetInstance()._brandingVars.ResellerID;
-                int iTimeZone = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours * 60;
+                int iTimeZone = (int)TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalMinutes;
 
                 sActionParams.Append("<Root><Settings>");
                 sActionParams.Append("<Action>SignupAndActivate</Action>");
