@@ -82,6 +82,7 @@ namespace Dalvonia.CommonTypes
                     if (!bSessionLockedFired)
                     {
                         SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
+                        bSessionUnLockedFired = false;
                     }
                     bResumeCalled = false;
                     CoreStaticMembers.ologger.LogToFile(" IDLE TIME : ..... " + nIdleTime.ToString(), LogActionStatus.PARTIAL, LogActionType.INFORMATION);
@@ -111,7 +112,10 @@ namespace Dalvonia.CommonTypes
             {
                 case SessionSwitchReason.SessionLock:
                     // I left my desk
-                    SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
+                    if (!bIdleTimeEncountered)
+                    {
+                        SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
+                    }
                     bSessionLockedFired = true;
                     bSessionUnLockedFired = false;
                     CoreStaticMembers.ologger.LogToFile(" Session Lock : ..... ", LogActionStatus.PARTIAL, LogActionType.INFORMATION);
