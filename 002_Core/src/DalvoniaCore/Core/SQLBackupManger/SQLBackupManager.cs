@@ -166,6 +166,8 @@ namespace Dalvonia.SQLBackupManager
         private void InitializeProgressTimer()
         {
             int nProgressInterval = 1;
+            if (this.Progresstimer == null)
+                this.Progresstimer = new System.Timers.Timer();
             this.Progresstimer.Interval = 1000 * nProgressInterval;
             this.Progresstimer.Elapsed += new ElapsedEventHandler(this.OnProgressTimer);
             this.Progresstimer.Start();
@@ -611,6 +613,8 @@ namespace Dalvonia.SQLBackupManager
                                                             {
                                                                 AddJobtoQueueAndPendingJobs(job);
                                                                 CoreStaticMembers.ologger.LogToFile("After Adding Job to Queue if Backup Operation Pasued, Backup File doesn't exist, BKPThreadDoWork,first time run, Dic contains the job");
+                                                                bBackupCanceld = true;
+                                                                break;
                                                             }
 
                                                             continue;
@@ -645,6 +649,8 @@ namespace Dalvonia.SQLBackupManager
                                                             CoreStaticMembers.ologger.LogToFile("delete backup file, backup paused or aborted, BKPThreadDoWork,first time run, Dic contains the job");
                                                             AddJobtoQueueAndPendingJobs(job);
                                                             CoreStaticMembers.ologger.LogToFile("add job to queue again, backup paused or aborted, BKPThreadDoWork,first time run, Dic contains the job");
+                                                            bBackupCanceld = true;
+                                                            break;
                                                         }
                                                     }
                                                 }
@@ -670,6 +676,8 @@ namespace Dalvonia.SQLBackupManager
                                                         {
                                                             AddJobtoQueueAndPendingJobs(job);
                                                             CoreStaticMembers.ologger.LogToFile("After Adding Job to Queue if Backup Operation Pasued, Backup File doesn't exist, BKPThreadDoWork,first time run, Dic doesn't contain the job");
+                                                            bBackupCanceld = true;
+                                                            break;
                                                         }
                                                         continue;
                                                     }
@@ -704,6 +712,8 @@ namespace Dalvonia.SQLBackupManager
                                                         CoreStaticMembers.ologger.LogToFile("delete backup file, backup paused or aborted, BKPThreadDoWork,first time run, Dic doesn't contain the job");
                                                         AddJobtoQueueAndPendingJobs(job);
                                                         CoreStaticMembers.ologger.LogToFile("add job to queue again, backup paused or aborted, BKPThreadDoWork,first time run, Dic doesn't contain the job");
+                                                        bBackupCanceld = true;
+                                                        break;
                                                     }
                                                 }
                                             }
@@ -728,7 +738,7 @@ namespace Dalvonia.SQLBackupManager
 
                                                     }
                                                     if (!bFullFound)
-                                                        break;
+                                                        continue;
                                                 }
 
 
@@ -752,6 +762,8 @@ namespace Dalvonia.SQLBackupManager
                                                     {
                                                         AddJobtoQueueAndPendingJobs(job);
                                                         CoreStaticMembers.ologger.LogToFile("After Adding Job to Queue if Backup Operation Pasued, Backup File doesn't exist, BKPThreadDoWork,not first time run");
+                                                        bBackupCanceld = true;
+                                                        break;
                                                     }
 
                                                     continue;
@@ -786,9 +798,13 @@ namespace Dalvonia.SQLBackupManager
                                                     CoreStaticMembers.ologger.LogToFile("delete backup file, backup paused or aborted, BKPThreadDoWork,not first time run");
                                                     AddJobtoQueueAndPendingJobs(job);
                                                     CoreStaticMembers.ologger.LogToFile("add job to queue again, backup paused or aborted, BKPThreadDoWork,not first time run");
+                                                    bBackupCanceld = true;
+                                                    break;
                                                 }
                                             }
                                         }
+                                        if (bBackupCanceld)
+                                            break;
                                     }
                                 }
 
@@ -1189,6 +1205,7 @@ namespace Dalvonia.SQLBackupManager
         }
         public void nDoBackup(string sFileName, BkpScheduleClass BkpSchdObj, string DB, string serverName)
         {
+            bool bBackupSucceeded = false;
             try
             {
                 string DBName = string.Format("{0}/{1}", BkpSchdObj.ServerDBs.First().Key, DB);
@@ -1200,7 +1217,7 @@ namespace Dalvonia.SQLBackupManager
                     ActionType = LanreNor.AuditActionTypes.ActionType.SQLBackpCreationStarted
                 });
 
-                this.DBBkpObj.BackupDatabase(BkpSchdObj.Location, DB, BkpSchdObj.BkpType, sFileName, serverName, SharedClass.RecoveryState.WithRecovery);
+                bBackupSucceeded = this.DBBkpObj.BackupDatabase(BkpSchdObj.Location, DB, BkpSchdObj.BkpType, sFileName, serverName, SharedClass.RecoveryState.WithRecovery).bSuccess;
             }
             catch (Exception exc)
             {
@@ -1210,7 +1227,8 @@ namespace Dalvonia.SQLBackupManager
             finally
             {
                 var DBName = string.Format("{0}/{1}", BkpSchdObj.ServerDBs.First().Key, DB);
-                AddJobtoAuditQ(new SQLAudit() { DBName = DBName.Replace('|', '/').Replace('\\', '/'), Type = BkpSchdObj.BkpType, ActionType = LanreNor.AuditActionTypes.ActionType.SQLBackupCreationSuccess });
+                if (bBackupSucceeded)
+                    AddJobtoAuditQ(new SQLAudit() { DBName = DBName.Replace('|', '/').Replace('\\', '/'), Type = BkpSchdObj.BkpType, ActionType = LanreNor.AuditActionTypes.ActionType.SQLBackupCreationSuccess });
             }
         }
 
@@ -1440,7 +1458,7 @@ namespace Dalvonia.SQLBackupManager
                             CoreStaticMembers.ologger.LogToFile("Adding file to skipped list: " + sActualFilePath);
 
                             BackupItem itObj = new BackupItem(new FileInfo(sActualFilePath), BackupItemStatus.NotProcessed);
-                            DicSkippedFiles.Add(sActualFilePath.ToLower(), new SkippedItems(itObj, PendingReason.FailedUpload));
+                            DicSkippedFiles[sActualFilePath.ToLower()] = new SkippedItems(itObj, PendingReason.FailedUpload);
                         }
                     }
                     else if (!DicSkippedFiles.ContainsKey(sActualFilePath.ToLower()))
@@ -1600,7 +1618,8 @@ namespace Dalvonia.SQLBackupManager
                 this.bBackupManagerSoftAbortedStatus = false;
                 this.bBackupManagerAbortedStatus = false;
                 this.bSQLBackupManagerPaused = false;
-                this.Progresstimer.Start();
+                if (this.Progresstimer != null)
+                    this.Progresstimer.Start();
 
                 if (this.SQLUploadOnlineHandler != null)
                 {
