@@ -3314,12 +3314,26 @@ namespace Dalvonia
             XmlElement BlockLevelIntervalElem = policyXML.CreateElement("BlockLevelInterval");
             BlockLevelIntervalElem.InnerText = _settingsObj.GetValue("AppConfig:BlockLevelInterval", Settings.SettingsType.Config).ToString();
             settingsNode.AppendChild(BlockLevelIntervalElem);
-            policyXML.GetElementsByTagName("Policy")[0].AppendChild(settingsNode);
-            Settings.SaveXml(policyXML, _settingsObj._DalvoniaPaths.PolicyXMLPath);
 
             XmlElement LogElem = policyXML.CreateElement("EnableLog");
             LogElem.InnerText = _settingsObj.GetValue("AppConfig:EnableLog", Settings.SettingsType.Config).ToString();
             settingsNode.AppendChild(LogElem);
+
+            XmlNode oldSettingsNode = policyXML.SelectSingleNode("Policy/Settings");
+            if (oldSettingsNode == null)
+            {
+                policyXML.GetElementsByTagName("Policy")[0].AppendChild(settingsNode);
+            }
+            else
+            {
+                foreach (XmlNode child in settingsNode.ChildNodes)
+                {
+                    XmlNode oldChild = oldSettingsNode.SelectSingleNode(child.Name);
+                    if (oldChild != null) oldSettingsNode.ReplaceChild(child.Clone(), oldChild);
+                    else oldSettingsNode.AppendChild(child.Clone());
+                }
+            }
+            Settings.SaveXml(policyXML, _settingsObj._DalvoniaPaths.PolicyXMLPath);
 
             _settingsObj.LoadConfigXML(settingsNode.OuterXml, false, false);
 
