@@ -285,7 +285,7 @@ namespace Dalvonia.DataXMlHandler
                     oSettings.lstRWAImagesExtensions.Add(s);
                 }
                 if (fe_raw.lstExtensions.Count > 0)
-                    DicStreamRulesExtensions.Add(fe_raw.enumExtensiontype, fe_raw);
+                    DicStreamRulesExtensions[fe_raw.enumExtensiontype] = fe_raw;
             }
             if (fe.lstExtensions.Count > 0)
                 DicStreamRulesExtensions.Add(fe.enumExtensiontype, fe);
