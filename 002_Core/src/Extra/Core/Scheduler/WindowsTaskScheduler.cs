@@ -336,7 +336,7 @@ namespace Dalvonia.Scheduler
 
         public void vStartEndTimeChecker()
         {
-            int iSendTime = 3;
+            int iSendTime = this.oSettings._Configurations.ScheduleEndTime;
             dtiBackupEndtime = DateTime.Today.AddMinutes(iSendTime);
 
             oEndTimeChecker = new System.Timers.Timer();
