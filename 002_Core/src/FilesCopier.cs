@@ -170,6 +170,18 @@ namespace Dalvonia.BackupManager
       }
       finally
       {
+        if (fileStream != null)
+          fileStream.Close();
+        if (fsFileSrc != null)
+        {
+          try
+          {
+            fsFileSrc.Close();
+          }
+          catch (IOException)
+          {
+          }
+        }
         fsFileSrc = (FileStream) null;
         fileStream = (FileStream) null;
       }
