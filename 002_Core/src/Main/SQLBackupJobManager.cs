@@ -206,7 +206,7 @@ namespace Dalvonia.SQLBackupManager
 
         public void RetrieveAllPendingJobs()
         {
-            SQLiteCommand GetPendingJobs = new SQLiteCommand("SELECT * from Jobs ORDER BY DateTime(InsertionDate) DESC Limit 1", myConnection);
+            SQLiteCommand GetPendingJobs = new SQLiteCommand("SELECT * from Jobs WHERE Finished=0 ORDER BY rowid DESC", myConnection);
             SQLiteDataReader Reader = GetPendingJobs.ExecuteReader();
             while (Reader.Read())
             {
