@@ -75,7 +75,7 @@ namespace Dalvonia.Scheduler
             if (AMPMStart == SQLBackupManager.SharedClass.enumAMPM.PM) 
                 AntiTime = 720;
 
-            return (Hours * 60) + Minutes + AntiTime;
+            return ((Hours % 12) * 60) + Minutes + AntiTime;
             
         }
 
