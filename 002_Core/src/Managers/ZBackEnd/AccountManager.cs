@@ -410,6 +410,10 @@ namespace Dalvonia
 
         private void GetPolicyObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes enumErrorCode, string sXMLResponse)
         {
+            if (_actionError != null)
+            {
+                _actionError(enumErrorCode, null);
+            }
         }
 
         private void GetPolicyObj_OnlineHandlerActionCompleteEvent(string sXMLResponse)
@@ -431,9 +435,14 @@ namespace Dalvonia
                         _actionComplete(DalvoniaErrorCodes.ZBE_SUCCESS, o);
                     }
                 }
+                else
+                {
+                    GetPolicyObj_OnlineHandlerErrorEvent((DalvoniaErrorCodes)nResultCode, sXMLResponse);
+                }
             }
             catch (Exception)
             {
+                GetPolicyObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes.ONLINE_QUERY_RESULT_RETRIEVAL_FAILED, sXMLResponse);
             }
 
         }
