@@ -81,7 +81,9 @@ namespace Dalvonia
         {
             if (Settings.GetInstance().IsSystemBackup())
             {
-                eventDownloadListFilesError(this._lastErrorCode);
+                this._lastErrorCode = errorCode;
+                this._bLastResultSuccess = false;
+                _batchCompleteEvent.Set();
                 return;
             }
             if (this._info != null)
@@ -147,6 +149,8 @@ namespace Dalvonia
             if (machinesList == null || machinesList.Count == 0 || worker == null || Info == null)
             {
                 oBririRo_ErrorOccurred(DalvoniaErrorCodes.OFM_Err_GeneralError, "Invalid argument specified to download");
+                if (Settings.GetInstance().IsSystemBackup())
+                    eventDownloadListFilesError(this._lastErrorCode);
                 return;
             }
 
@@ -179,6 +183,12 @@ namespace Dalvonia
                 _bLastResultSuccess = false;
 
                 _sourceMachineGUID = de.Key;
+
+                foldersToProcess.Clear();
+                files.Clear();
+                _versionsList.Clear();
+                _versionsRequests.Clear();
+                _VersionRestore = false;
 
                 RestoreWorkers.RestoreMachineItemInfo value = de.Value;
 
@@ -388,7 +398,7 @@ namespace Dalvonia
                     ((SharedEvents)oBririRo).ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_CSStrartError);
 
                     _delSendReq -= new SendRequestDel(this.vSendOnlineHandlerRequestWithType);
-                    _delSendReq += new SendRequestDel(this.vSendStartHandlerRequest);
+                    _delSendReq = new SendRequestDel(this.vSendStartHandlerRequest);
 
                     _batchCompleteEvent.Reset();
                     this.vSendStartHandlerRequest(Info, (files.Count == 0));
@@ -460,7 +470,9 @@ namespace Dalvonia
                 {
                     if (Settings.GetInstance().IsSystemBackup())
                     {
-                        eventDownloadListFilesError(this._lastErrorCode);
+                        this._lastErrorCode = (DalvoniaErrorCodes)Convert.ToInt32(responseErrorCode.InnerText);
+                        this._bLastResultSuccess = false;
+                        _batchCompleteEvent.Set();
                         return;
                     }
                     if (this._info != null)
