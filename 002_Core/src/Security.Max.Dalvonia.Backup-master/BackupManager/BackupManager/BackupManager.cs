@@ -34,7 +34,8 @@ namespace Dalvonia.BackupManager
                 {
                     string filePath = this.sDecodeFrom64(filesName[i].sFileName);
                     m_backupList.eventWaitForBulkProcessing.WaitOne();
-                    m_backupList.RemoveEntry(new FileInfo(filePath));
+                    if (errorCode[i] == DalvoniaErrorCodes.Success)
+                        m_backupList.RemoveEntry(new FileInfo(filePath));
 
                     if (System.IO.Path.GetExtension(filesName[i].sFileGUID) == ".sgsthumb")
                     {
@@ -45,8 +46,9 @@ namespace Dalvonia.BackupManager
                     {
                         if (CoreStaticMembers.oVersioningManager != null)
                         {
-                            CoreStaticMembers.oVersioningManager.AddItem(filePath, DateTime.FromFileTimeUtc(filesName[i].lModificationDate),
-                                filesName[i].lFileSize, filesName[i].nFileFlags);
+                            if (errorCode[i] == DalvoniaErrorCodes.Success)
+                                CoreStaticMembers.oVersioningManager.AddItem(filePath, DateTime.FromFileTimeUtc(filesName[i].lModificationDate),
+                                    filesName[i].lFileSize, filesName[i].nFileFlags);
                             //Release semaphore of temp deduplicate
                             try
                             {
@@ -107,11 +109,13 @@ namespace Dalvonia.BackupManager
                 {
                     string filePath = this.sDecodeFrom64(filesName[i].sFileName);
                     m_backupList.eventWaitForBulkProcessing.WaitOne();
-                    m_backupList.RemoveEntry(new FileInfo(filePath));
+                    if (errorCode[i] == DalvoniaErrorCodes.Success)
+                        m_backupList.RemoveEntry(new FileInfo(filePath));
                     if (CoreStaticMembers.oVersioningManager != null)
                     {
-                        CoreStaticMembers.oVersioningManager.AddItem(filePath, DateTime.FromFileTimeUtc(filesName[i].lModificationDate),
-                            filesName[i].lFileSize, filesName[i].nFileFlags);
+                        if (errorCode[i] == DalvoniaErrorCodes.Success)
+                            CoreStaticMembers.oVersioningManager.AddItem(filePath, DateTime.FromFileTimeUtc(filesName[i].lModificationDate),
+                                filesName[i].lFileSize, filesName[i].nFileFlags);
                     }
                     else
                     {
