@@ -449,7 +449,7 @@ namespace Dalvonia.SQLBackupManager
                 //18/12/2016
                 //
                 //Use instead of all database methods
-                SQLBackupManager.bIsDBBkpOperationInProgress = true;
+                SQLBackupManager.bIsDBBkpOperationInProgress = false;
             }
         }
 
@@ -581,11 +581,44 @@ namespace Dalvonia.SQLBackupManager
 
             string LogicalFilePath = "C:\\Program Files\\Microsoft SQL Server\\MSSQL11.MSSQLSERVER\\MSSQL\\DATA\\" + DatabaseName + ".mdf";
             string PhysicalString = "C:\\Program Files\\Microsoft SQL Server\\MSSQL11.MSSQLSERVER\\MSSQL\\DATA\\" + DatabaseName + "_log.ldf";
+            string rawDatabaseName = DatabaseName;
             DatabaseName = QuoteName(DatabaseName);
             string CommandString ;
             string physicalFile = "dbuserbackuptest1";
             string physiclaLogFile = "dbuserbackuptest1_log";
-            CommandString = "restore database " + DatabaseName + " from disk = N'" + QuoteLiteral(Location) + "' with file = 1, move N'" + physicalFile + "' to N'" + QuoteLiteral(LogicalFilePath) + "', move N'" + physiclaLogFile + "' to N'" + QuoteLiteral(PhysicalString) + "' ,norecovery ,nounload , STATS = 5";
+            if (!DBBackupDictionary.ContainsKey(serverName))
+            {
+                OpenDBConnection(serverName);
+            }
+            try
+            {
+                DataTable fileList = new DataTable();
+                new SqlDataAdapter(new SqlCommand("RESTORE FILELISTONLY FROM DISK = N'" + QuoteLiteral(Location) + "'", DBBackupDictionary[serverName])).Fill(fileList);
+                bool dataFound = false, logFound = false;
+                foreach (DataRow row in fileList.Rows)
+                {
+                    string fileType = row["Type"].ToString();
+                    if (fileType == "D" && !dataFound) { physicalFile = row["LogicalName"].ToString(); dataFound = true; }
+                    else if (fileType == "L" && !logFound) { physiclaLogFile = row["LogicalName"].ToString(); logFound = true; }
+                }
+                DataTable paths = new DataTable();
+                new SqlDataAdapter(new SqlCommand("SELECT CAST(SERVERPROPERTY('InstanceDefaultDataPath') AS nvarchar(4000)), CAST(SERVERPROPERTY('InstanceDefaultLogPath') AS nvarchar(4000))", DBBackupDictionary[serverName])).Fill(paths);
+                if (paths.Rows.Count > 0)
+                {
+                    string dataPath = paths.Rows[0][0] as string;
+                    string logPath = paths.Rows[0][1] as string;
+                    if (!string.IsNullOrEmpty(dataPath))
+                        LogicalFilePath = Path.Combine(dataPath, rawDatabaseName + ".mdf");
+                    if (!string.IsNullOrEmpty(logPath))
+                        PhysicalString = Path.Combine(logPath, rawDatabaseName + "_log.ldf");
+                }
+            }
+            catch (Exception ex)
+            {
+                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException(ex.Message , ex);
+                return ex.Message;
+            }
+            CommandString = "restore database " + DatabaseName + " from disk = N'" + QuoteLiteral(Location) + "' with file = 1, move N'" + QuoteLiteral(physicalFile) + "' to N'" + QuoteLiteral(LogicalFilePath) + "', move N'" + QuoteLiteral(physiclaLogFile) + "' to N'" + QuoteLiteral(PhysicalString) + "' ,norecovery ,nounload , STATS = 5";
 
             if (!DBBackupDictionary.ContainsKey(serverName))
             {
@@ -1142,6 +1175,7 @@ namespace Dalvonia.SQLBackupManager
             {
                 ConnectionStatus.ResultMessage = "SQL Server isn't installed";
                 ConnectionStatus.IsSucceeded = false;
+                return ConnectionStatus;
             }
 
             /// 18/12/2016
@@ -1159,6 +1193,7 @@ namespace Dalvonia.SQLBackupManager
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogError("Failed creating connection string");
                 ConnectionStatus.ResultMessage = "Failed creating connection string";
                 ConnectionStatus.IsSucceeded = false;
+                return ConnectionStatus;
             }
 
 
