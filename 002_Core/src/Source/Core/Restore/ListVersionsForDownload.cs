@@ -169,6 +169,8 @@ namespace Dalvonia
             foreach(KeyValuePair<string, RestoreWorkers.RestoreMachineItemInfo> entry in machinesList)
             {
                 _bLastResultSuccess = false;//assume bad result
+                foldersList.Clear();
+                filesList.Clear();
 
                 _sourceMachineGUID = entry.Key;
                 _sourceMachineFlags = entry.Value.MachineFlags;
@@ -310,7 +312,11 @@ namespace Dalvonia
         private void oBririRo_ErrorOccurred(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
         {
             if (_info != null)
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+            {
+                _lastErrorCode = errorCode;
+                _bLastResultSuccess = false;
+                _batchCompleteEvent.Set();
+            }
         }
 
         private void oBririRo_CSStartSuccess(string sMetaActionResult)
