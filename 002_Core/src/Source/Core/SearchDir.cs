@@ -40,7 +40,7 @@ namespace Dalvonia.DataXMlHandler
             }
             m_sRootDirectory = (flag == true ? LanreNor.PathHelper.AddBS(sDir) : sDir);
             m_includedExtensions = new Dictionary<String, bool>(12);
-            m_excludedExtensions = new Dictionary<String, bool>(12);
+            m_excludedExtensions = new Dictionary<String, bool>(12, StringComparer.OrdinalIgnoreCase);
             m_excludedChilds = new Dictionary<string, bool>(12);
             m_pBackupList = bl;
             bCancle = false;
@@ -148,8 +148,8 @@ namespace Dalvonia.DataXMlHandler
             if (String.Compare(sCacheFile, 0, m_sRootDirectory, 0,
                 m_sRootDirectory.Length, true) == 0 &&
                 !IsExcluded(sCacheFile, false) &&
-                !IsExtensionExcluded(sCacheFile) &&
-                IsExtensionIncluded(sCacheFile))
+                !IsExtensionExcluded(Path.GetExtension(sCacheFile)) &&
+                IsExtensionIncluded(Path.GetExtension(sCacheFile)))
             {
                 if (bCancle)
                     return false;
