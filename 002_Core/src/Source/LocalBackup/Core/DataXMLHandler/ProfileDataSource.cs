@@ -85,7 +85,7 @@ namespace Dalvonia.DataXMlHandler
             }
             else
             {
-                allUsersProfilePath = Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).FullName + Path.DirectorySeparatorChar + "Users" + Path.DirectorySeparatorChar + "Shared" + Path.DirectorySeparatorChar;
+                allUsersProfilePath = Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).FullName + Path.DirectorySeparatorChar + "Shared" + Path.DirectorySeparatorChar;
                 return allUsersProfilePath;
             }
             return allUsersProfilePath;
@@ -105,7 +105,7 @@ namespace Dalvonia.DataXMlHandler
                     m_mapLocAliasToActual["FOLDERID_Desktop"] = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                     m_mapLocAliasToActual["FOLDERID_Pictures"] = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
                     m_mapLocAliasToActual["FOLDERID_Music"] = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
-                    m_mapLocAliasToActual["FOLDERID_Downloads"] = System.IO.Path.Combine(Directory.GetParent(Environment.GetEnvironmentVariable("USERPROFILE")).FullName, "Downloads");
+                    m_mapLocAliasToActual["FOLDERID_Downloads"] = System.IO.Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE"), "Downloads");
                     string szDefVideoPath = string.Empty;
 
                     try
