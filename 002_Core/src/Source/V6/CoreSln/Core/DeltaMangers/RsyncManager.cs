@@ -490,6 +490,7 @@ namespace Dalvonia.DeltaManagers
 						"rdiff Completed but no delta file was generated", LogActionStatus.Failure, LogActionType.Execute);
 
 				Output = string.Empty;
+				return ErrorCodes.FailedRSync;
 			}
 
 			return ErrorCodes.Success;
@@ -593,6 +594,7 @@ namespace Dalvonia.DeltaManagers
 				CoreStaticMembers.ologger.LogToFile(string.IsNullOrEmpty(DestinationFile) ?
 					"rdiff completed but output block path string got corrupted in memory" : 
 						"rdiff Completed but no block file was generated", LogActionStatus.Failure, LogActionType.Execute);				
+				return ErrorCodes.FailedRSync;
             }
 
 			return ErrorCodes.Success;
