@@ -594,18 +594,22 @@ namespace Dalvonia.Versioning
                     {
                         case ProcessingType.PROCESS_SERIALIZE:
                             {
+                                _dbConn = new SQLiteConnection(ConnectionString.ConnectionString);
+                                _dbConn.Open();
                                 using (SQLiteTransaction _trans = _dbConn.BeginTransaction())
                                 {
-                                    using (SQLiteCommand _com = new SQLiteCommand(this.m_dbConn))
+                                    using (SQLiteCommand _com = new SQLiteCommand(_dbConn))
                                     {
-                                        SQLiteParameter _hash = new SQLiteParameter();
-                                        SQLiteParameter _moddate = new SQLiteParameter();
-                                        SQLiteParameter _size = new SQLiteParameter();
+                                        SQLiteParameter _hash = new SQLiteParameter("@hash");
+                                        SQLiteParameter _moddate = new SQLiteParameter("@moddate");
+                                        SQLiteParameter _size = new SQLiteParameter("@size");
+                                        SQLiteParameter _itemPath = new SQLiteParameter("@ItemPath");
 
-                                        SQLiteParameter _backupData = new SQLiteParameter();
-                                        SQLiteParameter _flags = new SQLiteParameter();
-                                        _com.CommandText = String.Format("INSERT INTO {0} VALUES(@hash,@moddate,@size,@backupdate,@ItemPath,@flags)", s_sSnapshotTableName);
+                                        SQLiteParameter _backupData = new SQLiteParameter("@backupdate");
+                                        SQLiteParameter _flags = new SQLiteParameter("@flags");
+                                        _com.CommandText = String.Format("INSERT OR REPLACE INTO {0} VALUES(@hash,@moddate,@size,@ItemPath,@flags,@backupdate)", s_sSnapshotTableName);
                                         _com.Parameters.Add(_hash);
+                                        _com.Parameters.Add(_itemPath);
                                         _com.Parameters.Add(_moddate);
                                         _com.Parameters.Add(_size);
                                         _com.Parameters.Add(_flags);
@@ -615,8 +619,11 @@ namespace Dalvonia.Versioning
                                         {
                                             VersioningInfo _vi = m_dicCachedDBRecords[_ulHash];
 
-                                            _hash.Value = _ulHash;
-                                            _moddate.Value = _vi.m_ModDate;
+                                            VersioningInfoEx _viEx;
+                                            GetBackupItemByKey(_ulHash, out _viEx);
+                                            _itemPath.Value = _viEx.m_sItemFullPath;
+                                            _hash.Value = _ulHash.ToString();
+                                            _moddate.Value = _vi.m_ModDate.ToFileTimeUtc();
                                             _size.Value = _vi.m_llSize;
                                             _flags.Value = _vi.m_flags;
                                             _backupData.Value = DateTime.Now.ToFileTimeUtc();
@@ -706,6 +713,11 @@ namespace Dalvonia.Versioning
                     {
                         _reader.Close();
                         _reader.Dispose();
+                    }
+
+                    if (_dbConn != null)
+                    {
+                        _dbConn.Close();
                     }
                 }
 
@@ -811,6 +823,7 @@ namespace Dalvonia.Versioning
             {
                 CoreStaticMembers.ologger.LogToFile("Init delete list");
                 List<DeletedFile> _deletedPaths = new List<DeletedFile>();
+                List<ulong> _deletedKeys = new List<ulong>();
                 VersioningInfoEx _vi = new VersioningInfoEx();
 
                 CoreStaticMembers.ologger.LogToFile("Iterate prev snapshot");
@@ -845,6 +858,7 @@ namespace Dalvonia.Versioning
                                 if (_com.ExecuteNonQuery() > 0)
                                 {
                                     _deletedPaths.Add(new DeletedFile(_vi.m_sItemFullPath, Platform.ComputeHashEx(FixNetworkPathPath(_vi.m_sItemFullPath)).ToString(), _vi.m_llSize, _vi.m_llSize, "", 0, _vi.m_ModDate.ToFileTimeUtc(), _vi.m_flags));
+                                    _deletedKeys.Add(_hash);
                                 }
 
                             }
@@ -856,16 +870,16 @@ namespace Dalvonia.Versioning
                     }
                 }
 
-                foreach (DeletedFile _deletedFile in _deletedPaths)
+                foreach (ulong _deletedKey in _deletedKeys)
                 {
                     lock (this.m_dicBackedUpSnapshotPrev)
                     {
-                        m_dicBackedUpSnapshotPrev.Remove(Convert.ToUInt64(_deletedFile.sPathHash));
+                        m_dicBackedUpSnapshotPrev.Remove(_deletedKey);
                     }
 
                     lock (this.m_dicCachedDBRecords)
                     {
-                        m_dicCachedDBRecords.Remove(Convert.ToUInt64(_deletedFile.sPathHash));
+                        m_dicCachedDBRecords.Remove(_deletedKey);
                     }
                 }
 
@@ -912,7 +926,7 @@ namespace Dalvonia.Versioning
 
                     string finalPath = string.Empty;
                     CoreStaticMembers.ologger.LogToFile(String.Format("Comapring: {0} to {1}", Directory.GetParent(viEx.m_sItemFullPath).FullName, sOldPath));
-                    if (string.Compare( Directory.GetParent( viEx.m_sItemFullPath ).FullName, 0, sOldPath, 0, sOldPath.Length, true )==0)
+                    if (PathHelper.AddBS(Directory.GetParent(viEx.m_sItemFullPath).FullName).StartsWith(PathHelper.AddBS(sOldPath), StringComparison.OrdinalIgnoreCase))
                     {
                         var val = viEx.m_sItemFullPath.Remove(0, sOldPath.Length);
                         var tmp = val.TrimStart(new char[] { '\\' });
@@ -1106,7 +1120,10 @@ namespace Dalvonia.Versioning
                     {
                         ulong id = Platform.ComputeHashEx(file);
                         param.Value = id.ToString();
-                        command.ExecuteNonQuery();
+                        if (command.ExecuteNonQuery() == 0)
+                        {
+                            continue;
+                        }
 
                         lock (this.m_dicCachedDBRecords)
                         {
