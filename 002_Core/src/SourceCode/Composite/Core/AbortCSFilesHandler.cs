@@ -134,6 +134,9 @@ namespace Dalvonia
         private void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
             _abortResult = AbortFilesResult.AbortFailed;
+            ColdStorageAbortFilesErrorDelegate handler = eventAbortCSFilesError;
+            if (handler != null)
+                handler(errorCode);
         }
 
         private void oBririRo_MetaFunctionCompleteEvent(string sMetaActionResult)
@@ -158,6 +161,9 @@ namespace Dalvonia
                 }
 
                 _abortResult = AbortFilesResult.AbortSucess;
+                ColdStorageAbortFilesCompleteDelegate completeHandler = eventAbortCSFilesComplete;
+                if (completeHandler != null)
+                    completeHandler(res);
             }
             catch (Exception ex)
             {
