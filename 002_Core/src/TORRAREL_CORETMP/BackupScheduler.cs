@@ -1266,6 +1266,7 @@ namespace Dalvonia.Scheduler
                     {
                         CoreStaticMembers.ologger.LogException("Exception initializing Backup: ", e);
                         bStart = false;
+                        eventBackupInitilaized.Set();
                     }
                     finally
                     {
