@@ -234,6 +234,9 @@ namespace Dalvonia
                             }
                         }
                     }
+
+                    if (sTempPath == strQueueFilePath && File.Exists(sTempPath))
+                        break;
                 }
                 while (File.Exists(strQueueFilePath));
 
@@ -535,7 +538,7 @@ namespace Dalvonia
                             }
                         }
                     }
-                    else if (removeFiles)
+                    else if (filter.enumFilterMode == FilterMode.Exclude && removeFiles)
                     {
                         if (xExcludeXml != null)
                         {
