@@ -1072,6 +1072,7 @@ namespace Dalvonia.ContinueBackupManager
                         {
                             writer.CloseZipFile();
                         }
+                        throw;
                     }
                 }
             }
