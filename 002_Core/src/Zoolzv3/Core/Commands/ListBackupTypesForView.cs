@@ -43,7 +43,7 @@ namespace Dalvonia
         List<BackupTypeInfoItem> _BackupTypes = new List<BackupTypeInfoItem>();
         public void GetBackupTypesList(MachineInfo Info, bool bIsColdStorage, bool forceColdStorage , DateTime LastBackupDate, string jobID , string DBName)
         {
-            _bIsColdStorage = false;          
+            _bIsColdStorage = bIsColdStorage;          
             _Date = LastBackupDate;
             _jobID = jobID;
             _DBName = PrepareDatabaseName(DBName);
@@ -52,9 +52,12 @@ namespace Dalvonia
             _info = Info;
             _Index = 0;
 
+            oBririRo.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+            oBririRo.ErrorOccurred -= new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
 
+            _delSendReq -= vSendOnlineHandlerRequest;
             _delSendReq += vSendOnlineHandlerRequest;
             vSendOnlineHandlerRequest(Info);
         }
