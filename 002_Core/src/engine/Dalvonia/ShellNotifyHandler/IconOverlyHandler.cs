@@ -138,9 +138,16 @@ namespace Dalvonia
 
         public void UpdateRemovedDirectoriesOverlay(string sNewDirectoryName, ref List<string> lstFilesPaths)
         {
+            UpdateRemovedDirectoriesOverlay(sNewDirectoryName, ref lstFilesPaths, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        }
+
+        private void UpdateRemovedDirectoriesOverlay(string sNewDirectoryName, ref List<string> lstFilesPaths, HashSet<string> visited)
+        {
             try
             {
                 DirectoryInfo newDirectoryInfo = new DirectoryInfo(sNewDirectoryName);
+                if (!visited.Add(newDirectoryInfo.FullName.TrimEnd(Path.DirectorySeparatorChar)))
+                    return;
 
                 //  enumerate all directories
                 DirectoryInfo[] directories = newDirectoryInfo.GetDirectories();
@@ -150,6 +157,8 @@ namespace Dalvonia
                     {
                         // check if directory is Junction
                         DirectoryInfo di2 = di;
+                        if (Settings.GetInstance()._Configurations.DontFollowJunctions && (di.Attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint)
+                            continue;
                         if (!Settings.GetInstance()._Configurations.DontFollowJunctions && (di.Attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint)
                         {
                             try
@@ -179,7 +188,7 @@ namespace Dalvonia
                         {
                             CoreStaticMembers.oIconOverlayhandler.bSetIconStatus(di2.FullName, IconOverLyStatus.OLS_FOLDER_INCLOUD);
                         }
-                        UpdateRemovedDirectoriesOverlay(di2.FullName, ref lstFilesPaths);
+                        UpdateRemovedDirectoriesOverlay(di2.FullName, ref lstFilesPaths, visited);
 
                     }
                     catch (Exception ex)
