@@ -354,7 +354,7 @@ namespace Dalvonia.InvisibleConfig
 
         private void FilterColdStorage()
         {
-            ColdPaths.RemoveAll(x => InstantPaths.Exists(y => y.Equals(x)));
+            ColdPaths.RemoveAll(x => InstantPaths.Exists(y => string.Compare(y.Path, x.Path, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase) == 0 && y.IsFolder == x.IsFolder));
         }
 
         public bool ApplySelections(string SelectionXml, out bool forceRunNow)
