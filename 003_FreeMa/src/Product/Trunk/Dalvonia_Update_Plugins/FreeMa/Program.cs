@@ -65,6 +65,7 @@ namespace FreeCache
                 catch (Exception ex)
                 {
                     FreeLogger.LogException("Failed copying file: " + file.FullName, ex);
+                    throw;
                 }
             }
 
@@ -80,6 +81,7 @@ namespace FreeCache
                 catch (Exception ex)
                 {
                     FreeLogger.LogException("Failed copying directory: " + dir.FullName, ex);
+                    throw;
                 }
             }
             FreeLogger.LogString("Finished copying directory. Source: " + source.FullName + " - Destination: " + destination.FullName);
