@@ -36,6 +36,7 @@ namespace BririRo
 
             StringBuilder oXmlList = new StringBuilder();
             OnlineFile ActionFile = null;
+            List<OnlineFile> completedActionFiles = new List<OnlineFile>();
 
             try
             {
@@ -140,6 +141,7 @@ namespace BririRo
                 {
                     foreach (string sFileName in fileName.TrimEnd(new Char[] { '|' }).Split(new char[] { '|' }))
                     {
+                        ActionFile = null;
                         if (lstActionFiles.ContainsKey(sFileName))
                         {
                             ActionFile = lstActionFiles[sFileName];
@@ -148,6 +150,7 @@ namespace BririRo
 
                         if (ActionFile != null)
                         {
+                            completedActionFiles.Add(ActionFile);
                             sqlmsqlfile = ActionFile.SQLQuery;
                             if (!succeeded && errorCode != DalvoniaErrorCodes.ERR_TOO_BIG_FILE  && errorCode != DalvoniaErrorCodes.ERR_FILE_NOT_FINALIZED)
                             {
@@ -248,8 +251,9 @@ namespace BririRo
                 vSendPipeMessage(sCompleteXml, true);
                 ologger.LogToFile(" END SENDING COMPLETE USING PIPE", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Mask);
 
-                if (ActionFile != null)
+                foreach (OnlineFile completedFile in completedActionFiles)
                 {
+                    ActionFile = completedFile;
                     lock (oLockObject)
                     {
                         lock (lstActionFiles) lstActionFiles.Remove(ActionFile.FileSource);
@@ -340,12 +344,12 @@ namespace BririRo
                         //upload started
 
                         file.FileStatus = OnlineFileStatus.Processing;
-                        lock (lstFilesToBeUploaded) lstFilesToBeUploaded[lstFilesToBeUploaded.IndexOf(file)].FileStatus = OnlineFileStatus.Processing;
+                        lock (lstFilesToBeUploaded) if (lstFilesToBeUploaded.IndexOf(file) != -1) lstFilesToBeUploaded[lstFilesToBeUploaded.IndexOf(file)].FileStatus = OnlineFileStatus.Processing;
                         if (uploaded % chunksize == 0)
                         {
                             lock (lstActionFiles) file.FileOffset = Convert.ToInt64(uploaded);
 
-                            lock (lstFilesToBeUploaded) lstFilesToBeUploaded[lstFilesToBeUploaded.IndexOf(file)].FileOffset = Convert.ToInt64(uploaded);
+                            lock (lstFilesToBeUploaded) if (lstFilesToBeUploaded.IndexOf(file) != -1) lstFilesToBeUploaded[lstFilesToBeUploaded.IndexOf(file)].FileOffset = Convert.ToInt64(uploaded);
                             nSerializeActionFileList();
                         }
 
@@ -360,7 +364,7 @@ namespace BririRo
                                 if (lstActionFiles.TryGetValue(subFile, out subfile))
                                 {
                                     lock (lstActionFiles) subfile.FileStatus = OnlineFileStatus.Processing;
-                                    lock (lstFilesToBeUploaded) lstFilesToBeUploaded[lstFilesToBeUploaded.IndexOf(subfile)].FileStatus = OnlineFileStatus.Processing;
+                                    lock (lstFilesToBeUploaded) if (lstFilesToBeUploaded.IndexOf(subfile) != -1) lstFilesToBeUploaded[lstFilesToBeUploaded.IndexOf(subfile)].FileStatus = OnlineFileStatus.Processing;
                                 }
                             }
                         }
@@ -444,11 +448,13 @@ namespace BririRo
 
                             if (oSettings.MaxTransfer > 1)
                             {
+                                lock (_uploadProgressTable)
                                 foreach (ProgressInfo item in _uploadProgressTable.Values)
                                 {
 
                                     SentSizeOrTransferred = SentSizeOrTransferred + item.LastTransferred;
                                 }
+                                lock (_uploadProgressTable)
                                 foreach (string lll in _uploadProgressTable.Keys)
                                 {
                                     filepathOrCallbackpath = sZipFileNames.Length.ToString();
@@ -469,10 +475,12 @@ namespace BririRo
                         bool IsSQLDBBackup = false;
                         if (oSettings.MaxTransfer > 1)
                         {
+                            lock (_uploadProgressTable)
                             foreach (ProgressInfo item in _uploadProgressTable.Values)
                             {
                                 SentSizeOrTransferred = SentSizeOrTransferred + item.LastTransferred;
                             }
+                            lock (_uploadProgressTable)
                             {
 
                                 OnlineFile OnlineFileInst = null;
