@@ -617,11 +617,15 @@ namespace BririRo
 
                     //checking to see that the file is commpletely downloaded only in case of downloadfromlink
                     OnlineFile oFile;
-                    if (lstActionFiles.TryGetValue(sName, out oFile))
+                    bool bFoundAction;
+                    lock (lstActionFiles)
+                    {
+                        bFoundAction = lstActionFiles.TryGetValue(sName, out oFile) && lstActionFiles.Remove(sName);
+                    }
+                    if (bFoundAction)
                     {
                         lock (oLockObject)
                         {
-                            lstActionFiles.Remove(sName);
                             if (lstFilesToBeDownloiadedFromLink.IndexOf(oFile) != -1)
                             {
                                 lock (lstFilesToBeDownloiadedFromLink)
@@ -647,7 +651,7 @@ namespace BririRo
                     }
                     else
                     {
-                        return;
+                        continue;
                     }
                 }
 
@@ -717,8 +721,12 @@ namespace BririRo
 
                         lock (this.lstFilesToBeDownloiadedFromLink)
                         {
-                            this.lstFilesToBeDownloiadedFromLink[lstFilesToBeDownloiadedFromLink.IndexOf(oFile)].FileStatus = OnlineFileStatus.Processing;
-                            this.lstFilesToBeDownloiadedFromLink[lstFilesToBeDownloiadedFromLink.IndexOf(oFile)].FileOffset = Convert.ToInt64(downloaded);
+                            int nLinkIndex = lstFilesToBeDownloiadedFromLink.IndexOf(oFile);
+                            if (nLinkIndex != -1)
+                            {
+                                this.lstFilesToBeDownloiadedFromLink[nLinkIndex].FileStatus = OnlineFileStatus.Processing;
+                                this.lstFilesToBeDownloiadedFromLink[nLinkIndex].FileOffset = Convert.ToInt64(downloaded);
+                            }
                         }
                     }
 
