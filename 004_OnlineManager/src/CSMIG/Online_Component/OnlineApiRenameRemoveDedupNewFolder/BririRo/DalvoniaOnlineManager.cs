@@ -281,6 +281,7 @@ namespace BririRo
                         if (onlineObjectRemotyeSync == null)
                         {
                             if (ologger != null) ologger.LogToFile("Cannot Create Online Object For Remote Sync Action", LogActionStatus.Unsuccess, LogActionType.Debug);
+                            bIsRemoteSyncRunnig = false;
                             return;
                         }
                         onlineObjectRemotyeSync.SetSettings(oSettings.PluginSettings);
@@ -608,7 +609,6 @@ namespace BririRo
 
                     #endregion
 
-                    System.Threading.Interlocked.Decrement(ref iActionPending);
 
 
                 }
@@ -821,7 +821,6 @@ namespace BririRo
 
                     #endregion
 
-                    System.Threading.Interlocked.Decrement(ref iActionPending);
 
 
                 }
