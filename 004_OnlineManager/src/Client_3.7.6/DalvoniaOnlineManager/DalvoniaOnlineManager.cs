@@ -40,7 +40,11 @@ namespace BririRo
                 {
                     if (!string.IsNullOrEmpty(filesName[i]))
                     {
-                        bool bFoundFile = lstActionFiles.TryGetValue(filesName[i] + "|DeDup", out oFile);
+                        bool bFoundFile;
+                        lock (lstActionFiles)
+                        {
+                            bFoundFile = lstActionFiles.TryGetValue(filesName[i] + "|DeDup", out oFile);
+                        }
 
                         if (bFoundFile)
                         {
@@ -136,12 +140,13 @@ namespace BririRo
                 }
                 for (int i = 0; i < filesName.Length; ++i)
                 {
-                    if (lstActionFiles.TryGetValue(filesName[i] + "|DeDup", out oFile))
+                    bool bRemoved;
+                    lock (lstActionFiles)
                     {
-                        lock (lstActionFiles)
-                        {
-                            lstActionFiles.Remove(filesName[i] + "|DeDup");
-                        }
+                        bRemoved = lstActionFiles.TryGetValue(filesName[i] + "|DeDup", out oFile) && lstActionFiles.Remove(filesName[i] + "|DeDup");
+                    }
+                    if (bRemoved)
+                    {
                         lock (lstFilesToBeCheckedForDeDuplication)
                         {
                             lstFilesToBeCheckedForDeDuplication.Remove(oFile);
@@ -206,11 +211,15 @@ namespace BririRo
                     #endregion
                     //Remove the entry from the actions if any
                     OnlineFile foundFile = null;
-                    if (lstActionFiles.TryGetValue(filesName[i], out foundFile))
+                    bool bFoundAction;
+                    lock (lstActionFiles)
+                    {
+                        bFoundAction = lstActionFiles.TryGetValue(filesName[i], out foundFile) && lstActionFiles.Remove(filesName[i]);
+                    }
+                    if (bFoundAction)
                     {
                         lock (oLockObject)
                         {
-                            lstActionFiles.Remove(filesName[i]);
                             if (lstFilesToBeDownloiadedFromLink.IndexOf(foundFile) != -1)
                             {
                                 lock (lstFilesToBeDownloiadedFromLink)
@@ -220,11 +229,11 @@ namespace BririRo
                             }
                         }
                     }
-                    //Calculating Downloaded Size
-                    Interlocked.Add(ref TotalDownloadedSize, -foundFile.FileSize);
-
                     if (foundFile != null)
                     {
+                        //Calculating Downloaded Size
+                        Interlocked.Add(ref TotalDownloadedSize, -foundFile.FileSize);
+
                         // if controller requested verification, then check the size of the file after download
                         if (File.Exists(filesName[i]))
                         {
@@ -237,7 +246,7 @@ namespace BririRo
                     else
                     {
                         // shouldn't happen
-                        return;
+                        continue;
                     }
                 }
                 #endregion
@@ -315,12 +324,13 @@ namespace BririRo
                 oXnSuccess.InnerText = lstDeltedFiels[sFileDest].ToString();
                 oXFileEntry.AppendChild(oXnSuccess);
                 OnlineFile oFile = null;
-                if (lstActionFiles.TryGetValue(sFileDest, out oFile))
+                bool bRemoved;
+                lock (lstActionFiles)
                 {
-                    lock (lstActionFiles)
-                    {
-                        lstActionFiles.Remove(sFileDest);
-                    }
+                    bRemoved = lstActionFiles.TryGetValue(sFileDest, out oFile) && lstActionFiles.Remove(sFileDest);
+                }
+                if (bRemoved)
+                {
                     lock (lstFilesToBeDeleted)
                     {
                         lstFilesToBeDeleted.Remove(oFile);
