@@ -629,7 +629,7 @@ namespace BririRo
                                 {
                                     lock (lstActionFiles)
                                     {
-                                        lstActionFiles.Add(onlineFileTemp.FileSource, onlineFileTemp);
+                                        lstActionFiles[onlineFileTemp.FileSource] = onlineFileTemp;
                                     }
                                     lock (lstFilesToBeCheckedForDeDuplication)
                                     {
