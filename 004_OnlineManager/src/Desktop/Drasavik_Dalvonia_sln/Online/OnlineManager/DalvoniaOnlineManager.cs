@@ -515,9 +515,11 @@ namespace BririRo
                     if (lstFilesToBeUploaded.Count > 0)
                     {
                         bUploadAppended = false;
+                        nMaxRecursiveCall++;
                         if (nMaxRecursiveCall <= 300)
                         {
                             vProcessActions(enumActionType);
+                            return;
                         }
                         else
                         {
@@ -812,7 +814,9 @@ namespace BririRo
                 {
                     if (enumActionType == OnlineAction.ListFiles)
                     {
+                        onlineObject.ListFilesComplete -= new OnlineHandlerBase.ListFilesCompleteDelegate(onlineObject_PassListofFiles);
                         onlineObject.ListFilesComplete +=new OnlineHandlerBase.ListFilesCompleteDelegate(onlineObject_PassListofFiles);
+                        onlineObject.GetMachineInfoEvent -= new OnlineHandlerBase.MachineStatusInfoDelegate(onlineObject_GetMachineInfoEvent);
                         onlineObject.GetMachineInfoEvent += new OnlineHandlerBase.MachineStatusInfoDelegate(onlineObject_GetMachineInfoEvent);
                         onlineObject.ListFiles(sArrDirectoryListSettings[0], (sArrDirectoryListSettings[1] == "true") ? true : false);
                         
@@ -825,6 +829,7 @@ namespace BririRo
                 {
                     if (enumActionType == OnlineAction.CreateUser)
                     {
+                        onlineObject.GetMachineInfoEvent -= new OnlineHandlerBase.MachineStatusInfoDelegate(onlineObject_GetMachineInfoEvent);
                         onlineObject.GetMachineInfoEvent += new OnlineHandlerBase.MachineStatusInfoDelegate(onlineObject_GetMachineInfoEvent);
                         ologger.LogToFile("BEGIN Recieving Create User Result from XSPHandler", JalteTra.LogActionStatus.Start, JalteTra.LogActionType.Method);
                         string sMessage = string.Empty;
@@ -858,6 +863,7 @@ namespace BririRo
                 {
                     if (enumActionType == OnlineAction.MetaFunction)
                     {
+                        onlineObject.GetMachineInfoEvent -= new OnlineHandlerBase.MachineStatusInfoDelegate(onlineObject_GetMachineInfoEvent);
                         onlineObject.GetMachineInfoEvent += new OnlineHandlerBase.MachineStatusInfoDelegate(onlineObject_GetMachineInfoEvent);
 
                         ologger.LogToFile("BEGIN Recieving Meta Function Result from XSPHandler", JalteTra.LogActionStatus.Start, JalteTra.LogActionType.Method);
