@@ -70,6 +70,8 @@ namespace BririRo
                         lDownloaded += nRead;
                         onlineObject_DownloadProgress(sDestination, lDownloaded, oResponse.ContentLength, 1, nRead, false);
                     }
+                    if (bDownloadAbort)
+                        enumError = DalvoniaErrorCodes.WebException;
                 }
             }
             catch (Exception ex)
