@@ -476,9 +476,12 @@ namespace BririRo
 
             }
 
+            bool bAnyFile = gsFiles.Length > 0;
+            Array.Resize(ref gsFiles, i);
+
             try
             {
-                if (gsFiles.Length > 0)
+                if (bAnyFile)
                 {
                     if (onlineObject != null)
                         onlineObject.Upload(gsFiles);
@@ -625,7 +628,7 @@ namespace BririRo
         private void vDeleteFile(Object oDeletedFile)
         {
             OnlineFile oDeleledFile = (OnlineFile)oDeletedFile;
-            onlineObject.Delete(oDeleledFile.FileSource, oDeleledFile.FileHash, oDeleledFile.FileCost, oDeleledFile.FileCompressedSize, oDeleledFile.FileUnCompressedSize);
+            onlineObjectDelete.Delete(oDeleledFile.FileSource, oDeleledFile.FileHash, oDeleledFile.FileCost, oDeleledFile.FileCompressedSize, oDeleledFile.FileUnCompressedSize);
         }
 
         private void vProcessPurgeAction(object oPurgeTempDirctory)
