@@ -38,6 +38,8 @@ namespace Timeline.Online
 		{// Reload the forced VSS extensions and the sharing violation rules
 			aForcedVSSExtensions = Settings.GetInstance().GetForcedVSSExts();
 
+			SharingViolationPaths.Clear();
+			DicSharingViolationExtensions.Clear();
 			LoadSharingViolationRules();
 		}
 
