@@ -141,7 +141,7 @@ namespace VSSManager
                     }
                     catch (VssSnapshotSetInProgressException vsipe)
                     {   
-                        if (retry < _retryCount)
+                        if (retry + 1 < _retryCount)
                         {
                             int sleeptime = 10;
                             do
