@@ -82,7 +82,7 @@ namespace Dalvonia
                     ldataObj = GetMiscData(sForceMask);
                     break;
                 case DalvoniaData.Data_Books:
-                    ldataObj = GetBooksData();
+                    ldataObj = GetBooksData(sForceMask);
                     break;
                 case DalvoniaData.Data_FilesFolders:
                     ldataObj = GetFilesFoldersData(sForceMask);
@@ -529,7 +529,7 @@ namespace Dalvonia
             }
             else
             {
-                return Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).FullName  + Path.DirectorySeparatorChar+ "Users" + Path.DirectorySeparatorChar +"Shared" + Path.DirectorySeparatorChar;
+                return Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).FullName  + Path.DirectorySeparatorChar +"Shared" + Path.DirectorySeparatorChar;
             }
         }
 
