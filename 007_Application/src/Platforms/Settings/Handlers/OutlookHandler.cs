@@ -177,7 +177,7 @@ class OutlookHandler{
                                     byte[] recValue = (byte[])oProfileRegKey.GetValue("001e6700", null);
                                     if (recValue != null)
                                     {
-                                        stValue = System.Text.Encoding.Unicode.GetString(recValue);
+                                        stValue = System.Text.Encoding.Default.GetString(recValue);
                                         if (!string.IsNullOrEmpty(stValue))
                                         {
                                             //the filename may end with a series of \0, we will remove them
