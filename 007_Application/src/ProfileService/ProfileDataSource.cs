@@ -119,7 +119,7 @@ namespace Dalvonia
             }
             else
             {
-                return System.IO.Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).FullName + System.IO.Path.DirectorySeparatorChar + "Users" + System.IO.Path.DirectorySeparatorChar + "Shared" + System.IO.Path.DirectorySeparatorChar;
+                return System.IO.Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).FullName + System.IO.Path.DirectorySeparatorChar + "Shared" + System.IO.Path.DirectorySeparatorChar;
             }
         }
 
@@ -136,7 +136,7 @@ namespace Dalvonia
             m_mapLocAliasToActual["FOLDERID_Music"] = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
             try
             {
-                m_mapLocAliasToActual["FOLDERID_Downloads"] = System.IO.Path.Combine(System.IO.Directory.GetParent(Environment.GetEnvironmentVariable("USERPROFILE")).FullName, "Downloads");
+                m_mapLocAliasToActual["FOLDERID_Downloads"] = System.IO.Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE"), "Downloads");
             }
             catch (Exception)
             {
@@ -148,6 +148,7 @@ namespace Dalvonia
                 int sbLength = 259;
                 StringBuilder sbPath = new StringBuilder(sbLength);
                 int res = Settings.SHGetFolderPath(IntPtr.Zero, CSIDL_VIDS, IntPtr.Zero, 0, sbPath);
+                videosFolderPath = sbPath.ToString();
             }
             catch (Exception)
             { }
