@@ -60,7 +60,8 @@ namespace Dalvonia
                     foreach (XmlNode n in xOCRFiltersNode.ChildNodes)
                     {
                         List<SingleRuleItem> ocr = GetCustomPolicyFilter(n, false, false, true);
-                        rules.AddRange(ocr);
+                        if (ocr != null)
+                            rules.AddRange(ocr);
                     }
                 }
             }
@@ -523,7 +524,7 @@ namespace Dalvonia
         public void vRemoveExcludeFile(string sFilePath)
         {
             XmlDocument doc = new XmlDocument();
-            doc.Load(oSettings._DalvoniaPaths.AutoExcludeXMLPath);
+            doc.Load(oSettings._DalvoniaPaths.AutoExcludeXMLPathEx);
 
             XmlElement xElement = doc.DocumentElement;
 
@@ -534,7 +535,7 @@ namespace Dalvonia
             if (xNodeItem != null)
             {
                 xNodeItem.ParentNode.RemoveChild(xNodeItem);
-                Settings.SaveXml(doc, oSettings._DalvoniaPaths.AutoExcludeXMLPath);
+                Settings.SaveXml(doc, oSettings._DalvoniaPaths.AutoExcludeXMLPathEx);
             }
         }
 
