@@ -276,9 +276,9 @@ namespace PritaFen
                     {
                         string subKey = @"Network";
                         // no need to delete/change anything
-                        int opened_regkey = 0;
+                        IntPtr opened_regkey = IntPtr.Zero;
                         CommonWin32.RegOpenKeyEx(profileInfo.hProfile, subKey, 0, CommonWin32.KEY_READ, out opened_regkey);
-                        Microsoft.Win32.RegistryKey hkcu_safeHandle = _pointerToRegistryKey((IntPtr)opened_regkey, false, false);
+                        Microsoft.Win32.RegistryKey hkcu_safeHandle = _pointerToRegistryKey(opened_regkey, false, false);
                         try
                         {
                             LogString("....children : (" + hkcu_safeHandle.Name + " )");

@@ -50,7 +50,7 @@ namespace CSWindowsServiceRecoveryProperty
         public static extern int RegOpenCurrentUser(RegSAM_TYPE samDesired, ref IntPtr phkResult);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-        public static extern int RegOpenKeyEx(IntPtr hKey, string subKey, int ulOptions, RegSAM_TYPE samDesired, out int phkResult);
+        public static extern int RegOpenKeyEx(IntPtr hKey, string subKey, int ulOptions, RegSAM_TYPE samDesired, out IntPtr phkResult);
     }
 
     /// <summary>

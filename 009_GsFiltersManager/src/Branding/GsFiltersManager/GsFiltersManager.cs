@@ -448,9 +448,9 @@ namespace DordeLix.GSFilters
             }
 
             string subKey = "Network";
-            int hKey;
+            IntPtr hKey;
             CommonWin32.RegOpenKeyEx(profileInfo.hProfile, subKey, 0, CommonWin32.RegSAM_TYPE.KEY_READ, out hKey);
-            RegistryKey regInstance = _pointerToRegistryKey((IntPtr)hKey, false, false);
+            RegistryKey regInstance = _pointerToRegistryKey(hKey, false, false);
             try
             {
                 foreach (string driveKey in regInstance.GetSubKeyNames())
