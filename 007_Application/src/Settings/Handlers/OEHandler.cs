@@ -171,9 +171,10 @@ namespace Dalvonia
                         RegistryKey LastVersionKey = hkcu.OpenSubKey(_sOutlookRegPath);
                         if (LastVersionKey != null)
                         {
-                            _sOutlookStoreRoot = (string)LastVersionKey.GetValue("Store Root");
-                            if (!string.IsNullOrEmpty(_sOutlookStoreRoot))
+                            string sStoreRoot = (string)LastVersionKey.GetValue("Store Root");
+                            if (!string.IsNullOrEmpty(sStoreRoot))
                             {
+                                _sOutlookStoreRoot = sStoreRoot;
                                 bValidGUID = true;
                             }
 
@@ -212,7 +213,7 @@ namespace Dalvonia
                     wabKey5.Close();
                 }
             }
-            wabLocation = Environment.ExpandEnvironmentVariables(wabLocation);
+            wabLocation = Environment.ExpandEnvironmentVariables(wabLocation ?? string.Empty);
             return wabLocation;
         }
     }
