@@ -113,10 +113,10 @@ namespace LanreNor
 
 
                  System.Text.RegularExpressions.Regex duplicatedRE = new System.Text.RegularExpressions.Regex(@"(?<=(\\))\1+");
-                 System.Text.RegularExpressions.Match match;
+                 System.Text.RegularExpressions.MatchCollection matches = duplicatedRE.Matches(path);
 
-                 for (match = duplicatedRE.Match ( path); match.Success; match = match.NextMatch())
-                     path = path.Remove(match.Index, 1);
+                 for (int i = matches.Count - 1; i >= 0; i--)
+                     path = path.Remove(matches[i].Index, 1);
 
                 if (path.StartsWith("\\"))
                     path = path.Insert(0, "\\");
