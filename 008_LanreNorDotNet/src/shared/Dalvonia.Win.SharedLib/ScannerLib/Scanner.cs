@@ -455,7 +455,7 @@ namespace Dalvonia
                                 return;
                             GlobalRuleObj newVal = prevVal;
                             newVal.RuleType &= ~Rule;
-                            if (prevVal.RuleType == ExcludeRule.Invalid) // No need to keep it in the list
+                            if (prevVal.RuleType == 0) // No need to keep it in the list
                             {
                                 _dExcludedPaths.Remove(stPathLower);
                             }
@@ -788,6 +788,8 @@ namespace Dalvonia
                         nValue = Math.Min(nValue, DicValue.Value);
                         break;
                     }
+                    if (IsGlobalRule(DicValue.Key))
+                        nValue = Math.Min(nValue, DicValue.Value);
                 }
                 if (nValue == long.MaxValue)
                     nValue = 0;
@@ -806,7 +808,7 @@ namespace Dalvonia
                 DateTime nValue = DateTime.MinValue;
                 foreach (KeyValuePair<string, DateTime> DicValue in _dModDateLimit)
                 {
-                    if (string.Compare(DicValue.Key, 0, stPath, 0, DicValue.Key.Length, true) == 0)
+                    if (string.Compare(DicValue.Key, 0, stPath, 0, DicValue.Key.Length, true) == 0 || IsGlobalRule(DicValue.Key))
                     {
                         nValue = (nValue.CompareTo(DicValue.Value) > 0 ? nValue : DicValue.Value);
                     }
@@ -1180,7 +1182,9 @@ namespace Dalvonia
                 foreach (FileInfo file in files)  // For each files 
                 {
                     nCount++;
-                    if (GlobalOptions.IsPathExcluded(file.FullName, ExcludeRule.Folder)) //Excluded Due to Global Rule
+                    try
+                    {
+                    if (GlobalOptions.IsPathExcluded(file.FullName, ExcludeRule.File)) //Excluded Due to Global Rule
                         continue;
                     if (GlobalOptions.IsSkipHiddenItems() && ((file.Attributes & FileAttributes.Hidden) == FileAttributes.Hidden))
                         continue; // skip hidden
@@ -1198,7 +1202,7 @@ namespace Dalvonia
                         ||
                         (
                            (Opt.m_aIncludeExtMasks == null || Opt.m_aIncludeExtMasks.Count <= 0
-                           || Opt.m_aIncludeExtMasks.Contains(file.Extension.ToLower()))
+                           || Opt.m_aIncludeExtMasks.Contains(".*") || Opt.m_aIncludeExtMasks.Contains(file.Extension.ToLower()))
                            && (Opt.m_aExcludeExtMasks == null || Opt.m_aExcludeExtMasks.Count <= 0
                            || !Opt.m_aExcludeExtMasks.Contains(file.Extension.ToLower()))
                            &&
@@ -1385,6 +1389,10 @@ namespace Dalvonia
                                 }
                             }
                     }
+                    }
+                    catch
+                    {
+                    }
                 }
                 #region Progress Notifier
                 Dictionary<string, string> parm1 = new Dictionary<string, string>();
@@ -1459,7 +1467,7 @@ namespace Dalvonia
             if (GlobalOptions.m_aExcludeFileMask.Contains(file.Name.ToLower()))
                 return;
 
-            if (GlobalOptions.IsPathExcluded(file.FullName, ExcludeRule.Folder)) //Excluded Due to Global Rule
+            if (GlobalOptions.IsPathExcluded(file.FullName, ExcludeRule.File)) //Excluded Due to Global Rule
                 return;
             if (GlobalOptions.IsSkipHiddenItems() && ((file.Attributes & FileAttributes.Hidden) == FileAttributes.Hidden))
                 return; // skip hidden
@@ -1489,9 +1497,7 @@ namespace Dalvonia
                 }
                 if (Opt.m_aIncludeExtMasks != null && Opt.m_aIncludeExtMasks.Count > 0)
                 {
-                    if (Opt.m_aIncludeExtMasks.Contains(".*"))
-                        return;
-                    else if (!Opt.m_aIncludeExtMasks.Contains(file.Extension.ToLower()))
+                    if (!Opt.m_aIncludeExtMasks.Contains(".*") && !Opt.m_aIncludeExtMasks.Contains(file.Extension.ToLower()))
                         return;
                 }
 
