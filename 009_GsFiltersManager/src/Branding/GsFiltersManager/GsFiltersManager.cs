@@ -109,12 +109,12 @@ namespace DordeLix.GSFilters
 
         public bool bLoadSelectedDrivesWithGUIDz(bool bForceAddDrive = false)
         {
-            vDeserializeDriveInfoList();
             AttachedDrives.sOSDriveLetter = Path.GetPathRoot(System.Environment.SystemDirectory).ToLower();
             AttachedDrives.lstMappedDrives = LocalDrivesDetection.GetMappedDrivesWithPaths().Keys.ToList();
 
             try
             {
+                vDeserializeDriveInfoList();
                 foreach (string sDriveLetter in lstIncludedDrives)
                 {
                     string sVolumeID = string.Empty;
@@ -251,6 +251,8 @@ namespace DordeLix.GSFilters
                     {
                         bResult = bForceNetworkDriveConnection(oDriveInfo);
                     }
+                    if (oDriveInfo.oDriveInfo == null)
+                        continue;
                     if (oDriveInfo.oDriveInfo.DriveType == DriveType.Fixed || oDriveInfo.oDriveInfo.DriveType == DriveType.Removable || oDriveInfo.oDriveInfo.DriveType == DriveType.Network)
                     {
                         if (bResult)
@@ -385,7 +387,7 @@ namespace DordeLix.GSFilters
                 {
                     StaticMembers.ologger.LogError("Failed logging on user. WINERR: " + Marshal.GetLastWin32Error());
                 }
-                result = (token != null);
+                result = result && (token != null);
             }
             catch (Exception e)
             {
@@ -421,8 +423,8 @@ namespace DordeLix.GSFilters
                     StaticMembers.ologger.LogToFile("WINERR: " + Marshal.GetLastWin32Error());
                     result = false;
                 }
-                StaticMembers.ologger.LogToFile("profile loaded successfully");
-                result = true;
+                if (result)
+                    StaticMembers.ologger.LogToFile("profile loaded successfully");
             }
             catch (Exception e)
             {
@@ -1016,7 +1018,7 @@ namespace DordeLix.GSFilters
                                 {
                                     foreach (string ossSubString in oFilter.sMasks)
                                     {
-                                        if (string.Compare(ossSubString, 0, System.IO.Path.GetExtension(sPath), 0, ossSubString.Length) == 0
+                                        if (string.Compare(ossSubString, 0, System.IO.Path.GetExtension(sPath), 0, Math.Max(ossSubString.Length, System.IO.Path.GetExtension(sPath).Length)) == 0
                                             || string.Compare(ossSubString, 1, System.IO.Path.GetExtension(sPath), 0, ossSubString.Length) == 0)
                                         {
                                             if (bIncludeExists == false && oFilter.enumFilterMode == FilterMode.Ecxlude)
