@@ -167,6 +167,8 @@ namespace Timeline.Online
                                             try
                                             {
                                                 countBytesReadFromOneInputBlock = sgStream.Read(all, dataoffset, buffSize);
+                                                if (countBytesReadFromOneInputBlock == 0)
+                                                    throw new System.IO.IOException("Response stream ended before the chunk was complete.");
                                             }
                                             catch (System.IO.IOException ioe)
                                             {
