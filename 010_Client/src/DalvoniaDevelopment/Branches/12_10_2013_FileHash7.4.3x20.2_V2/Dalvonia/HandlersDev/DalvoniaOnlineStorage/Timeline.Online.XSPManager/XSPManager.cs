@@ -193,7 +193,7 @@ namespace Timeline.Online
                                         request.Headers.Add("Action", "PutChunkedFile");
                                     #endregion
 
-                                    request.Headers.Add("Exif", gsFile.exifDataAsXML);
+                                    request.Headers["Exif"] = gsFile.exifDataAsXML;
                                 }
 
                                 request.Headers.Add("TimeStamp", timeStamp);
