@@ -139,6 +139,8 @@ namespace Timeline.Online
                                 try
                                 {
                                     toRead = responseStream.Read(buffer, alQted, bufferSize);
+                                    if (toRead == 0)
+                                        throw new IOException("Response stream ended before all content was received.");
                                 }
                                 catch (IOException ioEx)
                                 {
@@ -304,7 +306,7 @@ namespace Timeline.Online
                                                 }
 
                                                 byte[] fileBytes = (byte[])files[fileBytesIndex];
-                                                using (FileStream fileStream = new FileStream(LinuxToWindows(descriptorList[i].fileDestination.ToString()), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                                                using (FileStream fileStream = new FileStream(LinuxToWindows(descriptorList[i].fileDestination.ToString()), FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                                                 {
                                                     fileStream.Write(buffer, (int)descriptorList[i].offset + ignore, fileBytes.Length);
                                                     fileStream.Close();
