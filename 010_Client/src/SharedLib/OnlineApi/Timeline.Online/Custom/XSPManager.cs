@@ -305,6 +305,7 @@ namespace Timeline.Online
                                             return;
 
                                     CompressedFileInfo state = new CompressedFileInfo(gsFile.fileSource, oRemeaningFileCompression.oCompressedOutputStream.Position, nTotalBytesRead, nChunkCounter, gsFile.fileHash); 
+                                    oRemeaningFileCompression.vResetZipMemoryStream(0, new MemoryStream(), state, uploadStatus != null);
                                 }
                             }
                         }
