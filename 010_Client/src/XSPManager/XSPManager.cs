@@ -54,6 +54,8 @@ namespace Timeline.Online
                 {
                     try
                     {
+                        if (!string.IsNullOrEmpty(file.sCallBackPath) && !file.IsThumbnail && !File.Exists(file.sCallBackPath) && !Directory.Exists(file.sCallBackPath))
+                            throw new FileNotFoundException(file.sCallBackPath);
                         if (bFirstFile)
                         {
                             firstFile = file.fileSource;
@@ -113,7 +115,7 @@ namespace Timeline.Online
 
                 int filesTobeUploaded = 0;
 
-                foreach (OnlineHandlerBase.GSFile file in gsFiles)
+                foreach (OnlineHandlerBase.GSFile file in FilesToUpload)
                 {
                     byte[] currentFileBytes = null;
 
@@ -123,8 +125,8 @@ namespace Timeline.Online
                     }
                     catch (IOException)
                     {
-                        this._logger.LogToFile(string.Format("Error reading file: {0}. SKIPPING", file.fileSource));
-                        continue;
+                        this._logger.LogToFile(string.Format("Error reading file: {0}", file.fileSource));
+                        throw;
                     }
                     if (currentFileBytes != null)
                     {
