@@ -52,7 +52,7 @@ namespace Timeline.Online
 
             while (chunkSizeCalculated < chunkSize)
             {
-                int read = oInputStream.Read(buffer, offset, buffer.Length + chunkSizeCalculated > endOfStream ? (int)(endOfStream - chunkSizeCalculated) : buffer.Length);
+                int read = oInputStream.Read(buffer, offset, (int)Math.Min(Math.Min(buffer.Length, chunkSize - chunkSizeCalculated), endOfStream - chunkSizeCalculated));
                 chunkSizeCalculated += read;
                 if (read == 0)
                 {
@@ -381,6 +381,7 @@ namespace Timeline.Online
             String sErrorCode = String.Empty;
             String sErrorMsg = String.Empty;
             String sTimeDifference = String.Empty;
+            MemoryStream oSentStream = oMemoryStream;
 
 
             try
@@ -446,6 +447,7 @@ namespace Timeline.Online
                                 if (oMemoryStream != null) oMemoryStream.Close();
 
                                 ErrorOccurredInner.Invoke(DalvoniaErrorCodes.ERROR_XSPHandlerFailed, "Missing ErrorCode From XSP Server.");
+                                return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_XSPHandlerFailed, "Missing ErrorCode From XSP Server.", gsFile);
                             }
                         }
                         receiveStream.Close();
@@ -526,7 +528,7 @@ namespace Timeline.Online
                     {
                     }
                     gsFile.offset = nChunkOffset * chunkSize;
-                    return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
+                    return oUploadCompressedStream(new MemoryStream(oMemoryStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
                 }
 
                 ErrorOccurredInner.Invoke(DalvoniaErrorCodes.ERROR_XSPHandlerFailed, ex.Message.ToString());
@@ -555,7 +557,7 @@ namespace Timeline.Online
                 _logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + sTimeDifference.ToString(), LogActionStatus.Info, LogActionType.Error);
                 FixTimeStamp(sTimeDifference, _TempFolder);
                 gsFile.offset = nChunkOffset * chunkSize;
-                oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
+                return oUploadCompressedStream(new MemoryStream(oSentStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
                 return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_XSPHandlerInvalidTimeStamp, DalvoniaErrorCodes.ERROR_XSPHandlerInvalidTimeStamp.ToString(), gsFile);
             }
 
