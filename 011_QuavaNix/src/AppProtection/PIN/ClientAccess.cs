@@ -90,6 +90,7 @@ namespace Dalvonia.PIN
                 Settings settings = Settings.GetInstance();
                 settings._Configurations.LastFailedClientAccess = _lastFailedAccess;
                 settings.SaveConfig();
+                StartAllowanceTimer(true, 0);
                 ShowWarningMessage(_allowedIntervalSeconds);
             }
             return false;
@@ -157,14 +158,18 @@ namespace Dalvonia.PIN
 
         private void StartAllowanceTimer(bool bForceNew = false, int intervalms = 0)
         {
+            int interval = intervalms == 0 ? _allowedIntervalSeconds * 1000 : intervalms;
             if (_allowanceTimer == null)
             {
                 if (!bForceNew)
                     return;
 
-                int interval = intervalms == 0 ? _allowedIntervalSeconds * 1000 : intervalms;
                 _allowanceTimer = new TimerPlus { Interval = interval };
                 _allowanceTimer.Elapsed += new ElapsedEventHandler(OnAllowanceTimerElapsed);
+            }
+            else if (bForceNew)
+            {
+                _allowanceTimer.Interval = interval;
             }
             _allowClient.Reset();
             _allowanceTimer.Start();
