@@ -110,7 +110,7 @@ namespace QuavaNix
         {
             try
             {
-                XmlDocument xmlDoc = LoadResponse(sXMLResponse);
+                XmlDocument xmlDoc = LoadResponse(sXMLResponse, code => eventServerURLError(code));
                 if (xmlDoc == null)
                     return;
                 XmlNode serverUrlNode = xmlDoc.SelectSingleNode("/OnlineApi/Response/Message/Region/ServerURL");
@@ -127,6 +127,11 @@ namespace QuavaNix
 
         private XmlDocument LoadResponse(string sXMLResponse)
         {
+            return LoadResponse(sXMLResponse, code => eventMachinesListError(code));
+        }
+
+        private XmlDocument LoadResponse(string sXMLResponse, Action<DalvoniaErrorCodes> onError)
+        {
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
             xmlDoc.LoadXml(sXMLResponse);
@@ -136,7 +141,7 @@ namespace QuavaNix
                 DalvoniaErrorCodes status = (DalvoniaErrorCodes)Convert.ToInt32(xErrorCode.InnerText);
                 if (status != DalvoniaErrorCodes.NONE)
                 {
-                    eventMachinesListError(status);
+                    onError(status);
                     return null;
                 }
             }
