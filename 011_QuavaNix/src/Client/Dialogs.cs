@@ -16,7 +16,9 @@ namespace QuavaNix
             form.FormBorderStyle = FormBorderStyle.FixedDialog;
             form.MaximizeBox = form.MinimizeBox = false;
             form.ClientSize = new Size(420, 170);
-            form.Controls.Add(new Label { Text = message, Location = new Point(12, 12), Size = new Size(396, 60) });
+            Label label = new Label { Text = message, Location = new Point(12, 12), Size = new Size(396, 60) };
+            form.Controls.Add(label);
+            label.SendToBack();
             int x = form.ClientSize.Width - 12;
             for (int i = buttons.Length - 1; i >= 0; i--)
             {
