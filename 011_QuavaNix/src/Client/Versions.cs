@@ -45,9 +45,9 @@ namespace QuavaNix.Restore
                 string.Empty, string.Empty, string.Empty, string.Empty);
             _listVersions.SetSettings(settings);
             _listVersions.FilePath = filePath;
-            _listVersions.ListVersionsComplete += versions => BeginInvoke(new Action<List<RestoreVersionInfo>>(ShowVersions), versions);
-            _listVersions.OnlineHandlerErrorEvent += (code, message) => BeginInvoke(new Action(() =>
-                GHelper.GMessageBox(GHelper.GetResourceString("ERR_LIST_VERSIONS", true), Text, MessageBoxButtons.OK, MessageBoxIcon.Error)));
+            _listVersions.ListVersionsComplete += versions => { if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action<List<RestoreVersionInfo>>(ShowVersions), versions); };
+            _listVersions.OnlineHandlerErrorEvent += (code, message) => { if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() =>
+                GHelper.GMessageBox(GHelper.GetResourceString("ERR_LIST_VERSIONS", true), Text, MessageBoxButtons.OK, MessageBoxIcon.Error))); };
             Shown += (s, e) => _listVersions.GetVersions(info);
         }
 
@@ -89,7 +89,7 @@ namespace QuavaNix
             ok.Click += (s, e) => SaveSelection();
             Controls.Add(_list);
             Controls.Add(ok);
-            browser.eventListBackuptTypesComplete += (types, isCS) => BeginInvoke(new Action<ArrayList>(ShowTypes), types);
+            browser.eventListBackuptTypesComplete += (types, isCS) => { if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action<ArrayList>(ShowTypes), types); };
             Shown += (s, e) => browser.GetBackupTypesToView(userInfo, _database.IsColdStorage, _database.LastBackupDate, _database.JobID, _database.DatabaseName);
         }
 
