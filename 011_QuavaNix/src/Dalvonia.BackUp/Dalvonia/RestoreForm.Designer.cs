@@ -311,7 +311,7 @@ namespace Dalvonia {
             if (rbLocalPathRestore.Checked || !string.IsNullOrEmpty(txtManualPathRestore.Text)) {
                 SaveRestoreOptions(serverInfo);
                 if (VerifyAuthenticationOnDisk()) {
-                    new ServerAuth().ServerName = serverInfo[0] + '/' + serverInfo[1];
+                    AuthObj.ServerName = serverInfo[0] + '\\' + serverInfo[1];
                     _restoreWorker.InitializeProgressTimer(AuthObj.ServerName);
 
                     if (!_restoreWorker._SQLRestore.BuildConnectionString(AuthObj)) {
