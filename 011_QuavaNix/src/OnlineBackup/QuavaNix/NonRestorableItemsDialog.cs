@@ -354,6 +354,12 @@ namespace QuavaNix
         {
             lock ((object)bShowSkipAllPrompt)
             {
+                if (bShowSkipAllPrompt && ((_retryThread != null && _retryThread.IsAlive) ||
+                    (_skipFilesThread != null && _skipFilesThread.IsAlive)))
+                {
+                    e.Cancel = true;
+                    return;
+                }
                 if (bShowSkipAllPrompt && !IsSkipAllFiles())
                 {
                     e.Cancel = true;
