@@ -766,7 +766,8 @@ namespace Dalvonia
                         if (item.IsBlockSource)
                         {
                             RestoreWorkers.DeltaItem deltaItem = _restoreWorker.GetItemFromDeltaListByID(key);
-                            nDeltaSize += deltaItem.BlockSourceItem.FileSizeFlat + deltaItem.BLockItem.FileSizeFlat;
+                            if (deltaItem != null)
+                                nDeltaSize += deltaItem.BlockSourceItem.FileSizeFlat + deltaItem.BLockItem.FileSizeFlat;
                             CoreStaticMembers.ologger.LogToFile("Total BL bytes finished: " + nDeltaSize);
                         }
 
