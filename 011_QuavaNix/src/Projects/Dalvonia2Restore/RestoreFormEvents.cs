@@ -371,13 +371,13 @@ namespace Dalvonia
             panelFinishProgBar.Width = panalFinishProgBarContainer.Width;
             panelFinishProgBar.Left = panalFinishProgBarContainer.Left;
 
+            if(_progressSet == null)
+                _progressSet = new RestoreProgress();
+
             if (Settings.GetInstance().IsSystemBackup())
             {
                 _progressSet.LogPath = BuildRestoreLog();
             }
-
-            if(_progressSet == null)
-                _progressSet = new RestoreProgress();
 
             _progressSet.progressState = RestoreProgressState.Finished;
             _progressSet.CurrentFile = "";
@@ -389,6 +389,7 @@ namespace Dalvonia
             _progressSet.TotalSize = totalSize;
             _progressSet.Speed = 0;
 
+            var failedCountBeforeClear = _totalFailedCount;
             ClearData();
             //some data has to be deleted in case of restore without finished page
             ClearCSData();
@@ -404,7 +405,7 @@ namespace Dalvonia
             //Show migration restore fail frame if have unrestored files
             if (!Settings.GetInstance().IsSystemBackup() && _backupContinueOpts != null)
             {
-                if (_backupContinueOpts.IsRestoreAndContinue && !_bPopulationAborted && _totalFailedCount > 0)
+                if (_backupContinueOpts.IsRestoreAndContinue && !_bPopulationAborted && failedCountBeforeClear > 0)
                 {
                     QuavaNix.MigrationRestoreFail fail = new QuavaNix.MigrationRestoreFail();
                     fail.eventShowLog += new QuavaNix.MigrationRestoreFail.ShowRestoreLogDelegate(ShowLog);
