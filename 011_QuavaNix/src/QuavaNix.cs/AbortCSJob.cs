@@ -15,6 +15,7 @@ namespace Dalvonia
         private RestoreWorkers      _worker;
         private int                 _abortRetries;
         private bool                _isHidden;
+        private int                 _pendingAborts;
 
         private System.ComponentModel.IContainer components = null;
         private Label               lblInfo;
@@ -97,6 +98,8 @@ namespace Dalvonia
                 return;
             }
 
+            Interlocked.Increment(ref this._pendingAborts);
+
             foreach (KeyValuePair<string, string> kpair in this._worker.sColdStorageJobIDs)
             {
                 AbortCSJobHandler   csAbortJob  = new AbortCSJobHandler();
@@ -109,7 +112,13 @@ namespace Dalvonia
                 csAbortJob.eventAbortCSJobComplete  +=  this.AbortComplete;
                 csAbortJob.eventAbortCSJobError     +=  this.AbortError;
 
+                Interlocked.Increment(ref this._pendingAborts);
                 csAbortJob.vSendOnlineHandlerRequest(this._worker.GetMachineInfo(), kpair.Key, kpair.Value);
+            }
+
+            if (Interlocked.Decrement(ref this._pendingAborts) == 0)
+            {
+                this.CloseDialog();
             }
         }
 
@@ -141,6 +150,11 @@ namespace Dalvonia
 
         private void CloseDialog()
         {
+            if (this.IsDisposed)
+            {
+                return;
+            }
+
             if (this.InvokeRequired)
             {
                 this.Invoke(new AbortCSJob.CloseDelegate(this.CloseDialog));
@@ -153,7 +167,10 @@ namespace Dalvonia
         private void AbortComplete(DalvoniaErrorCodes code)
         {
             CoreStaticMembers.ologger.LogToFile("Abort CS Job completed with error: " + code.ToString());
-            this.CloseDialog();
+            if (Interlocked.Decrement(ref this._pendingAborts) == 0)
+            {
+                this.CloseDialog();
+            }
         }
 
         private void AbortError(DalvoniaErrorCodes code)
@@ -165,6 +182,7 @@ namespace Dalvonia
                 this._abortRetries++;
 
                 CoreStaticMembers.ologger.LogToFile(string.Format("Retrying abort, retry count: {0}", this._abortRetries));
+                Interlocked.Decrement(ref this._pendingAborts);
                 Thread t = new Thread(new ThreadStart(AbortJob));
                 t.Start();
             }
