@@ -25,6 +25,7 @@ namespace Dalvonia
             IntPtr primaryToken = IntPtr.Zero;
             IntPtr environmentBlock = IntPtr.Zero;
             bool result = false;
+            WindowsImpersonationContext context = null;
 
             try
             {
@@ -78,7 +79,7 @@ namespace Dalvonia
 
                     SessionLogger.LogString("Impersonating installer");
                     WindowsIdentity identity = null;
-                    WindowsImpersonationContext context = null;
+                    context = null;
                     if (!ImpersonateUser(userToken.DangerousGetHandle(), out identity, out context))
                     {
                         SessionLogger.LogError("Failed to impersonate user. WINERR: " + Marshal.GetLastWin32Error());
@@ -170,6 +171,9 @@ namespace Dalvonia
             }
             finally
             {
+                if (context != null)
+                    context.Undo();
+
                 if (primaryToken != IntPtr.Zero)
                     CommonWin32.CloseHandle(primaryToken);
 
