@@ -577,7 +577,7 @@ namespace Dalvonia
                 {
                     _UserInfo.PlanInfo = PlanInfo;
                     // handle adfs logins
-                    if (PlanInfo.IsADFS == true)
+                    if (PlanInfo.IsADFS == true && _UserInfo.Password != _UserInfo.UserName)
                     {
                         _UserInfo.Password = _UserInfo.UserName;
                         _GetMachinesThread = new Thread(new ThreadStart(() =>
