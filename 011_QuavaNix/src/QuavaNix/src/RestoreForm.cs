@@ -155,7 +155,8 @@ namespace Dalvonia
                         if (newItem.IsBlockSource)
                         {
                             RestoreWorkers.DeltaItem dItem = _restoreWorker.GetItemFromDeltaListByID(hashKey);
-                            blBytes += dItem.BlockSourceItem.FileSizeFlat + dItem.BLockItem.FileSizeFlat;
+                            if (dItem != null)
+                                blBytes += dItem.BlockSourceItem.FileSizeFlat + dItem.BLockItem.FileSizeFlat;
                             Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Total BL bytes finished: " + blBytes);
                         }
 
@@ -251,7 +252,7 @@ namespace Dalvonia
                     if (info.ProgressSizeBytes > info.TotalFileSizeBytes)
                         return;
 
-                    if (_currentFilesProgress.ContainsKey(updateId))
+                    if (_currentFilesProgress.ContainsKey(info.type == ProgressInfo.ProgressType.download ? info.fileId : updateId))
                     {
                         /*update restore name status*/
                         string name = info.fileName;
