@@ -150,6 +150,12 @@ namespace Dalvonia
                     return false;
                 }
             }
+            else
+            {
+                LogToFile("Failed loading params file", LogActionType.Error);
+                settings._bLastServerAndSameUser = false;
+                return false;
+            }
 
             settings._bLastServerAndSameUser = true;
             return true;
