@@ -381,7 +381,7 @@ namespace Dalvonia
                             if (NextMarker != "")
                             {
                                 SetBrowserWorkingState();
-                                FetchViewFiles(VisitedDirs[CurrentIndex].ToString(), false, true);
+                                FetchViewFiles(VisitedDirs[CurrentIndex].ToString(), _bIsColdStorageCurrentPath, true);
                             }
                         }
                         else
@@ -756,15 +756,23 @@ namespace Dalvonia
                     sorting = myListView1.Sorting;
                 }
 
-                myListView1.Sort();
+                this.Invoke(new MethodInvoker(myListView1.Sort));
                 ListViewItemComparer cc = new ListViewItemComparer(cce.Column, myListView1.Sorting);
                 Compare(cc);
                 SetSorting(SortOrder.None);
-
-                SetBrowserIdleState();
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                try
+                {
+                    SetBrowserIdleState();
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
