@@ -130,7 +130,6 @@ namespace Dalvonia
                 {
                     CoreStaticMembers.ologger.LogToFile("Form Init failed:" + ex.Message, JalteTra.LogActionStatus.Failure, JalteTra.LogActionType.LoadingData);
                 }
-                return;
             }
 
             InitializeComponent();
