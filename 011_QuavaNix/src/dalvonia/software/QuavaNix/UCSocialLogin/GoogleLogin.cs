@@ -48,10 +48,10 @@ namespace Dalvonia.Forms.SocialLogin
         {
             this.InitializeComponent();
 
-			InitForm ();
-
             this.ExitCode = DalvoniaErrorCodes.NO_ERROR;
 			this.DialogResult = DialogResult.Cancel;
+
+			InitForm ();
         }
         #endregion
 
@@ -70,7 +70,7 @@ namespace Dalvonia.Forms.SocialLogin
 					_appID + "client Secrect is empty: " + string.IsNullOrEmpty(_clientSecret));
 				CoreStaticMembers.ologger.LogError ("Couldn't get Google clientID and client secret");
 				this.ExitCode = DalvoniaErrorCodes.ARG_NOT_SET;
-				this.Close();
+				this.Load += delegate { this.Close(); };
 				CoreStaticMembers.ologger.LogError("Form is closed at acquiring ID and secret, no navigations has been made yet");
 				return;
 			}
