@@ -143,7 +143,7 @@ namespace QuavaNix
 
             _DatabaseListViewManager.eventViewDatabasesComplete += new ListDatabasesForView.ListViewDatabasesComplete(GetDatabasesForViewCompleteEvent);
             
-            _DatabaseListViewManager.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(GetSQLMachinesListErrorEvent);
+            _DatabaseListViewManager.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError((errorCode, sErrorMessage) => eventListDatabasesError(errorCode));
             _DatabaseListViewManager.OnlineHandlerActionProgressEvent += new OnlineHandlerBase.OnlineHandlerActionProgress(GetSQLMachinesListProgressEvent);
 
             _DatabaseListViewManager.GetDatabasesList(info, bIsColdStorage, Info.MachineStatus == Dalvonia.CommonTypes.MachineInfo.MachineStatus.SHARE);
@@ -479,7 +479,7 @@ namespace QuavaNix
             _getsqlServerUrlManager.SetSettings(oSettings);
 
             _getsqlServerUrlManager.OnlineHandlerActionCompleteEvent += new OnlineHandlerBase.OnlineHandlerActionComplete(GetSQLServerURLCompleteEvent);
-            _getsqlServerUrlManager.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(GetSQLMachinesListErrorEvent);
+            _getsqlServerUrlManager.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError((errorCode, sErrorMessage) => eventSQLServerURLError(errorCode));
             _getsqlServerUrlManager.OnlineHandlerActionProgressEvent += new OnlineHandlerBase.OnlineHandlerActionProgress(GetSQLMachinesListProgressEvent);
 
             _getsqlServerUrlManager.vSendOnlineHandlerRequest(info);
