@@ -71,7 +71,7 @@ namespace Dalvonia
                     successKeys.AddRange(success);
                     failedKeys.AddRange(failed);
                     nUnknownFailsCount += failedCount;
-                    this._lastNonConfirmedIDs.Clear();
+                    this._lastNonConfirmedIDs.Remove(item.Key);
                     if (!this._lastNonConfirmedIDs.ContainsKey(item.Key))
                     {
                         this._lastNonConfirmedIDs[item.Key] = new List<int>();
@@ -248,7 +248,11 @@ namespace Dalvonia
                                     this.DownloadComplete(DalvoniaErrorCodes.RestoreCSAccesDenied, ParrentID, RestoreErrors.CSFileNotFound, false);
                                 }
                                 this.AddCSFileToAbortList(ParrentID);
-                                continue;
+                                if (id != Last)
+                                {
+                                    continue;
+                                }
+                                goto FlushBatch;
                             }
 
                             chunkInfo.TempCacheLocation = z.sDownloadDestination;
@@ -265,7 +269,11 @@ namespace Dalvonia
                                     this.DownloadComplete(DalvoniaErrorCodes.RestoreCSAccesDenied, ParrentID, RestoreErrors.CSFileNotFound, false);
                                 }
                                 this.AddCSFileToAbortList(ParrentID);
-                                continue;
+                                if (id != Last)
+                                {
+                                    continue;
+                                }
+                                goto FlushBatch;
                             }
                             item.TempCacheLocation = z.sDownloadDestination;
                         }
@@ -308,6 +316,8 @@ namespace Dalvonia
 
                         this._restoreWorker.AddOrUpdateItemInRestoreList(ParrentID, item, true);
                         DownloadList.Add(z);
+                    }
+                    FlushBatch:
                         if ((DownloadList.Count == RestoreWorkers.MAX_FILES_PER_DOWNLOAD) || (id == Last))
                         {
                             if ((DownloadList.Count > 0))
@@ -445,7 +455,6 @@ namespace Dalvonia
                                 while (retry);
                             }
                         }
-                    }
                 }
                 if (!IsAbort())
                 {
@@ -643,6 +652,7 @@ namespace Dalvonia
                                     }
 
                                     DownloadList.Clear();
+                                    HybridList.Clear();
 
 
                                     if (this._downloadHandler != null)
