@@ -74,8 +74,11 @@ namespace Dalvonia
                 }
                 OnlineHandlerActionCompleteEvent(sMetaActionResult);
             }
-            catch (Exception)
-            { }
+            catch (Exception Exp)
+            {
+                CoreStaticMembers.ologger.LogToFile("Audit --- oBririRo_MetaFunctionCompleteEvent Exception ::: " + Exp.Message, JalteTra.LogActionStatus.FAILURE, JalteTra.LogActionType.STACK_TRACE);
+                OnlineHandlerErrorEvent(DalvoniaErrorCodes.eOnlineInvalidResultString, Exp.Message);
+            }
         }
 
         #endregion
