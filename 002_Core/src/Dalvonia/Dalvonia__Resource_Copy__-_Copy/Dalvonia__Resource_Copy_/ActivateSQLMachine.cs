@@ -53,7 +53,10 @@ namespace Dalvonia
 
             }
             catch (Exception ex)
-            { }
+            {
+                CoreStaticMembers.ologger.LogToFile("ActivateSQLMachine --- oBririRo_MetaFunctionCompleteEvent Exception ::: " + ex.Message, JalteTra.LogActionStatus.FAILURE, JalteTra.LogActionType.STACK_TRACE);
+                OnlineHandlerErrorEvent(DalvoniaErrorCodes.eOnlineInvalidResultString, ex.Message);
+            }
         }
 
         private XmlDocument xDocCreateActivateSQLMachineActionXML(MachineInfo oMachineInfo)
