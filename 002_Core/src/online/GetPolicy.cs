@@ -45,8 +45,8 @@ namespace Dalvonia
                 StringBuilder oStrbclientxmlContent = new StringBuilder();
                 oStrbclientxmlContent.Append("<Root><Settings>");
                 oStrbclientxmlContent.Append("<Action>GetMachinePolicy</Action>");
-                oStrbclientxmlContent.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                oStrbclientxmlContent.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                oStrbclientxmlContent.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                oStrbclientxmlContent.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 oStrbclientxmlContent.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 oStrbclientxmlContent.Append("</Settings></Root>");
                 xel_ClientXml.InnerXml = oStrbclientxmlContent.ToString();

@@ -50,8 +50,8 @@ namespace Dalvonia
                 StringBuilder str_ClientXmlContent = new StringBuilder();
                 str_ClientXmlContent.Append("<Root><Settings>");
                 str_ClientXmlContent.Append("<Action>GetUserInfo</Action>");
-                str_ClientXmlContent.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                str_ClientXmlContent.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                str_ClientXmlContent.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                str_ClientXmlContent.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 str_ClientXmlContent.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 str_ClientXmlContent.Append("<MachineName><![CDATA[" + string.Empty + "]]></MachineName>");
                 str_ClientXmlContent.Append("<IsOneMachine><![CDATA[" + string.Empty + "]]></IsOneMachine>");

@@ -47,8 +47,8 @@ namespace Dalvonia
                 StringBuilder oStrbclientxmlContent = new StringBuilder();
                 oStrbclientxmlContent.Append("<Root><Settings>");
                 oStrbclientxmlContent.Append("<Action>SendMachineStatistics</Action>");
-                oStrbclientxmlContent.Append("<Username><![CDATA[" + oMachineInfo.AccountEmail + "]]></Username>");
-                oStrbclientxmlContent.Append("<Password><![CDATA[" + oMachineInfo.AccountPassWord + "]]></Password>");
+                oStrbclientxmlContent.Append("<Username><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></Username>");
+                oStrbclientxmlContent.Append("<Password><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></Password>");
 
                 oStrbclientxmlContent.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 oStrbclientxmlContent.Append("<EnableStreaming>1</EnableStreaming>");

@@ -101,8 +101,8 @@ namespace Dalvonia
                 xmlStrinb.Append("<Root><Settings>");
                 xmlStrinb.Append("<Action>SignupAndActivateByToken</Action>");
                 xmlStrinb.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
-                xmlStrinb.Append("<Email><![CDATA[" + oMachineInfo.AccountEmail + "]]></Email>");
-                xmlStrinb.Append("<Password><![CDATA[" + oMachineInfo.AccountPassWord + "]]></Password>");
+                xmlStrinb.Append("<Email><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></Email>");
+                xmlStrinb.Append("<Password><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></Password>");
                 xmlStrinb.Append("<AccountToken><![CDATA[" + _token + "]]></AccountToken>");
                 xmlStrinb.Append("<PolicyName><![CDATA[" + _policyName + "]]></PolicyName>");
                 xmlStrinb.Append("<InstantLimit><![CDATA[" + instantLimit + "]]></InstantLimit>");

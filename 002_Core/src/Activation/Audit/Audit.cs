@@ -103,8 +103,8 @@ namespace Dalvonia
                 xmlStrinb.Append("<Root><Settings>");
                 xmlStrinb.Append("<Action>InsertAudit</Action>");
 
-                xmlStrinb.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                xmlStrinb.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                xmlStrinb.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                xmlStrinb.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 xmlStrinb.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 xmlStrinb.Append("<ActionType><![CDATA[" + (int)ActionType + "]]></ActionType>");
                 xmlStrinb.Append("<FileName><![CDATA[" + FileName + "]]></FileName>");

@@ -108,7 +108,7 @@ namespace Dalvonia
                 {
                     xmlStrinb.Append("<Action>GetServerURLByAccountToken</Action>");
                 }
-                xmlStrinb.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
+                xmlStrinb.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
 
                 if (!string.IsNullOrEmpty(_deploymentToken))
                 {

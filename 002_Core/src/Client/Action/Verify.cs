@@ -216,8 +216,8 @@ namespace Dalvonia.DeleteFix
                 StringBuilder nxStringsb = new StringBuilder();
                 nxStringsb.Append("<Root><Settings>");
                 nxStringsb.Append("<Action>ListAllFiles</Action>");
-                nxStringsb.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                nxStringsb.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                nxStringsb.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                nxStringsb.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 nxStringsb.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 nxStringsb.Append("<IsColdStorage><![CDATA[" + (this.isColdStorage ? "True" : "False") + "]]></IsColdStorage>");
                 nxStringsb.Append("<Index><![CDATA[" + _Index + "]]></Index>");

@@ -186,8 +186,8 @@ namespace Dalvonia
                 strXml.Append("<Root><Settings>");
                 strXml.Append(_type == RequestType.BackedUp ?
                                 "<Action>FilesReport</Action>" : "<Action>FilesReportFailed</Action>");
-                strXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                strXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                strXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                strXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 strXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 strXml.Append("<MachineName><![CDATA[" + Environment.MachineName + "]]></MachineName>");
                 strXml.Append("<PendingCount><![CDATA[" + _pendingCount + "]]></PendingCount>");

@@ -234,8 +234,8 @@ namespace Dalvonia
                 StringBuilder strXml = new StringBuilder();
                 strXml.Append("<Root><Settings>");
                 strXml.Append("<Action>StatusReport</Action>");
-                strXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                strXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                strXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                strXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 strXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 strXml.Append("<StatusType><![CDATA[" + (int)_status.Type + "]]></StatusType>");
                 strXml.Append("<StatusTimeUTC><![CDATA[" + _status.ReportDateUTC.ToFileTime() + "]]></StatusTimeUTC>");

@@ -746,8 +746,8 @@ namespace Dalvonia
 
 
 
-                sbSetting.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbSetting.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbSetting.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbSetting.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbSetting.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 if ( _RestoreWorker.bIsColdStorageRestore)
@@ -813,8 +813,8 @@ namespace Dalvonia
 
 
                 sbSetting.Append(_RestoreWorker.bIsColdStorageRestore ? "<Action>DownloadMultipleCold</Action>" : "<Action>Download</Action>");
-                sbSetting.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbSetting.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbSetting.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbSetting.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbSetting.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sbSetting.Append("<Index><![CDATA[" + _Index + "]]></Index>");
                 sbSetting.Append("<MarkerID><![CDATA[" + _MarkerID + "]]></MarkerID>");

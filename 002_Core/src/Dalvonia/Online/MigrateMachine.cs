@@ -79,8 +79,8 @@ namespace Dalvonia
                 sActionParams.Append("<Action>MigrateMachine</Action>");
                 sActionParams.Append("<GUID><![CDATA[" + OldMachineGUID + "]]></GUID>");
                 sActionParams.Append("<NewGUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></NewGUID>");
-                sActionParams.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sActionParams.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sActionParams.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sActionParams.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 
                 // SYstem Account 
                 sActionParams.Append("<SystemAccount><![CDATA[" + oMachineInfo.SystemAccount + "]]></SystemAccount>");

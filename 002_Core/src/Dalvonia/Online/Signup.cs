@@ -97,8 +97,8 @@ namespace Dalvonia
                 sActionParams.Append("<Root><Settings>");
                 sActionParams.Append("<Action>SignupAndActivate</Action>");
                 sActionParams.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
-                sActionParams.Append("<Email><![CDATA[" + oMachineInfo.AccountEmail + "]]></Email>");
-                sActionParams.Append("<Password><![CDATA[" + oMachineInfo.AccountPassWord + "]]></Password>");
+                sActionParams.Append("<Email><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></Email>");
+                sActionParams.Append("<Password><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></Password>");
                 sActionParams.Append("<Name><![CDATA[" + oMachineInfo.FullName + "]]></Name>");
                 sActionParams.Append("<IsReseller><![CDATA[" + (!String.IsNullOrEmpty(resellerID)).ToString() + "]]></IsReseller>");
                 sActionParams.Append("<ResellerID><![CDATA[" + resellerID + "]]></ResellerID>");

@@ -1034,8 +1034,8 @@ namespace Dalvonia
                 sXmlBuild.Append("<Root><Settings>"); //Start of the Settings xml.
 
                 sXmlBuild.Append("<Action>RemoteRestore</Action>");
-                sXmlBuild.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sXmlBuild.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sXmlBuild.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sXmlBuild.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sXmlBuild.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 sXmlBuild.Append("</Settings></Root>");

@@ -867,8 +867,8 @@ namespace Dalvonia
                 clientXmlContent.Append("<Root>" +
                     "<Settings>" +
                     "<Action>StartRestoreCold</Action>" +
-                    "<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>" +
-                    "<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>" +
+                    "<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>" +
+                    "<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>" +
                     "<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>"
                     );
 
@@ -945,8 +945,8 @@ namespace Dalvonia
                     (_RestoreWorker.bIsColdStorageRestore ? "<Action>DownloadMultipleCold</Action>" : "<Action>Download</Action>"));
 
                 clientXmlContent.Append(
-                    "<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>" +
-                    "<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>" +
+                    "<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>" +
+                    "<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>" +
                     "<Index><![CDATA[" + _Index + "]]></Index>" +
                     "<MarkerID><![CDATA[" + _MarkerID + "]]></MarkerID>" +
                     "<Limit><![CDATA[" + ((!_RestoreWorker.bIsColdStorageRestore) ? _Limit : _LimitCS) + "]]></Limit>" +

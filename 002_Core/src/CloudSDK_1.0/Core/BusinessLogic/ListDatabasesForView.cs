@@ -185,8 +185,8 @@ namespace Dalvonia
                 StringBuilder sbClientXML = new StringBuilder();
                 sbClientXML.Append("<Root><Settings>");
                 sbClientXML.Append("<Action>ListingSQLJobs</Action>");
-                sbClientXML.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbClientXML.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbClientXML.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbClientXML.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbClientXML.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sbClientXML.Append("<ServerName><![CDATA[" + oMachineInfo.MachineName + "]]></ServerName>");
                 sbClientXML.Append("<Index><![CDATA[" + this._Index + "]]></Index>");

@@ -570,8 +570,8 @@ namespace Dalvonia
 
                 clientXml.Append("<Root><Settings>");
                 clientXml.Append("<Action>ListCompletedCold</Action>");
-                clientXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                clientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                clientXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                clientXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 clientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 clientXml.Append("<JobID><![CDATA[" + _coldJobId + "]]></JobID>");

@@ -232,8 +232,8 @@ namespace Dalvonia
                 sbClientXml.Append("<Root><Settings>");
                 sbClientXml.Append("<Action>ListFiles</Action>"); 
 
-                sbClientXml.Append("<AccountEmail><![CDATA["      + oMachineInfo.AccountEmail      + "]]></AccountEmail>");
-                sbClientXml.Append("<AccountPassWord><![CDATA["   + oMachineInfo.AccountPassWord   + "]]></AccountPassWord>");
+                sbClientXml.Append("<AccountEmail><![CDATA["      + sEscapeCData(oMachineInfo.AccountEmail)      + "]]></AccountEmail>");
+                sbClientXml.Append("<AccountPassWord><![CDATA["   + sEscapeCData(oMachineInfo.AccountPassWord)   + "]]></AccountPassWord>");
                 sbClientXml.Append("<Index><![CDATA["             + _Index                        + "]]></Index>");
                 sbClientXml.Append("<Limit><![CDATA["             + _Limit                        + "]]></Limit>");
                 sbClientXml.Append("<Path><![CDATA["              + _PathToBrowse                 + "]]></Path>");

@@ -120,8 +120,8 @@ namespace Dalvonia
                 System.Text.StringBuilder sbClientXml = new System.Text.StringBuilder();
                 sbClientXml.Append("<Root><Settings>");
                 sbClientXml.Append("<Action>ListMachines</Action>");
-                sbClientXml.Append("<AccountEmail><![CDATA["    + oMachineInfo.AccountEmail      + "]]></AccountEmail>");
-                sbClientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord   + "]]></AccountPassWord>");
+                sbClientXml.Append("<AccountEmail><![CDATA["    + sEscapeCData(oMachineInfo.AccountEmail)      + "]]></AccountEmail>");
+                sbClientXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord)   + "]]></AccountPassWord>");
 
                 sbClientXml.Append("<IsDeploy><![CDATA[" + ((!string.IsNullOrEmpty(_token) || ADFS) ? "1" : "0") + "]]></IsDeploy>");
                 sbClientXml.Append("<IsSigninRequest><![CDATA[" + _isManualLogin.ToString() + "]]></IsSigninRequest>");

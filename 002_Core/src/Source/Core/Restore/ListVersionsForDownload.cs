@@ -774,8 +774,8 @@ namespace Dalvonia
                 oXClientXmlData.Append("<Action>StartRestoreCold</Action>");
 
 
-                oXClientXmlData.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                oXClientXmlData.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                oXClientXmlData.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                oXClientXmlData.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 oXClientXmlData.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 if (_RestoreWorker.bIsColdStorageRestore)
@@ -838,8 +838,8 @@ namespace Dalvonia
 
                 oXClientXmlData.Append(_RestoreWorker.bIsColdStorageRestore ? "<Action>DownloadMultipleColdRange</Action>" : "<Action>DownloadRange</Action>");
 
-                oXClientXmlData.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                oXClientXmlData.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                oXClientXmlData.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                oXClientXmlData.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 
                 oXClientXmlData.Append("<Index><![CDATA[" + _Index + "]]></Index>");
                 oXClientXmlData.Append("<MarkerID><![CDATA[" + _MarkerID + "]]></MarkerID>");

@@ -63,8 +63,8 @@ namespace Dalvonia
 
                 stbXml.Append("<Root><Settings>");
                 stbXml.Append("<Action>" + "GetUserMachinesInfo" + "</Action>");
-                stbXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                stbXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                stbXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                stbXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 stbXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 stbXml.Append("<MachineName><![CDATA[" + string.Empty + "]]></MachineName>");
                 stbXml.Append("<IsOneMachine><![CDATA[" + string.Empty + "]]></IsOneMachine>");

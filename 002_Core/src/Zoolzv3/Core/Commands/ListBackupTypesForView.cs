@@ -191,8 +191,8 @@ namespace Dalvonia
 
                 stbXml.Append("<Root><Settings>");
                 stbXml.Append("<Action>" + "ListSQLBackupFiles" + "</Action>");
-                stbXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                stbXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                stbXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                stbXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 stbXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 stbXml.Append("<Index><![CDATA[" + _Index + "]]></Index>");
                 stbXml.Append("<Limit><![CDATA[" + _Limit + "]]></Limit>");

@@ -56,9 +56,9 @@ namespace Dalvonia
 
                 stbXml.Append("<Root><Settings>");
                 stbXml.Append("<Action>" + "SetMachineEncryption" + "</Action>");
-                stbXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                stbXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
-                stbXml.Append("<EncryptionPassword><![CDATA[" + oMachineInfo.EncryptionPassWord + "]]></EncryptionPassword>");
+                stbXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                stbXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
+                stbXml.Append("<EncryptionPassword><![CDATA[" + sEscapeCData(oMachineInfo.EncryptionPassWord) + "]]></EncryptionPassword>");
                 stbXml.Append("<IsCustomEncryption><![CDATA[" + oMachineInfo.IsCustomEncryption.ToString() + "]]></IsCustomEncryption>");
                 if (oMachineInfo.IsCustomEncryption)
                     stbXml.Append("<EnableStream><![CDATA[" + thisSettings._Configurations.EnableStream.ToString() + "]]></EnableStream>");

@@ -199,8 +199,8 @@ namespace Dalvonia
 
                 sbClient.Append("<Root><Settings>");
                 sbClient.Append("<Action>UpdateBackupDate</Action>");
-                sbClient.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbClient.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbClient.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbClient.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbClient.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sbClient.Append("</Settings></Root>");
 
@@ -288,8 +288,8 @@ namespace Dalvonia
 
                 sbClient.Append("<Root><Settings>");
                 sbClient.Append("<Action>SetADP</Action>");
-                sbClient.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbClient.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbClient.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbClient.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
 
                 sbClient.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sbClient.Append("<DeploymentPassword><![CDATA[" + EncryptPass(oMachineInfo.AccountPassWord) + "]]></DeploymentPassword>");

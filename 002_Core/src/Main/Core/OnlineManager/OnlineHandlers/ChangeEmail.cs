@@ -118,11 +118,11 @@ namespace Dalvonia.OnlineHandler
                 sbXML.Append("<Root><Settings>");
                 sbXML.Append("<Action>ChangeEmail</Action>");
 
-                sbXML.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbXML.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbXML.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbXML.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbXML.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
-                sbXML.Append("<NewEmail><![CDATA[" + this._newEmail + "]]></NewEmail>");
+                sbXML.Append("<NewEmail><![CDATA[" + sEscapeCData(this._newEmail) + "]]></NewEmail>");
 
                 sbXML.Append("</Settings></Root>");
 

@@ -168,8 +168,8 @@ namespace Dalvonia
                 StringBuilder clientXmlSB = new StringBuilder();
                 clientXmlSB.Append("<Root><Settings>");
                 clientXmlSB.Append("<Action>ListFileVersions</Action>");
-                clientXmlSB.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                clientXmlSB.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                clientXmlSB.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                clientXmlSB.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
 
                 FilePath = FilePath.Replace('\\', '/');
                 FilePath = FilePath.TrimEnd('/');
