@@ -47,10 +47,10 @@ namespace Dalvonia.Forms.SocialLogin
         {
             this.InitializeComponent();
 
-			InitForm ();
-
             this.ExitCode = DalvoniaErrorCodes.NO_ERROR;
 			this.DialogResult = DialogResult.Cancel;
+
+			InitForm ();
         }
         #endregion
 
@@ -65,7 +65,7 @@ namespace Dalvonia.Forms.SocialLogin
 			if (!Settings.GetInstance().GetFacebookAppID(out clientID)) {
 				CoreStaticMembers.ologger.LogToFile("\nTring to get clientID and from Settings class, GetInstance().\n clientID is: " + clientID );
 				this.ExitCode = DalvoniaErrorCodes.ARG_NOT_SET;
-				this.Close();
+				this.Load += delegate { this.Close(); };
 				CoreStaticMembers.ologger.LogError("Form is closed at acquiring ID and secret, no navigations has been made yet");
 				return;				
 			}
