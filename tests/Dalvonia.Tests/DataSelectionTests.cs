@@ -165,6 +165,7 @@ namespace Dalvonia.Tests
             GsFiltersManager filters = Load(rule);
             Assert.Equal(InclusionType.Included, Check(filters, NewFile(root, "report.doc")));
             Assert.Equal(InclusionType.ManualyExcluded, Check(filters, NewFile(root, "cache.tmp")));
+            Assert.Equal(InclusionType.Included, Check(filters, NewFile(root, "layout.tmpl"))); // a longer extension is another one
         }
 
         [Fact]

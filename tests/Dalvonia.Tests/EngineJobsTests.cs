@@ -144,6 +144,35 @@ namespace Dalvonia.Tests
             }
         }
 
+        // A listing the server refuses (here a wrong password) ends the verify with that error: the engine's versions DB keeps its files.
+        [Fact]
+        public void VerifyWhoseListingTheServerRefusesEndsAndDropsNothingFromTheVersionsDB()
+        {
+            using (TestServer server = new TestServer("owner@example.com", "unused"))
+            {
+                MachineInfo machine = Activate();
+                machine.AccountPassWord = "wrong";
+                machine.vSaveMachineInfo();
+                VersioningManager versions = Versions(DateTime.UtcNow, "C:/data/kept.txt");
+                VersioningManager engineVersions = CoreStaticMembers.oVersioningManager;
+                CoreStaticMembers.oVersioningManager = versions;
+                DalvoniaBackupManager manager = new DalvoniaBackupManager();
+                try
+                {
+                    Thread verify = new Thread(manager.VerifyInit) { IsBackground = true };
+                    verify.Start();
+                    Assert.True(verify.Join(30000));
+                    Assert.True(versions.IsBackedup("C:/data/kept.txt"));
+                }
+                finally
+                {
+                    ((System.Timers.Timer)typeof(DalvoniaBackupManager).GetField("_verifyRetryTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager))?.Stop();
+                    CoreStaticMembers.oVersioningManager = engineVersions;
+                    versions.vTerminateDBVersioningManager();
+                }
+            }
+        }
+
         [Fact]
         public void MissingFilesAreListedFromTheServerThenConfirmed()
         {

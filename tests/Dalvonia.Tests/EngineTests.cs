@@ -122,5 +122,20 @@ namespace Dalvonia.Tests
             reopened.vTerminateDBVersioningManager();
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void RenamingAFolderLeavesTheVersionsOfASiblingWhoseNameBeginsWithIts()
+        {
+            string dir = NewFolder();
+            string renamed = Path.Combine(dir, "a", "x.txt"), sibling = Path.Combine(dir, "ab", "y.txt");
+            DBVersioningManager versions = new DBVersioningManager(Path.Combine(dir, "versions.db"), false);
+            versions.AddItem(renamed, DateTime.UtcNow, 4, 2);
+            versions.AddItem(sibling, DateTime.UtcNow, 4, 2);
+            versions.HandleRenamedItems(Path.Combine(dir, "a"), Path.Combine(dir, "c"), true);
+            Assert.False(versions.IsBackedup(renamed));
+            Assert.True(versions.IsBackedup(sibling));
+            versions.vTerminateDBVersioningManager();
+            Directory.Delete(dir, true);
+        }
     }
 }

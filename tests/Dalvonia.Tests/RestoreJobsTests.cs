@@ -410,6 +410,19 @@ namespace Dalvonia.Tests
             }
         }
 
+        // an empty version restored to its original place with "don't replace" leaves the file there as it is
+        [Fact]
+        public void R3_AnEmptyVersionRestoredToTheOriginalPlaceWithoutReplacingLeavesTheFileThere()
+        {
+            string file = Path.Combine(NewFolder(), "notes.txt");
+            File.WriteAllText(file, "current");
+            RestoreFileInfoItem item = new RestoreFileInfoItem { FilePath = file, FileSizeFlat = 0, ModDate = DateTime.Now.AddDays(-1) };
+            RestoreOptions options = new RestoreOptions { RL = RestoreOptions.RestoreLocation.RL_ORIGINAL, RO = RestoreOptions.ReplaceOptions.DontReplace };
+            bool failed = false;
+            Assert.False(new VerifyRestoreRequirements().IsNeedDownloadItem(ref item, options, ref failed));
+            Assert.Equal("current", File.ReadAllText(file));
+        }
+
         [Fact]
         public void R3_TheRestoreLogListsTheRestoredFiles()
         {

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
 using Dalvonia.SQLBackupManager;
 using Dalvonia.DataXMlHandler;
+using Dalvonia.HybridBackup;
 using Dalvonia.Scheduler;
 using JalteTra;
 using LanreNor;
@@ -107,6 +109,24 @@ namespace Dalvonia.Tests
             File.AppendAllText(file, "+v2");
             File.SetLastWriteTimeUtc(file, backedUp.m_ModDate);
             Assert.False(manager.ShouldFileBeReIndexedInHybrid(backedUp, file));
+        }
+
+        // a deleted folder's hybrid copies leave the hybrid DB (BackupScheduler: DeleteFile(folder, true)); those of another folder stay
+        [Fact]
+        public void DeletingAFolderFromTheHybridDBLeavesAnotherFolderWhoseNameItsUnderscoreMatches()
+        {
+            char s = Path.DirectorySeparatorChar;
+            HybridDBManager db = new HybridDBManager(Path.Combine(NewFolder(), "Hybrid.db"));
+            Assert.True(db.CreateDB() && db.ConnectDB() && db.CheckInitWriters());
+            db.InsertFile(1, "C" + s + "my_docs" + s + "a.txt", 10, 0);
+            db.InsertFile(2, "C" + s + "my-docs" + s + "b.txt", 20, 0);
+            db.DeleteFile("C" + s + "my_docs" + s, true);
+            db.ForceCommitTransactions(false);
+            SortedDictionary<DateTime, HybridDBManager.HybridFileInfo> files;
+            ulong total;
+            Assert.True(db.ReadFileInfo(out files, out total));
+            Assert.Equal(new[] { "C" + s + "my-docs" + s + "b.txt" }, files.Values.Select(f => f.Path));
+            db.DisconnectDB();
         }
 
         [Fact]
