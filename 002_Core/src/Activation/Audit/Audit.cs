@@ -74,8 +74,11 @@ namespace Dalvonia
                 }
                 OnlineHandlerActionCompleteEvent(sMetaActionResult);
             }
-            catch (Exception)
-            { }
+            catch (Exception Exp)
+            {
+                CoreStaticMembers.ologger.LogToFile("Audit --- oBririRo_MetaFunctionCompleteEvent Exception ::: " + Exp.Message, JalteTra.LogActionStatus.FAILURE, JalteTra.LogActionType.STACK_TRACE);
+                OnlineHandlerErrorEvent(DalvoniaErrorCodes.eOnlineInvalidResultString, Exp.Message);
+            }
         }
 
         #endregion
@@ -100,8 +103,8 @@ namespace Dalvonia
                 xmlStrinb.Append("<Root><Settings>");
                 xmlStrinb.Append("<Action>InsertAudit</Action>");
 
-                xmlStrinb.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                xmlStrinb.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                xmlStrinb.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                xmlStrinb.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 xmlStrinb.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 xmlStrinb.Append("<ActionType><![CDATA[" + (int)ActionType + "]]></ActionType>");
                 xmlStrinb.Append("<FileName><![CDATA[" + FileName + "]]></FileName>");

@@ -92,13 +92,13 @@ namespace Dalvonia
                 StringBuilder sActionParams = new StringBuilder();
 
                 string resellerID = Settings.GetInstance()._brandingVars.ResellerID;
-                int iTimeZone = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours * 60;
+                int iTimeZone = (int)TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalMinutes;
 
                 sActionParams.Append("<Root><Settings>");
                 sActionParams.Append("<Action>SignupAndActivate</Action>");
                 sActionParams.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
-                sActionParams.Append("<Email><![CDATA[" + oMachineInfo.AccountEmail + "]]></Email>");
-                sActionParams.Append("<Password><![CDATA[" + oMachineInfo.AccountPassWord + "]]></Password>");
+                sActionParams.Append("<Email><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></Email>");
+                sActionParams.Append("<Password><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></Password>");
                 sActionParams.Append("<Name><![CDATA[" + oMachineInfo.FullName + "]]></Name>");
                 sActionParams.Append("<IsReseller><![CDATA[" + (!String.IsNullOrEmpty(resellerID)).ToString() + "]]></IsReseller>");
                 sActionParams.Append("<ResellerID><![CDATA[" + resellerID + "]]></ResellerID>");

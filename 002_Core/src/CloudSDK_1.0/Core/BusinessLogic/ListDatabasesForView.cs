@@ -50,13 +50,16 @@ namespace Dalvonia
 
         public void GetDatabasesList(MachineInfo Info, bool bIsColdStorage, bool forceColdStorage)
         {
-            _bIsColdStorage = false;
+            _bIsColdStorage = bIsColdStorage;
             _Databases.Clear();
 
             _info = Info;
             _Index = 0;
+            this.oBririRo.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             this.oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+            this.oBririRo.ErrorOccurred -= new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             this.oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
+            _delSendReq -= new SendRequestDel(this.vSendOnlineHandlerRequest);
             _delSendReq += new SendRequestDel(this.vSendOnlineHandlerRequest);
             this.vSendOnlineHandlerRequest(Info);
         }
@@ -182,8 +185,8 @@ namespace Dalvonia
                 StringBuilder sbClientXML = new StringBuilder();
                 sbClientXML.Append("<Root><Settings>");
                 sbClientXML.Append("<Action>ListingSQLJobs</Action>");
-                sbClientXML.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbClientXML.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbClientXML.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbClientXML.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbClientXML.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sbClientXML.Append("<ServerName><![CDATA[" + oMachineInfo.MachineName + "]]></ServerName>");
                 sbClientXML.Append("<Index><![CDATA[" + this._Index + "]]></Index>");

@@ -32,6 +32,8 @@ namespace Dalvonia
 
         private void oBririRo_MetaFunctionCompleteEvent(string sMetaActionResult)
         {
+            oBririRo.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+            oBririRo.ErrorOccurred -= new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             try
             {
                 XmlDocument xDocMeta = new XmlDocument();
@@ -51,7 +53,10 @@ namespace Dalvonia
 
             }
             catch (Exception ex)
-            { }
+            {
+                CoreStaticMembers.ologger.LogToFile("ActivateSQLMachine --- oBririRo_MetaFunctionCompleteEvent Exception ::: " + ex.Message, JalteTra.LogActionStatus.FAILURE, JalteTra.LogActionType.STACK_TRACE);
+                OnlineHandlerErrorEvent(DalvoniaErrorCodes.eOnlineInvalidResultString, ex.Message);
+            }
         }
 
         private XmlDocument xDocCreateActivateSQLMachineActionXML(MachineInfo oMachineInfo)

@@ -169,6 +169,8 @@ namespace Dalvonia
             foreach(KeyValuePair<string, RestoreWorkers.RestoreMachineItemInfo> entry in machinesList)
             {
                 _bLastResultSuccess = false;//assume bad result
+                foldersList.Clear();
+                filesList.Clear();
 
                 _sourceMachineGUID = entry.Key;
                 _sourceMachineFlags = entry.Value.MachineFlags;
@@ -310,7 +312,11 @@ namespace Dalvonia
         private void oBririRo_ErrorOccurred(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
         {
             if (_info != null)
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+            {
+                _lastErrorCode = errorCode;
+                _bLastResultSuccess = false;
+                _batchCompleteEvent.Set();
+            }
         }
 
         private void oBririRo_CSStartSuccess(string sMetaActionResult)
@@ -768,8 +774,8 @@ namespace Dalvonia
                 oXClientXmlData.Append("<Action>StartRestoreCold</Action>");
 
 
-                oXClientXmlData.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                oXClientXmlData.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                oXClientXmlData.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                oXClientXmlData.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 oXClientXmlData.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 if (_RestoreWorker.bIsColdStorageRestore)
@@ -832,8 +838,8 @@ namespace Dalvonia
 
                 oXClientXmlData.Append(_RestoreWorker.bIsColdStorageRestore ? "<Action>DownloadMultipleColdRange</Action>" : "<Action>DownloadRange</Action>");
 
-                oXClientXmlData.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                oXClientXmlData.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                oXClientXmlData.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                oXClientXmlData.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 
                 oXClientXmlData.Append("<Index><![CDATA[" + _Index + "]]></Index>");
                 oXClientXmlData.Append("<MarkerID><![CDATA[" + _MarkerID + "]]></MarkerID>");

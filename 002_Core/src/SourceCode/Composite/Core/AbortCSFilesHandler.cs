@@ -134,6 +134,9 @@ namespace Dalvonia
         private void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
             _abortResult = AbortFilesResult.AbortFailed;
+            ColdStorageAbortFilesErrorDelegate handler = eventAbortCSFilesError;
+            if (handler != null)
+                handler(errorCode);
         }
 
         private void oBririRo_MetaFunctionCompleteEvent(string sMetaActionResult)
@@ -158,6 +161,9 @@ namespace Dalvonia
                 }
 
                 _abortResult = AbortFilesResult.AbortSucess;
+                ColdStorageAbortFilesCompleteDelegate completeHandler = eventAbortCSFilesComplete;
+                if (completeHandler != null)
+                    completeHandler(res);
             }
             catch (Exception ex)
             {
@@ -186,8 +192,8 @@ namespace Dalvonia
 
                 strClientXml.Append("<Action>AbortFiles</Action>");
 
-                strClientXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                strClientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                strClientXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                strClientXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 strClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 strClientXml.Append("<JobID><![CDATA[" + _coldJobID + "]]></JobID>");
 

@@ -43,7 +43,7 @@ namespace Dalvonia
         List<BackupTypeInfoItem> _BackupTypes = new List<BackupTypeInfoItem>();
         public void GetBackupTypesList(MachineInfo Info, bool bIsColdStorage, bool forceColdStorage , DateTime LastBackupDate, string jobID , string DBName)
         {
-            _bIsColdStorage = false;          
+            _bIsColdStorage = bIsColdStorage;          
             _Date = LastBackupDate;
             _jobID = jobID;
             _DBName = PrepareDatabaseName(DBName);
@@ -52,9 +52,12 @@ namespace Dalvonia
             _info = Info;
             _Index = 0;
 
+            oBririRo.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+            oBririRo.ErrorOccurred -= new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
 
+            _delSendReq -= vSendOnlineHandlerRequest;
             _delSendReq += vSendOnlineHandlerRequest;
             vSendOnlineHandlerRequest(Info);
         }
@@ -188,8 +191,8 @@ namespace Dalvonia
 
                 stbXml.Append("<Root><Settings>");
                 stbXml.Append("<Action>" + "ListSQLBackupFiles" + "</Action>");
-                stbXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                stbXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                stbXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                stbXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 stbXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 stbXml.Append("<Index><![CDATA[" + _Index + "]]></Index>");
                 stbXml.Append("<Limit><![CDATA[" + _Limit + "]]></Limit>");
