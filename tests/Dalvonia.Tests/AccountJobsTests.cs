@@ -9,7 +9,7 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// The account jobs through the handlers of 002 against bin/DalvoniaServer.exe, started for each test on a free
+    /// The account jobs through the engine's handlers against bin/DalvoniaServer.exe, started for each test on a free
     /// 127.0.0.1 port with a data folder of its own holding one account; the client reaches it through its settings.
     /// </summary>
     [Collection(TestServer.Collection)]
@@ -45,7 +45,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void A1_FirstRunActivatesThisMachineThenGetsPolicyAndUserInfo()
+        public void FirstRunActivatesThisMachineThenGetsPolicyAndUserInfo()
         {
             using (TestServer server = new TestServer(Email, Password))
             {
@@ -97,7 +97,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void A2_SignupThenAccountAndMachineCalls()
+        public void SignupThenAccountAndMachineCalls()
         {
             using (TestServer server = new TestServer(Email, Password))
             {

@@ -14,7 +14,7 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// Cold storage: R4 (the restore window's cold-storage restore: the job made by ListFilesForDownload, the list check of
+    /// Cold storage (the restore window's cold-storage restore: the job made by ListFilesForDownload, the list check of
     /// ColdStorageListCompleteHandler, AbortCSJobHandler, AbortCSFilesHandler) against bin/DalvoniaServer.exe holding a
     /// machine backed up through DalvoniaOnlineManager; the cold job kept on disk (CSDBManager); the data selection's
     /// cold-storage folders (ColdStorageValidator).
@@ -106,7 +106,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R4_AColdRestoreOfAFileListedUnderColdStorageIsAJobWhoseReadyFileIsListedWithItsURLUntilTheJobIsAborted()
+        public void AColdRestoreOfAFileListedUnderColdStorageIsAJobWhoseReadyFileIsListedWithItsURLUntilTheJobIsAborted()
         {
             string dir = NewFolder();
             string[] cold = { Path.Combine(dir, "archive.txt"), Path.Combine(dir, "old.txt") }, plain = { Path.Combine(dir, "notes.txt"), Path.Combine(dir, "other.txt") };
@@ -144,7 +144,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R4_AnAbortedFileIsNoLongerListedAndConfirmedFilesLeaveNothingMore()
+        public void AnAbortedFileIsNoLongerListedAndConfirmedFilesLeaveNothingMore()
         {
             string dir = NewFolder();
             string a = Path.Combine(dir, "a.txt"), b = Path.Combine(dir, "b.txt");
@@ -170,7 +170,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R4_AFileToAbortThatTheServerHasNotListedOrThatItRefusesIsKeptForTheNextTick()
+        public void AFileToAbortThatTheServerHasNotListedOrThatItRefusesIsKeptForTheNextTick()
         {
             string dir = NewFolder();
             string a = Path.Combine(dir, "a.txt"), b = Path.Combine(dir, "b.txt");

@@ -17,11 +17,11 @@ namespace Dalvonia.Tests
     {
         private const string Email = "owner@example.com", Password = "secret", EncryptionPassword = "enc-secret";
 
-        // B1: on a machine activated with an encryption password, DalvoniaCore.exe backs up its policy's folder: the files
+        // On a machine activated with an encryption password, DalvoniaCore.exe backs up its policy's folder: the files
         // reach the server zipped and encrypted with that password; then a changed file goes up as a second version, a
         // renamed one is renamed, a deleted one marked deleted, and the file of a new folder goes up.
         [Fact]
-        public void B1_TheCoreBacksUpThePolicysFolderAndFollowsItsChanges()
+        public void TheCoreBacksUpThePolicysFolderAndFollowsItsChanges()
         {
             string home = Path.Combine(Path.GetTempPath(), "dalv-core-" + Guid.NewGuid().ToString("N"));
             string data = Path.Combine(home, "data"), dataRoot = Path.Combine(home, ".config", "zenmevio", "dalvonia");

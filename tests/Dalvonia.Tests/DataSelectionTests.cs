@@ -15,11 +15,11 @@ namespace Dalvonia.Tests
     [Collection(TestServer.Collection)]
     public class DataSelectionTests
     {
-        // D1: DalvoniaCore.exe activates with onlinesetup.xml and applies the policy: a folder filter (Type 1) leaving out
+        // DalvoniaCore.exe activates with onlinesetup.xml and applies the policy: a folder filter (Type 1) leaving out
         // *.tmp, and an excluded subfolder. Its other files reach the server (unencrypted: the machine has no encryption
         // password), the subfolder's and the *.tmp files don't, at the first scan and when created while it runs.
         [Fact]
-        public void D1_TheCoreBacksUpThePolicysFolderWithoutItsExcludedSubfolderAndExtension()
+        public void TheCoreBacksUpThePolicysFolderWithoutItsExcludedSubfolderAndExtension()
         {
             string home = Path.Combine(Path.GetTempPath(), "dalv-core-" + Guid.NewGuid().ToString("N"));
             string data = Path.Combine(home, "data"), dataRoot = Path.Combine(home, ".config", "zenmevio", "dalvonia");

@@ -16,7 +16,7 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// The engine's other jobs (issue 12) through the first commit's code, against bin/DalvoniaServer.exe (TestServer) with
+    /// The engine's other jobs through the first commit's code, against bin/DalvoniaServer.exe (TestServer) with
     /// a machine signed up and activated there and kept on disk, as an activated client holds it.
     /// </summary>
     [Collection(TestServer.Collection)]

@@ -17,7 +17,7 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// The restore window's jobs R1-R3 (R4, cold storage: ColdStorageTests) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
+    /// The restore window's jobs (sign-in, browse, restore; cold storage: ColdStorageTests) through the calls its pieces make (BrowserManage's handlers, PopulateFiles'
     /// ListFilesForDownload, the download feeder's DownloadHandler and RestoreWorkers' copy, the abort button's calls) or through the window itself
     /// (its sign-in and restore, its restore log), against bin/DalvoniaServer.exe
     /// holding a machine backed up through the client's own path (compressed and encrypted by the engine's compressor,
@@ -230,7 +230,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R1_SignInFindsTheServerThenListsTheBackedUpMachineAndAWrongPasswordIsRefused()
+        public void SignInFindsTheServerThenListsTheBackedUpMachineAndAWrongPasswordIsRefused()
         {
             string dir = NewFolder();
             File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
@@ -268,7 +268,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R3_SigningInOnTheWindowTurnsItToTheFilesPageWhereACheckedFolderIsRestoredToAnotherFolder()
+        public void SigningInOnTheWindowTurnsItToTheFilesPageWhereACheckedFolderIsRestoredToAnotherFolder()
         {
             string dir = NewFolder();
             byte[] data = new byte[200000];
@@ -338,7 +338,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R2_BrowseShowsTheFolderFilesWithTheDeletedOneAndAFilesVersions()
+        public void BrowseShowsTheFolderFilesWithTheDeletedOneAndAFilesVersions()
         {
             string dir = NewFolder();
             string report = Path.Combine(dir, "report.docx"), notes = Path.Combine(dir, "notes.txt");
@@ -377,7 +377,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R3_SelectedFilesAreRestoredToAnotherFolderWithTheirBackedUpBytes()
+        public void SelectedFilesAreRestoredToAnotherFolderWithTheirBackedUpBytes()
         {
             string dir = NewFolder();
             byte[] data = new byte[200000];
@@ -412,7 +412,7 @@ namespace Dalvonia.Tests
 
         // an empty version restored to its original place with "don't replace" leaves the file there as it is
         [Fact]
-        public void R3_AnEmptyVersionRestoredToTheOriginalPlaceWithoutReplacingLeavesTheFileThere()
+        public void AnEmptyVersionRestoredToTheOriginalPlaceWithoutReplacingLeavesTheFileThere()
         {
             string file = Path.Combine(NewFolder(), "notes.txt");
             File.WriteAllText(file, "current");
@@ -424,7 +424,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R3_TheRestoreLogListsTheRestoredFiles()
+        public void TheRestoreLogListsTheRestoredFiles()
         {
             string dir = NewFolder();
             string report = Path.Combine(dir, "report.docx"), notes = Path.Combine(dir, "notes.txt");
@@ -451,7 +451,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void R3_AbortStopsARunningRestore()
+        public void AbortStopsARunningRestore()
         {
             string dir = NewFolder();
             string[] files = Enumerable.Range(1, 4).Select(i => Path.Combine(dir, "file" + i + ".txt")).ToArray();

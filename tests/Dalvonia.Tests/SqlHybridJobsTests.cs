@@ -45,7 +45,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void H1_BackedUpFileWithHybridOnHasAnEncryptedLocalCopyThatRestores()
+        public void BackedUpFileWithHybridOnHasAnEncryptedLocalCopyThatRestores()
         {
             string folder = NewFolder();
             Settings settings = Settings.GetInstance();
