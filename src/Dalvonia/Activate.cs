@@ -226,11 +226,6 @@ namespace Dalvonia
             return Regex.Replace(sXml, @"<(AccountPassWord|ActivationCode)>(?:<!\[CDATA\[.*?\]\]>)+", "<$1><![CDATA[***]]>", RegexOptions.Singleline);
         }
 
-        private static string sEscapeCData(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
-        }
-
         private int nGetMachineTypeLaptoporDesktop()
         {
             return 0;

@@ -105,11 +105,6 @@ namespace Dalvonia
             return xDocActionXML;
         }
 
-        private static string sEscapeCData(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
-        }
-
         private String vEncodeTo64(string toEncode)
         {
             byte[] toEncodeAsBytes

@@ -70,10 +70,5 @@ namespace Dalvonia
 
             return xDocActionXML;
         }
-
-        private static string sEscapeCData(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
-        }
     }
 }
