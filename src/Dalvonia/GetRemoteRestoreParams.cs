@@ -735,7 +735,7 @@ namespace Dalvonia
             restoreToken.InnerText = remoteInfo.RestoreToken;
             root.AppendChild(restoreToken);
 
-            //machine password
+            //machine password (the marker is kept encrypted with the machine's key)
             XmlElement machinePassword = xdoc.CreateElement("PW");
             machinePassword.InnerText = remoteInfo.EncryptionPassword;
             root.AppendChild(machinePassword);
@@ -881,7 +881,7 @@ namespace Dalvonia
             root.AppendChild(itemsNode);
 
             xdoc.AppendChild(root);
-            xdoc.Save(settings._DalvoniaPaths.RemoteRestoreInfoPath);
+            Settings.SaveSecureFile(settings._DalvoniaPaths.RemoteRestoreInfoPath, settings._MK, xdoc.OuterXml);
         }
 
         public static void CreateRemoteRestoreMarkerIntelli(RemoteRestoreInfo remoteInfo)

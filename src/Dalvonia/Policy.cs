@@ -1599,7 +1599,7 @@ namespace Dalvonia
                     xdocActivationResult.GetElementsByTagName("Policy")[0].AppendChild(rootSettingsNode);
 
 
-                    _settingsObj.LoadConfigXML(xdocActivationResult.SelectSingleNode("OnlineApi/Response/Message/root/Machines/Machine/Policy/Settings").OuterXml, false, false);
+                    _settingsObj.LoadConfigXML(xdocActivationResult.SelectSingleNode("Policy/Settings").OuterXml, false, false);
                 }
 
 
@@ -2747,7 +2747,7 @@ namespace Dalvonia
                                                 if (kvPair.Key.Equals("Videos", StringComparison.CurrentCultureIgnoreCase))
                                                 {
                                                     CoreStaticMembers.ologger.LogToFile("Adding Videos selection");
-                                                    foreach (ZDataObj dataObj in new DalvoniaDataManager().GetDataObject(DalvoniaData.MyMusic))
+                                                    foreach (ZDataObj dataObj in new DalvoniaDataManager().GetDataObject(DalvoniaData.Videos))
                                                     {
                                                         foreach (ZDataObj.ZPath dpath in dataObj.DataPaths)
                                                         {
@@ -2773,7 +2773,7 @@ namespace Dalvonia
                                                     if (kvPair.Key.Equals("Office", StringComparison.CurrentCultureIgnoreCase))
                                                     {
                                                         CoreStaticMembers.ologger.LogToFile("Adding Office selection");
-                                                        foreach (ZDataObj dataObj in new DalvoniaDataManager().GetDataObject(DalvoniaData.MyDocuments))
+                                                        foreach (ZDataObj dataObj in new DalvoniaDataManager().GetDataObject(DalvoniaData.Office))
                                                         {
                                                             foreach (ZDataObj.ZPath dpath in dataObj.DataPaths)
                                                             {
@@ -2904,7 +2904,7 @@ namespace Dalvonia
                         if (!itemGuard.TryGetValue(itDet, out dummy))
                         {
                             itemGuard[itDet] = true;
-                            XmlElement itemElement = policyDoc.CreateElement((bIsFreeAccount || bLeaveSettingsUnchanged) ? "item" : "itemCS");
+                            XmlElement itemElement = policyDoc.CreateElement((bIsFreeAccount || bLeaveSettingsUnchanged) ? "itemCS" : "item");
                             itemElement.InnerText = itDet;
                             CustomNode.AppendChild(itemElement);
 

@@ -312,7 +312,7 @@ namespace Timeline.Online
                     _logger.LogException("     XspManager UploadChunks IOException 2 -- Number of Tries: " + tries, ex);
                     System.Threading.Thread.Sleep(5000);
                     gsFile.offset = nChunkOffset;
-                    return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
+                    return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize);
                 }
                 else
                 {
@@ -343,7 +343,7 @@ namespace Timeline.Online
                     _logger.LogException("     XspManager UploadChunks WebException 3 -- Number of Tries: " + tries, ex);
                     System.Threading.Thread.Sleep(5000);
                     gsFile.offset = nChunkOffset;
-                    return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize, needSwitchProtocol);
+                    return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, needSwitchProtocol);
                 }
                 else
                 {
@@ -488,7 +488,7 @@ namespace Timeline.Online
                     _logger.LogException("     XspManager UploadChunks WebException 4 -- Number of Tries: " + tries, ex);
                     System.Threading.Thread.Sleep(5000);
                     gsFile.offset = nChunkOffset * chunkSize;
-                    return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize, needSwitchProtocol);
+                    return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, needSwitchProtocol);
                 }
                 else
                 {
@@ -528,7 +528,7 @@ namespace Timeline.Online
                     {
                     }
                     gsFile.offset = nChunkOffset * chunkSize;
-                    return oUploadCompressedStream(new MemoryStream(oMemoryStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
+                    return oUploadCompressedStream(new MemoryStream(oMemoryStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize);
                 }
 
                 ErrorOccurredInner.Invoke(DalvoniaErrorCodes.ERROR_XSPHandlerFailed, ex.Message.ToString());
@@ -557,7 +557,7 @@ namespace Timeline.Online
                 _logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + sTimeDifference.ToString(), LogActionStatus.Info, LogActionType.Error);
                 FixTimeStamp(sTimeDifference, _TempFolder);
                 gsFile.offset = nChunkOffset * chunkSize;
-                return oUploadCompressedStream(new MemoryStream(oSentStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
+                return oUploadCompressedStream(new MemoryStream(oSentStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize);
                 return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_XSPHandlerInvalidTimeStamp, DalvoniaErrorCodes.ERROR_XSPHandlerInvalidTimeStamp.ToString(), gsFile);
             }
 

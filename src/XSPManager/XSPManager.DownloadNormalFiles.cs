@@ -97,7 +97,7 @@ namespace Timeline.Online
                             int buffSize = bufferSize;
                             int dataoffset = 0;
 
-                            byte[] all = new Byte[chunkSize];
+                            byte[] all = null; // sized to the answer below (chunkSize may be Int32.MaxValue: the whole file)
 
                             string invalidTimeDifference = string.Empty;
                             _logger.LogToFile("     XspManager DownloadChunks filling headers END", JalteTra.LogActionStatus.Start, JalteTra.LogActionType.File);

@@ -90,7 +90,7 @@ namespace Timeline.Online
 
                     if (fsSource.Length == 0)
                     { 
-                        ErrorInfo oEmptyChunck = oUploadCompressedStream(new MemoryStream(), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkCounter, "", true, fsSource.Length, false);
+                        ErrorInfo oEmptyChunck = oUploadCompressedStream(new MemoryStream(), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID, nChunkCounter, "", true, fsSource.Length, false);
                         nChunkCounter++;
                         if (!bParseResult(oEmptyChunck, true, oRemeaningFileCompression, fsSource))
                         {
@@ -146,7 +146,7 @@ namespace Timeline.Online
                                 if (nChunkCounter >= ompressdFileInfo._nCompressedChunckOffset || ompressdFileInfo._nCompressedChunckOffset == 0)
                                 {
                                     _logger.LogToFile_DEBUG("XX Uploading compressed stream of size: " + oLeftChunk.Length + " bytes. And position: " + oLeftChunk.Position);
-                                    uploadStatus = oUploadCompressedStream(remeaningStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkCounter, "", false, fsSource.Length, false);
+                                    uploadStatus = oUploadCompressedStream(remeaningStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID, nChunkCounter, "", false, fsSource.Length, false);
                                     _logger.LogToFile_DEBUG("XX Upload compressed stream finished, with error: " + uploadStatus.enumErrorCode.ToString());
                                 }
                                 else
@@ -164,7 +164,7 @@ namespace Timeline.Online
                                 if (nChunkCounter >= ompressdFileInfo._nCompressedChunckOffset || ompressdFileInfo._nCompressedChunckOffset == 0)
                                 {
                                     _logger.LogToFile_DEBUG("XX Uploading remaining compressed stream of size: " + remaingMemoryStream.Length + " bytes. And position: " + remaingMemoryStream.Position);
-                                    uploadStatus = oUploadCompressedStream(remaingMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkCounter, "", true, fsSource.Length, false);
+                                    uploadStatus = oUploadCompressedStream(remaingMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID, nChunkCounter, "", true, fsSource.Length, false);
                                     _logger.LogToFile_DEBUG("XX Upload remaining compressed stream finished, with error: " + uploadStatus.enumErrorCode.ToString());
                                 }
                                 else
@@ -193,7 +193,7 @@ namespace Timeline.Online
                                 if (nChunkCounter >= ompressdFileInfo._nCompressedChunckOffset || ompressdFileInfo._nCompressedChunckOffset == 0)
                                 {
                                     _logger.LogToFile_DEBUG("YY Uploading compressed stream of size: " + oLeftChunk.Length + " bytes. And position: " + oLeftChunk.Position);
-                                    uploadStatus = oUploadCompressedStream(oLeftChunk, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkCounter, "", true, fsSource.Length, false);
+                                    uploadStatus = oUploadCompressedStream(oLeftChunk, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID, nChunkCounter, "", true, fsSource.Length, false);
                                     _logger.LogToFile_DEBUG("YY Upload compressed stream finished, with error: " + uploadStatus.enumErrorCode.ToString());
                                 }
                                 else
@@ -260,7 +260,7 @@ namespace Timeline.Online
                                 {
                                     // COMMENT upload splitted compressed memoryStream chunk (bitween chuncks..)
                                     _logger.LogToFile_DEBUG("Uploading compressed stream of size: " + remeaningStream.Length + " bytes. And position: " + remeaningStream.Position);
-                                    uploadStatus = oUploadCompressedStream(remeaningStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkCounter, "", false, fsSource.Length, false);
+                                    uploadStatus = oUploadCompressedStream(remeaningStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID, nChunkCounter, "", false, fsSource.Length, false);
                                     _logger.LogToFile_DEBUG("Upload compressed stream finished, with error: " + uploadStatus.enumErrorCode.ToString());
                                 }
                                 else
@@ -292,7 +292,7 @@ namespace Timeline.Online
                                     {
                                         vCopyStream(oRemeaningFileCompression.oCompressedOutputStream, ref memoryStreamBuffer, false);
                                         _logger.LogToFile_DEBUG("Uploading compressed stream of size: " + memoryStreamBuffer.Length + " bytes. And position: " + memoryStreamBuffer.Position);
-                                        uploadStatus = oUploadCompressedStream(memoryStreamBuffer, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkCounter, "", false, fsSource.Length, false);
+                                        uploadStatus = oUploadCompressedStream(memoryStreamBuffer, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID, nChunkCounter, "", false, fsSource.Length, false);
                                         _logger.LogToFile_DEBUG("Upload compressed stream finished, with error: " + uploadStatus.enumErrorCode.ToString());
                                     }
                                     else

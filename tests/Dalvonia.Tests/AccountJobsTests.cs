@@ -96,6 +96,24 @@ namespace Dalvonia.Tests
             }
         }
 
+        // A policy with no <Settings> (as an account's policy may come): its settings are taken from the local ones and its
+        // filters are still applied.
+        [Fact]
+        public void APolicyWithoutSettingsIsStillApplied()
+        {
+            if (CoreStaticMembers.ologger == null)
+                CoreStaticMembers.ologger = new JalteTra.Logger("AccountJobs", new JalteTra.LogSettings());
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            XmlDocument policy = new XmlDocument();
+            policy.LoadXml("<Policy><Filters><Filter Path=\"" + dir + "\" Type=\"1\" MaskType=\"2\" Mask=\"*.tmp\" /></Filters></Policy>");
+
+            Assert.True(new Policy().ApplyPolicy(policy));
+
+            XmlDocument filters = new XmlDocument();
+            filters.Load(Settings.GetInstance()._DalvoniaPaths.FiltersPath);
+            Assert.NotNull(filters.SelectSingleNode("Filters/Filter[starts-with(@Path, '" + dir + "')]"));
+        }
+
         [Fact]
         public void SignupThenAccountAndMachineCalls()
         {

@@ -140,6 +140,28 @@ namespace Dalvonia.Tests
             Assert.NotNull(filters.SelectSingleNode("Filters/Filter[@Path='" + path + "' and @Mask='*.tmp' and @MaskType='2']"));
         }
 
+        // An instant folder stays instant: in the policy (item, not itemCS) and in the Data.xml generated from it.
+        [Fact]
+        public void UpdateDataSelectionKeepsAnInstantFolderInstant()
+        {
+            var settings = Settings.GetInstance();
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            if (!File.Exists(settings._DalvoniaPaths.PolicyXMLPath)) // as an activated machine holds it
+                File.WriteAllText(settings._DalvoniaPaths.PolicyXMLPath, "<Policy />");
+
+            var answer = Invoke("UpdateDataSelection", "<root><data><paths><item path=\"" + path + "\" folder=\"1\" /></paths></data></root>");
+
+            Assert.Equal("0", answer.SelectSingleNode("root/error_code").InnerText);
+            var policy = new XmlDocument();
+            policy.Load(settings._DalvoniaPaths.PolicyXMLPath);
+            Assert.NotNull(policy.SelectSingleNode("Policy/Data/CustomItems/item[starts-with(., '" + path + "')]"));
+            Assert.Null(policy.SelectSingleNode("Policy/Data/CustomItems/itemCS"));
+            var data = new XmlDocument();
+            data.Load(settings._DalvoniaPaths.DataXMLPath);
+            Assert.Null(data.SelectSingleNode("//*[@IsColdStorage='1']"));
+        }
+
         [Fact]
         public void UpdateSettingsWithAScheduleRegistersTheBackupTask()
         {

@@ -166,8 +166,10 @@ namespace Dalvonia.Tests
                 using (TcpClient client = accept.Result)
                 {
                     StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+                    WaitForLog(log, "Waiting for Next Schedule to Run"); // the first round done, the engine waits for the next
                     writer.WriteLine("pause");
                     WaitForLog(log, "BackupShceduler :::  Pause.... END");
+                    writer.WriteLine("pause"); // a second pause before the resume: the resume still comes through
                     writer.WriteLine("resume");
                     WaitForLog(log, "BackupScheduler :::  ResumeCurrentBackup.... END");
                     writer.WriteLine("cancel");

@@ -423,6 +423,31 @@ namespace Dalvonia.Tests
             Assert.Equal("current", File.ReadAllText(file));
         }
 
+        // The remote restore's marker (GetRemoteRestoreParams, read back by the window's CreateRemoteRestoreJob) holds the
+        // machine's encryption password: it is written encrypted with the machine's key, not as text.
+        [Fact]
+        public void TheRemoteRestoreMarkerKeepsTheEncryptionPasswordEncrypted()
+        {
+            GetRemoteRestoreParams.RemoteRestoreInfo info = new GetRemoteRestoreParams.RemoteRestoreInfo();
+            info.MachineGUID = MachineGUID;
+            info.EncryptionPassword = EncryptionPassword;
+            Settings settings = Settings.GetInstance();
+            string path = settings._DalvoniaPaths.RemoteRestoreInfoPath, marker = string.Empty;
+            try
+            {
+                GetRemoteRestoreParams.CreateRemoteRestoreMarker(info);
+                Assert.DoesNotContain(EncryptionPassword, File.ReadAllText(path));
+                Assert.True(Settings.LoadSecureFile(path, settings._MK, ref marker));
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(marker);
+                Assert.Equal(EncryptionPassword, doc.SelectSingleNode("RemoteRestore/PW").InnerText);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
         [Fact]
         public void TheRestoreLogListsTheRestoredFiles()
         {

@@ -53,7 +53,7 @@ namespace Dalvonia.RestoreManager
                         item.FileSizeFlat = (ulong)dr.GetInt64(dr.GetOrdinal("FileSizeFlat"));
                         item.FileSizeCompressed = (ulong)dr.GetInt64(dr.GetOrdinal("FileSizeComp"));
                         item.FileAttributes = dr.GetInt32(dr.GetOrdinal("Attributes"));
-                        item.ModDate = DateTime.FromFileTimeUtc(dr.GetInt64(dr.GetOrdinal("ModificationDate")));
+                        item.ModDate = DateTime.FromFileTime(dr.GetInt64(dr.GetOrdinal("ModificationDate")));
                         item.Flags = (BackupManager.FileFlags.FlagsNumbers)dr.GetInt64(dr.GetOrdinal("Flags"));
                         item.IsRestoreSuccess = dr.GetInt32(dr.GetOrdinal("Finished")) > 0;
                         item.UseLongPathAsDest = dr.GetInt32(dr.GetOrdinal("UseLongPath")) > 0;

@@ -478,7 +478,7 @@ namespace Dalvonia.Scheduler
                                 PathHelper.EmptyDirectory(hybridPath);
                                 Directory.Delete(hybridPath);
                                 if (hybridDB != null)
-                                    hybridDB.DeleteFile(str, true);
+                                    hybridDB.DeleteFile(dirPath, true);
                             }
                             catch (Exception hDe)
                             {
@@ -1513,6 +1513,7 @@ namespace Dalvonia.Scheduler
             {
                 m_sqlCurrentBM.Pause();
             }
+            eventBackupInitilaized.Set();
             CoreStaticMembers.ologger.LogToFile("BackupShceduler :::  Pause.... END  ", LogActionStatus.Failed, LogActionType.MethodCall);
         }
 

@@ -100,7 +100,9 @@ namespace Dalvonia
             {
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
-                doc.Load(_settingsObj._DalvoniaPaths.RemoteRestoreInfoPath);
+                string marker = string.Empty;
+                Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.RemoteRestoreInfoPath, _settingsObj._MK, ref marker);
+                doc.LoadXml(marker);
                 Func<string, string> text = name =>
                 {
                     XmlNode node = doc.SelectSingleNode("RemoteRestore/" + name);
@@ -147,7 +149,7 @@ namespace Dalvonia
                     {
                         Path = item.Attributes["Path"].Value,
                         Folder = item.Attributes["IsFolder"].Value == bool.TrueString,
-                        Version = version == null ? -1 : Convert.ToInt32(version.Value),
+                        Version = Convert.ToInt32(version == null ? text("FileVersion") : version.Value),
                         AlternativeName = string.IsNullOrEmpty(name) ? null : name
                     });
                 }
