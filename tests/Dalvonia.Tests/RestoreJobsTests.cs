@@ -330,6 +330,10 @@ namespace Dalvonia.Tests
                 for (int i = 0; i < 300 && page.GetValue(form).ToString() != "PageFinish"; i++)
                     Thread.Sleep(100);
                 shown += " " + page.GetValue(form);
+                // closing the window (ForceCloseUI) ends its status-report thread, which would else keep pointing the settings
+                // at this test's server after it is gone
+                Field("_bFormClosing").SetValue(form, true);
+                ((Thread)Field("_statusReportThread").GetValue(form))?.Join(10000);
                 form.Invoke(new Action(Application.ExitThread));
                 ui.Join(10000);
                 Assert.Equal("PageBrowse PageOption PageFinish", shown);
